@@ -1,0 +1,22 @@
+using UnityEngine;
+
+public class ActionButtonWithOffset : ActionButtonScript {
+    float offset;
+
+    protected override void Start() {
+        // This is half the base factor. Base Start is not called, so secondButtonOffset stays 0
+        // here.
+        offset = Camera.main.aspect * Screen.height / 800f * 25;
+    }
+
+    protected override void Update() {
+        if (targetTile != null && isVisible && Camera.main != null) {
+            var targetPos = Camera.main.WorldToScreenPoint(targetPosition3D);
+            targetPos.y += offset;
+            if (second)
+                targetPos.y += secondButtonOffset;
+            transform.position = targetPos;
+        }
+    }
+
+}
