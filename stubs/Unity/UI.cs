@@ -1,0 +1,354 @@
+// Stand-in for Unity's UI (UnityEngine.UI, UnityEngine.Events, UnityEngine.EventSystems, CanvasGroup) and
+// TextMeshPro's text components: widgets hold their state (texts, colours, toggles, values) and raise their
+// events; EventSystem.RaycastAll finds the raycast-target widgets whose screen rectangle holds a point.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine.Events
+{
+    public delegate void UnityAction();
+    public delegate void UnityAction<T0>(T0 arg0);
+
+    [Serializable]
+    public class UnityEvent
+    {
+        [NonSerialized] private List<UnityAction> listeners = new List<UnityAction>();
+
+        public void AddListener(UnityAction call) => (listeners ??= new List<UnityAction>()).Add(call);
+        public void RemoveListener(UnityAction call) => listeners?.Remove(call);
+        public void RemoveAllListeners() => listeners?.Clear();
+        public void Invoke()
+        {
+            foreach (UnityAction a in listeners?.ToArray() ?? new UnityAction[0]) a();
+        }
+    }
+
+    [Serializable]
+    public class UnityEvent<T0>
+    {
+        [NonSerialized] private List<UnityAction<T0>> listeners = new List<UnityAction<T0>>();
+
+        public void AddListener(UnityAction<T0> call) => (listeners ??= new List<UnityAction<T0>>()).Add(call);
+        public void RemoveListener(UnityAction<T0> call) => listeners?.Remove(call);
+        public void RemoveAllListeners() => listeners?.Clear();
+        public void Invoke(T0 arg)
+        {
+            foreach (UnityAction<T0> a in listeners?.ToArray() ?? new UnityAction<T0>[0]) a(arg);
+        }
+    }
+}
+
+namespace UnityEngine
+{
+    public sealed class Canvas : Behaviour
+    {
+        public int sortingOrder { get; set; }
+    }
+
+    public sealed class CanvasGroup : Behaviour
+    {
+        [SerializeField] private float m_Alpha = 1;
+        [SerializeField] private bool m_Interactable = true;
+        [SerializeField] private bool m_BlocksRaycasts = true;
+
+        public float alpha { get => m_Alpha; set => m_Alpha = Mathf.Clamp01(value); }
+        public bool interactable { get => m_Interactable; set => m_Interactable = value; }
+        public bool blocksRaycasts { get => m_BlocksRaycasts; set => m_BlocksRaycasts = value; }
+    }
+}
+
+namespace UnityEngine.EventSystems
+{
+    public class UIBehaviour : MonoBehaviour
+    {
+        public bool IsActive() => isActiveAndEnabled;
+    }
+
+    public class BaseEventData
+    {
+        public BaseEventData(EventSystem eventSystem) { }
+    }
+
+    public class PointerEventData : BaseEventData
+    {
+        public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
+        public Vector2 position { get; set; }
+    }
+
+    public struct RaycastResult
+    {
+        public GameObject gameObject { get; set; }
+        public float distance { get; set; }
+        public Vector2 screenPosition { get; set; }
+    }
+
+    public class EventSystem : UIBehaviour
+    {
+        public static EventSystem current => FindObjectOfType<EventSystem>();
+
+        public GameObject currentSelectedGameObject { get; private set; }
+        public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
+        public bool IsPointerOverGameObject() => IsPointerOverGameObject(0);
+        public bool IsPointerOverGameObject(int pointerId)
+        {
+            var results = new List<RaycastResult>();
+            RaycastAll(new PointerEventData(this) { position = Input.mousePosition }, results);
+            return results.Count > 0;
+        }
+
+        /// The raycast-target widgets under the point, topmost (last drawn) first.
+        public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults)
+        {
+            raycastResults.Clear();
+            foreach (UI.Graphic g in FindObjectsOfType<UI.Graphic>().Reverse())
+                if (g.raycastTarget && g.isActiveAndEnabled && g.transform is RectTransform rt && rt.ScreenRect.Contains(eventData.position)
+                    && g.GetComponentsInParent<CanvasGroup>().All(c => c.blocksRaycasts))
+                    raycastResults.Add(new RaycastResult { gameObject = g.gameObject, screenPosition = eventData.position });
+        }
+    }
+}
+
+namespace UnityEngine.UI
+{
+    using UnityEngine.Events;
+    using UnityEngine.EventSystems;
+
+    public class Graphic : UIBehaviour
+    {
+        [SerializeField] private Color m_Color = Color.white;
+        [SerializeField] private bool m_RaycastTarget = true;
+
+        public virtual Color color { get => m_Color; set => m_Color = value; }
+        public bool raycastTarget { get => m_RaycastTarget; set => m_RaycastTarget = value; }
+        public RectTransform rectTransform => transform as RectTransform;
+        public void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) => m_Color.a = alpha;
+    }
+
+    public class MaskableGraphic : Graphic { }
+
+    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+
+    public class Text : MaskableGraphic
+    {
+        [SerializeField] private string m_Text = "";
+
+        public virtual string text { get => m_Text; set => m_Text = value ?? ""; }
+        public int fontSize { get; set; } = 14;
+        public FontStyle fontStyle { get; set; }
+    }
+
+    public class Image : MaskableGraphic
+    {
+        [SerializeField] private Sprite m_Sprite;
+        [SerializeField] private float m_FillAmount = 1;
+
+        public Sprite sprite { get => m_Sprite; set => m_Sprite = value; }
+        public Sprite overrideSprite { get => m_Sprite; set => m_Sprite = value; }
+        public float fillAmount { get => m_FillAmount; set => m_FillAmount = Mathf.Clamp01(value); }
+    }
+
+    public class RawImage : MaskableGraphic
+    {
+        public Texture texture { get; set; }
+    }
+
+    public class Selectable : UIBehaviour
+    {
+        [SerializeField] private bool m_Interactable = true;
+
+        public bool interactable { get => m_Interactable; set => m_Interactable = value; }
+        public Graphic targetGraphic { get; set; }
+        public bool IsInteractable() => m_Interactable && GetComponentsInParent<CanvasGroup>().All(c => c.interactable);
+    }
+
+    public class Button : Selectable
+    {
+        [Serializable] public class ButtonClickedEvent : UnityEvent { }
+
+        [SerializeField] private ButtonClickedEvent m_OnClick = new ButtonClickedEvent();
+
+        public ButtonClickedEvent onClick { get => m_OnClick; set => m_OnClick = value; }
+    }
+
+    public class Toggle : Selectable
+    {
+        [Serializable] public class ToggleEvent : UnityEvent<bool> { }
+
+        [SerializeField] private bool m_IsOn;
+        [SerializeField] private ToggleGroup m_Group;
+        public ToggleEvent onValueChanged = new ToggleEvent();
+
+        public bool isOn
+        {
+            get => m_IsOn;
+            set
+            {
+                if (m_IsOn == value) return;
+                m_IsOn = value;
+                if (value && m_Group != null) m_Group.NotifyToggleOn(this);
+                onValueChanged.Invoke(value);
+            }
+        }
+        public void SetIsOnWithoutNotify(bool value) => m_IsOn = value;
+
+        public ToggleGroup group
+        {
+            get => m_Group;
+            set
+            {
+                m_Group?.UnregisterToggle(this);
+                m_Group = value;
+                m_Group?.RegisterToggle(this);
+                if (m_IsOn && m_Group != null) m_Group.NotifyToggleOn(this);
+            }
+        }
+
+        private void Awake() => m_Group?.RegisterToggle(this);
+    }
+
+    public class ToggleGroup : UIBehaviour
+    {
+        [SerializeField] private bool m_AllowSwitchOff;
+        [NonSerialized] private readonly List<Toggle> toggles = new List<Toggle>();
+
+        public bool allowSwitchOff { get => m_AllowSwitchOff; set => m_AllowSwitchOff = value; }
+        internal void RegisterToggle(Toggle t) { if (!toggles.Contains(t)) toggles.Add(t); }
+        internal void UnregisterToggle(Toggle t) => toggles.Remove(t);
+        public void NotifyToggleOn(Toggle toggle)
+        {
+            foreach (Toggle t in toggles.ToArray())
+                if (t != toggle) t.isOn = false;
+        }
+        public bool AnyTogglesOn() => toggles.Any(t => t.isOn);
+        public IEnumerable<Toggle> ActiveToggles() => toggles.Where(t => t.isOn);
+        public void SetAllTogglesOff()
+        {
+            foreach (Toggle t in toggles.ToArray()) t.isOn = false;
+        }
+    }
+
+    public class Scrollbar : Selectable
+    {
+        [Serializable] public class ScrollEvent : UnityEvent<float> { }
+
+        [SerializeField] private float m_Value;
+        [SerializeField] private ScrollEvent m_OnValueChanged = new ScrollEvent();
+
+        public ScrollEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
+        public float value
+        {
+            get => m_Value;
+            set
+            {
+                float v = Mathf.Clamp01(value);
+                if (v == m_Value) return;
+                m_Value = v;
+                m_OnValueChanged.Invoke(v);
+            }
+        }
+        public float size { get; set; } = 0.2f;
+    }
+
+    public class Slider : Selectable
+    {
+        [Serializable] public class SliderEvent : UnityEvent<float> { }
+
+        public SliderEvent onValueChanged = new SliderEvent();
+        [SerializeField] private float m_Value;
+
+        public float minValue { get; set; }
+        public float maxValue { get; set; } = 1;
+        public float value
+        {
+            get => m_Value;
+            set
+            {
+                float v = Mathf.Clamp(value, minValue, maxValue);
+                if (v == m_Value) return;
+                m_Value = v;
+                onValueChanged.Invoke(v);
+            }
+        }
+    }
+
+    public class InputField : Selectable
+    {
+        [Serializable] public class SubmitEvent : UnityEvent<string> { }
+        [Serializable] public class OnChangeEvent : UnityEvent<string> { }
+        public enum ContentType { Standard, Password = 7, EmailAddress = 6 }
+
+        [SerializeField] private string m_Text = "";
+        public SubmitEvent onEndEdit = new SubmitEvent();
+        public OnChangeEvent onValueChanged = new OnChangeEvent();
+
+        public ContentType contentType { get; set; }
+        public string text
+        {
+            get => m_Text;
+            set
+            {
+                if (m_Text == (value ?? "")) return;
+                m_Text = value ?? "";
+                onValueChanged.Invoke(m_Text);
+            }
+        }
+    }
+
+    public class ScrollRect : UIBehaviour
+    {
+        public RectTransform content { get; set; }
+        public float verticalNormalizedPosition { get; set; }
+        public float horizontalNormalizedPosition { get; set; }
+    }
+
+    public abstract class LayoutGroup : UIBehaviour { }
+
+    public class HorizontalOrVerticalLayoutGroup : LayoutGroup
+    {
+        public float spacing { get; set; }
+    }
+
+    public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
+
+    public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
+
+    public class GridLayoutGroup : LayoutGroup { }
+
+    public class LayoutElement : UIBehaviour { }
+
+    public class ContentSizeFitter : UIBehaviour { }
+
+    public static class LayoutRebuilder
+    {
+        public static void MarkLayoutForRebuild(RectTransform rect) { }
+        public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) { }
+    }
+
+    public class BaseMeshEffect : UIBehaviour { }
+
+    public class Shadow : BaseMeshEffect
+    {
+        [SerializeField] private Color m_EffectColor = new Color(0, 0, 0, 0.5f);
+        public Color effectColor { get => m_EffectColor; set => m_EffectColor = value; }
+    }
+
+    public class Outline : Shadow { }
+
+    public class Mask : UIBehaviour { }
+}
+
+namespace TMPro
+{
+    public class TMP_Text : UnityEngine.UI.MaskableGraphic
+    {
+        [UnityEngine.SerializeField] private string m_text = "";
+
+        public virtual string text { get => m_text; set => m_text = value ?? ""; }
+        public float fontSize { get; set; } = 36;
+    }
+
+    public class TextMeshProUGUI : TMP_Text { }
+
+    public class TextMeshPro : TMP_Text { }
+}
