@@ -4,7 +4,7 @@ using System;
 using RentaBex.Common.Plugin.Domain;
 using UnityEngine.UI;
 using System.Security.Cryptography;
-using com.daysofwonder.async;
+using com.zenmerix.async;
 
 /// <summary>
 /// Base for the backend handlers: every request method is an empty virtual that does nothing unless

@@ -415,7 +415,7 @@ public class CoreScript : MonoBehaviour
 		isOnlineGame = true;
 		gameManager.SetMap(mapId);
 
-		if(networkManager.GetLocalPlayerRole() == NetworkManager.EPlayerRole.Assassins)
+		if(networkManager.GetLocalPlayerRole() == GameManager.EPlayerRole.Assassins)
 		{
 			gameManager.PlayAsAssassins();
 		}

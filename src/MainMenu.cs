@@ -5,7 +5,7 @@ using System.Collections;
 using UnityEngine.UI;
 using System.Collections.Generic;
 using System;
-using com.daysofwonder.async;
+using com.zenmerix.async;
 using RentaBex.Common.Plugin.Domain;
 using RentaBex.CrossPromo.Plugin.Domain;
 

@@ -27,6 +27,7 @@ public class NetworkManager : MonoBehaviour
         NotConnected = 0,
         WaitingConnection = 1,
         Connected = 2,
+        RestartAuthentification = 2,
         WaitingAuthentication = 3,
         Authenticated = 4,
     }
@@ -1119,6 +1120,7 @@ public class NetworkManager : MonoBehaviour
         PlayerTimeout,
         GameOk,
         GameResync,
+        OpponentForfearted,
     }
 
     [System.Serializable]

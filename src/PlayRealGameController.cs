@@ -1,7 +1,7 @@
 using UnityEngine;
 using System.Collections;
 using System.Collections.Generic;
-using ActionsRules;
+using static ActionsRules;
 using RentaBex.Common;
 using System;
 using System.IO;

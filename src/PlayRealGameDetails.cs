@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
-using com.daysofwonder;
+using com.zenmerix;
 
 /// <summary>
 /// Plain data holder for one game: its ID, its players and its configuration, all set by the
@@ -20,7 +20,7 @@ public class PlayRealGameDetails : IGameDetails
         set;
     }
 
-    public com.daysofwonder.async.GameConfiguration configuration
+    public com.zenmerix.async.GameConfiguration configuration
     {
         get;
         set;
