@@ -137,6 +137,12 @@ namespace UnityEngine.Host
                 if (mb.isActiveAndEnabled) CallMessage(mb, message, arg);
         }
 
+        /// Every object not destroyed, prefabs included, in creation order.
+        public static IEnumerable<GameObject> AllObjects() => objects.Where(g => !g.destroyed).ToArray();
+        public static bool IsPrefab(GameObject go) => go.IsAsset;
+        /// Whether Unity would serialize this field (and so a scene could set it).
+        public static bool IsSerializedField(FieldInfo f) => Cloner.IsSerialized(f);
+
         public static IEnumerable<GameObject> LiveObjects() => objects.Where(g => !g.destroyed && !g.IsAsset).ToArray();
 
         private static List<MonoBehaviour> Behaviours()

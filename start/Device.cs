@@ -1,0 +1,259 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using TMPro;
+using UnityEngine;
+using UnityEngine.Host;
+using UnityEngine.UI;
+
+/// <summary>
+/// The device the game runs on, driven by typed commands: it prints what the screen shows and turns commands
+/// into taps, gestures, key presses and time. See the README for the commands.
+/// </summary>
+public class Device
+{
+    /// Where board tile (x, y) lies in the world; set by the board's part of the scene.
+    public static Func<int, int, Vector3?> TilePosition;
+
+    /// Lines describing the board as drawn; set by the board's part of the scene.
+    public static Func<IEnumerable<string>> BoardView;
+
+    const float SettleSeconds = 0.2f;
+
+    /// Runs one command and returns what the device prints for it.
+    public string Execute(string line)
+    {
+        string[] words = line.Trim().Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+        if (words.Length == 0) return "";
+        try
+        {
+            string result = Run(words[0].ToLowerInvariant(), words.Skip(1).ToArray(), line.Trim());
+            if (words[0] != "wait" && words[0] != "show" && words[0] != "quit") Settle();
+            return result;
+        }
+        catch (DeviceError e)
+        {
+            return "error: " + e.Message;
+        }
+    }
+
+    static void Settle()
+    {
+        GameHost.RunUntil(() => DeviceInput.Idle, 10);
+        EngineLoop.RunFor(SettleSeconds);
+    }
+
+    string Run(string command, string[] args, string line)
+    {
+        switch (command)
+        {
+            case "show":
+                return Show();
+            case "press":
+                Need(args, 1, "press <object> [<Method> [arg]]");
+                return Press(args[0], args.Length > 1 ? args[1] : null, args.Length > 2 ? string.Join(" ", args.Skip(2)) : null);
+            case "type":
+                Need(args, 1, "type <object> <text>");
+                return Type(args[0], string.Join(" ", args.Skip(1)));
+            case "tap":
+                Need(args, 2, "tap <x> <y>");
+                return Tap(Int(args[0]), Int(args[1]));
+            case "pan":
+                Need(args, 2, "pan <dx> <dy>");
+                return Gesture(new[] { Center }, new[] { Center + new Vector2(Float(args[0]), Float(args[1])) });
+            case "pinch":
+                Need(args, 1, "pinch <factor>");
+                return Pinch(Float(args[0]));
+            case "rotate":
+                Need(args, 1, "rotate <degrees>");
+                return Rotate(Float(args[0]));
+            case "back":
+                DeviceInput.PressKey(KeyCode.Escape);
+                return "ok";
+            case "wait":
+                Need(args, 1, "wait <seconds>");
+                EngineLoop.RunFor(Float(args[0]));
+                return "ok";
+            case "quit":
+                EngineLoop.Broadcast("OnApplicationQuit", null);
+                return "bye";
+            default:
+                throw new DeviceError($"unknown command '{command}' (show, press, type, tap, pan, pinch, rotate, back, wait, quit)");
+        }
+    }
+
+    static Vector2 Center => new Vector2(Screen.width / 2f, Screen.height / 2f);
+
+    static void Need(string[] args, int count, string usage)
+    {
+        if (args.Length < count) throw new DeviceError("usage: " + usage);
+    }
+
+    static int Int(string s) => int.TryParse(s, out int v) ? v : throw new DeviceError($"'{s}' is not a whole number");
+
+    static float Float(string s) =>
+        float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out float v) ? v : throw new DeviceError($"'{s}' is not a number");
+
+    static GameObject Find(string name)
+    {
+        GameObject active = GameObject.Find(name);
+        if (active != null) return active;
+        string leaf = name.Split('/').Last();
+        if (EngineLoop.LiveObjects().Any(g => g.name == leaf)) throw new DeviceError($"'{name}' is not active");
+        throw new DeviceError($"no object named '{name}'");
+    }
+
+    string Press(string objectName, string method, string arg)
+    {
+        GameObject go = Find(objectName);
+        var button = go.GetComponent<Button>();
+        var toggle = go.GetComponent<Toggle>();
+        Selectable control = (Selectable)button ?? toggle;
+        if (control != null && !control.IsInteractable()) throw new DeviceError($"'{objectName}' is not interactable");
+        if (method == null)
+        {
+            if (button != null) button.onClick.Invoke();
+            else if (toggle != null) toggle.isOn = !toggle.isOn;
+            else throw new DeviceError($"'{objectName}' is neither a button nor a toggle: name a method");
+            return "ok";
+        }
+        foreach (MonoBehaviour mb in go.GetComponents<MonoBehaviour>())
+        {
+            MethodInfo m = Handler(mb.GetType(), method);
+            if (m == null) continue;
+            ParameterInfo[] ps = m.GetParameters();
+            object[] values = ps.Length == 0 ? null : new[] { Convert(arg, ps[0].ParameterType) };
+            if (toggle != null && ps.Length == 1 && ps[0].ParameterType == typeof(bool)) toggle.isOn = (bool)values[0];
+            try
+            {
+                m.Invoke(mb, values);
+            }
+            catch (TargetInvocationException e)
+            {
+                Debug.LogException(e.InnerException);
+            }
+            if (button != null) button.onClick.Invoke();
+            return "ok";
+        }
+        throw new DeviceError($"'{objectName}' has no method '{method}'");
+    }
+
+    static MethodInfo Handler(Type type, string method)
+    {
+        for (Type t = type; t != null && t != typeof(MonoBehaviour); t = t.BaseType)
+        {
+            MethodInfo m = t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
+                .FirstOrDefault(x => x.Name == method && x.GetParameters().Length <= 1);
+            if (m != null) return m;
+        }
+        return null;
+    }
+
+    static object Convert(string arg, Type type)
+    {
+        if (arg == null) throw new DeviceError($"the method needs a {type.Name} argument");
+        if (type == typeof(string)) return arg;
+        if (type.IsEnum) return Enum.Parse(type, arg, true);
+        try { return System.Convert.ChangeType(arg, type, CultureInfo.InvariantCulture); }
+        catch (FormatException) { throw new DeviceError($"'{arg}' is not a {type.Name}"); }
+    }
+
+    string Type(string objectName, string text)
+    {
+        GameObject go = Find(objectName);
+        InputField field = go.GetComponent<InputField>();
+        if (field == null) throw new DeviceError($"'{objectName}' is not an input field");
+        if (!field.IsInteractable()) throw new DeviceError($"'{objectName}' is not interactable");
+        field.text = text;
+        field.onEndEdit.Invoke(text);
+        return "ok";
+    }
+
+    string Tap(int x, int y)
+    {
+        Vector3? world = TilePosition?.Invoke(x, y);
+        if (world == null) throw new DeviceError($"there is no board tile ({x}, {y}) on the screen");
+        Camera camera = Camera.main;
+        if (camera == null) throw new DeviceError("no camera shows the board");
+        Vector3 screen = camera.WorldToScreenPoint(world.Value);
+        if (screen.z <= 0 || screen.x < 0 || screen.y < 0 || screen.x > Screen.width || screen.y > Screen.height)
+            throw new DeviceError($"tile ({x}, {y}) is off the screen");
+        DeviceInput.Tap(new Vector2(screen.x, screen.y));
+        return "ok";
+    }
+
+    static string Gesture(Vector2[] from, Vector2[] to)
+    {
+        DeviceInput.Gesture(from, to);
+        return "ok";
+    }
+
+    static string Pinch(float factor)
+    {
+        var d = new Vector2(150, 0);
+        return Gesture(new[] { Center - d, Center + d }, new[] { Center - d * factor, Center + d * factor });
+    }
+
+    static string Rotate(float degrees)
+    {
+        var d = new Vector2(150, 0);
+        Vector2 r = Quaternion.Euler(0, 0, degrees) * (Vector3)d;
+        return Gesture(new[] { Center - d, Center + d }, new[] { Center - r, Center + r });
+    }
+
+    /// The active screens and popups (objects with a game script) with the texts and controls they show,
+    /// then the board as drawn.
+    public static string Show()
+    {
+        var sb = new StringBuilder();
+        sb.AppendLine($"== scene {EngineLoop.ActiveScene} ==");
+        foreach (GameObject root in EngineLoop.LiveObjects().Where(g => g.transform.parent == null && g.activeSelf))
+            Describe(root, 0, sb);
+        IEnumerable<string> board = BoardView?.Invoke();
+        if (board != null)
+            foreach (string l in board) sb.AppendLine(l);
+        return sb.ToString().TrimEnd();
+    }
+
+    static void Describe(GameObject go, int depth, StringBuilder sb)
+    {
+        string indent = new string(' ', depth * 2);
+        var scripts = go.GetComponents<MonoBehaviour>().Where(IsGameScript).Select(m => m.GetType().Name).ToArray();
+        string text = TextOf(go);
+        var controls = new List<string>();
+        if (go.GetComponent<Button>() is Button b) controls.Add(b.interactable ? "button" : "button, disabled");
+        if (go.GetComponent<Toggle>() is Toggle t) controls.Add(t.isOn ? "toggle on" : "toggle off");
+        if (go.GetComponent<InputField>() is InputField f) controls.Add($"input \"{f.text}\"");
+        bool shown = scripts.Length > 0 || text != null || controls.Count > 0;
+        if (shown)
+        {
+            sb.Append(indent).Append(go.name);
+            if (scripts.Length > 0) sb.Append(" [").Append(string.Join(", ", scripts)).Append(']');
+            if (controls.Count > 0) sb.Append(" (").Append(string.Join("; ", controls)).Append(')');
+            if (text != null) sb.Append(": \"").Append(text.Replace("\n", " / ")).Append('"');
+            sb.AppendLine();
+        }
+        foreach (Transform child in go.transform)
+            if (child.gameObject.activeSelf) Describe(child.gameObject, shown ? depth + 1 : depth, sb);
+    }
+
+    static bool IsGameScript(MonoBehaviour m)
+    {
+        string ns = m.GetType().Namespace ?? "";
+        return !ns.StartsWith("UnityEngine") && ns != "TMPro";
+    }
+
+    static string TextOf(GameObject go)
+    {
+        string s = go.GetComponent<Text>()?.text ?? go.GetComponent<TMP_Text>()?.text;
+        return string.IsNullOrEmpty(s) ? null : s;
+    }
+
+    class DeviceError : Exception
+    {
+        public DeviceError(string message) : base(message) { }
+    }
+}
