@@ -14,13 +14,13 @@ using System.Threading.Tasks;
 using ProtoBuf;
 using ProtoBuf.Meta;
 using UnityEngine;
+using UnityEngine.UI;
 using com.zenmerix;
 using com.zenmerix.async;
 using com.zenmerix.game.push;
 using RentaBex.Common;
 using RentaBex.Common.Plugin.Domain;
 using RentaBex.Common.Plugin.Network;
-using RentaBex.Common.Plugin.Utils.Extensions;
 using RentaBex.PlayReal.Plugin.Domain;
 using RentaBex.PlayReal.Plugin.Domain.GameState;
 using RentaBex.PlayReal.Plugin.Domain.Players;
@@ -186,15 +186,19 @@ namespace RentaBex.Common.Plugin.Utils
 
 namespace RentaBex.Common.Plugin.Utils.Extensions
 {
-    public static class TypeModelExtensions
+    /// <summary>The game imports this namespace and uses nothing of it.</summary>
+    static class ExtensionsNamespace
     {
-        public static byte[] ToBytes(this TypeModel model, object value)
+    }
+}
+
+namespace RentaBex.Common.Plugin.Domain
+{
+    /// <summary>Avatar pictures are not downloaded by the stand-in: the target keeps the picture it shows.</summary>
+    public static class DynamicAvatarLoader
+    {
+        public static void LoadPlayerAvatar(MonoBehaviour host, string url, Image target)
         {
-            using (MemoryStream stream = new MemoryStream())
-            {
-                model.Serialize(stream, value);
-                return stream.ToArray();
-            }
         }
     }
 }
@@ -438,13 +442,44 @@ namespace RentaBex.PlayReal.Plugin.Network
         Authenticated = 4,
     }
 
+    /// <summary>Reads and writes the game's data (its state and messages) with protobuf-net.</summary>
+    public class GameDataModel
+    {
+        readonly RuntimeTypeModel model = RuntimeTypeModel.Create();
+
+        /// <summary>The events of the game state are its subtypes, numbered in the order of their names.</summary>
+        public GameDataModel()
+        {
+            MetaType events = model.Add(typeof(IEvent), false);
+            int tag = 1;
+            foreach (System.Type type in typeof(IEvent).Assembly.GetTypes().Where(t => t.IsClass && typeof(IEvent).IsAssignableFrom(t)).OrderBy(t => t.FullName))
+            {
+                events.AddSubType(tag++, type);
+            }
+        }
+
+        public object Deserialize(Stream source, object value, System.Type type)
+        {
+            return model.Deserialize(source, value, type);
+        }
+
+        public byte[] Serialize(object value)
+        {
+            using (MemoryStream stream = new MemoryStream())
+            {
+                model.Serialize(stream, value);
+                return stream.ToArray();
+            }
+        }
+    }
+
     /// <summary>The game-server connection: requests go out at once, answers come back as events.</summary>
     public class ServerConnection
     {
         readonly WireLink link;
 
         public ConnectionState ConnectionState { get; set; } = ConnectionState.NotConnected;
-        public RuntimeTypeModel GameDataModel { get; } = CreateModel();
+        public GameDataModel GameDataModel { get; } = new GameDataModel();
 
         public event Action ConnectedToServerEvent;
         public event Action<ConnectionState> ConnectionStateChanged;
@@ -484,19 +519,6 @@ namespace RentaBex.PlayReal.Plugin.Network
         {
             link = new WireLink(this);
             AsyncConnectedEvent += request => State(ConnectionState.Authenticated);
-        }
-
-        /// <summary>The events of the game state are its subtypes, numbered in the order of their names.</summary>
-        static RuntimeTypeModel CreateModel()
-        {
-            RuntimeTypeModel model = RuntimeTypeModel.Create();
-            MetaType events = model.Add(typeof(IEvent), false);
-            int tag = 1;
-            foreach (System.Type type in typeof(IEvent).Assembly.GetTypes().Where(t => t.IsClass && typeof(IEvent).IsAssignableFrom(t)).OrderBy(t => t.FullName))
-            {
-                events.AddSubType(tag++, type);
-            }
-            return model;
         }
 
         public void Pump()
@@ -578,18 +600,18 @@ namespace RentaBex.PlayReal.Plugin.Network
         /// <summary>The state is serialized now: what the server keeps is the state as it was at this commit.</summary>
         public void CommitAction<T>(long gameId, int actorSeat, List<int> nextPlayers, T state)
         {
-            Send("CommitAction", gameId, new WireRequest { first = actorSeat, ids = new List<int>(nextPlayers), data = GameDataModel.ToBytes(state) });
+            Send("CommitAction", gameId, new WireRequest { first = actorSeat, ids = new List<int>(nextPlayers), data = GameDataModel.Serialize(state) });
         }
 
         public void MultiCastDataRequest(long gameId, List<int> recipientSeats, object message)
         {
-            Send("MultiCastDataRequest", gameId, new WireRequest { ids = recipientSeats, data = GameDataModel.ToBytes(message) });
+            Send("MultiCastDataRequest", gameId, new WireRequest { ids = recipientSeats, data = GameDataModel.Serialize(message) });
         }
 
         /// <summary>The scoreboard travels as seat, score, seat, score...</summary>
         public void GameOverRequest(long gameId, List<RentaBex.Common.Plugin.Utils.Tuple<int, int>> scoreboard, object state, bool rated)
         {
-            Send("GameOverRequest", gameId, new WireRequest { ids = scoreboard.SelectMany(s => new[] { s.Item1, s.Item2 }).ToList(), data = GameDataModel.ToBytes(state), flag = rated });
+            Send("GameOverRequest", gameId, new WireRequest { ids = scoreboard.SelectMany(s => new[] { s.Item1, s.Item2 }).ToList(), data = GameDataModel.Serialize(state), flag = rated });
         }
     }
 }

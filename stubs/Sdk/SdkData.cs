@@ -96,7 +96,7 @@ namespace com.zenmerix.async
         public string message;
         public override string ToString() { return message; }
     }
-    public class ActionRequiredRequest { public long game_id; public List<Player> players; public byte[] state; public StatusReport.PlayerClock player_clock; }
+    public class ActionRequiredRequest { public long game_id; public List<Player> players; public byte[] state; public StatusReport.Clock player_clock; }
     public class ActionCommitedRequest { public long game_id; }
     public class LobbyEnteredRequest { }
     public class LobbyExitedRequest { }

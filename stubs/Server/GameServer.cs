@@ -544,7 +544,7 @@ namespace PlatformServer
             if (g.Seats.TryGetValue(s, out Seat seat))
             {
                 SendToSeats(g, new[] { s }, "ActionRequiredEvent", new ActionRequiredRequest { game_id = g.Id, players = Players(g), state = g.State,
-                    player_clock = new StatusReport.PlayerClock { player_id = s, clock = new StatusReport.Clock { remaining = seat.ClockMs } } });
+                    player_clock = new StatusReport.Clock { remaining = seat.ClockMs } });
             }
         }
 
