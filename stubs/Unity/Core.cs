@@ -211,3 +211,7 @@ namespace UnityEngine
         public float progress => isDone ? 1 : 0.9f;
     }
 }
+
+// Namespaces of the engine that the game's files import without using anything of them.
+namespace UnityEngine.Networking { }
+namespace UnityEngine.Profiling { }
