@@ -1,6 +1,6 @@
 // Stands in for the online platform SDK's client: the account (REST) API, the game-server connection, their
 // managers, the player seats and the game state. Both talk to the server stand-in (stubs/Server) over TCP at
-// the address of the setting KA_SERVER (environment variable, "host:port", default 127.0.0.1:7777). What
+// the address of the setting GAME_SERVER (environment variable, "host:port", default 127.0.0.1:7777). What
 // arrives is queued and raised on the game's frame loop by PlayRealManager.Update, never on another thread.
 using System;
 using System.Collections.Concurrent;
@@ -34,7 +34,7 @@ namespace RentaBex.Common
     /// </summary>
     public class WireLink
     {
-        public static string Address => Environment.GetEnvironmentVariable("KA_SERVER") ?? "127.0.0.1:7777";
+        public static string Address => Environment.GetEnvironmentVariable("GAME_SERVER") ?? "127.0.0.1:7777";
 
         readonly ConcurrentQueue<Action> inbox = new ConcurrentQueue<Action>();
         readonly Dictionary<int, Delegate> replies = new Dictionary<int, Delegate>();
