@@ -10,7 +10,6 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
-using System.Threading.Tasks;
 using ProtoBuf;
 using ProtoBuf.Meta;
 using UnityEngine;
@@ -57,7 +56,7 @@ namespace RentaBex.Common
             tcp = client;
             this.onClosed = onClosed;
             string[] address = Address.Split(':');
-            Task.Run(() =>
+            new System.Threading.Thread(() =>
             {
                 try
                 {
@@ -79,7 +78,7 @@ namespace RentaBex.Common
                 }
                 catch (Exception) { }
                 if (Close(client)) inbox.Enqueue(onClosed);
-            });
+            }) { IsBackground = true }.Start();
         }
 
         /// <summary>Closes the open connection; true when there was one (its end is then the caller's to report).</summary>
