@@ -155,10 +155,18 @@ namespace UnityEngine.Host
             return list;
         }
 
-        internal static void Register(GameObject go) => objects.Add(go);
+        /// Changes whenever an object is created, destroyed, (de)activated or given a component: lookups cache on it.
+        internal static int Version { get; private set; }
+
+        internal static void Register(GameObject go)
+        {
+            objects.Add(go);
+            Version++;
+        }
 
         internal static void OnComponentAdded(Component c)
         {
+            Version++;
             if (c is MonoBehaviour mb && loadDepth == 0 && c.gameObject.activeInHierarchy) AwakenBehaviour(mb);
         }
 
@@ -171,6 +179,7 @@ namespace UnityEngine.Host
 
         internal static void OnLiveChanged(GameObject go, bool live)
         {
+            Version++;
             if (live)
             {
                 if (loadDepth == 0) Awaken(go);
@@ -216,6 +225,7 @@ namespace UnityEngine.Host
         internal static void DestroyNow(Object obj)
         {
             if (obj.destroyed) return;
+            Version++;
             if (obj is GameObject go)
             {
                 foreach (Transform child in go.transform.children.ToArray()) DestroyNow(child.gameObject);

@@ -71,6 +71,17 @@ namespace UnityEngine
         public static Object Instantiate(Object original) => Cloner.Clone(original, null, true);
 
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
+
+        private static readonly Dictionary<Type, (int version, Object found)> lookups = new Dictionary<Type, (int, Object)>();
+
+        /// FindObjectOfType for the engine's own singletons (main camera, event system), remembered until objects change.
+        internal static T FindCached<T>(Func<T[], T> pick) where T : Object
+        {
+            if (lookups.TryGetValue(typeof(T), out var hit) && hit.version == EngineLoop.Version && hit.found) return (T)hit.found;
+            T found = pick(FindObjectsOfType<T>());
+            lookups[typeof(T)] = (EngineLoop.Version, found);
+            return found;
+        }
         public static T[] FindObjectsOfType<T>() where T : Object =>
             EngineLoop.LiveObjects().SelectMany(g => g.GetComponents<Component>()).OfType<T>()
                 .Where(c => !(c is Behaviour b) || b.enabled).ToArray();

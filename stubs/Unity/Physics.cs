@@ -15,7 +15,7 @@ namespace UnityEngine
         [SerializeField] private float m_NearClip = 0.3f;
         [SerializeField] private float m_FarClip = 1000;
 
-        public static Camera main => Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.CompareTag("MainCamera"));
+        public static Camera main => FindCached<Camera>(all => all.FirstOrDefault(c => c.CompareTag("MainCamera")));
         public static Camera[] allCameras => Object.FindObjectsOfType<Camera>();
 
         public float fieldOfView { get => m_FieldOfView; set => m_FieldOfView = value; }

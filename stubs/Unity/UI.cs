@@ -85,7 +85,7 @@ namespace UnityEngine.EventSystems
 
     public class EventSystem : UIBehaviour
     {
-        public static EventSystem current => FindObjectOfType<EventSystem>();
+        public static EventSystem current => FindCached<EventSystem>(all => all.FirstOrDefault());
 
         public GameObject currentSelectedGameObject { get; private set; }
         public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
