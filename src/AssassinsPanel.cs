@@ -94,9 +94,9 @@ public class AssassinsPanel : MonoBehaviour
         inactiveIcon.SetActive(false);
 		rolePanel.Activate();
         showAssassinMarkersToggle.gameObject.SetActive(false);
-        // The markers toggle appears only in solo, on the user's turn, while some assassin is
+        // The markers toggle appears only in pass-and-play, on the user's turn, while some assassin is
         // still unrevealed.
-        if (userTurn && mode == GameManager.EGameMode.Solo && !allAssassinsRevealed)
+        if (userTurn && mode == GameManager.EGameMode.PassPlay && !allAssassinsRevealed)
             ShowMarkersButton(true);
         else ShowMarkersButton(false);
 		if(mode == GameManager.EGameMode.Multiplayer) {

@@ -44,8 +44,8 @@ public class ChangedRolePopup : MonoBehaviour {
 			youPlayOnMapText.text += " 2";
 		while (countdownStart >= 0) {
 			yield return new WaitForSeconds(1);
-			countdownStart--;
 			countdownText.text = countdownStart.ToString();
+			countdownStart--;
 		}
 		OnCountdownFinished();
 	}

@@ -249,9 +249,8 @@ public class HUD : MonoBehaviour
     {
         Lock();
 
-        // Because of the ||, this condition is true for every mode, including both multiplayer
-        // modes.
-        if (currentGameMode != GameManager.EGameMode.Multiplayer ||
+        // Online games are never paused.
+        if (currentGameMode != GameManager.EGameMode.Multiplayer &&
             currentGameMode != GameManager.EGameMode.MultiplayerFriendly)
         {
             ScreensManager.OnPause(true);
@@ -772,7 +771,7 @@ public class HUD : MonoBehaviour
 
 	public void OpenOpponentDataPopup()
 	{
-        CoreApplication.Instance.AnalyticsManager.SetCurrentScreen("player_profile", "click_on_opponent_avatar_ingame", null);
+        CoreApplication.Instance.AnalyticsManager.SetCurrentScreen("player_profile", "click_on_opponent_avatar_ingame", (RentaBex.CrossPromo.Plugin.Domain.Product)null);
         // The close callback is registered before the panel opens. Closing it unpauses and closes
         // the panel.
         OnIngamePopupOpen(CloseOpponentsPanel);
@@ -788,7 +787,7 @@ public class HUD : MonoBehaviour
     public void OnNewGame(GameManager.EGameMode gameMode)
 	{
 		gameObject.SetActive(true);
-        CoreApplication.Instance.AnalyticsManager.SetCurrentScreen("hud", "game_start", null);
+        CoreApplication.Instance.AnalyticsManager.SetCurrentScreen("hud", "game_start", (RentaBex.CrossPromo.Plugin.Domain.Product)null);
         assassinsPanel.SetupForNewGame();
 		kingPanel.gameObject.SetActive(false);
 		cameraSetupButton.gameObject.SetActive(false);
@@ -1086,7 +1085,7 @@ public class HUD : MonoBehaviour
 
 	public void OpenSettings()
 	{
-        CoreApplication.Instance.AnalyticsManager.SetCurrentScreen("settings_ingame", "click_settings_button", null);
+        CoreApplication.Instance.AnalyticsManager.SetCurrentScreen("settings_ingame", "click_settings_button", (RentaBex.CrossPromo.Plugin.Domain.Product)null);
         popupController.OpenSettingsPopup();
         Pause();
         // Set after Pause, which does not change state.

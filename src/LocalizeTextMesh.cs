@@ -48,7 +48,7 @@ public class LocalizeTextMesh : MonoBehaviour {
             if (textMeshPro != null) {
                 textMeshPro.text = localizationText;
             } else {
-                var text3DMesh = gameObject.GetComponent<TextMeshProUGUI>();
+                var text3DMesh = gameObject.GetComponent<TextMeshPro>();
                 text3DMesh.text = localizationText;
             }
         }

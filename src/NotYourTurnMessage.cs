@@ -44,8 +44,8 @@ public class NotYourTurnMessage : MonoBehaviour
         // the hint.
         if (!messageDisplayed && Input.GetMouseButtonUp(0) && !IsPointerOverUIObject(startInputPos))
         {
-            // Only in idle or end-turn confirmation; other HUD states leave board taps alone.
-            if (!hud.IsCurrentPlayersTurn && (hud.State == HUD.EHudState.Idle ||hud.State == HUD.EHudState.EndTurnConfirmation))
+            // Only in active play or end-turn confirmation; other HUD states leave board taps alone.
+            if (!hud.IsCurrentPlayersTurn && (hud.State == HUD.EHudState.Active ||hud.State == HUD.EHudState.EndTurnConfirmation))
             {
                 bool cannotBeUsed = Mathf.Abs(currentTouchPos.x - startInputPos.x) > dragTreshold ||
                                     Mathf.Abs(currentTouchPos.y - startInputPos.y) > dragTreshold;

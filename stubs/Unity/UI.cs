@@ -76,6 +76,13 @@ namespace UnityEngine.EventSystems
         public Vector2 position { get; set; }
     }
 
+    public interface IEventSystemHandler { }
+
+    public interface IPointerDownHandler : IEventSystemHandler
+    {
+        void OnPointerDown(PointerEventData eventData);
+    }
+
     public struct RaycastResult
     {
         public GameObject gameObject { get; set; }
