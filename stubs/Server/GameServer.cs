@@ -119,7 +119,11 @@ namespace PlatformServer
                 WireFrame frame;
                 while ((frame = Wire.Read(c.Stream)) != null)
                 {
-                    lock (this) { Handle(c, frame.t, frame.As<WireRequest>() ?? new WireRequest(), frame.r); }
+                    lock (this)
+                    {
+                        try { Handle(c, frame.t, frame.As<WireRequest>() ?? new WireRequest(), frame.r); }
+                        catch (Exception e) when (!(e is System.IO.IOException)) { Console.WriteLine("Refused " + frame.t + ": " + e.Message); }
+                    }
                 }
             }
             catch (Exception e) when (e is System.IO.IOException || e is ObjectDisposedException) { }
