@@ -96,7 +96,7 @@ public class GameFinishedPopup : MonoBehaviour {
 	public void Show(GameManager.EGameFinishedReason reason, GameStats gameStats)
 	{
 		
-		CoreApplication.Instance.AnalyticsManager.SetCurrentScreen("score", "game_finished", null);
+		CoreApplication.Instance.AnalyticsManager.SetCurrentScreen("score", "game_finished", (RentaBex.CrossPromo.Plugin.Domain.Product)null);
 
 		// Alpha is zeroed before activation so the popup does not flash fully visible before the
 		// "Start" animation takes over the fade.
@@ -412,7 +412,7 @@ public class GameFinishedPopup : MonoBehaviour {
 
 	public void OnProfileClick()
 	{
-		CoreApplication.Instance.AnalyticsManager.SetCurrentScreen("player_profile", "click_opponent_info_game_finished", null);
+		CoreApplication.Instance.AnalyticsManager.SetCurrentScreen("player_profile", "click_opponent_info_game_finished", (RentaBex.CrossPromo.Plugin.Domain.Product)null);
 
 		opponentPanel.Show();
 		opponentPanel.SetupFromPlayerData(screensManager.GetOpponent());
