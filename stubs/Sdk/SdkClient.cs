@@ -10,6 +10,7 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
+using System.Threading;
 using ProtoBuf;
 using ProtoBuf.Meta;
 using UnityEngine;
@@ -41,6 +42,7 @@ namespace RentaBex.Common
         TcpClient tcp;
         bool connected;
         int lastReplyId;
+        int outstanding;
         Action onClosed;
 
         public WireLink(object owner)
@@ -56,7 +58,7 @@ namespace RentaBex.Common
             tcp = client;
             this.onClosed = onClosed;
             string[] address = Address.Split(':');
-            new System.Threading.Thread(() =>
+            new Thread(() =>
             {
                 try
                 {
@@ -73,7 +75,8 @@ namespace RentaBex.Common
                     for (WireFrame read = Wire.Read(client.GetStream()); read != null; read = Wire.Read(client.GetStream()))
                     {
                         WireFrame frame = read;
-                        inbox.Enqueue(() => { if (tcp == client) Route(frame); });
+                        if (frame.t == "Done") Interlocked.Decrement(ref outstanding);
+                        else inbox.Enqueue(() => { if (tcp == client) Route(frame); });
                     }
                 }
                 catch (Exception) { }
@@ -97,6 +100,7 @@ namespace RentaBex.Common
                 }
                 tcp = null;
                 connected = false;
+                outstanding = 0;
             }
             client.Close();
             return true;
@@ -121,6 +125,7 @@ namespace RentaBex.Common
                 replyId = ++lastReplyId;
                 replies[replyId] = callback;
             }
+            Interlocked.Increment(ref outstanding);
             try
             {
                 Wire.Write(client.GetStream(), type, replyId, request);
@@ -131,8 +136,13 @@ namespace RentaBex.Common
             }
         }
 
+        /// <summary>
+        /// The server ends its handling of each request with "Done": the answers to what was sent are waited for
+        /// here (as if the network were faster than a frame), so they are raised in this frame.
+        /// </summary>
         public void Pump()
         {
+            SpinWait.SpinUntil(() => Volatile.Read(ref outstanding) <= 0, 2000);
             while (inbox.TryDequeue(out Action action))
             {
                 action();

@@ -123,6 +123,7 @@ namespace PlatformServer
                     {
                         try { Handle(c, frame.t, frame.As<WireRequest>() ?? new WireRequest(), frame.r); }
                         catch (Exception e) when (!(e is System.IO.IOException)) { Console.WriteLine("Refused " + frame.t + ": " + e.Message); }
+                        Send(c, "Done", null);
                     }
                 }
             }
