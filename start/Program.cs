@@ -21,9 +21,21 @@ public static class Program
         Console.WriteLine(Device.Show());
 
         var device = new Device();
-        string line;
-        while (!EngineLoop.QuitRequested && (line = Console.ReadLine()) != null)
+        var lines = new System.Collections.Concurrent.BlockingCollection<string>();
+        new System.Threading.Thread(() =>
         {
+            for (string typed = Console.ReadLine(); typed != null; typed = Console.ReadLine()) lines.Add(typed);
+            lines.CompleteAdding();
+        }) { IsBackground = true }.Start();
+        while (!EngineLoop.QuitRequested && !lines.IsCompleted)
+        {
+            // While nothing is typed, frames go on at the pace of real time, as on a device: what the online
+            // server sends (the opponent's moves, its pings) is handled on the frame loop.
+            if (!lines.TryTake(out string line, (int)(EngineLoop.FrameDelta * 1000)))
+            {
+                EngineLoop.RunFrame();
+                continue;
+            }
             string output = device.Execute(line);
             if (output.Length > 0) Console.WriteLine(output);
             if (line.Trim() == "quit") break;
