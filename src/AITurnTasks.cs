@@ -1,0 +1,296 @@
+using BehaviorDesigner.Runtime.Tasks;
+using UnityEngine;
+
+/// <summary>
+/// A computer player's turn as its behaviour tree runs it: the turn's moves are started in OnStart
+/// and chained through their callbacks; once the last one reports back, the turn ends with
+/// GameManager.EndTurn(true).
+/// </summary>
+[System.Serializable]
+public abstract class AITurnTask : Action
+{
+    [SerializeField]
+    protected GameManager gameManager;
+
+    private bool turnDone;
+    private bool endTurn;
+
+    public override void OnStart()
+    {
+        turnDone = false;
+        endTurn = true;
+        PlayTurn();
+    }
+
+    protected abstract void PlayTurn();
+
+    /// <summary>
+    /// Called by the last move of the turn; a turn that ended the match does not end the turn.
+    /// </summary>
+    protected void Finish(bool shouldEndTurn = true)
+    {
+        turnDone = true;
+        endTurn = shouldEndTurn;
+    }
+
+    public override TaskStatus OnUpdate()
+    {
+        if (!turnDone)
+        {
+            return TaskStatus.Running;
+        }
+        if (endTurn)
+        {
+            gameManager.EndTurn(true);
+        }
+        return TaskStatus.Success;
+    }
+}
+
+/// <summary>
+/// The assassins' turn: strike the king while possible, try a double assassination, kill the
+/// cheapest knight, move the decoy and the crowd, then run a revealed assassin away.
+/// </summary>
+[System.Serializable]
+public class AssassinsTurnTask : AITurnTask
+{
+    protected override void PlayTurn()
+    {
+        var ai = GetComponent<AssassinsTeamAI>();
+        ai.TryHitKing(() =>
+            ai.TryDoubleAssassination(() =>
+                ai.TryKillKnight(() =>
+                    ai.MoveFakeAssassin(() =>
+                        ai.MoveCitizens(() =>
+                            ai.EscapeAssassins(() => Finish())))), false));
+    }
+}
+
+/// <summary>
+/// The king's turn: the king walks its route towards a castle entrance and enters the castle from
+/// it; then each knight action is the cheapest affordable kill of a revealed assassin or arrest of a
+/// suspect (while the card has shackles); with none, a knight closes in on the king.
+/// </summary>
+[System.Serializable]
+public class KingTurnTask : AITurnTask
+{
+    private const int MAX_KNIGHT_ACTIONS = 6;
+
+    private KingTeamAI ai;
+    private int knightActions;
+
+    private GameRules Rules => gameManager.GameRules;
+    private GridScript Grid => gameManager.Board.Grid;
+    private ActionCard Card => gameManager.CurrentActionCard;
+
+    protected override void PlayTurn()
+    {
+        ai = GetComponent<KingTeamAI>();
+        knightActions = 0;
+        ai.CheckInfKinghReachedCurrentTarget();
+        if (!TryEnterCastle())
+        {
+            var king = gameManager.Board.GetKing();
+            var dest = FarthestAffordableTile(king, ai.KingsCurrentTarget, Card.KingAP, false);
+            if (dest != null)
+            {
+                ai.SetKingsNextTile(dest, Rules.GetDirectionToTile(king.tile, dest));
+                ai.MoveKingToTileStartCoroutine(dest, () =>
+                {
+                    ai.CheckInfKinghReachedCurrentTarget();
+                    if (!TryEnterCastle())
+                    {
+                        KnightsAct();
+                    }
+                });
+            }
+            else
+            {
+                KnightsAct();
+            }
+        }
+    }
+
+    private bool TryEnterCastle()
+    {
+        var king = gameManager.Board.GetKing();
+        if ((gameManager.GetAvailableActions(king) & ActionsRules.EActionType.EnterCastle) == 0)
+        {
+            return false;
+        }
+        gameManager.Board.DoEnterCastleAI(king, () => Finish(false));
+        return true;
+    }
+
+    /// <summary>
+    /// The last free tile of the walk towards target that the points pay for (characters standing on
+    /// the way end the walk before them).
+    /// </summary>
+    private BaseTileScript FarthestAffordableTile(BaseCharacterScript character, BaseTileScript target, int points,
+        bool stopNextToTarget)
+    {
+        var path = Rules.CreatePath(character.tile, target, Grid, character.CharacterType, true, true).pathTiles;
+        if (stopNextToTarget && path.Count > 0)
+        {
+            path.RemoveAt(path.Count - 1);
+        }
+        BaseTileScript dest = null, tile = character.tile;
+        var cost = 0;
+        foreach (var next in path)
+        {
+            cost += Rules.GetSimpleMoveCost(tile, next, character, Grid);
+            if (cost > points || next.IsOccupied)
+            {
+                break;
+            }
+            dest = tile = next;
+        }
+        return dest;
+    }
+
+    private void KnightsAct()
+    {
+        if (knightActions++ >= MAX_KNIGHT_ACTIONS || Card.KnightsAP <= 0 || !ai.IsAnyKnightOnBoard())
+        {
+            EndKingTurn();
+            return;
+        }
+        if (PlanKnightAction())
+        {
+            var knight = ai.KnightThatWillDoAction;
+            var target = ai.KnightsTarget;
+            ai.MoveKnightToAssassin(() =>
+            {
+                var direction = Rules.GetDirectionToTile(knight.tile, target.tile);
+                var actions = gameManager.GetAvailableActions(knight, direction);
+                if (target.IsAssassin && (actions & ActionsRules.EActionType.Kill) != 0)
+                {
+                    ai.MakeKnightKillAssassin(KnightsAct);
+                }
+                else if (!target.IsAssassin && (actions & ActionsRules.EActionType.Arrest) != 0)
+                {
+                    ai.MakeKnightArrestCitizen(KnightsAct);
+                }
+                else
+                {
+                    KnightsAct();
+                }
+            });
+        }
+        else if (!GuardKing())
+        {
+            EndKingTurn();
+        }
+    }
+
+    /// <summary>
+    /// Picks the cheapest affordable knight, target and action into the AI's plan.
+    /// </summary>
+    private bool PlanKnightAction()
+    {
+        BaseCharacterScript bestKnight = null, bestTarget = null;
+        MovePath bestPath = null;
+        var bestAction = ActionsRules.EActionType.None;
+        var bestCost = int.MaxValue;
+        var suspect = Card.Shackles ? ChooseSuspect() : null;
+        foreach (var knight in gameManager.Board.GetKnights())
+        {
+            var targets = new System.Collections.Generic.List<BaseCharacterScript>(gameManager.Board.GetAssassins());
+            if (suspect != null)
+            {
+                targets.Add(suspect);
+            }
+            foreach (var target in targets)
+            {
+                var path = Rules.CreatePath(knight.tile, target.tile, Grid, BaseCharacterScript.ECharacterType.Knight, true, false);
+                var action = target.IsAssassin ? ActionsRules.EActionType.Kill : ActionsRules.EActionType.Arrest;
+                ai.SetKnightTargetActionCombination(knight, target, path, action);
+                var cost = ai.GetCostOfKnightsNextAction();
+                if (path.pathTiles.Count > 0 && cost <= Card.KnightsAP && cost < bestCost)
+                {
+                    bestCost = cost;
+                    bestKnight = knight;
+                    bestTarget = target;
+                    bestPath = path;
+                    bestAction = action;
+                }
+            }
+        }
+        ai.SetKnightTargetActionCombination(bestKnight, bestTarget, bestPath, bestAction);
+        return bestKnight != null;
+    }
+
+    /// <summary>
+    /// The citizen to arrest: by the AI's arrest chance a hidden assassin it should not know of,
+    /// otherwise the citizen nearest the king.
+    /// </summary>
+    private BaseCharacterScript ChooseSuspect()
+    {
+        ai.SetupCheatArrest(() => { });
+        if (ai.KnightsTarget != null && ai.KnightThatWillDoAction != null)
+        {
+            var cost = Rules.CreatePath(ai.KnightThatWillDoAction.tile, ai.KnightsTarget.tile, Grid,
+                BaseCharacterScript.ECharacterType.Knight, true, false).cost;
+            if (ai.ShouldCheatArrest(cost))
+            {
+                return ai.KnightsTarget;
+            }
+        }
+        var king = gameManager.Board.GetKing();
+        CitizenScript nearest = null;
+        var nearestCost = int.MaxValue;
+        foreach (var citizen in gameManager.Board.GetAllCitizens())
+        {
+            var cost = Rules.CreatePath(king.tile, citizen.tile, Grid, BaseCharacterScript.ECharacterType.Knight, true, true).cost;
+            if (citizen.IsCitizen && cost < nearestCost)
+            {
+                nearestCost = cost;
+                nearest = citizen;
+            }
+        }
+        ai.SetCitizenClosestToKing(nearest);
+        return nearest;
+    }
+
+    /// <summary>
+    /// Moves the knight farthest from the king towards it; false when no knight can.
+    /// </summary>
+    private bool GuardKing()
+    {
+        var king = gameManager.Board.GetKing();
+        BaseCharacterScript guard = null;
+        BaseTileScript dest = null;
+        var farthest = 1;
+        foreach (var knight in gameManager.Board.GetKnights())
+        {
+            var distance = gameManager.GetPathToKing(knight).Count;
+            var tile = FarthestAffordableTile(knight, king.tile, Card.KnightsAP, true);
+            if (tile != null && distance > farthest)
+            {
+                farthest = distance;
+                guard = knight;
+                dest = tile;
+            }
+        }
+        if (guard == null)
+        {
+            return false;
+        }
+        ai.AssignKnightToGuard(guard);
+        ai.MoveKnightToTile(guard, dest, KnightsAct);
+        return true;
+    }
+
+    private void EndKingTurn()
+    {
+        if (ai.KingHasMovedThisTurn)
+        {
+            ai.SetKingMovedFlag();
+        }
+        else
+        {
+            ai.ResetKingMovedFlag();
+        }
+        Finish();
+    }
+}
