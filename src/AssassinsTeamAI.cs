@@ -87,7 +87,7 @@ public class AssassinsTeamAI : MonoBehaviour
 	public void Init(GameManager.EMap mapId)
 	{
 		fakeAssassin = null;
-		if (mapId == GameManager.EMap.Old)
+		if (mapId == GameManager.EMap.Map1)
 		{
 			actualPOI = POIMap1;
 		}
@@ -120,17 +120,17 @@ public class AssassinsTeamAI : MonoBehaviour
 	 * */
 	public BaseCharacterScript ChooseAssassinOnRoof(GameManager.EMap mapID)
 	{
-		return ChooseAssassinWithParams(mapID == GameManager.EMap.Old ? map1RoofStartPositions : map2RoofStartPositions);
+		return ChooseAssassinWithParams(mapID == GameManager.EMap.Map1 ? map1RoofStartPositions : map2RoofStartPositions);
 	}
 
 	public BaseCharacterScript ChooseAssassinOnPath1(GameManager.EMap mapID)
 	{
-		return ChooseAssassinWithParams(mapID == GameManager.EMap.Old ? map1Path1StartPositions : map2Path1StartPositions);
+		return ChooseAssassinWithParams(mapID == GameManager.EMap.Map1 ? map1Path1StartPositions : map2Path1StartPositions);
 	}
 
 	public BaseCharacterScript ChooseAssassinOnPath2(GameManager.EMap mapID)
 	{
-		return ChooseAssassinWithParams(mapID == GameManager.EMap.Old ? map1Path2StartPositions : map2Path2StartPositions);
+		return ChooseAssassinWithParams(mapID == GameManager.EMap.Map1 ? map1Path2StartPositions : map2Path2StartPositions);
 	}
 
 	private BaseCharacterScript ChooseAssassinWithParams(BaseTileScript[] tiles)
@@ -289,10 +289,10 @@ public class AssassinsTeamAI : MonoBehaviour
 		
 		if (availableActions.Count > 0 && ShouldDoAction(probability))
 		{
-			DoAllActions();
-			// Set after DoAllActions starts; the chain ends through activeCallback, so it relies
-			// on the actions finishing asynchronously.
+			// Set before DoAllActions starts, because the chain ends through activeCallback, even
+			// when its actions finish at once.
 			activeCallback = callback;
+			DoAllActions();
 		}
 		else
 		{

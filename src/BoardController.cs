@@ -353,7 +353,7 @@ public class BoardController : MonoBehaviour
         switch (boardState)
         {
             case EBoardState.WaitingForAction:
-                CheckForCharacterSelection(position, gameManager.ActivePlayerRole == GameManager.EPlayerRole.Citizen ? CitizensLayer : KingLayer);
+                CheckForCharacterSelection(position, gameManager.ActivePlayerRole == GameManager.EPlayerRole.Assassins ? CitizensLayer : KingLayer);
 
                 break;
 
@@ -403,7 +403,7 @@ public class BoardController : MonoBehaviour
 
                                 shouldCheckForTile = false;
                             }
-                            else if (IsCharacterWithLayerMask(character, gameManager.ActivePlayerRole == GameManager.EPlayerRole.Citizen ? CitizensLayer : KingLayer))
+                            else if (IsCharacterWithLayerMask(character, gameManager.ActivePlayerRole == GameManager.EPlayerRole.Assassins ? CitizensLayer : KingLayer))
                             {
                                 HandleCharacterSelected(character);
 
@@ -445,7 +445,7 @@ public class BoardController : MonoBehaviour
 
                             shouldCheckForTile = false;
                         }
-                        else if (IsCharacterWithLayerMask(character, gameManager.ActivePlayerRole == GameManager.EPlayerRole.Citizen ? CitizensLayer : KingLayer))
+                        else if (IsCharacterWithLayerMask(character, gameManager.ActivePlayerRole == GameManager.EPlayerRole.Assassins ? CitizensLayer : KingLayer))
                         {
                             HandleCharacterSelected(character);
                             shouldCheckForTile = false;
@@ -608,7 +608,7 @@ public class BoardController : MonoBehaviour
     {
         bool result = false;
 
-        if (IsCharacterWithLayerMask(character, gameManager.ActivePlayerRole == GameManager.EPlayerRole.Citizen ? CitizensLayer : KingLayer))
+        if (IsCharacterWithLayerMask(character, gameManager.ActivePlayerRole == GameManager.EPlayerRole.Assassins ? CitizensLayer : KingLayer))
         {
             HandleCharacterSelected(character);
             result = true;
@@ -1110,9 +1110,16 @@ public class BoardController : MonoBehaviour
 
         CitizenScript citizenScript = currentCharacter as CitizenScript;
 
-        // Nothing happens if the assassin is already revealed.
+        // An assassin already revealed is not revealed again; the action still completes.
         if (citizenScript.IsRevealed)
         {
+            this.OnActionCompleted();
+
+            if (callback != null)
+            {
+                callback();
+            }
+
             return;
         }
 
@@ -2012,7 +2019,7 @@ public class BoardController : MonoBehaviour
     {
         if (gameManager.IsCheatMode)
         {
-            if (gameManager.ActivePlayerRole == GameManager.EPlayerRole.Citizen)
+            if (gameManager.ActivePlayerRole == GameManager.EPlayerRole.Assassins)
             {
                 this.RefreshAssassinsTokens(true);
             }
@@ -2021,13 +2028,13 @@ public class BoardController : MonoBehaviour
                 this.RefreshAssassinsTokens(false);
             }
         }
-        else if (gameManager.IsPassAndPlayMode && gameManager.ActivePlayerRole != GameManager.EPlayerRole.Citizen)
+        else if (gameManager.IsPassAndPlayMode && gameManager.ActivePlayerRole != GameManager.EPlayerRole.Assassins)
         {
             this.RefreshAssassinsTokens(false);
         }
         else if (gameManager.IsTutorialMode)
         {
-            if (gameManager.ActivePlayerRole == GameManager.EPlayerRole.Citizen && gameManager.IsUserAssassins)
+            if (gameManager.ActivePlayerRole == GameManager.EPlayerRole.Assassins && gameManager.IsUserAssassins)
             {
                 this.RefreshAssassinsTokens(true);
             }

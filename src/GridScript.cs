@@ -349,10 +349,12 @@ public class GridScript : MonoBehaviour {
     }
 
     /// <summary>
-    /// castleEntrances is appended to and never cleared, so a second Init adds the entrances again.
+    /// castleEntrances is rebuilt on each Init, so a tutorial layout's entrances do not stay on for
+    /// the next game.
     /// </summary>
     private void SetupBoardGrid()
     {
+        castleEntrances.Clear();
         // Setup grid
         for (int i = 0; i < GridSize.y; ++i)
         {

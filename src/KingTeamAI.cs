@@ -279,8 +279,8 @@ public class KingTeamAI : MonoBehaviour {
         }
     }
     public void MakeKnightKillAssassin(System.Action callback) {
-        // Only a pure Kill attacks directly; any other value is treated as push then kill.
-        if(actionToDo == ActionsRules.EActionType.Kill) {
+        // Kill is tested as a flag, like Arrest above; an action without it is push then kill.
+        if((actionToDo&ActionsRules.EActionType.Kill) != 0) {
             aiLogger.LogKill(true, knightThatWillDoAction.tile.GetCoord(), knightsTarget.tile.GetCoord());
             gameManager.DoAttackAI(knightThatWillDoAction, knightsTarget, callback);
         } else {
@@ -383,7 +383,7 @@ public class KingTeamAI : MonoBehaviour {
             }
         } else {
             if(gameManager.Board.GetKing().tile == kingsCurrentTarget && kingsCurrentTarget != kingsFinalTarget) {
-                if(gameManager.CurrentMap == GameManager.Maps.First && KingRoute == KingsRoute.map1Left) {
+                if(gameManager.CurrentMap == GameManager.EMap.Map1 && KingRoute == KingsRoute.map1Left) {
                     if(map1leftPathMidpoints.Count > 0) {
                         kingsCurrentTarget = gameManager.Board.Grid.GetTile((int)map1leftPathMidpoints[0].x, (int)map1leftPathMidpoints[0].y);
                         map1leftPathMidpoints.RemoveAt(0);

@@ -722,7 +722,7 @@ public class ScreensManager : MonoBehaviour
         // round 10 gives 1.
         int roundsLeft = totalRounds - roundNr + 1;
 
-        if (role == GameManager.EPlayerRole.Assassin)
+        if (role == GameManager.EPlayerRole.Assassins)
         {
             Hud.StartAssassinsTurn(mode, userTurn, roundsLeft);
         }

@@ -16,6 +16,7 @@ namespace DG.Tweening
         internal float duration, elapsed;
         internal Ease ease = Ease.OutQuad;
         internal TweenCallback onComplete;
+        internal TweenRunner runner;
         public bool IsComplete() => completed;
         internal bool completed;
 
@@ -78,13 +79,12 @@ namespace DG.Tweening
 
     public static class TweenExtensions
     {
-        public static YieldInstruction WaitForCompletion(this Tween t) => new WaitForTween(t);
+        /// A coroutine of the tween's runner that ends with the tween.
+        public static YieldInstruction WaitForCompletion(this Tween t) => t.runner.StartCoroutine(WaitRoutine(t));
 
-        private sealed class WaitForTween : CustomYieldInstruction
+        private static System.Collections.IEnumerator WaitRoutine(Tween t)
         {
-            private readonly Tween tween;
-            public WaitForTween(Tween tween) { this.tween = tween; }
-            public override bool keepWaiting => !tween.completed;
+            while (!t.completed && t.runner) yield return null;
         }
     }
 
@@ -104,7 +104,7 @@ namespace DG.Tweening
     }
 
     /// The hidden component that plays the tweens of its object, one frame step at a time.
-    internal sealed class TweenRunner : Behaviour, ITicked
+    internal sealed class TweenRunner : MonoBehaviour, ITicked
     {
         private readonly List<Tween> tweens = new List<Tween>();
 
@@ -112,6 +112,7 @@ namespace DG.Tweening
         {
             TweenRunner runner = target.GetComponent<TweenRunner>() ?? target.gameObject.AddComponent<TweenRunner>();
             runner.tweens.Add(tween);
+            tween.runner = runner;
             return tween;
         }
 
