@@ -10,8 +10,8 @@ using UnityEngine;
 namespace AsmodeeNet.Foundation
 {
     /// <summary>
-    /// The SDK's root object, made on first use (again after a scene change destroyed it), with its managers
-    /// as components.
+    /// The SDK's root object, with its managers as components on the same object: the one a scene holds, else
+    /// one made on first use.
     /// </summary>
     public class CoreApplication : MonoBehaviour
     {
@@ -23,9 +23,7 @@ namespace AsmodeeNet.Foundation
             {
                 if (instance == null)
                 {
-                    instance = new GameObject("CoreApplication").AddComponent<CoreApplication>();
-                    instance.AnalyticsManager = instance.gameObject.AddComponent<RentaBex.CrossPromo.Plugin.Manager.AnalyticsManager>();
-                    instance.EventManager = instance.gameObject.AddComponent<EventManager>();
+                    new GameObject("CoreApplication", typeof(RentaBex.CrossPromo.Plugin.Manager.AnalyticsManager), typeof(EventManager), typeof(CoreApplication));
                 }
                 return instance;
             }
@@ -34,6 +32,13 @@ namespace AsmodeeNet.Foundation
         public RentaBex.CrossPromo.Plugin.Manager.AnalyticsManager AnalyticsManager { get; private set; }
 
         public EventManager EventManager { get; private set; }
+
+        void Awake()
+        {
+            instance = this;
+            AnalyticsManager = GetComponent<RentaBex.CrossPromo.Plugin.Manager.AnalyticsManager>();
+            EventManager = GetComponent<EventManager>();
+        }
     }
 
     /// <summary>Runs queued events in their order on the next frames, on the frame loop's thread.</summary>
