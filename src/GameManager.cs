@@ -1048,7 +1048,7 @@ public class GameManager : MonoBehaviour
         gamePaused = false;
         onlineActionInProgress = false;
         kingAI.OnGameStarted();
-        activeDeck = CardDeck.Load(CurrentMap == EMap.Map1 ? DeckBoard1 : DeckBoard2);
+        activeDeck = IsTutorialMode ? activeDeck : CardDeck.Load(CurrentMap == EMap.Map1 ? DeckBoard1 : DeckBoard2);
         AudioManager.instance.PlaySingleWithFadeOut(crowdSfx, 3f, 0.5f, 0.8f);
         activeDeck.Init();
         turnsNum = activeDeck.DeckSize;

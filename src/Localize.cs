@@ -1,4 +1,5 @@
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 /// <summary>
@@ -6,7 +7,7 @@ using UnityEngine.UI;
 /// language changes. Not on enable, as panels write player names straight into the Text.
 /// </summary>
 [RequireComponent(typeof(Text))]
-public class Localize : MonoBehaviour
+public class Localize : UIBehaviour
 {
     public string key;
     private string currentLanguage;

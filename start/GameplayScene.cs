@@ -16,6 +16,7 @@ public static class GameplayScene
         camera.transform.LookAt(Vector3.zero);
         b.Root("EventSystem", typeof(EventSystem));
         b.Root("Canvas", typeof(RectTransform), typeof(Canvas));
+        UiScene.Build(b);
         b.FillEmptyReferences();
     }
 }
