@@ -456,7 +456,7 @@ public class NetworkManager : MonoBehaviour
 
     public bool IsConnected
     {
-        get { return networkHandler.GetConnectionState() == ConnectionState.Connected; }
+        get { return networkHandler.GetConnectionState() >= ConnectionState.Connected; }
     }
 
     public void RemoveFriend(int opponentsID, Action callback)

@@ -262,8 +262,8 @@ public sealed class PlayRealNetworkHandler : BaseNetworkHandler
 
 	
 	/// <summary>
-	/// Clears the stored credentials so no autologin happens on the next connect. The REST API
-	/// connection is then restarted so a new sign-in can begin.
+	/// Clears the stored credentials so no autologin happens on the next connect. Both connections
+	/// are then restarted so a new sign-in can begin.
 	/// </summary>
 	public override void Logout()
 	{
@@ -271,7 +271,7 @@ public sealed class PlayRealNetworkHandler : BaseNetworkHandler
 		PlayerPrefs.DeleteKey("asmodee_refresh_token");
 		playRealGameController.Disconnect();
 
-		ConnectToRestAPI ();
+		Connect ();
 	}
 
 	public override void ForceDisconnect()
@@ -716,16 +716,18 @@ public sealed class PlayRealNetworkHandler : BaseNetworkHandler
 
 	/// <summary>
 	/// A login that is not found drops the stored refresh token. An email that is not found leaves
-	/// it in place.
+	/// it in place. Either ends an autologin, so the next search from the UI takes the normal path.
 	/// </summary>
 	void OnLoginNotFound()
 	{
 		PlayerPrefs.DeleteKey("asmodee_refresh_token");
+		autologinFlowCorrect = false;
 		OnEmailOrLoginNotFound();
 	}
 
 	void OnEmailNotFound()
 	{
+		autologinFlowCorrect = false;
 		OnEmailOrLoginNotFound();
 	}
 
@@ -865,14 +867,13 @@ public sealed class PlayRealNetworkHandler : BaseNetworkHandler
 			restAPIauthenticated = false;
 
 			// Only this exact error message drops the stored refresh token, so the next start will
-			// not try autologin with it. The game server is disconnected in every case.
+			// not try autologin with it.
 			if (error == "Invalid refresh token")
 			{
 				PlayerPrefs.DeleteKey("asmodee_refresh_token");
 			}
 
 			OnLoginFailed(error);
-			playRealGameController.Disconnect();
 		}
 
 		void OnTimeout()
