@@ -17,6 +17,7 @@ public static class GameplayScene
         b.Root("EventSystem", typeof(EventSystem));
         b.Root("Canvas", typeof(RectTransform), typeof(Canvas));
         UiScene.Build(b);
+        MenuScene.Build(b);
         b.FillEmptyReferences();
     }
 }

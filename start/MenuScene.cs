@@ -1,0 +1,86 @@
+using AsmodeeNet.Foundation;
+using RentaBex.CrossPromo.Plugin.Manager;
+using RentaBex.CrossPromo.Plugin.UI;
+using UnityEngine;
+using UnityEngine.UI;
+
+/// <summary>
+/// The main menu's screens in the "Gameplay" scene, on top of what <see cref="UiScene"/> made: the labels, panels,
+/// fields and values of the map select, quick play, lobby, profile, credits, rankings and connection screens, the
+/// cross-promo popups, and the SDK's core object. Popups the scene keeps hidden start inactive.
+/// </summary>
+public static class MenuScene
+{
+    public static void Build(SceneBuilder b)
+    {
+        b.Root("CoreApplication", typeof(AnalyticsManager), typeof(EventManager), typeof(CoreApplication));
+        GameObject canvas = GameObject.Find("Canvas");
+        MainMenu menu = Object.FindObjectOfType<MainMenu>();
+        GameObject content = UiScene.Part(b, menu, "mainMenuContent");
+        UiScene.Part(b, content.transform, menu, "playerName");
+
+        // Map select: one map at a time, the first one chosen.
+        var mapSelect = SceneBuilder.Get<MapSelectPopup>(menu, "mapSelectPopup");
+        UiScene.Part(b, mapSelect, "header");
+        UiScene.Part(b, mapSelect, "mapLabel");
+        ToggleGroup maps = b.Widget(mapSelect.gameObject, "MapsGroup", typeof(ToggleGroup)).GetComponent<ToggleGroup>();
+        UiScene.Part(b, mapSelect, "map2Toggle").GetComponent<Toggle>().group = maps;
+        Toggle map1 = UiScene.Part(b, mapSelect, "map1Toggle").GetComponent<Toggle>();
+        map1.group = maps;
+        map1.isOn = true;
+
+        var quickPlay = SceneBuilder.Get<QuickPlayPopup>(menu, "quickPlayPopup");
+        UiScene.Label(b, quickPlay, "selectedMapNr");
+        UiScene.Part(b, quickPlay, "didntFindGamePopup", false);
+        UiScene.Part(b, SceneBuilder.Get<LobbyScreen>(menu, "lobbyScreen"), "ResumeGamePopup", false);
+        var profile = canvas.transform.Find("OpponentsDataPanel").GetComponent<OpponentsDataPanel>();
+        var karmaDots = new GameObject[5];
+        for (int i = 0; i < karmaDots.Length; i++)
+        {
+            karmaDots[i] = b.Widget(profile.gameObject, "KarmaDot" + (i + 1), typeof(Image));
+        }
+        SceneBuilder.Set(profile, "karmaDots", karmaDots);
+
+        // Credits open from the settings, which hide themselves, so they sit beside them.
+        GameObject credits = b.Widget(menu.gameObject, "CreditsPopup", typeof(CreditsPopup));
+        credits.SetActive(false);
+        SceneBuilder.Set(SceneBuilder.Get<SettingsMainMenuPopup>(menu, "settingsPopup"), "creditsPopup", credits.GetComponent<CreditsPopup>());
+        Text(b, credits, "CreditsHeader", "CREDITS_HEADER");
+
+        var rankings = SceneBuilder.Get<LbScrollerController>(menu, "leaderboardController");
+        UiScene.Part(b, rankings, "header");
+        SceneBuilder.Set(rankings, "leaderboardName", "wins");
+        SceneBuilder.Set(rankings, "leaderboardPeriod", "ever");
+
+        // Connection screen: a panel a step, each with its fields.
+        var connection = SceneBuilder.Get<ConnectionScreen>(Object.FindObjectOfType<ScreensManager>(), "connectionScreen");
+        UiScene.Part(b, connection, "message");
+        Transform login = UiScene.Part(b, connection, "loginPanel").transform;
+        Transform password = UiScene.Part(b, connection, "passwordPanel", false).transform;
+        Transform create = UiScene.Part(b, connection, "createAccountPanel", false).transform;
+        Text(b, login.gameObject, "LoginOrEmailLabel", "CONNECTION_LOGIN_OR_EMAIL");
+        UiScene.Part(b, login, connection, "loginOrEmailInput");
+        Text(b, password.gameObject, "PasswordLabel", "CONNECTION_PASSWORD");
+        UiScene.Part(b, password, connection, "passwordInput").GetComponent<InputField>().contentType = InputField.ContentType.Password;
+        UiScene.Part(b, create, connection, "newEmailInput").GetComponent<InputField>().contentType = InputField.ContentType.EmailAddress;
+        UiScene.Part(b, create, connection, "newLoginInput");
+        UiScene.Part(b, create, connection, "newPasswordInput").GetComponent<InputField>().contentType = InputField.ContentType.Password;
+        UiScene.Part(b, create, connection, "newsletterToggle");
+
+        // Cross-promo: the menu's more-games button opens its popup; the menu is told when it opens and closes.
+        GameObject crossPromo = b.Widget(canvas, "CrossPromo", typeof(CrossPromoController));
+        var moreGames = b.Widget(crossPromo, "MoreGamesPopup", typeof(MoreGamesPopup)).GetComponent<MoreGamesPopup>();
+        moreGames.gameObject.SetActive(false);
+        b.Widget(crossPromo, "GameDetailsPopup", typeof(GameDetailsPopup)).SetActive(false);
+        b.Widget(crossPromo, "InterstitialPopup", typeof(InterstitialPopup)).SetActive(false);
+        moreGames.onOpened.AddListener(crossPromo.GetComponent<CrossPromoController>().OnCrossPromoOpened);
+        moreGames.onClosed.AddListener(menu.OnCrossPromoClose);
+        b.Widget(content, "MoreGamesButton", typeof(Button)).GetComponent<Button>().onClick.AddListener(moreGames.Show);
+    }
+
+    /// A label showing a localisation key.
+    static void Text(SceneBuilder b, GameObject parent, string name, string key)
+    {
+        b.Widget(parent, name, typeof(Localize)).GetComponent<Localize>().key = key;
+    }
+}
