@@ -7,13 +7,15 @@ using UnityEngine.UI;
 /// <summary>
 /// The main menu's screens in the "Gameplay" scene, on top of what <see cref="UiScene"/> made: the labels, panels,
 /// fields and values of the map select, quick play, lobby, profile, credits, rankings and connection screens, the
-/// cross-promo popups, and the SDK's core object. Popups the scene keeps hidden start inactive.
+/// cross-promo popups, the SDK's core object and the network client. Popups the scene keeps hidden start inactive.
 /// </summary>
 public static class MenuScene
 {
     public static void Build(SceneBuilder b)
     {
         b.Root("CoreApplication", typeof(AnalyticsManager), typeof(EventManager), typeof(CoreApplication));
+        // The online platform's client, which CoreScript finds by this name; offline it keeps retrying.
+        b.Root("NetworkManager", typeof(NetworkManager), typeof(PlayRealNetworkHandler));
         GameObject canvas = GameObject.Find("Canvas");
         MainMenu menu = Object.FindObjectOfType<MainMenu>();
         GameObject content = UiScene.Part(b, menu, "mainMenuContent");
