@@ -71,10 +71,16 @@ public class ConnectionScreen : MonoBehaviour
     }
 
     /// <summary>
-    /// Starts a connection to the server unless one is up or under way, as NetworkManager's own retry does.
+    /// Opens the screen if it is closed, and starts a connection to the server unless one is up or under way,
+    /// as NetworkManager's own retry does.
     /// </summary>
     public void TryToConnect()
     {
+        if (!gameObject.activeSelf)
+        {
+            Show();
+            return;
+        }
         if (screensManager.GetConnectionState() < NetworkManager.ConnectionState.WaitingConnection)
         {
             screensManager.TryToConnectToServer();
