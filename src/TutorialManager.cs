@@ -257,7 +257,8 @@ public class TutorialManager : MonoBehaviour
     }
 
     /// <summary>
-    /// Plays the other side's scripted moves of this round one after another, then ends its turn.
+    /// Plays the other side's scripted moves of this round one after another, then gives the board
+    /// back to the player and ends the turn.
     /// </summary>
     public void OnAITurnStart()
     {
@@ -296,6 +297,7 @@ public class TutorialManager : MonoBehaviour
             }
         }
         yield return new WaitForSeconds(AI_MOVE_DELAY);
+        board.SetAITurnEnd();
         gameManager.EndTurn(true);
     }
 

@@ -202,7 +202,7 @@ namespace UnityEngine
             float before = stateTime;
             stateTime += deltaTime * speed;
             foreach (AnimationEvent e in s.events.ToArray())
-                if (e.time > before - 1e-6f && e.time <= stateTime && state == s && before <= s.length)
+                if ((e.time > before || before == 0) && e.time <= stateTime && state == s && before <= s.length)
                     gameObject.SendMessage(e.functionName, (object)e.objectParameter ?? e.stringParameter, SendMessageOptions.DontRequireReceiver);
             if (state == s && stateTime >= s.length && s.next != null) Play(s.next);
         }
