@@ -288,7 +288,8 @@ namespace RentaBex.AccountManagement.Plugin.Manager
 {
     public class AccountManager
     {
-        public static AccountManager Instance { get; } = new AccountManager();
+        /// <summary>A new one comes with each PlayRealManager (each start of the game).</summary>
+        public static AccountManager Instance { get; internal set; } = new AccountManager();
         public RestAPI RestAPI { get; } = new RestAPI();
     }
 }
@@ -392,6 +393,7 @@ namespace RentaBex.PlayReal.Plugin.Manager
         void Awake()
         {
             Instance = this;
+            RentaBex.AccountManagement.Plugin.Manager.AccountManager.Instance = new RentaBex.AccountManagement.Plugin.Manager.AccountManager();
         }
 
         void Update()
