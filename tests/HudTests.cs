@@ -13,13 +13,13 @@ public class HudTests
         GameHost.Boot(Path.Combine(Path.GetTempPath(), "hud-tests-" + System.Guid.NewGuid().ToString("N")));
         Assert.True(GameHost.RunUntil(() => EngineLoop.ActiveScene == GameHost.GameplaySceneName, 5));
         EngineLoop.RunFor(0.5f);
-        Text caption = GameObject.Find("ButtonOkCaption").GetComponent<Text>();
-        Assert.Equal("Play tutorial", caption.text);
+        Text label = GameObject.Find("PlayerName").GetComponent<Text>();
+        Assert.Equal("Not logged in", label.text);
 
         LocalizationManager.Instance.CurrentLanguage = "Italian";
-        caption.text = "";
+        label.text = "";
         EngineLoop.RunFor(0.1f);
-        Assert.Equal("Play tutorial", caption.text);
+        Assert.Equal("Not logged in", label.text);
         // Player names are passed as keys.
         Assert.Equal("Player 7", LocalizationManager.Localize("Player 7"));
         LocalizationManager.Instance.CurrentLanguage = "English";
