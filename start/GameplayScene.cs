@@ -19,5 +19,6 @@ public static class GameplayScene
         UiScene.Build(b);
         MenuScene.Build(b);
         b.FillEmptyReferences();
+        BoardView.Attach();
     }
 }
