@@ -69,12 +69,14 @@ public class AssassinsTurnTask : AITurnTask
 /// <summary>
 /// The king's turn: the king walks its route towards a castle entrance and enters the castle from
 /// it; then each knight action is the cheapest affordable kill of a revealed assassin or arrest of a
-/// suspect (while the card has shackles); with none, a knight closes in on the king.
+/// suspect (while the card has shackles); with none, a knight far from the king closes in on it. A
+/// king that could not walk first tries again after the knights.
 /// </summary>
 [System.Serializable]
 public class KingTurnTask : AITurnTask
 {
     private const int MAX_KNIGHT_ACTIONS = 6;
+    private const int GUARD_DISTANCE = 2;
 
     private KingTeamAI ai;
     private int knightActions;
@@ -90,25 +92,32 @@ public class KingTurnTask : AITurnTask
         ai.CheckInfKinghReachedCurrentTarget();
         if (!TryEnterCastle())
         {
-            var king = gameManager.Board.GetKing();
-            var dest = FarthestAffordableTile(king, ai.KingsCurrentTarget, Card.KingAP, false);
-            if (dest != null)
-            {
-                ai.SetKingsNextTile(dest, Rules.GetDirectionToTile(king.tile, dest));
-                ai.MoveKingToTileStartCoroutine(dest, () =>
-                {
-                    ai.CheckInfKinghReachedCurrentTarget();
-                    if (!TryEnterCastle())
-                    {
-                        KnightsAct();
-                    }
-                });
-            }
-            else
-            {
-                KnightsAct();
-            }
+            MoveKing(KnightsAct);
         }
+    }
+
+    /// <summary>
+    /// Walks the king as far as the card pays towards its current target, then enters the castle
+    /// if it stands at an entrance; otherwise goes on with next.
+    /// </summary>
+    private void MoveKing(System.Action next)
+    {
+        var king = gameManager.Board.GetKing();
+        var dest = FarthestAffordableTile(king, ai.KingsCurrentTarget, Card.KingAP, false);
+        if (dest == null)
+        {
+            next();
+            return;
+        }
+        ai.SetKingsNextTile(dest, Rules.GetDirectionToTile(king.tile, dest));
+        ai.MoveKingToTileStartCoroutine(dest, () =>
+        {
+            ai.CheckInfKinghReachedCurrentTarget();
+            if (!TryEnterCastle())
+            {
+                next();
+            }
+        });
     }
 
     private bool TryEnterCastle()
@@ -129,7 +138,11 @@ public class KingTurnTask : AITurnTask
     private BaseTileScript FarthestAffordableTile(BaseCharacterScript character, BaseTileScript target, int points,
         bool stopNextToTarget)
     {
-        var path = Rules.CreatePath(character.tile, target, Grid, character.CharacterType, true, true).pathTiles;
+        var path = Rules.CreatePath(character.tile, target, Grid, character.CharacterType, true, false).pathTiles;
+        if (path.Count == 0)
+        {
+            path = Rules.CreatePath(character.tile, target, Grid, character.CharacterType, true, true).pathTiles;
+        }
         if (stopNextToTarget && path.Count > 0)
         {
             path.RemoveAt(path.Count - 1);
@@ -152,7 +165,7 @@ public class KingTurnTask : AITurnTask
     {
         if (knightActions++ >= MAX_KNIGHT_ACTIONS || Card.KnightsAP <= 0 || !ai.IsAnyKnightOnBoard())
         {
-            EndKingTurn();
+            KnightsDone();
             return;
         }
         if (PlanKnightAction())
@@ -179,6 +192,21 @@ public class KingTurnTask : AITurnTask
         }
         else if (!GuardKing())
         {
+            KnightsDone();
+        }
+    }
+
+    /// <summary>
+    /// A king the knights' first moves kept from walking tries again once they are done.
+    /// </summary>
+    private void KnightsDone()
+    {
+        if (!ai.KingHasMovedThisTurn && Card.KingAP > 0)
+        {
+            MoveKing(EndKingTurn);
+        }
+        else
+        {
             EndKingTurn();
         }
     }
@@ -193,9 +221,9 @@ public class KingTurnTask : AITurnTask
         var bestAction = ActionsRules.EActionType.None;
         var bestCost = int.MaxValue;
         var suspect = Card.Shackles ? ChooseSuspect() : null;
-        foreach (var knight in gameManager.Board.GetKnights())
+        foreach (var knight in OnBoard(gameManager.Board.GetKnights()))
         {
-            var targets = new System.Collections.Generic.List<BaseCharacterScript>(gameManager.Board.GetAssassins());
+            var targets = new System.Collections.Generic.List<BaseCharacterScript>(OnBoard(gameManager.Board.GetAssassins()));
             if (suspect != null)
             {
                 targets.Add(suspect);
@@ -239,7 +267,7 @@ public class KingTurnTask : AITurnTask
         var king = gameManager.Board.GetKing();
         CitizenScript nearest = null;
         var nearestCost = int.MaxValue;
-        foreach (var citizen in gameManager.Board.GetAllCitizens())
+        foreach (var citizen in OnBoard(gameManager.Board.GetAllCitizens()))
         {
             var cost = Rules.CreatePath(king.tile, citizen.tile, Grid, BaseCharacterScript.ECharacterType.Knight, true, true).cost;
             if (citizen.IsCitizen && cost < nearestCost)
@@ -253,15 +281,16 @@ public class KingTurnTask : AITurnTask
     }
 
     /// <summary>
-    /// Moves the knight farthest from the king towards it; false when no knight can.
+    /// Moves the knight farthest from the king, if it is more than GUARD_DISTANCE steps away,
+    /// towards it; false when no knight needs to or can.
     /// </summary>
     private bool GuardKing()
     {
         var king = gameManager.Board.GetKing();
         BaseCharacterScript guard = null;
         BaseTileScript dest = null;
-        var farthest = 1;
-        foreach (var knight in gameManager.Board.GetKnights())
+        var farthest = GUARD_DISTANCE;
+        foreach (var knight in OnBoard(gameManager.Board.GetKnights()))
         {
             var distance = gameManager.GetPathToKing(knight).Count;
             var tile = FarthestAffordableTile(knight, king.tile, Card.KnightsAP, true);
@@ -279,6 +308,16 @@ public class KingTurnTask : AITurnTask
         ai.AssignKnightToGuard(guard);
         ai.MoveKnightToTile(guard, dest, KnightsAct);
         return true;
+    }
+
+    /// <summary>
+    /// The pieces still standing on a tile: one just killed or arrested stays among the board's pieces
+    /// until the end of the frame.
+    /// </summary>
+    private static System.Collections.Generic.IEnumerable<T> OnBoard<T>(System.Collections.Generic.IEnumerable<T> pieces)
+        where T : BaseCharacterScript
+    {
+        return System.Linq.Enumerable.Where(pieces, piece => piece.tile != null);
     }
 
     private void EndKingTurn()

@@ -189,8 +189,9 @@ public class GameRules
 
     /// <summary>
     /// The cheapest walk from one tile to another. With toOccupiedTile the destination may hold a
-    /// piece (a walk up to a target); with ignoreCharacters no piece blocks the way. No path gives
-    /// no tiles and a cost no card can pay.
+    /// piece (a walk up to a target); with ignoreCharacters no piece blocks the way. No path (also
+    /// from or to no tile, as for a piece taken off the board) gives no tiles and a cost no card can
+    /// pay.
     /// </summary>
     public MovePath CreatePath(BaseTileScript from, BaseTileScript to, GridScript grid,
         BaseCharacterScript.ECharacterType type, bool toOccupiedTile, bool ignoreCharacters)
@@ -198,6 +199,11 @@ public class GameRules
         var path = new MovePath();
         if (from == to)
         {
+            return path;
+        }
+        if (from == null || to == null)
+        {
+            path.cost = NO_PATH_COST;
             return path;
         }
         var costs = Search(from, grid, type, int.MaxValue, ignoreCharacters, toOccupiedTile ? to : null, out var previous);
