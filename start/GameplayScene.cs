@@ -18,6 +18,7 @@ public static class GameplayScene
         b.Root("Canvas", typeof(RectTransform), typeof(Canvas));
         UiScene.Build(b);
         MenuScene.Build(b);
+        BoardScene.Build(b);
         b.FillEmptyReferences();
         BoardView.Attach();
     }
