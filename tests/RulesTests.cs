@@ -1,0 +1,188 @@
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.Host;
+using Xunit;
+
+/// The game's rules on the Calamity Market board as the start builds it, through GameRules and GameManager as
+/// the game joins them (a pass-and-play match, the pieces put where a rule is tested).
+public class RulesTests
+{
+    static GameManager NewGame()
+    {
+        GameHost.Boot(Path.Combine(Path.GetTempPath(), "rules-tests-" + System.Guid.NewGuid().ToString("N")));
+        Assert.True(GameHost.RunUntil(() => EngineLoop.ActiveScene == GameHost.GameplaySceneName, 5));
+        EngineLoop.RunFor(0.5f);
+        Object.FindObjectOfType<CoreScript>().StartNewGamePassAndPlay(0);
+        EngineLoop.RunFor(0.5f);
+        return Object.FindObjectOfType<GameManager>();
+    }
+
+    /// The match as its players get it going: three assassins chosen, the start confirmed, the king's turn.
+    static GameManager NewMatch()
+    {
+        GameManager gm = NewGame();
+        foreach (CitizenScript citizen in gm.Board.GetCitizens().Take(3))
+        {
+            citizen.ToggleAssassin();
+            gm.AssassinToggled(true, citizen.tile);
+        }
+        gm.AssassinSelectionComplete(false);
+        EngineLoop.RunFor(0.5f);
+        gm.OnStartGameConfirmed();
+        EngineLoop.RunFor(0.5f);
+        Assert.Equal(GameRules.EGameState.KingTurn, gm.GameRules.GameState);
+        return gm;
+    }
+
+    static BaseTileScript T(GameManager gm, int x, int y) => gm.Board.Grid.GetTile(x, y);
+
+    static P Put<P>(GameManager gm, P piece, int x, int y) where P : BaseCharacterScript
+    {
+        gm.Board.TeleportCharacter(piece, T(gm, x, y));
+        return piece;
+    }
+
+    static GameTurnData Turn(int assassins = 0, int knights = 0, int king = 0, bool shackles = false, int kills = 0)
+    {
+        var data = new GameTurnData();
+        data.Setup(assassins, knights, king, shackles, kills, false, GameManager.EGameMode.PassPlay);
+        return data;
+    }
+
+    [Fact]
+    public void AStepCostsOneClimbingOntoARoofTwoAndPiecesBlockTheWay()
+    {
+        GameManager gm = NewGame();
+        BaseCharacterScript knight = Put(gm, gm.Board.GetKnights()[0], 0, 1);
+        Assert.Equal(1, gm.GetSimpleMoveCost(T(gm, 0, 1), T(gm, 1, 1), knight));
+        Assert.Equal(2, gm.GetSimpleMoveCost(T(gm, 1, 1), T(gm, 2, 1), knight));
+        Assert.Equal(1, gm.GetSimpleMoveCost(T(gm, 2, 1), T(gm, 1, 1), knight));
+
+        // Over the roofs of row 1: 1 + 2 + 1 + 1 + 1.
+        MovePath path = gm.GetMovePath(T(gm, 0, 1), T(gm, 5, 1), knight, false);
+        Assert.Equal(6, path.cost);
+        Assert.Equal(T(gm, 5, 1), path.pathTiles.Last());
+        // The king keeps to the streets.
+        MovePath kingPath = gm.GameRules.CreatePath(T(gm, 0, 1), T(gm, 5, 1), gm.Board.Grid, BaseCharacterScript.ECharacterType.King, false, false);
+        Assert.DoesNotContain(kingPath.pathTiles, t => t.IsRoof);
+        Assert.False(gm.GameRules.IsDestinationAvailable(T(gm, 2, 1), BaseCharacterScript.ECharacterType.King));
+
+        Put(gm, gm.Board.GetCitizens()[0], 3, 1);
+        Assert.DoesNotContain(T(gm, 3, 1), gm.GetMovePath(T(gm, 0, 1), T(gm, 5, 1), knight, false).pathTiles);
+        Assert.Contains(T(gm, 3, 1), gm.GetMovePath(T(gm, 0, 1), T(gm, 5, 1), knight, true).pathTiles);
+        Assert.Empty(gm.GetMovePath(T(gm, 0, 1), T(gm, 3, 1), knight, false).pathTiles);
+
+        var reachable = gm.GetAvailableTiles(knight, 2);
+        Assert.Contains(T(gm, 1, 2), reachable);
+        Assert.DoesNotContain(T(gm, 2, 1), reachable);
+        Assert.DoesNotContain(T(gm, 0, 1), reachable);
+    }
+
+    [Fact]
+    public void EachActionNeedsItsPiecesShacklesAndPoints()
+    {
+        GameManager gm = NewGame();
+        GameRules rules = gm.GameRules;
+        GridScript grid = gm.Board.Grid;
+        BaseCharacterScript knight = Put(gm, gm.Board.GetKnights()[0], 0, 1);
+        CitizenScript citizen = Put(gm, gm.Board.GetCitizens()[0], 1, 1);
+        var right = ActionsRules.EPushDirection.Right;
+
+        Assert.Equal(ActionsRules.EActionType.Arrest | ActionsRules.EActionType.PushRight,
+            rules.GetAvailableActions(knight, knight.tile, grid, right, Turn(knights: 2, shackles: true)));
+        Assert.Equal(ActionsRules.EActionType.PushRight, rules.GetAvailableActions(knight, knight.tile, grid, right, Turn(knights: 1)));
+        Put(gm, gm.Board.GetKnights()[1], 2, 1);
+        Assert.Equal(ActionsRules.EActionType.None, rules.GetAvailableActions(knight, knight.tile, grid, right, Turn(knights: 2)));
+
+        CitizenScript assassin = Put(gm, gm.Board.GetCitizens()[1], 0, 0);
+        assassin.MakeCharacterHiddenAssassin();
+        var down = ActionsRules.EPushDirection.Down;
+        Assert.Equal(ActionsRules.EActionType.RevealAndKill, rules.GetAvailableActions(assassin, assassin.tile, grid, down, Turn(assassins: 1)));
+        // A second kill in a turn costs 2.
+        Assert.Equal(ActionsRules.EActionType.None, rules.GetAvailableActions(assassin, assassin.tile, grid, down, Turn(assassins: 1, kills: 1)));
+        Assert.Equal(ActionsRules.EActionType.RevealAssassin, rules.GetAvailableActions(assassin, grid, Turn(), false));
+        BaseCharacterScript king = Put(gm, gm.Board.GetKing(), 1, 0);
+        Assert.Equal(ActionsRules.EActionType.None, rules.GetAvailableActions(assassin, assassin.tile, grid, right, Turn(assassins: 1)));
+        Assert.Equal(ActionsRules.EActionType.HitKing, rules.GetAvailableActions(assassin, assassin.tile, grid, right, Turn(assassins: 2)));
+
+        assassin.RevealAssassinInstant();
+        Assert.Equal(ActionsRules.EActionType.Kill, rules.GetAvailableActions(assassin, assassin.tile, grid, down, Turn(assassins: 1)));
+        Assert.Equal(ActionsRules.EActionType.Kill, rules.GetAvailableActions(knight, knight.tile, grid, ActionsRules.EPushDirection.Up, Turn(knights: 1, shackles: true)));
+
+        Put(gm, king, 0, 2);
+        Assert.Equal(ActionsRules.EActionType.EnterCastle, rules.GetAvailableActions(king, grid, Turn(king: 1), false));
+        Assert.Equal(ActionsRules.EActionType.None, rules.GetAvailableActions(king, grid, Turn(), true));
+    }
+
+    [Fact]
+    public void APushMovesTheLineOnAndTheKnightIntoItsPlaceForTheKnightsStepCost()
+    {
+        GameManager gm = NewMatch();
+        BaseCharacterScript knight = Put(gm, gm.Board.GetKnights()[0], 0, 1);
+        CitizenScript first = Put(gm, gm.Board.GetCitizens()[0], 1, 1), second = Put(gm, gm.Board.GetCitizens()[1], 2, 1);
+        Assert.Equal(new BaseCharacterScript[] { first, second }, gm.GetPushingCitizens(T(gm, 1, 1), ActionsRules.EPushDirection.Right));
+        int knightsAP = gm.CurrentActionCard.KnightsAP;
+
+        gm.DoPushAI(knight, ActionsRules.EPushDirection.Right);
+        EngineLoop.RunFor(6);
+        Assert.Equal(new[] { T(gm, 1, 1), T(gm, 2, 1), T(gm, 3, 1) }, new[] { knight.tile, first.tile, second.tile });
+        Assert.Same(second, T(gm, 3, 1).Character);
+        Assert.Equal(knightsAP - 1, gm.CurrentActionCard.KnightsAP);
+    }
+
+    [Theory]
+    [InlineData("KingDead")]
+    [InlineData("KingEscape")]
+    [InlineData("AssassinsDead")]
+    [InlineData("DeckEnds")]
+    public void TheMatchEndsWhenTheKingDiesEscapesLosesHisAssassinsOrTheDeckEnds(string reason)
+    {
+        GameManager gm = NewMatch();
+        BaseCharacterScript king = gm.Board.GetKing();
+        switch (reason)
+        {
+            case "KingDead":
+                CitizenScript assassin = Put(gm, gm.Board.GetHiddenAssassins()[0], king.tile.GetCoord().x == 0 ? 1 : (int)king.tile.GetCoord().x - 1, (int)king.tile.GetCoord().y);
+                assassin.RevealAssassinInstant();
+                gm.Board.DoAttackAI(assassin, king);
+                EngineLoop.RunFor(3);
+                Assert.True(((KingScript)king).IsAlive);
+                gm.Board.DoAttackAI(assassin, king);
+                break;
+            case "KingEscape":
+                Put(gm, king, 0, 2);
+                gm.Board.DoEnterCastleAI(king);
+                break;
+            case "AssassinsDead":
+                foreach (CitizenScript hidden in gm.Board.GetHiddenAssassins())
+                {
+                    gm.Board.DoArrestAI(gm.Board.GetKnights()[0], hidden);
+                    EngineLoop.RunFor(3);
+                }
+                break;
+            case "DeckEnds":
+                for (int half = 0; half < 2 * 12 && gm.GameRules.GameState != GameRules.EGameState.None; half++)
+                {
+                    gm.EndTurn();
+                    EngineLoop.RunFor(0.2f);
+                }
+                break;
+        }
+        EngineLoop.RunFor(3);
+        Assert.Contains($"\"game_finish_reason\":\"{reason}\"", File.ReadAllText(Amplitude.LogPath));
+    }
+
+    [Fact]
+    public void RevealingAnAlreadyRevealedAssassinStillCompletesTheAction()
+    {
+        GameManager gm = NewMatch();
+        CitizenScript assassin = gm.Board.GetHiddenAssassins()[0];
+        gm.Board.DoRevealAssassinAI(assassin);
+        EngineLoop.RunFor(2);
+        Assert.True(assassin.IsAssassin);
+        bool done = false;
+        gm.Board.DoRevealAssassinAI(assassin, () => done = true);
+        Assert.True(done);
+    }
+}
