@@ -23,6 +23,11 @@ public class InvitationWaitPopup : MonoBehaviour
         this.isSender = isSender;
         if (!isSender)
         {
+            // The invited player plays the side the inviter left.
+            if (isKing)
+                screensManager.PlayAsKing();
+            else
+                screensManager.PlayAsAssassins();
             StartFriendlyGame();
             return;
         }

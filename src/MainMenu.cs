@@ -178,6 +178,8 @@ public class MainMenu : MonoBehaviour
     void OnRecievedGameInvitation(GameCreatedRequest invitation)
     {
         mapSelectPopup.onRecievedGameInvitation(invitation);
+        // The list holds the new invitation: prompted for in the menu, listed in the friends lobby.
+        AskForInvitations();
     }
 
     void OnRecievedInvitationList(List<StatusReport> reports)

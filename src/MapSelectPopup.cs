@@ -45,6 +45,7 @@ public class MapSelectPopup : MonoBehaviour
     [SerializeField] private Transform mainLayout;
 
     [SerializeField] private InvitationWaitPopup invitationWaitPanel;
+    [SerializeField] private FriendsListPanel friendsList;
 
     [SerializeField] private Toggle AISelectToggle; 
     [SerializeField] private MainCharactersController mainCharacterController;
@@ -56,6 +57,7 @@ public class MapSelectPopup : MonoBehaviour
     private System.Action<int, bool, bool> setupCompleted;
     
     public System.Action<Player> OnFriendSelected;
+    private NetworkManager.OnlineFriendData friendSelected;
 
     public System.Action onCancel;
 
@@ -159,11 +161,15 @@ public class MapSelectPopup : MonoBehaviour
         // openings.
         SetRankedText(rankedGameToggle.isOn);
 
-        // Friendly games are never ranked, so the ranked toggle is hidden for them.
+        // Friendly games are never ranked, so the ranked toggle is hidden for them; the friend to invite
+        // is picked in the friends list.
+        friendsList.gameObject.SetActive(againstFriend);
         if (againstFriend)
         {
             gameMode = GameManager.EGameMode.MultiplayerFriendly;
             rankedGameToggle.gameObject.SetActive(false);
+            friendSelected = null;
+            OnFriendSelected = player => friendSelected = screensManager.GetFriends().Find(friend => friend.Id == player.w_w_w_id);
         }
         else
         {
@@ -246,8 +252,8 @@ public class MapSelectPopup : MonoBehaviour
     }
          
     /// <summary>
-    /// Friend defaults to null, and OnStartGame never passes one, so the friendly branch shows the
-    /// wait panel with a null friend.
+    /// Friend defaults to null; OnStartGame passes the one picked in the friends list, and the friendly
+    /// branch invites no one until a friend is picked.
     /// </summary>
     private void StartNewGame(int mapID, bool playAsKing, NetworkManager.OnlineFriendData friendSelected = null)
     {
@@ -270,7 +276,8 @@ public class MapSelectPopup : MonoBehaviour
             case GameManager.EGameMode.MultiplayerFriendly:
                 if (this.screensManager.IsLogged)
                 {
-                    this.invitationWaitPanel.Show(friendSelected, mapID, playAsKing, true);
+                    if (friendSelected != null)
+                        this.invitationWaitPanel.Show(friendSelected, mapID, playAsKing, true);
                 }
                 else
                 {
@@ -330,7 +337,7 @@ public class MapSelectPopup : MonoBehaviour
 
         this.blockingLayer.SetActive(false);
         // Two maps only: map1 selected gives id 0, anything else id 1.
-        this.StartNewGame(map1Toggle.isOn ? 0 : 1, kingToggle.IsOn);
+        this.StartNewGame(map1Toggle.isOn ? 0 : 1, kingToggle.IsOn, friendSelected);
     }
 
     public void OnCancel()

@@ -1592,7 +1592,7 @@ public class PlayRealGameController
 	/// <summary>
 	/// The stream is read through GameDataBinder; the result is cast to OnlineGameData.
 	/// </summary>
-	NetworkManager.OnlineGameData GetGameData(byte[] data)
+	public static NetworkManager.OnlineGameData GetGameData(byte[] data)
 	{
 
 		BinaryFormatter bf = new BinaryFormatter();

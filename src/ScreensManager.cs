@@ -360,9 +360,7 @@ public class ScreensManager : MonoBehaviour
 
     private void OnRecievedGameInvitation(com.zenmerix.async.GameCreatedRequest invitation)
     {
-        // Incoming invitations go straight to the main menu. The public onRecievedGameInvitation
-        // field is not invoked here.
-        this.MainMenu.onRecievedGameInvitation(invitation);
+        this.onRecievedGameInvitation(invitation);
     }
 
     private void OnRecievedInvitationList(List<com.zenmerix.async.StatusReport> reports)

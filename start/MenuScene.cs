@@ -30,6 +30,8 @@ public static class MenuScene
         Toggle map1 = UiScene.Part(b, mapSelect, "map1Toggle").GetComponent<Toggle>();
         map1.group = maps;
         map1.isOn = true;
+        // Friendly setup: the friends list among the online controls.
+        UiScene.Part(b, UiScene.Part(b, mapSelect, "onlineButtons").transform, mapSelect, "friendsList", false);
 
         var quickPlay = SceneBuilder.Get<QuickPlayPopup>(menu, "quickPlayPopup");
         UiScene.Label(b, quickPlay, "selectedMapNr");

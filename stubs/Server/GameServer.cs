@@ -621,12 +621,14 @@ namespace PlatformServer
             }
         }
 
+        /// <summary>Tells who logged in or out to the clients watching them, with all their watched buddies online.</summary>
         void Presence(Account a, bool online)
         {
-            AsyncBuddyPresencePartialUpdateRequest update = new AsyncBuddyPresencePartialUpdateRequest();
-            (online ? update.present : update.absent).Add(a.Id);
             foreach (Client c in clients.Where(c => c.Presence && c.Watched.Contains(a.Id)).ToList())
             {
+                AsyncBuddyPresencePartialUpdateRequest update = new AsyncBuddyPresencePartialUpdateRequest();
+                update.present.AddRange(c.Watched.Where(id => clients.Any(o => o.Account != null && o.Account.Id == id)));
+                if (!online) update.absent.Add(a.Id);
                 Send(c, "AsyncBuddyPresencePartialUpdateEvent", update);
             }
         }

@@ -33,7 +33,7 @@ namespace UnityEngine
 
         private static GameObject CloneTree(GameObject source, Dictionary<object, object> map)
         {
-            var go = new GameObject(source.name) { layer = source.layer, tag = source.tag };
+            var go = new GameObject(source.name, source.transform is RectTransform ? new[] { typeof(RectTransform) } : new Type[0]) { layer = source.layer, tag = source.tag };
             go.activeSelfValue = source.activeSelf;
             map[source] = go;
             map[source.transform] = go.transform;
