@@ -41,6 +41,7 @@ public abstract class AITurnTask : Action
         }
         if (endTurn)
         {
+            gameManager.Board.SetAITurnEnd();
             gameManager.EndTurn(true);
         }
         return TaskStatus.Success;

@@ -82,11 +82,11 @@ public class GameRules
     }
 
     /// <summary>
-    /// The caller announces the ready match itself, so the rules wait for the start confirmation.
+    /// The caller announces the ready match itself; the king's first turn follows.
     /// </summary>
     public void ChooseStartPositionComplete(bool isMultiplayer)
     {
-        GameState = EGameState.Waiting;
+        GameState = EGameState.StartKingTurn;
     }
 
     public void StartGameConfirmed()

@@ -28,7 +28,7 @@ public static class BoardView
         int w = (int)grid.GridSize.x, h = (int)grid.GridSize.y;
         yield return "board (K king, k wounded king, N knight, C citizen, A assassin, a hidden assassin with its marker;"
             + " ^ roof, # castle entrance; * reachable, + path, > selected):";
-        yield return "    " + string.Concat(Enumerable.Range(0, w).Select(x => x.ToString().PadRight(4)));
+        yield return ("    " + string.Concat(Enumerable.Range(0, w).Select(x => x.ToString().PadRight(4)))).TrimEnd();
         for (int y = 0; y < h; y++)
         {
             var row = new StringBuilder(y.ToString().PadLeft(2) + "  ");

@@ -120,7 +120,8 @@ public class Device
             else throw new DeviceError($"'{objectName}' is neither a button nor a toggle: name a method");
             return "ok";
         }
-        foreach (MonoBehaviour mb in go.GetComponents<MonoBehaviour>())
+        // The handler sits on the control or, as scenes wire buttons to their screen's script, on a parent.
+        foreach (MonoBehaviour mb in go.GetComponentsInParent<MonoBehaviour>())
         {
             MethodInfo m = Handler(mb.GetType(), method);
             if (m == null) continue;
@@ -138,7 +139,10 @@ public class Device
             if (button != null) button.onClick.Invoke();
             return "ok";
         }
-        throw new DeviceError($"'{objectName}' has no method '{method}'");
+        string handlers = string.Join(", ", go.GetComponents<MonoBehaviour>().Where(IsGameScript)
+            .SelectMany(mb => mb.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly))
+            .Where(m => m.ReturnType == typeof(void) && m.GetParameters().Length <= 1 && !m.IsSpecialName).Select(m => m.Name).Distinct());
+        throw new DeviceError($"'{objectName}' has no method '{method}'" + (handlers.Length > 0 ? $" (its handlers: {handlers})" : ""));
     }
 
     static MethodInfo Handler(Type type, string method)
@@ -218,8 +222,11 @@ public class Device
         return sb.ToString().TrimEnd();
     }
 
+    /// An object is shown when it shows a text or a control, or when a game script (a screen, a popup) holds
+    /// such objects; the board's tiles and pieces are drawn by the board view instead.
     static void Describe(GameObject go, int depth, StringBuilder sb)
     {
+        var lines = new StringBuilder();
         string indent = new string(' ', depth * 2);
         var scripts = go.GetComponents<MonoBehaviour>().Where(IsGameScript).Select(m => m.GetType().Name).ToArray();
         string text = TextOf(go);
@@ -227,17 +234,28 @@ public class Device
         if (go.GetComponent<Button>() is Button b) controls.Add(b.interactable ? "button" : "button, disabled");
         if (go.GetComponent<Toggle>() is Toggle t) controls.Add(t.isOn ? "toggle on" : "toggle off");
         if (go.GetComponent<InputField>() is InputField f) controls.Add($"input \"{f.text}\"");
-        bool shown = scripts.Length > 0 || text != null || controls.Count > 0;
-        if (shown)
+        bool own = text != null || controls.Count > 0;
+        var inner = new StringBuilder();
+        if (go.GetComponent<BoardController>() == null)
+            foreach (Transform child in go.transform)
+                if (child.gameObject.activeSelf) Describe(child.gameObject, depth + 1, inner);
+        if (!own && (scripts.Length == 0 || inner.Length == 0))
         {
-            sb.Append(indent).Append(go.name);
-            if (scripts.Length > 0) sb.Append(" [").Append(string.Join(", ", scripts)).Append(']');
-            if (controls.Count > 0) sb.Append(" (").Append(string.Join("; ", controls)).Append(')');
-            if (text != null) sb.Append(": \"").Append(text.Replace("\n", " / ")).Append('"');
-            sb.AppendLine();
+            Unindent(inner, sb);
+            return;
         }
-        foreach (Transform child in go.transform)
-            if (child.gameObject.activeSelf) Describe(child.gameObject, shown ? depth + 1 : depth, sb);
+        sb.Append(indent).Append(go.name);
+        if (scripts.Length > 0) sb.Append(" [").Append(string.Join(", ", scripts)).Append(']');
+        if (controls.Count > 0) sb.Append(" (").Append(string.Join("; ", controls)).Append(')');
+        if (text != null) sb.Append(": \"").Append(text.Replace("\n", " / ")).Append('"');
+        sb.AppendLine();
+        sb.Append(inner);
+    }
+
+    static void Unindent(StringBuilder inner, StringBuilder sb)
+    {
+        foreach (string l in inner.ToString().Split('\n'))
+            if (l.Length > 0) sb.AppendLine(l.StartsWith("  ") ? l.Substring(2) : l);
     }
 
     static bool IsGameScript(MonoBehaviour m)
