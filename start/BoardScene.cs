@@ -227,6 +227,9 @@ public static class BoardScene
         SceneBuilder.Set(piece, "idleAnimName", "Idle");
         SceneBuilder.Set(piece, "animator", model.GetComponent<Animator>());
         SceneBuilder.Set(piece, "animationController", model.GetComponent<BaseAnimationController>());
+        // The tile a piece stands on and its point of interest are scene tiles, which a prefab does not hold.
+        b.LeaveEmpty(piece, "tile");
+        b.LeaveEmpty(piece, "AiPoi");
         SceneBuilder.Set(piece, "smokeEffect", b.Child(go, "smokeEffect", typeof(ParticleSystem)).GetComponent<ParticleSystem>());
         return piece;
     }
