@@ -16,6 +16,22 @@ public class MenuTests
     }
 
     [Fact]
+    public void BackClosesTheMoreGamesPopupNotTheMenuAndItsScreensReachAnalytics()
+    {
+        Device device = StartMenu();
+        Assert.Equal("ok", device.Execute("press MoreGamesButton"));
+        Assert.NotNull(GameObject.Find("MoreGamesPopup"));
+
+        device.Execute("back");
+        Assert.Null(GameObject.Find("MoreGamesPopup"));
+        Assert.Null(GameObject.Find("QuitPopup"));
+        Assert.NotNull(GameObject.Find("MainMenuContent"));
+        string log = File.ReadAllText(Amplitude.LogPath);
+        Assert.Contains("\"screen_current\":\"more_games\",", log);
+        Assert.Contains("\"context\":\"more_games\"", log);
+    }
+
+    [Fact]
     public void ProfileWithoutAccountOpensTheConnectionScreenAndBackReturnsToTheMenu()
     {
         Device device = StartMenu();
