@@ -79,7 +79,9 @@ public static class MenuScene
         b.Widget(crossPromo, "InterstitialPopup", typeof(InterstitialPopup)).SetActive(false);
         moreGames.onOpened.AddListener(crossPromo.GetComponent<CrossPromoController>().OnCrossPromoOpened);
         moreGames.onClosed.AddListener(menu.OnCrossPromoClose);
-        b.Widget(content, "MoreGamesButton", typeof(Button)).GetComponent<Button>().onClick.AddListener(moreGames.Show);
+        GameObject moreGamesButton = b.Widget(content, "MoreGamesButton", typeof(Button));
+        moreGamesButton.GetComponent<Button>().onClick.AddListener(moreGames.Show);
+        Text(b, moreGamesButton, "Label", "MAIN_MENU_MORE_GAMES");
     }
 
     /// A label showing a localisation key.
