@@ -118,6 +118,7 @@ public class Device
             if (button != null) button.onClick.Invoke();
             else if (toggle != null) toggle.isOn = !toggle.isOn;
             else throw new DeviceError($"'{objectName}' is neither a button nor a toggle: name a method");
+            DeviceInput.Tap(Center, go);
             return "ok";
         }
         // The handler sits on the control or, as scenes wire buttons to their screen's script, on a parent.
@@ -137,6 +138,7 @@ public class Device
                 Debug.LogException(e.InnerException);
             }
             if (button != null) button.onClick.Invoke();
+            DeviceInput.Tap(Center, go);
             return "ok";
         }
         string handlers = string.Join(", ", go.GetComponents<MonoBehaviour>().Where(IsGameScript)

@@ -4,8 +4,7 @@ using UnityEngine.Host;
 using UnityEngine.UI;
 using Xunit;
 
-/// The two tutorial parts played on the scene as the start builds it. A press on a board action button does not
-/// reach the board as a touch, so the board drops the next tap as the button's own (hence the doubled taps).
+/// The two tutorial parts played on the scene as the start builds it.
 public class TutorialTests
 {
     static Device device;
@@ -50,7 +49,7 @@ public class TutorialTests
         Do("tap 7 2");
         Assert.Equal("Tap the move button to walk there.", Text("MessageText"));
         Act("MoveButton", 6);
-        Do("tap 5 3", "tap 5 3");
+        Do("tap 5 3");
         Act("ArrestButton1", 5);
         // No point left: the green button asks to end the turn; back closes the question, a press asks again.
         Assert.True(Asking());
@@ -66,10 +65,10 @@ public class TutorialTests
         Assert.Equal("Lead the king towards the castle gate.", Text("MessageText"));
         Do("tap 7 2", "tap 6 0");
         Act("MoveButton", 6);
-        Do("tap 9 3", "tap 9 3", "tap 9 2");
+        Do("tap 9 3", "tap 9 2");
         Act("MoveButton", 4);
         Act("AttackButton1", 5);
-        Do("press EndTurnButtonGreen OnClick", "wait 10", "press TutorialPopup OnConfirmButtonClick", "wait 2", "tap 6 0", "tap 6 0", "tap 5 0");
+        Do("press EndTurnButtonGreen OnClick", "wait 10", "press TutorialPopup OnConfirmButtonClick", "wait 2", "tap 6 0", "tap 5 0");
         Act("MoveButton", 4);
         Act("EnterCastleButton", 6);
         Assert.Equal("Well done!", Text("TopTextLocalization"));
@@ -96,15 +95,15 @@ public class TutorialTests
         Assert.False(Shown("MoveButton") || Shown("RevealButton"));
         Do("tap 2 5", "tap 3 5");
         Act("MoveButton", 4);
-        Do("tap 7 4", "tap 7 4");
+        Do("tap 7 4");
         Act("RevealButton", 4);
         Act("AttackButton1", 5);
-        Do("tap 3 5", "tap 3 5");
+        Do("tap 3 5");
         Act("HitKingButton", 5);
         Do("press EndTurnButtonGreen OnClick", "wait 10");
         Assert.Equal("The king is wounded", Text("TopTextLocalization"));
 
-        Do("press TutorialPopup OnConfirmButtonClick", "wait 2", "tap 3 5", "tap 3 5", "tap 3 6");
+        Do("press TutorialPopup OnConfirmButtonClick", "wait 2", "tap 3 5", "tap 3 6");
         Act("MoveButton", 4);
         Act("KillKingButton", 6);
         Assert.Equal("Victory!", Text("TopTextLocalization"));

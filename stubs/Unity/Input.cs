@@ -21,7 +21,7 @@ namespace UnityEngine
 
     public static class Input
     {
-        private static readonly Queue<Touch[]> frames = new Queue<Touch[]>();
+        private static readonly Queue<(Touch[] touches, GameObject control)> frames = new Queue<(Touch[], GameObject)>();
         private static readonly Queue<KeyCode> keys = new Queue<KeyCode>();
         private static Touch[] current = new Touch[0];
         private static KeyCode keyDown;
@@ -32,12 +32,16 @@ namespace UnityEngine
             frames.Clear();
             keys.Clear();
             current = new Touch[0];
+            TouchedControl = null;
             keyDown = KeyCode.None;
         }
 
-        internal static void Enqueue(IEnumerable<Touch[]> touchFrames)
+        /// The control under the finger of this frame's touch, when the device pressed one.
+        internal static GameObject TouchedControl { get; private set; }
+
+        internal static void Enqueue(IEnumerable<Touch[]> touchFrames, GameObject control = null)
         {
-            foreach (Touch[] f in touchFrames) frames.Enqueue(f);
+            foreach (Touch[] f in touchFrames) frames.Enqueue((f, control));
         }
 
         internal static void EnqueueKey(KeyCode key) => keys.Enqueue(key);
@@ -45,7 +49,7 @@ namespace UnityEngine
 
         internal static void BeginFrame()
         {
-            current = frames.Count > 0 ? frames.Dequeue() : new Touch[0];
+            (current, TouchedControl) = frames.Count > 0 ? frames.Dequeue() : (new Touch[0], null);
             keyDown = keys.Count > 0 ? keys.Dequeue() : KeyCode.None;
             Touch? t0 = Primary;
             if (t0.HasValue) lastMouse = t0.Value.position;
@@ -76,12 +80,13 @@ namespace UnityEngine.Host
     /// What the host's device does to the engine's Input: fingers on the screen and the hardware keys.
     public static class DeviceInput
     {
-        /// A tap: the finger goes down on one frame and up on the next.
-        public static void Tap(Vector2 screenPoint) => Input.Enqueue(new[]
+        /// A tap: the finger goes down on one frame and up on the next; on a UI control, when one is given
+        /// (the event system then finds that control under the finger).
+        public static void Tap(Vector2 screenPoint, GameObject control = null) => Input.Enqueue(new[]
         {
             new[] { new Touch { fingerId = 0, position = screenPoint, phase = TouchPhase.Began, tapCount = 1 } },
             new[] { new Touch { fingerId = 0, position = screenPoint, phase = TouchPhase.Ended, tapCount = 1 } },
-        });
+        }, control);
 
         /// Fingers moving from their start points to their end points over a number of frames.
         public static void Gesture(Vector2[] from, Vector2[] to, int steps = 10)

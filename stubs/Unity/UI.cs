@@ -108,6 +108,9 @@ namespace UnityEngine.EventSystems
         public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults)
         {
             raycastResults.Clear();
+            GameObject control = Input.TouchedControl;
+            if (control != null && eventData.position == (Vector2)Input.mousePosition)
+                raycastResults.Add(new RaycastResult { gameObject = control, screenPosition = eventData.position });
             foreach (UI.Graphic g in FindObjectsOfType<UI.Graphic>().Reverse())
                 if (g.raycastTarget && g.isActiveAndEnabled && g.transform is RectTransform rt && rt.ScreenRect.Contains(eventData.position)
                     && g.GetComponentsInParent<CanvasGroup>().All(c => c.blocksRaycasts))
