@@ -44,6 +44,18 @@ public static class MenuScene
             karmaDots[i] = b.Widget(profile.gameObject, "KarmaDot" + (i + 1), typeof(Image));
         }
         SceneBuilder.Set(profile, "karmaDots", karmaDots);
+        // The user's own controls, and the friend buttons for another player; logging out goes back to the menu.
+        GameObject own = UiScene.Part(b, profile, "playerElement");
+        Button logout = b.Widget(own, "LogoutButton", typeof(Button)).GetComponent<Button>();
+        logout.onClick.AddListener(profile.OnDisconnect);
+        logout.onClick.AddListener(menu.OnBackToMainMenu);
+        Text(b, logout.gameObject, "Label", "PROFILE_LOGOUT");
+        GameObject resetPassword = b.Widget(own, "ResetPasswordButton", typeof(Button));
+        resetPassword.GetComponent<Button>().onClick.AddListener(profile.ResetPassword);
+        Text(b, resetPassword, "Label", "SETTINGS_RESET_PASSWORD");
+        Transform friend = UiScene.Part(b, profile, "friendElement").transform;
+        UiScene.Part(b, friend, profile, "addFriendBtn").GetComponent<Button>().onClick.AddListener(profile.AddFriend);
+        UiScene.Part(b, friend, profile, "removeFriendBtn").GetComponent<Button>().onClick.AddListener(profile.RemoveFriend);
 
         // Credits open from the settings, which hide themselves, so they sit beside them.
         GameObject credits = b.Widget(menu.gameObject, "CreditsPopup", typeof(CreditsPopup));
