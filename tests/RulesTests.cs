@@ -18,7 +18,7 @@ public class RulesTests
         return Object.FindObjectOfType<GameManager>();
     }
 
-    /// The match as its players get it going: three assassins chosen, the start confirmed, the king's turn.
+    /// The match as its players get it going: three assassins chosen, then the king's first turn.
     static GameManager NewMatch()
     {
         GameManager gm = NewGame();
@@ -28,9 +28,7 @@ public class RulesTests
             gm.AssassinToggled(true, citizen.tile);
         }
         gm.AssassinSelectionComplete(false);
-        EngineLoop.RunFor(0.5f);
-        gm.OnStartGameConfirmed();
-        EngineLoop.RunFor(0.5f);
+        EngineLoop.RunFor(1);
         Assert.Equal(GameRules.EGameState.KingTurn, gm.GameRules.GameState);
         return gm;
     }
