@@ -134,11 +134,13 @@ public class KingTurnTask : AITurnTask
 
     /// <summary>
     /// The last free tile of the walk towards target that the points pay for (characters standing on
-    /// the way end the walk before them).
+    /// the way end the walk before them); the king does not stop next to a citizen or an assassin.
     /// </summary>
     private BaseTileScript FarthestAffordableTile(BaseCharacterScript character, BaseTileScript target, int points,
         bool stopNextToTarget)
     {
+        var directions = new[] { ActionsRules.EPushDirection.Down, ActionsRules.EPushDirection.Left,
+            ActionsRules.EPushDirection.Right, ActionsRules.EPushDirection.Up };
         var path = Rules.CreatePath(character.tile, target, Grid, character.CharacterType, true, false).pathTiles;
         if (path.Count == 0)
         {
@@ -157,7 +159,12 @@ public class KingTurnTask : AITurnTask
             {
                 break;
             }
-            dest = tile = next;
+            tile = next;
+            if (!character.IsKing || !System.Linq.Enumerable.Any(directions, d =>
+                Grid.GetNextTileByDirection(next, d)?.Character is CitizenScript suspect && suspect != null))
+            {
+                dest = next;
+            }
         }
         return dest;
     }
