@@ -206,8 +206,7 @@ public class LobbyScreen : MonoBehaviour
             else
             {
                 var gameSetup = scrollElements.Find(elem => elem.GameId == activeGame.GameID);
-                // Refreshes with the old stored data (activeGame), not the entry from newGames.
-                gameSetup.UpdateGame(activeGame);
+                gameSetup.UpdateGame(newGames.Find(elem => elem.GameID == activeGame.GameID));
             }
         }
 
@@ -265,8 +264,7 @@ public class LobbyScreen : MonoBehaviour
             createGameButton.interactable = false;
             playersPanel.SetActive(true);
         });
-        // Adds a new handler on every create click, so they build up across clicks.
-        gameSetupScreen.onCancel += () => playersPanel.SetActive(true);
+        gameSetupScreen.onCancel = () => playersPanel.SetActive(true);
         playersPanel.SetActive(false);
         gameSetupScreen.Show(true);
     }

@@ -32,6 +32,7 @@ public sealed class PlayRealNetworkHandler : BaseNetworkHandler
 	private Action onFriendRemove;
 
 	private Coroutine rejoinTimeoutCoroutine;
+	private IEnumerator gameSyncRoutine;
 
 	private int loginTrial = 1;
 
@@ -374,7 +375,7 @@ public sealed class PlayRealNetworkHandler : BaseNetworkHandler
 	/// </summary>
 	protected override void OnGameStarted(bool isRanked)
 	{
-		StartCoroutine(playRealGameController.KeepGameSynced());
+		StartCoroutine(gameSyncRoutine = playRealGameController.KeepGameSynced());
 		base.OnGameStarted(isRanked);
 	}
 
@@ -577,7 +578,7 @@ public sealed class PlayRealNetworkHandler : BaseNetworkHandler
 		if (IsLoggedIn)
 		{
 			playRealGameController.LeaveGame();
-			StopCoroutine(playRealGameController.KeepGameSynced());
+			StopCoroutine(gameSyncRoutine);
 		}
 	}
 
@@ -586,14 +587,14 @@ public sealed class PlayRealNetworkHandler : BaseNetworkHandler
 		if (IsLoggedIn)
 		{
 			playRealGameController.LeaveGame(gameId);
-			StopCoroutine(playRealGameController.KeepGameSynced());
+			StopCoroutine(gameSyncRoutine);
 		}
 	}
 
 	public override void SendGameOver(bool localPlayerWon)
 	{
 		playRealGameController.SendGameOver(localPlayerWon);
-		StopCoroutine(playRealGameController.KeepGameSynced());
+		StopCoroutine(gameSyncRoutine);
 	}
 
 	public override void SendAssassinsChosen(BaseTileScript[] assassins)
@@ -1242,8 +1243,5 @@ public sealed class PlayRealNetworkHandler : BaseNetworkHandler
 			playRealGameController.LeaveSyncGame();
 		}
 
-		void OnApplicationPause(bool pauseStatus)
-		{
-		}
 		#endregion
 	}

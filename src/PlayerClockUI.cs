@@ -24,7 +24,7 @@ public class PlayerClockUI : MonoBehaviour
     public void Show()
     {
         // The label is looked up on show and hide, because Update skips counting until it exists.
-        this.clockLabel = this.GetComponentInChildren<Text>();
+        this.clockLabel = this.GetComponentInChildren<Text>(true);
         this.gameObject.SetActive(true);
 
         this.paused = false;
@@ -33,7 +33,7 @@ public class PlayerClockUI : MonoBehaviour
 
     public void Hide()
     {
-        this.clockLabel = this.GetComponentInChildren<Text>();
+        this.clockLabel = this.GetComponentInChildren<Text>(true);
         this.gameObject.SetActive(false);
     }
 
@@ -41,7 +41,7 @@ public class PlayerClockUI : MonoBehaviour
     {
         if (this.clockLabel == null)
         {
-            this.clockLabel = this.GetComponentInChildren<Text>();
+            this.clockLabel = this.GetComponentInChildren<Text>(true);
         }
 
         this.gameObject.SetActive(true);
