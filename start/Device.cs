@@ -99,11 +99,22 @@ public class Device
 
     static GameObject Find(string name)
     {
-        GameObject active = GameObject.Find(name);
+        GameObject active = GameObject.Find(name) ?? EngineLoop.LiveObjects().FirstOrDefault(g => g.activeInHierarchy && EndsWith(g.transform, name));
         if (active != null) return active;
         string leaf = name.Split('/').Last();
         if (EngineLoop.LiveObjects().Any(g => g.name == leaf)) throw new DeviceError($"'{name}' is not active");
         throw new DeviceError($"no object named '{name}'");
+    }
+
+    /// Whether the object's path in the hierarchy ends with the given one ("Row/CloseButton").
+    static bool EndsWith(Transform t, string path)
+    {
+        foreach (string part in path.Split('/').Reverse())
+        {
+            if (t == null || t.name != part) return false;
+            t = t.parent;
+        }
+        return true;
     }
 
     string Press(string objectName, string method, string arg)
