@@ -930,6 +930,7 @@ public class BoardController : MonoBehaviour
     public void DoEnterCastleAI(BaseCharacterScript king, System.Action callback = null)
     {
         DoEnterCastle(king);
+        skipNextTap = false;
 
         if (callback != null)
         {
@@ -1674,6 +1675,8 @@ public class BoardController : MonoBehaviour
         if (activeMovePath.Count > 0)
         {
             this.MoveCharacter();
+            // An AI or opponent move had no button tap, so the next tap must not be swallowed.
+            this.skipNextTap = false;
         }
         else
         {
@@ -2428,7 +2431,7 @@ public class BoardController : MonoBehaviour
                 {
                     int t = (int)tile.Character.CharacterType;
 
-                    if (tile.Character.IsCitizen)
+                    if (tile.Character.IsCitizen || tile.Character.IsAssassin)
                     {
                         CitizenScript c = tile.Character as CitizenScript;
                         int id = c.CitizenId;

@@ -386,22 +386,22 @@ public class CharacterSpawner : MonoBehaviour
     }
 
     /// <summary>
-    /// tileState packs the character type in the low 4 bits and a 1-based citizen index above them.
-    /// Example: 0x23 gives type 3 and index 2, i.e. citizensPrefabs[1].
+    /// tileState packs the character type in the low 4 bits and the citizen id above them.
+    /// Example: 0x25 gives type 5 (a hidden assassin) on the citizen whose id is 2.
     /// </summary>
     public void SpawnCharacter(int tileState, BaseTileScript tile)
     {
         BaseCharacterScript character = null;
-        int charType = tileState & 0b1111,
-            cId = Math.Min(tileState >> 4, citizensPrefabs.Length - 1);
+        int charType = tileState & 0b1111;
+        CitizenScript citizen = GetCitizenById(tileState >> 4);
         switch ((BaseCharacterScript.ECharacterType)charType)
         {
             case BaseCharacterScript.ECharacterType.Citizen:
-                character = Instantiate<CitizenScript>(citizensPrefabs[cId - 1]);
+                character = Instantiate<CitizenScript>(citizen);
                 break;
             case BaseCharacterScript.ECharacterType.HiddenAssassin:
                 {
-                    var cit = Instantiate<CitizenScript>(citizensPrefabs[cId - 1]);
+                    var cit = Instantiate<CitizenScript>(citizen);
                     cit.MakeCharacterHiddenAssassin();
                     // Set up inside the case because character stays null for assassin variants,
                     // so the shared call below skips them.
@@ -410,7 +410,7 @@ public class CharacterSpawner : MonoBehaviour
                 break;
             case BaseCharacterScript.ECharacterType.Assassin:
                 {
-                    var cit = Instantiate<CitizenScript>(citizensPrefabs[cId - 1]);
+                    var cit = Instantiate<CitizenScript>(citizen);
                     cit.MakeCharacterHiddenAssassin();
                     // An assassin is first made hidden, then toggled; the order matters if
                     // ToggleAssassin depends on the hidden state.
@@ -420,6 +420,7 @@ public class CharacterSpawner : MonoBehaviour
                 break;
             case BaseCharacterScript.ECharacterType.King:
                 character = Instantiate<BaseCharacterScript>(kingPrefab);
+                King = character as KingScript;
                 break;
             case BaseCharacterScript.ECharacterType.Knight:
                 character = Instantiate<BaseCharacterScript>(knightPrefab);

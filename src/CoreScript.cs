@@ -1319,11 +1319,12 @@ public class CoreScript : MonoBehaviour
     }
 
 	/// <summary>
-	/// The AI that took over for the opponent is turned off when they rejoin. isOnlineGame is not
-	/// restored here.
+	/// The AI that took over for the opponent is turned off when they rejoin, and the moves are
+	/// sent again.
 	/// </summary>
 	void OnOnlineOpponentRejoin()
 	{
+		isOnlineGame = true;
 		gameManager.TurnOffOpponentAI();
 	}
 

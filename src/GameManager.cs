@@ -264,7 +264,7 @@ public class GameManager : MonoBehaviour
 
     public void TurnOffOpponentAI()
     {
-        gameMode = EGameMode.Multiplayer;
+        gameMode = GameStats.GameMode;
     }
 
     /// <summary>
@@ -636,12 +636,13 @@ public class GameManager : MonoBehaviour
         // OnGameReady runs with resuming set, so it does not shuffle or send a new deck that would
         // break the recorded order.
         OnGameReady(true);
-        gameMode = EGameMode.Multiplayer;
+        gameMode = GameStats.GameMode;
         Board.ResetMap(CurrentMap, userPlayerRole);
         ActivePlayerRole = EPlayerRole.King;
         AssassinsRemaining = 3;
         hiddenAssassinsOnBoard = 3;
         assassinationsThisTurn = 0;
+        onlineActionInProgress = false;
         CurrentActionCard = new ActionCard();
         activeDeck.Reset();
         ReplayGame(actions);
@@ -1950,12 +1951,11 @@ public class GameManager : MonoBehaviour
         var tileStart = Board.Grid.GetTile((int)startPos.x, (int)startPos.y);
         var tileDest = Board.Grid.GetTile((int)destPos.x, (int)destPos.y);
         var character = tileStart.Character;
-        // After a resync is requested for an empty start tile, execution continues into
-        // CanUseCharacter with a null character.
         if (character == null)
         {
             // We have a mismatch, we need to reload saved game
             core.ForceSynchroOnlineGame();
+            return;
         }
 
         if (CanUseCharacter(character))
