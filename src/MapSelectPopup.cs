@@ -64,8 +64,8 @@ public class MapSelectPopup : MonoBehaviour
     private GameManager.EGameMode gameMode;
     
     /// <summary>
-    /// The argument is not read; every call hides the AI-only toggle, so OnStartGame sees it off
-    /// unless something else turns it on.
+    /// The argument is not read; every call hides the AI-only toggle, which only the test game's
+    /// setup shows again.
     /// </summary>
     public void Show(bool activateMapButtons)
     {       
@@ -136,6 +136,9 @@ public class MapSelectPopup : MonoBehaviour
         this.kingToggle.SetupToggle(true, true, this.rolesGroup);
         this.assassinToggle.SetupToggle(false, true, this.rolesGroup);
         this.roleLabel.UpdateWithNewKey("MAP_SCREEN_ROLE_KING");
+        // The test game offers computer against computer, off at each opening.
+        AISelectToggle.gameObject.SetActive(isTestGame);
+        AISelectToggle.isOn = false;
            
         mainCharacterController.ShowKingLight(true);
     }
