@@ -25,7 +25,8 @@ public abstract class AITurnTask : Action
     protected abstract void PlayTurn();
 
     /// <summary>
-    /// Called by the last move of the turn; a turn that ended the match does not end the turn.
+    /// Called by the last move of the turn; a turn that ended the match (the king escaped or was
+    /// killed, the last assassin found) does not end the turn.
     /// </summary>
     protected void Finish(bool shouldEndTurn = true)
     {
@@ -39,7 +40,7 @@ public abstract class AITurnTask : Action
         {
             return TaskStatus.Running;
         }
-        if (endTurn)
+        if (endTurn && gameManager.Board.GetKing().IsAlive && gameManager.AssassinsRemaining > 0)
         {
             gameManager.Board.SetAITurnEnd();
             gameManager.EndTurn(true);
