@@ -148,7 +148,6 @@ public class Device
             {
                 Debug.LogException(e.InnerException);
             }
-            if (button != null) button.onClick.Invoke();
             DeviceInput.Tap(Center, go);
             return "ok";
         }
