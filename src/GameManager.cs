@@ -1755,7 +1755,7 @@ public class GameManager : MonoBehaviour
     public void OnUnPause()
     {
         AudioManager.instance.ResumeSounds();
-        Time.timeScale = 1f;
+        Time.timeScale = IsSinglePlayerTestMode ? TEST_GAME_SPEED : 1f;
         gamePaused = false;
         Board.UnPause();
     }

@@ -9,15 +9,15 @@ public class TutorialTests
 {
     static Device device;
 
-    static void Boot()
+    internal static void Boot(string profile = null)
     {
-        GameHost.Boot(Path.Combine(Path.GetTempPath(), "tutorial-tests-" + System.Guid.NewGuid().ToString("N")));
+        GameHost.Boot(profile ?? Path.Combine(Path.GetTempPath(), "tutorial-tests-" + System.Guid.NewGuid().ToString("N")));
         Assert.True(GameHost.RunUntil(() => EngineLoop.ActiveScene == GameHost.GameplaySceneName, 5));
         EngineLoop.RunFor(0.5f);
         device = new Device();
     }
 
-    static void Do(params string[] commands)
+    internal static void Do(params string[] commands)
     {
         foreach (string command in commands)
         {
@@ -26,11 +26,11 @@ public class TutorialTests
         }
     }
 
-    static void Act(string button, float seconds) => Do($"press {button} OnClick", $"press {button} OnActionConfirmed", $"wait {seconds}");
+    internal static void Act(string button, float seconds) => Do($"press {button} OnClick", $"press {button} OnActionConfirmed", $"wait {seconds}");
 
-    static string Text(string name) => GameObject.Find(name)?.GetComponent<Text>()?.text;
+    internal static string Text(string name) => GameObject.Find(name)?.GetComponent<Text>()?.text;
 
-    static bool Shown(string name) => GameObject.Find(name) != null;
+    internal static bool Shown(string name) => GameObject.Find(name) != null;
 
     static bool Asking() => GameObject.Find("EndTurnButtonGreen").transform.Find("Confirmation").gameObject.activeSelf;
 

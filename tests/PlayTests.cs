@@ -1,0 +1,141 @@
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.Host;
+using Xunit;
+using static TutorialTests;
+
+/// Practice, pass and play, computer against computer, the cheat start and play through taps, from the main
+/// menu of the scene as the start builds it.
+public class PlayTests
+{
+    static GameManager Game => Object.FindObjectOfType<GameManager>();
+
+    static int MarkedAssassins() => Device.BoardView().Skip(2).Sum(line => line.Count(c => c == 'a'));
+
+    /// Ends the user's turns (the end-turn button asked, then confirmed) until the end-of-game popup shows; the
+    /// computer's side has moved pieces by then.
+    static void PlayUntilTheEnd(float maxSeconds)
+    {
+        string board = string.Join("\n", Device.BoardView());
+        Assert.True(GameHost.RunUntil(() =>
+        {
+            if (Game.IsUserTurn && GameObject.Find("EndTurnButtonOrange")?.GetComponent<UnityEngine.UI.Button>().interactable == true)
+            {
+                Do("press EndTurnButtonOrange OnClick", "press EndTurnButtonOrange OnClick");
+            }
+            return Shown("GameFinishedPopup");
+        }, maxSeconds));
+        Assert.NotEqual(Text("KingResultText"), Text("AssassinResultText"));
+        Assert.NotEqual(board, string.Join("\n", Device.BoardView()));
+    }
+
+    [Fact]
+    public void ComputerAgainstComputerPlaysATestGameToItsEnd()
+    {
+        Boot();
+        Do("press GenericPopup OnButtonCancelClick", "press TestModesToggle", "press TestGameButton",
+            "press AISelectToggle OnSelectAIOnly true", "press MapSelectPopup OnStartGame", "wait 2");
+        Assert.Equal(2f, Time.timeScale);
+        Assert.False(Game.IsUserKing || Game.IsUserAssassins);
+        PlayUntilTheEnd(900);
+        Do("press ProceedButton", "wait 2");
+        Assert.True(Shown("MainMenu"));
+        Assert.Empty(EngineLoop.Errors);
+    }
+
+    [Fact]
+    public void PracticeAsKingOnBoardTwoEndsAndTheComputersDifficultyIsKept()
+    {
+        string profile = Path.Combine(Path.GetTempPath(), "play-tests-" + System.Guid.NewGuid().ToString("N"));
+        Boot(profile);
+        Do("press GenericPopup OnButtonCancelClick", "press PracticeButton", "press Map2Toggle", "press MapSelectPopup OnStartGame", "wait 8");
+        // The king's start: the marker tapped places him there.
+        Do("tap 1 8", "press ConfirmButton OnConfirmStartPosition", "wait 2");
+        Assert.Equal(new Vector2(1, 8), Game.Board.GetKing().tile.GetCoord());
+        // A king that never moves loses (killed, or the deck ends): the computer's assassins get easier.
+        PlayUntilTheEnd(900);
+        Assert.Equal("You lose", Text("GameResultText"));
+        Assert.Equal(0.65f, PlayerPrefs.GetFloat("aiHitKingProb", 0), 3);
+
+        Boot(profile);
+        Do("press PracticeButton", "press MapSelectPopup OnStartGame", "wait 8");
+        var assassins = Object.FindObjectOfType<AssassinsTeamAI>();
+        Assert.Equal(0.65f, (float)typeof(AssassinsTeamAI).GetField("hitKingProbability", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(assassins), 3);
+        Assert.Empty(EngineLoop.Errors);
+    }
+
+    [Fact]
+    public void PassAndPlayHandsTheDeviceOverAndHidesTheChosenAssassins()
+    {
+        Boot();
+        Do("press GenericPopup OnButtonCancelClick", "press PassAndPlayButton", "press MapSelectPopup OnStartGame", "wait 8",
+            "tap 3 2", "tap 4 4", "tap 2 6", "press OKButton OnAssassinSelectionComplete", "wait 8");
+        Assert.Equal(GameManager.EPlayerRole.King, Game.ActivePlayerRole);
+        Assert.Equal(0, MarkedAssassins());
+        Do("press EndTurnButtonOrange OnClick", "press EndTurnButtonOrange OnClick", "wait 8");
+        Assert.Equal("Pass and play", Text("TopTextLocalization"));
+        Do("press TutorialPopup OnConfirmButtonClick", "wait 1", "press DoNotShowAgainToggle OnDoNotShowAgain true",
+            "press TutorialPopup OnConfirmButtonClick", "wait 1");
+        Assert.Equal(0, PlayerPrefs.GetInt("ShowPassPlayTutorial", 1));
+        Do("press ShowAssassinMarkersToggle ShowAssassinsMarkersPopup true", "press ShowMarkersButton RefreshAssassinsTokens true");
+        Assert.Equal(3, MarkedAssassins());
+        Do("press EndTurnButtonOrange OnClick", "press EndTurnButtonOrange OnClick", "wait 8");
+        Assert.Equal(GameManager.EPlayerRole.King, Game.ActivePlayerRole);
+        Assert.Equal(0, MarkedAssassins());
+        Assert.Empty(EngineLoop.Errors);
+    }
+
+    [Fact]
+    public void CheatStartPlaysBothSidesThroughTapsToTheKingsDeath()
+    {
+        Boot();
+        Do("press GenericPopup OnButtonCancelClick", "press TestModesToggle", "press CheatGameButton", "press MapSelectPopup OnStartGame", "wait 8",
+            "tap 3 2", "tap 4 4", "tap 2 6", "press OKButton OnAssassinSelectionComplete", "wait 8");
+        ActionCard card = Game.CurrentActionCard;
+        Assert.Equal(99, card.KnightsAP);
+        // The king may not stand on a roof: no move offered.
+        Do("tap 5 8", "tap 8 9");
+        Assert.False(Shown("MoveButton") || Shown("ClimbButton"));
+        Do("tap 4 6", "tap 4 5");
+        Act("MoveButton", 4);
+        Assert.Equal(98, card.KnightsAP);
+        string pushUp = Object.FindObjectsOfType<ActionButtonScript>().Single(b => b.name.StartsWith("Push") && b.Direction == ActionsRules.EPushDirection.Up).name;
+        Act(pushUp, 5);
+        Assert.Equal(97, card.KnightsAP);
+        Assert.True(Game.Board.Grid.GetTile(4, 3).Character.IsCitizen && Game.Board.Grid.GetTile(4, 4).Character.IsKnight);
+        Do("tap 3 7", "tap 1 7");
+        Act("ClimbButton", 6);
+        Assert.Equal(94, card.KnightsAP);
+        Assert.True(Game.Board.Grid.GetTile(1, 7).Character.IsKnight);
+
+        Do("press EndTurnButtonOrange OnClick");
+        Assert.True(GameObject.Find("EndTurnButtonOrange").transform.Find("Confirmation").gameObject.activeSelf);
+        Do("press EndTurnButtonOrange OnClick", "wait 8", "tap 2 6", "tap 5 9");
+        Act("MoveButton", 8);
+        Act("HitKingButton", 5);
+        Assert.True(Game.Board.GetKing().IsWounded);
+        Act("KillKingButton", 8);
+        Assert.Equal("The king is dead", Text("AssassinResultDetailText"));
+        Assert.Empty(EngineLoop.Errors);
+    }
+
+    [Fact]
+    public void CameraGesturesSettingsAndCapitulationBackToTheMenu()
+    {
+        Boot();
+        Do("press GenericPopup OnButtonCancelClick", "press PracticeButton", "press MapSelectPopup OnStartGame", "wait 8");
+        Transform camera = Camera.main.transform;
+        foreach (string gesture in new[] { "pan 200 100", "pinch 1.5", "rotate 40", "press CameraSetupButton OnButtonClick" })
+        {
+            Vector3 position = camera.position;
+            Do(gesture, "wait 2");
+            Assert.NotEqual(position, camera.position);
+        }
+        Do("press SettingsButton OpenSettings", "press SfxToggle OnSoundToggle false", "press CapitulateButton OnCapitulationButtonClick",
+            "press ConfirmationPopup ConfirmCapitulation", "wait 3");
+        Assert.True(Shown("MainMenu"));
+        Assert.Equal(0, PlayerPrefs.GetInt("SfxEnable", 1));
+        Assert.Empty(EngineLoop.Errors);
+    }
+}
