@@ -1,12 +1,5 @@
-using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Threading;
-using com.zenmerix.game.push;
-using PlatformServer;
-using RentaBex.Common.Plugin.Network;
-using RentaBex.PlayReal.Plugin.Network;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -14,83 +7,8 @@ using PlayRealPersistence = RentaBex.PlayReal.Plugin.Manager.Persistence.Persist
 
 /// Friends, invitations, profiles and rankings from the start's scene, where alice plays, against the server
 /// stand-in in this process; the other players are game-server clients of the game's own PlayRealGameController.
-public class SocialTests : IDisposable
+public class SocialTests : OnlineScene
 {
-    readonly GameServer server = new GameServer(0);
-    readonly RestAPI rest = new RestAPI();
-    readonly List<ServerConnection> links = new List<ServerConnection>();
-    string anonymousToken, accessToken;
-    Device device;
-
-    public SocialTests()
-    {
-        server.Start();
-        Environment.SetEnvironmentVariable("GAME_SERVER", "127.0.0.1:" + server.Port);
-        GameHost.Boot(Path.Combine(Path.GetTempPath(), "social-tests-" + Guid.NewGuid().ToString("N")));
-        PlayerPrefs.SetInt("is_first_launch", 0);
-        device = new Device();
-        Until(() => Screens != null && Screens.GetConnectionState() >= NetworkManager.ConnectionState.Connected);
-        Press("press ProfileButton", "type LoginOrEmailInput alice", "press ConnectionScreen OnNextClick");
-        Until(() => GameObject.Find("NewEmailInput") != null);
-        Press("type NewEmailInput alice@example.org", "type NewPasswordInput secret123", "press ConnectionScreen OnCreateAccountClick");
-        Until(() => Screens.IsLogged);
-        rest.ConnectionSuccessEvent += tokens => anonymousToken = tokens.access_token;
-        rest.AuthenticationSuccessEvent += tokens => accessToken = tokens.access_token;
-        rest.Connect();
-        Until(() => anonymousToken != null);
-    }
-
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("GAME_SERVER", null);
-        server.Stop();
-    }
-
-    static ScreensManager Screens => UnityEngine.Object.FindObjectOfType<ScreensManager>();
-
-    /// Frames of the scene, and what reached the other players' clients, until the condition holds.
-    void Until(Func<bool> condition)
-    {
-        Assert.True(GameHost.RunUntil(() =>
-        {
-            rest.Pump();
-            links.ForEach(l => l.Pump());
-            Thread.Sleep(1);
-            return condition();
-        }, 20), "not shown in time");
-    }
-
-    void Press(params string[] commands)
-    {
-        foreach (string command in commands)
-            Assert.Equal("ok", device.Execute(command));
-    }
-
-    /// The texts an active object shows, with its children's.
-    static List<string> Texts(string objectName)
-    {
-        GameObject go = GameObject.Find(objectName);
-        return go == null ? new List<string>() : go.GetComponentsInChildren<Text>().Select(t => t.text).ToList();
-    }
-
-    /// Another player with a new account, logged in on the game server.
-    PlayRealGameController Player(string login, PlayRealPersistence persistence = null)
-    {
-        accessToken = null;
-        rest.CreateAccount(anonymousToken, login + "@mail.test", "secret", false, login);
-        rest.Authentication(login, "secret");
-        Until(() => accessToken != null);
-        ServerConnection link = new ServerConnection();
-        links.Add(link);
-        PlayRealGameController client = new PlayRealGameController();
-        client.Init(link, persistence ?? new PlayRealPersistence());
-        client.Connect();
-        Until(() => client.IsConnected);
-        client.AuthenticateWithAccessToken(login, accessToken, null, Devices.Type.MOBILE_PHONE, null);
-        Until(() => client.IsLoggedIn);
-        return client;
-    }
-
     [Fact]
     public void AFriendIsAddedFromTheLobbyAndRemovedFromTheProfilePanel()
     {

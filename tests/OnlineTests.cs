@@ -1,0 +1,235 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using com.zenmerix.game.push;
+using PlatformServer;
+using RentaBex.Common.Plugin.Network;
+using RentaBex.PlayReal.Plugin.Network;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+using PlayRealPersistence = RentaBex.PlayReal.Plugin.Manager.Persistence.Persistence;
+
+/// The start's scene, where alice plays logged in, against the server stand-in in this process; the other
+/// players are game-server clients of the game's own PlayRealGameController (so no engine statics are shared).
+public abstract class OnlineScene : IDisposable
+{
+    readonly GameServer server = new GameServer(0);
+    readonly RestAPI rest = new RestAPI();
+    readonly List<ServerConnection> links = new List<ServerConnection>();
+    protected readonly string profile = Path.Combine(Path.GetTempPath(), "online-tests-" + Guid.NewGuid().ToString("N"));
+    string anonymousToken, accessToken;
+    protected Device device;
+
+    protected OnlineScene()
+    {
+        server.Start();
+        Environment.SetEnvironmentVariable("GAME_SERVER", "127.0.0.1:" + server.Port);
+        GameHost.Boot(profile);
+        PlayerPrefs.SetInt("is_first_launch", 0);
+        device = new Device();
+        Until(() => Screens != null && Screens.GetConnectionState() >= NetworkManager.ConnectionState.Connected);
+        Press("press ProfileButton", "type LoginOrEmailInput alice", "press ConnectionScreen OnNextClick");
+        Until(() => GameObject.Find("NewEmailInput") != null);
+        Press("type NewEmailInput alice@example.org", "type NewPasswordInput secret123", "press ConnectionScreen OnCreateAccountClick");
+        Until(() => Screens.IsLogged);
+        rest.ConnectionSuccessEvent += tokens => anonymousToken = tokens.access_token;
+        rest.AuthenticationSuccessEvent += tokens => accessToken = tokens.access_token;
+        rest.Connect();
+        Until(() => anonymousToken != null);
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("GAME_SERVER", null);
+        server.Stop();
+    }
+
+    protected static ScreensManager Screens => UnityEngine.Object.FindObjectOfType<ScreensManager>();
+
+    /// Frames of the scene, and what reached the other players' clients, until the condition holds.
+    protected void Until(Func<bool> condition, float seconds = 20)
+    {
+        Assert.True(GameHost.RunUntil(() =>
+        {
+            rest.Pump();
+            links.ForEach(l => l.Pump());
+            Thread.Sleep(1);
+            return condition();
+        }, seconds), "not shown in time");
+    }
+
+    protected void Press(params string[] commands)
+    {
+        foreach (string command in commands)
+            Assert.Equal("ok", device.Execute(command));
+    }
+
+    /// The texts an active object shows, with its children's.
+    protected static List<string> Texts(string objectName)
+    {
+        GameObject go = GameObject.Find(objectName);
+        return go == null ? new List<string>() : go.GetComponentsInChildren<Text>().Select(t => t.text).ToList();
+    }
+
+    /// Another player with a new account, logged in on the game server.
+    protected PlayRealGameController Player(string login, PlayRealPersistence persistence = null)
+    {
+        accessToken = null;
+        rest.CreateAccount(anonymousToken, login + "@mail.test", "secret", false, login);
+        rest.Authentication(login, "secret");
+        Until(() => accessToken != null);
+        ServerConnection link = new ServerConnection();
+        links.Add(link);
+        PlayRealGameController client = new PlayRealGameController();
+        client.Init(link, persistence ?? new PlayRealPersistence());
+        client.Connect();
+        Until(() => client.IsConnected);
+        client.AuthenticateWithAccessToken(login, accessToken, null, Devices.Type.MOBILE_PHONE, null);
+        Until(() => client.IsLoggedIn);
+        return client;
+    }
+}
+
+/// Jobs 9-11: the lobby, a match between alice's game and bob's client (setup, actions, turns, chat, clocks),
+/// its end with the ranking and statistics, an opponent's forfeit, and a resume at the next start.
+public class OnlineTests : OnlineScene
+{
+    static BoardController Board => UnityEngine.Object.FindObjectOfType<BoardController>();
+
+    static string Piece(int x, int y) => Board.Grid.GetTile(x, y).Character?.name;
+
+    static bool CanEndTurn => GameObject.Find("EndTurnButtonOrange")?.GetComponent<Button>().interactable == true;
+
+    /// alice hosts a ranked game as the king on the first map; bob joins it from the lobby and sets up the
+    /// assassins (citizens, then his three assassins) until alice's first turn.
+    PlayRealGameController Match()
+    {
+        PlayRealGameController bob = Player("bob");
+        List<NetworkManager.OnlineGameData> lobby = null;
+        bob.onGameListReceived += list => lobby = list;
+        bob.EnterLobby();
+        Press("press OnlineButton", "press LobbyScreen OnCreateGameClick", "press RankedGameToggle", "press MapSelectPopup OnStartGame");
+        Until(() => lobby != null && lobby.Count == 1);
+        bob.JoinGame(lobby[0].GameID, new byte[6]);
+        Until(() => Texts("WaitingPopup").Contains("Waiting for the assassins"));
+        bob.SendCitizensIds(Enumerable.Range(1, 12).ToList());
+        Until(() => Piece(3, 2) != null);
+        bob.SendAssassinsChosen(new[] { Board.Grid.GetTile(3, 2), Board.Grid.GetTile(6, 2), Board.Grid.GetTile(9, 2) });
+        Until(() => CanEndTurn);
+        return bob;
+    }
+
+    void EndTurn()
+    {
+        Until(() => CanEndTurn);
+        Press("press EndTurnButtonOrange OnClick", "press EndTurnButtonOrange OnClick");
+    }
+
+    [Fact]
+    public void AGameCreatedIsSeenByTheOtherPlayerCancelledAndJoined()
+    {
+        PlayRealGameController bob = Player("bob");
+        List<NetworkManager.OnlineGameData> lobby = null;
+        bool started = false;
+        bob.onGameListReceived += list => lobby = list;
+        bob.onGameStarted += ranked => started = true;
+        bob.EnterLobby();
+        Press("press OnlineButton", "press LobbyScreen OnCreateGameClick", "press MapSelectPopup OnStartGame");
+        Until(() => lobby != null && lobby.Count == 1);
+        Assert.Equal(("alice", false, 0), (lobby[0].kingPlayerName, lobby[0].RankedGame, lobby[0].MapId));
+        Press("press gameDetailsTemplate(Clone)/CloseButton");
+        Until(() => lobby.Count == 0);
+
+        bob.CreateGame(1, false, new byte[6], true);
+        Until(() => GameObject.Find("JoinButton") != null);
+        Press("press JoinButton");
+        // The lobby joins on its next list, which the server sends every few seconds.
+        Until(() => started && Texts("WaitingPopup").Contains("Waiting for the assassins"), 120);
+    }
+
+    [Fact]
+    public void TheMatchIsMirroredTurnByTurnToItsEndWithTheRankingAndStatistics()
+    {
+        PlayRealGameController bob = Match();
+        var moves = new List<(Vector2, Vector2)>();
+        int ends = 0;
+        GameManager.EGameFinishedReason? finished = null;
+        bob.onCharacterMove += (from, to, cost) => moves.Add((from, to));
+        bob.onEndTurn += (board, kingTurn) => ends++;
+        bob.onGameFinished += reason => finished = reason;
+        Assert.StartsWith("00:2", Texts("KingPanel").Single(t => t.StartsWith("00:")));
+
+        Press("tap 4 6", "tap 3 5", "press MoveButton OnClick", "press MoveButton OnActionConfirmed");
+        Until(() => moves.Count == 1);
+        Assert.Equal((new Vector2(4, 6), new Vector2(3, 5)), moves[0]);
+        EndTurn();
+        Until(() => ends == 1);
+        bob.SendCharacterMove(Board.Grid.GetTile(3, 2).Character, Board.Grid.GetTile(4, 3), 1, false);
+        Until(() => Piece(4, 3) != null && Piece(3, 2) == null);
+        while (finished == null)
+        {
+            int turns = ends;
+            bob.EndTurn(Board.GetState(), true, false);
+            Until(() => CanEndTurn || finished != null);
+            if (finished == null) EndTurn();
+            Until(() => ends > turns || finished != null);
+        }
+        Assert.Equal(GameManager.EGameFinishedReason.DeckEnds, finished);
+        Until(() => Texts("GameFinishedPopup").Contains("You lose"));
+        OnlineSaveDataCheck();
+        Until(() => File.ReadAllText(Path.Combine(profile, "analytics.log")).Contains("\"elo_score_start\":1500,\"elo_score_end\":1484"));
+    }
+
+    /// The statistics of alice's ranked game saved on her account.
+    void OnlineSaveDataCheck()
+    {
+        string[] saved = null;
+        Screens.GetUserCustomData(data => saved = new[] { data.gamesPlayed, data.gamesWon, data.kingPlayed });
+        Until(() => saved != null);
+        Assert.Equal(new[] { "1", "0", "1" }, saved);
+    }
+
+    [Fact]
+    public void ChatMessagesGoBothWays()
+    {
+        PlayRealGameController bob = Match();
+        string received = null;
+        bob.onChatMessageReceived += text => received = text;
+        Press("press ChatController ShowPresetMesseges true", "press PresetMessagesKing/CHAT_MSG_HELLO OnClick");
+        Until(() => received != null);
+        Assert.Contains("CHAT_MSG_HELLO", received);
+        bob.SendChatMessage(received.Replace("HELLO", "GG"));
+        Until(() => Texts("ChatMessageAssassin").Contains("Good game!"));
+    }
+
+    [Fact]
+    public void AfterTheOpponentsForfeitTheComputerPlaysTheAssassins()
+    {
+        PlayRealGameController bob = Match();
+        bob.LeaveGame();
+        Until(() => Texts("GenericPopup").Any(t => t.Contains("Continue against the computer")));
+        Press("press GenericPopup OnButtonOKClick");
+        EndTurn();
+        Until(() => !CanEndTurn);
+        Until(() => CanEndTurn);
+        Assert.Equal(2, UnityEngine.Object.FindObjectOfType<GameManager>().TurnNum);
+    }
+
+    [Fact]
+    public void AMatchLeftByQuittingIsFoundAtTheNextStartAndReplayedToTheSameBoard()
+    {
+        Match();
+        Press("tap 4 6", "tap 3 5", "press MoveButton OnClick", "press MoveButton OnActionConfirmed");
+        Until(() => Piece(3, 5) != null);
+        List<string> before = Device.BoardView().Skip(1).Select(row => row.Replace('>', ' ')).ToList();
+        GameHost.Boot(profile);
+        device = new Device();
+        Until(() => Texts("GenericPopup").Contains("You have an unfinished online game. Resume it?"));
+        Press("press GenericPopup OnButtonOKClick");
+        Until(() => Piece(3, 5) != null);
+        Assert.Equal(before, Device.BoardView().Skip(1).ToList());
+    }
+}
