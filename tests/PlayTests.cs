@@ -113,7 +113,9 @@ public class PlayTests
         Assert.True(GameObject.Find("EndTurnButtonOrange").transform.Find("Confirmation").gameObject.activeSelf);
         Do("press EndTurnButtonOrange OnClick", "wait 8", "tap 2 6", "tap 5 9");
         Act("MoveButton", 8);
+        int points = card.AssassinsAP;
         Act("HitKingButton", 5);
+        Assert.Equal(points - 2, card.AssassinsAP);
         Assert.True(Game.Board.GetKing().IsWounded);
         Act("KillKingButton", 8);
         Assert.Equal("The king is dead", Text("AssassinResultDetailText"));
