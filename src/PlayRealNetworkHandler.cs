@@ -466,8 +466,8 @@ public sealed class PlayRealNetworkHandler : BaseNetworkHandler
                     assassinsWon++;
                 }
 
-                // The stored rank is replaced only when user.rank is the larger number.
-                if(rank < user.rank)
+                // The stored rank is replaced when none is stored or user.rank is the better (smaller) one.
+                if(user.rank > 0 && (rank == 0 || rank > user.rank))
                 {
                     rank = user.rank;
                 }
@@ -499,7 +499,7 @@ public sealed class PlayRealNetworkHandler : BaseNetworkHandler
                     kingWon++;
                 }
 
-                if (rank < user.rank)
+                if (user.rank > 0 && (rank == 0 || rank > user.rank))
                 {
                     rank = user.rank;
                 }

@@ -218,7 +218,7 @@ namespace PlatformServer
         ApiResponseUser UserOf(Account a)
         {
             return a == null ? null : new ApiResponseUser { user_id = a.Id, login_name = a.Login, email = a.Email,
-                avatar = string.Empty, rank = RankOf(a), score = a.Score };
+                avatar = string.Empty, rank = a.Games >= 20 ? RankOf(a) : 0, score = a.Score };
         }
 
         OnlineSaveData SaveOf(Account a)
@@ -465,7 +465,7 @@ namespace PlatformServer
                     bool accept = type == "AcceptInvitation";
                     if (accept) StartGame(g);
                     else g.Status = GameStatus.Finished;
-                    SendToSeats(g, new[] { g.InvitedBy }, "InvitationAnsweredEvent", new InvitationAnsweredRequest { accept = accept, game_id = g.Id });
+                    SendToSeats(g, g.Seats.Keys, "InvitationAnsweredEvent", new InvitationAnsweredRequest { accept = accept, game_id = g.Id });
                     if (accept) Grant(g);
                     break;
                 case "SwitchedToGameRequest":
