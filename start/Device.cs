@@ -70,6 +70,10 @@ public class Device
             case "rotate":
                 Need(args, 1, "rotate <degrees>");
                 return Rotate(Float(args[0]));
+            case "network":
+                Need(args, 1, "network on|off");
+                EngineLoop.NetworkReachable = args[0] != "off";
+                return "ok";
             case "back":
                 DeviceInput.PressKey(KeyCode.Escape);
                 return "ok";
@@ -81,7 +85,7 @@ public class Device
                 EngineLoop.Broadcast("OnApplicationQuit", null);
                 return "bye";
             default:
-                throw new DeviceError($"unknown command '{command}' (show, press, type, tap, pan, pinch, rotate, back, wait, quit)");
+                throw new DeviceError($"unknown command '{command}' (show, press, type, tap, pan, pinch, rotate, network, back, wait, quit)");
         }
     }
 

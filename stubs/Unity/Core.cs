@@ -122,7 +122,8 @@ namespace UnityEngine
         public static RuntimePlatform platform => RuntimePlatform.Android;
         public static bool isEditor => false;
         public static bool isMobilePlatform => true;
-        public static NetworkReachability internetReachability => NetworkReachability.ReachableViaLocalAreaNetwork;
+        public static NetworkReachability internetReachability =>
+            EngineLoop.NetworkReachable ? NetworkReachability.ReachableViaLocalAreaNetwork : NetworkReachability.NotReachable;
         public static string persistentDataPath => EngineLoop.ProfileFolder;
         public static string version => "1.0";
         public static SystemLanguage systemLanguage => SystemLanguage.English;

@@ -27,6 +27,8 @@ namespace UnityEngine.Host
         public static string ActiveScene { get; private set; } = "";
         public static readonly List<string> Errors = new List<string>();
         public static bool QuitRequested { get; internal set; }
+        /// Whether the device has a network (Application.internetReachability); the device turns it off and on.
+        public static bool NetworkReachable { get; set; } = true;
         public static event Action<string, LogType> LogWritten;
         internal static object CurrentSceneKey = new object();
         internal static readonly object DontDestroyKey = new object();
@@ -46,6 +48,7 @@ namespace UnityEngine.Host
             Errors.Clear();
             LogWritten = null;
             QuitRequested = false;
+            NetworkReachable = true;
             ActiveScene = "";
             CurrentSceneKey = new object();
             Time.Reset();
