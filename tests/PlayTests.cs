@@ -70,7 +70,8 @@ public class PlayTests
     {
         Boot();
         Do("press GenericPopup OnButtonCancelClick", "press PassAndPlayButton", "press MapSelectPopup OnStartGame", "wait 8",
-            "tap 3 2", "tap 4 4", "tap 2 6", "press OKButton OnAssassinSelectionComplete", "wait 8");
+            "tap 3 2", "tap 4 4", "tap 2 6", "press OKButton", "wait 8");
+        Assert.False(Shown("SelectAssassinsPopup"));
         Assert.Equal(GameManager.EPlayerRole.King, Game.ActivePlayerRole);
         Assert.Equal(0, MarkedAssassins());
         Do("press EndTurnButtonOrange OnClick", "press EndTurnButtonOrange OnClick", "wait 8");
@@ -78,8 +79,9 @@ public class PlayTests
         Do("press TutorialPopup OnConfirmButtonClick", "wait 1", "press DoNotShowAgainToggle OnDoNotShowAgain true",
             "press TutorialPopup OnConfirmButtonClick", "wait 1");
         Assert.Equal(0, PlayerPrefs.GetInt("ShowPassPlayTutorial", 1));
-        Do("press ShowAssassinMarkersToggle ShowAssassinsMarkersPopup true", "press ShowMarkersButton RefreshAssassinsTokens true");
+        Do("press ShowAssassinMarkersToggle", "press ShowMarkersButton");
         Assert.Equal(3, MarkedAssassins());
+        Assert.False(Shown("MarkersConfirmationPopup"));
         Do("press EndTurnButtonOrange OnClick", "press EndTurnButtonOrange OnClick", "wait 8");
         Assert.Equal(GameManager.EPlayerRole.King, Game.ActivePlayerRole);
         Assert.Equal(0, MarkedAssassins());
@@ -91,7 +93,7 @@ public class PlayTests
     {
         Boot();
         Do("press GenericPopup OnButtonCancelClick", "press TestModesToggle", "press CheatGameButton", "press MapSelectPopup OnStartGame", "wait 8",
-            "tap 3 2", "tap 4 4", "tap 2 6", "press OKButton OnAssassinSelectionComplete", "wait 8");
+            "tap 3 2", "tap 4 4", "tap 2 6", "press OKButton", "wait 8");
         ActionCard card = Game.CurrentActionCard;
         Assert.Equal(99, card.KnightsAP);
         // The king may not stand on a roof: no move offered.
