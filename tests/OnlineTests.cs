@@ -169,13 +169,18 @@ public class OnlineTests : OnlineScene
         Until(() => ends == 1);
         bob.SendCharacterMove(Board.Grid.GetTile(3, 2).Character, Board.Grid.GetTile(4, 3), 1, false);
         Until(() => Piece(4, 3) != null && Piece(3, 2) == null);
+        bob.EndTurn(Board.GetState(), true, false);
+        Until(() => CanEndTurn);
+        // The first tap after the opponent's move selects (it is not taken for a button's tap).
+        Press("tap 3 5");
+        Assert.True(Board.Grid.GetTile(3, 5).IsSelected);
         while (finished == null)
         {
             int turns = ends;
-            bob.EndTurn(Board.GetState(), true, false);
-            Until(() => CanEndTurn || finished != null);
-            if (finished == null) EndTurn();
+            EndTurn();
             Until(() => ends > turns || finished != null);
+            if (finished == null) bob.EndTurn(Board.GetState(), true, false);
+            Until(() => CanEndTurn || finished != null);
         }
         Assert.Equal(GameManager.EGameFinishedReason.DeckEnds, finished);
         Until(() => Texts("GameFinishedPopup").Contains("You lose"));
