@@ -458,11 +458,12 @@ namespace PlatformServer
                     break;
                 case "AcceptInvitation":
                 case "DeclineInvitation":
-                    if (g == null || g.Status != GameStatus.Invited || mySeat == 0 || mySeat == g.InvitedBy)
+                    bool accept = type == "AcceptInvitation";
+                    // The inviter's decline withdraws the invitation.
+                    if (g == null || g.Status != GameStatus.Invited || mySeat == 0 || (accept && mySeat == g.InvitedBy))
                     {
                         return;
                     }
-                    bool accept = type == "AcceptInvitation";
                     if (accept) StartGame(g);
                     else g.Status = GameStatus.Finished;
                     SendToSeats(g, g.Seats.Keys, "InvitationAnsweredEvent", new InvitationAnsweredRequest { accept = accept, game_id = g.Id });
