@@ -99,13 +99,15 @@ public class KingTurnTask : AITurnTask
     }
 
     /// <summary>
-    /// Walks the king as far as the card pays towards its current target, then enters the castle
-    /// if it stands at an entrance; otherwise goes on with next.
+    /// Walks the king as far as the card pays towards its current target (straight towards its final
+    /// target when the way to the current one is blocked), then enters the castle if it stands at an
+    /// entrance; otherwise goes on with next.
     /// </summary>
     private void MoveKing(System.Action next)
     {
         var king = gameManager.Board.GetKing();
-        var dest = FarthestAffordableTile(king, ai.KingsCurrentTarget, Card.KingAP, false);
+        var dest = FarthestAffordableTile(king, ai.KingsCurrentTarget, Card.KingAP, false)
+            ?? FarthestAffordableTile(king, ai.KingsFinalTarget, Card.KingAP, false);
         if (dest == null)
         {
             next();
