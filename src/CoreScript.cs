@@ -1335,7 +1335,9 @@ public class CoreScript : MonoBehaviour
 
 	void OnOnlineResumeGameReady(NetworkManager.EResumeStatus resumeStatus)
 	{
-		if(resumeStatus == NetworkManager.EResumeStatus.GameOk || resumeStatus == NetworkManager.EResumeStatus.GameResync)
+		// A game the opponent is gone from is replayed too, so the choice to go on against the
+		// computer is offered on the board as it was.
+		if(resumeStatus != NetworkManager.EResumeStatus.PlayerTimeout)
 		{
 			// While the replayed action list is non-empty the flag stays false, so the replay goes
 			// through GameManager without the Send* wrappers here re-sending those actions to the
@@ -1347,17 +1349,17 @@ public class CoreScript : MonoBehaviour
 			// the list had entries.
 			isOnlineGame = true;
 		}
-		else
+		if(resumeStatus != NetworkManager.EResumeStatus.GameOk && resumeStatus != NetworkManager.EResumeStatus.GameResync)
 		{
 			if(resumeStatus == NetworkManager.EResumeStatus.PlayerTimeout)
 			{
 				OnOnlineTimeout();
 			}
-			else if(resumeStatus == NetworkManager.EResumeStatus.OpponentLeft)
+			else if(resumeStatus == NetworkManager.EResumeStatus.OpponentLeft || resumeStatus == NetworkManager.EResumeStatus.OpponentTimeout)
 			{
 				// The resume path reuses the live-disconnect handling, so a resumed game whose
-				// opponent is gone offers the same AI-or-finish choice. An opponent who left maps
-				// to the timeout reason.
+				// opponent is gone offers the same AI-or-finish choice. An opponent who left or
+				// ran out of time maps to the timeout reason.
 				OnOnlineOpponentDisconnected(NetworkManager.EOpponentLeftReason.Timeout, true);
 			}
 			else if(resumeStatus == NetworkManager.EResumeStatus.OpponentForfearted)

@@ -1453,7 +1453,7 @@ public class PlayRealGameController
 
 		if(statusReport.forfeiters.Count > 0)
 		{
-			onResumeGameReady(NetworkManager.EResumeStatus.OpponentLeft);
+			onResumeGameReady(NetworkManager.EResumeStatus.OpponentForfearted);
 		}
 		else if(statusReport.timed_out_players.Count > 0)
 		{

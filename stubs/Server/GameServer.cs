@@ -488,6 +488,8 @@ namespace PlatformServer
                         g.Forfeiters.Add(mySeat);
                         g.Seats[mySeat].Robot = true;
                         SendToSeats(g, g.Seats.Keys, "PlayerReplacedEvent", new PlayerReplacedRequest { game_id = g.Id, player_id = mySeat, become_robot = true, status = PlayerStatus.Forfeiter });
+                        // A game that no player is left in is over.
+                        if (g.Seats.Values.All(s => s.Robot)) g.Status = GameStatus.Finished;
                     }
                     break;
                 case "CommitAction":
