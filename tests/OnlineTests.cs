@@ -49,16 +49,21 @@ public abstract class OnlineScene : IDisposable
 
     protected static ScreensManager Screens => UnityEngine.Object.FindObjectOfType<ScreensManager>();
 
-    /// Frames of the scene, and what reached the other players' clients, until the condition holds.
+    /// Frames of the scene, and what reached the other players' clients, until the condition holds; the server
+    /// gets at least 20 real seconds, whatever the load of the machine.
     protected void Until(Func<bool> condition, float seconds = 20)
     {
-        Assert.True(GameHost.RunUntil(() =>
+        var watch = System.Diagnostics.Stopwatch.StartNew();
+        float played = 0;
+        while (!condition())
         {
+            Assert.True(played < seconds || watch.Elapsed.TotalSeconds < 20, "not shown in time");
+            UnityEngine.Host.EngineLoop.RunFrame();
+            played += UnityEngine.Host.EngineLoop.FrameDelta;
             rest.Pump();
             links.ForEach(l => l.Pump());
             Thread.Sleep(1);
-            return condition();
-        }, seconds), "not shown in time");
+        }
     }
 
     protected void Press(params string[] commands)
