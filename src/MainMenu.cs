@@ -523,6 +523,27 @@ public class MainMenu : MonoBehaviour
         }       
     }
 
+    /// <summary>
+    /// Quick play: the map popup's online setup hands the map, side and ranked option to the search
+    /// for a game of the other side, which may also take another map or side.
+    /// </summary>
+    public void OnQuickPlayClick()
+    {
+        mainMenuState = EMainMenuState.PvPLobby;
+        OnScreenOpen();
+        if (ScreensManager.IsLogged)
+        {
+            blockingLayer.SetActive(true);
+            mapSelectPopup.Show(false);
+            mapSelectPopup.SetupPanelForOnlinePlay(false, (mapID, isKing, ranked) => quickPlayPopup.Show(!isKing, mapID, true, ranked));
+            mapSelectPopup.onCancel = OnBackToMainMenu;
+        }
+        else
+        {
+            ScreensManager.ShowConnectionScreen();
+        }
+    }
+
     public void CancelInvitation(long gameId)
     {
         ScreensManager.DeclineInvitation(gameId);
@@ -723,7 +744,7 @@ public class MainMenu : MonoBehaviour
         if(quickPlayPopup.isActiveAndEnabled)
         {
             blockingLayer.SetActive(false);
-            quickPlayPopup.Hide();
+            quickPlayPopup.Cancel();
             return;
         }
 

@@ -514,6 +514,8 @@ public sealed class PlayRealNetworkHandler : BaseNetworkHandler
             }
             restAPI.SetGameData(authenticationTokens.access_token, customDataValues, OnGameDataSet);
         });
+        // The game's victory, if any, is added to the player's score on the leaderboard.
+        PublishScore(WINS_LEADERBOARD, won ? 1 : 0);
     }
 
     void OnGameDataSet()
@@ -999,6 +1001,8 @@ public sealed class PlayRealNetworkHandler : BaseNetworkHandler
 				playRealGameController.PingToServer();
 			}
 		}
+
+		public const string WINS_LEADERBOARD = "wins";
 
 		struct AsmodeeLeaderboardData
 		{

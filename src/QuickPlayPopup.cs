@@ -57,6 +57,7 @@ public class QuickPlayPopup : MonoBehaviour {
         initial_mapToLookFor = mapID;
         rankedGame = isRankedGame;
         foundAsAssassins = assassins;
+        foundMapID = mapID;
         joinedGameWithDifferentSetup = false;
         allowedPlayAsDifferentRole = allowDifferentRole;
         // Re-armed so the next game list received starts a search; createdGameId of -1 marks that
@@ -131,7 +132,6 @@ public class QuickPlayPopup : MonoBehaviour {
         screensManager.onOnlineGameStarted -= OnGameStarted;
         screensManager.onDisconnectedFromServer -= OnDisconnected;
         screensManager.onGameCreated -= OnGameCreated;
-        mainMenu.ShowMapSelect(true);
     }
 
     public void Cancel() {
@@ -141,6 +141,7 @@ public class QuickPlayPopup : MonoBehaviour {
             screensManager.LobbyLeaveGame(createdGameId);
         }
         Hide();
+        mainMenu.ShowMapSelect(true);
     }
 
     private void OnGameCreated(long gameId) {
@@ -195,6 +196,11 @@ public class QuickPlayPopup : MonoBehaviour {
     }
 
     private void OnJoinGame(long gameID, bool joinedWithDifferentSetup) {
+        // The hosted match is left first, so the player is never in two games at once.
+        if (createdGameId > 0) {
+            screensManager.LobbyLeaveGame(createdGameId);
+            createdGameId = -1;
+        }
         CreateCustomDataUserDataAndJoinGame(gameID, joinedWithDifferentSetup);
     }
 
@@ -231,7 +237,7 @@ public class QuickPlayPopup : MonoBehaviour {
             }
         } else {
             for (int i = 0; i < allGames.Count; i++) {
-                if (allGames.Count > 0) {
+                if (!allGames[i].isMyGame) {
                     foundGame = true;
                     foundGameData = allGames[i];
                     foundAsAssassins = allGames[i].IsKing;
@@ -244,8 +250,8 @@ public class QuickPlayPopup : MonoBehaviour {
     }
 
     private void OnGameStarted(bool isRanked) {
-        // foundAsAssassins starts as the requested role in Show, so a hosted match starts with the
-        // player's own role.
+        // foundAsAssassins and foundMapID start as the requested role and map in Show, so a hosted
+        // match starts with the player's own role and map.
         if (foundAsAssassins) {
             screensManager.SetPlayAsAssassins();
         } else {

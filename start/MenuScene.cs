@@ -36,6 +36,7 @@ public static class MenuScene
         var quickPlay = SceneBuilder.Get<QuickPlayPopup>(menu, "quickPlayPopup");
         UiScene.Label(b, quickPlay, "selectedMapNr");
         UiScene.Part(b, quickPlay, "didntFindGamePopup", false);
+        UiScene.Part(b, quickPlay, "cancelButton").GetComponent<Button>().onClick.AddListener(quickPlay.Cancel);
         UiScene.Part(b, SceneBuilder.Get<LobbyScreen>(menu, "lobbyScreen"), "ResumeGamePopup", false);
         var profile = canvas.transform.Find("OpponentsDataPanel").GetComponent<OpponentsDataPanel>();
         var karmaDots = new GameObject[5];
@@ -65,7 +66,7 @@ public static class MenuScene
 
         var rankings = SceneBuilder.Get<LbScrollerController>(menu, "leaderboardController");
         UiScene.Part(b, rankings, "header");
-        SceneBuilder.Set(rankings, "leaderboardName", "wins");
+        SceneBuilder.Set(rankings, "leaderboardName", PlayRealNetworkHandler.WINS_LEADERBOARD);
         SceneBuilder.Set(rankings, "leaderboardPeriod", "ever");
 
         // Connection screen: a panel a step, each with its fields.

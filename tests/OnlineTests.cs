@@ -156,6 +156,22 @@ public class OnlineTests : OnlineScene
     }
 
     [Fact]
+    public void QuickPlayHostsAGameOnTheChosenMapThatAnotherPlayerJoins()
+    {
+        PlayRealGameController bob = Player("bob");
+        List<NetworkManager.OnlineGameData> lobby = null;
+        bob.onGameListReceived += list => lobby = list;
+        bob.EnterLobby();
+        Press("press QuickPlayButton", "press Map2Toggle", "press MapSelectPopup OnStartGame");
+        Until(() => lobby != null && lobby.Count == 1);
+        Assert.Equal(("alice", 1), (lobby[0].kingPlayerName, lobby[0].MapId));
+        bob.JoinGame(lobby[0].GameID, new byte[6]);
+        Until(() => Texts("WaitingPopup").Contains("Waiting for the assassins"));
+        Assert.Equal(GameManager.EMap.Map2, UnityEngine.Object.FindObjectOfType<GameManager>().CurrentMap);
+        Assert.Null(GameObject.Find("MapSelectPopup"));
+    }
+
+    [Fact]
     public void TheMatchIsMirroredTurnByTurnToItsEndWithTheRankingAndStatistics()
     {
         PlayRealGameController bob = Match();
@@ -191,6 +207,11 @@ public class OnlineTests : OnlineScene
         Until(() => Texts("GameFinishedPopup").Contains("You lose"));
         OnlineSaveDataCheck();
         Until(() => File.ReadAllText(Path.Combine(profile, "analytics.log")).Contains("\"elo_score_start\":1500,\"elo_score_end\":1484"));
+        // The game, lost, is on alice's leaderboard score.
+        Press("press ProceedButton");
+        Until(() => GameObject.Find("RankingsButton") != null);
+        Press("press RankingsButton", "press LeaderboardController ShowLeaderboard");
+        Until(() => Texts("LeaderboardController").Contains("1. alice me  0"));
     }
 
     /// The statistics of alice's ranked game saved on her account.
