@@ -367,5 +367,6 @@ public class QuickPlayPopup : MonoBehaviour {
 
     private void OnDisconnected(bool internetConnection, bool isLoggedIn) {
         Hide();
+        mainMenu.ShowMapSelect(true);
     }
 }

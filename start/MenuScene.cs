@@ -37,7 +37,12 @@ public static class MenuScene
         UiScene.Label(b, quickPlay, "selectedMapNr");
         UiScene.Part(b, quickPlay, "didntFindGamePopup", false);
         UiScene.Part(b, quickPlay, "cancelButton").GetComponent<Button>().onClick.AddListener(quickPlay.Cancel);
-        UiScene.Part(b, SceneBuilder.Get<LobbyScreen>(menu, "lobbyScreen"), "ResumeGamePopup", false);
+        var lobby = SceneBuilder.Get<LobbyScreen>(menu, "lobbyScreen");
+        UiScene.Part(b, lobby, "ResumeGamePopup", false);
+        // The lobby's close button, which the lobby also presses itself when the connection is lost.
+        Button lobbyClose = UiScene.Part(b, lobby, "closeButton").GetComponent<Button>();
+        lobbyClose.onClick.AddListener(lobby.OnClose);
+        lobbyClose.onClick.AddListener(menu.OnBackToMainMenu);
         var profile = canvas.transform.Find("OpponentsDataPanel").GetComponent<OpponentsDataPanel>();
         var karmaDots = new GameObject[5];
         for (int i = 0; i < karmaDots.Length; i++)

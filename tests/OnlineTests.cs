@@ -156,6 +156,15 @@ public class OnlineTests : OnlineScene
     }
 
     [Fact]
+    public void ALostConnectionClosesTheLobbyForTheMenu()
+    {
+        Press("press OnlineButton");
+        Until(() => GameObject.Find("LobbyScreen") != null);
+        Press("network off");
+        Until(() => GameObject.Find("LobbyScreen") == null && GameObject.Find("OnlineButton") != null);
+    }
+
+    [Fact]
     public void QuickPlayHostsAGameOnTheChosenMapThatAnotherPlayerJoins()
     {
         PlayRealGameController bob = Player("bob");
