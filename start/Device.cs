@@ -103,7 +103,12 @@ public class Device
 
     static GameObject Find(string name)
     {
-        GameObject active = GameObject.Find(name) ?? EngineLoop.LiveObjects().FirstOrDefault(g => g.activeInHierarchy && EndsWith(g.transform, name));
+        // "Row#2": the second active object of that name, for rows of a list.
+        string[] parts = name.Split('#');
+        int nth = parts.Length == 2 && int.TryParse(parts[1], out int n) ? n : 1;
+        name = parts[0];
+        GameObject active = (nth == 1 ? GameObject.Find(name) : null)
+            ?? EngineLoop.LiveObjects().Where(g => g.activeInHierarchy && EndsWith(g.transform, name)).Skip(nth - 1).FirstOrDefault();
         if (active != null) return active;
         string leaf = name.Split('/').Last();
         if (EngineLoop.LiveObjects().Any(g => g.name == leaf)) throw new DeviceError($"'{name}' is not active");
