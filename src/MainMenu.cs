@@ -536,7 +536,7 @@ public class MainMenu : MonoBehaviour
             blockingLayer.SetActive(true);
             mapSelectPopup.Show(false);
             mapSelectPopup.SetupPanelForOnlinePlay(false, (mapID, isKing, ranked) => quickPlayPopup.Show(!isKing, mapID, true, ranked));
-            mapSelectPopup.onCancel = OnBackToMainMenu;
+            mapSelectPopup.onCancel = OnCloseMapPopup;
         }
         else
         {
