@@ -4,6 +4,9 @@ using UnityEngine.Host;
 using UnityEngine.UI;
 using Xunit;
 
+// The engine's statics (objects, clock, PlayerPrefs) are one per process: tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 /// The start as the README runs it: the splash, the analytics boot event, the Gameplay scene and the main menu.
 public class StartTests
 {
