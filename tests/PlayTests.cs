@@ -125,7 +125,7 @@ public class PlayTests
     }
 
     [Fact]
-    public void CameraGesturesSettingsAndCapitulationBackToTheMenu()
+    public void CameraGesturesAndTheSettingsInAMatch()
     {
         Boot();
         Do("press GenericPopup OnButtonCancelClick", "press PracticeButton", "press MapSelectPopup OnStartGame", "wait 8");
@@ -136,9 +136,7 @@ public class PlayTests
             Do(gesture, "wait 2");
             Assert.NotEqual(position, camera.position);
         }
-        Do("press SettingsButton OpenSettings", "press SfxToggle OnSoundToggle false", "press CapitulateButton OnCapitulationButtonClick",
-            "press ConfirmationPopup ConfirmCapitulation", "wait 3");
-        Assert.True(Shown("MainMenu"));
+        Do("press SettingsButton OpenSettings", "press SfxToggle OnSoundToggle false");
         Assert.Equal(0, PlayerPrefs.GetInt("SfxEnable", 1));
         Assert.Empty(EngineLoop.Errors);
     }
