@@ -2,7 +2,6 @@
 // that, while enabled, runs the task the scene gave it (OnStart once, then OnUpdate each frame until
 // it returns Success or Failure, then OnEnd) and disables itself when the task is done, so the next
 // enable runs it again.
-using System.Collections;
 using UnityEngine;
 
 namespace BehaviorDesigner.Runtime.Tasks
@@ -13,11 +12,8 @@ namespace BehaviorDesigner.Runtime.Tasks
     public abstract class Task
     {
         public MonoBehaviour Owner { get; internal set; }
-        public GameObject gameObject => Owner.gameObject;
-        public Transform transform => Owner.transform;
 
         public T GetComponent<T>() => Owner.GetComponent<T>();
-        public Coroutine StartCoroutine(IEnumerator routine) => Owner.StartCoroutine(routine);
 
         public virtual void OnStart() { }
         public virtual TaskStatus OnUpdate() => TaskStatus.Success;

@@ -631,7 +631,6 @@ namespace RentaBex.PlayReal.Plugin.Network
 public class SteamManager
 {
     public static SteamManager Instance { get; } = new SteamManager();
-    public bool Initialized => false;
     public uint GetAppID() { return 0; }
     public string GetSessionTicket() { return string.Empty; }
     public string GetUserID() { return string.Empty; }

@@ -16,10 +16,7 @@ namespace UnityEngine
         public static float deltaTime { get; private set; }
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
-        public static float realtimeSinceStartup => unscaledTime;
-        public static float timeSinceLevelLoad => time;
         public static float timeScale { get; set; } = 1;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
         public static int frameCount { get; private set; }
 
         internal static void Reset()
@@ -45,16 +42,9 @@ namespace UnityEngine
     {
         public static void Log(object message) => EngineLoop.WriteLog(message?.ToString(), LogType.Log);
         public static void Log(object message, Object context) => Log(message);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
-        public static void LogWarning(object message) => EngineLoop.WriteLog(message?.ToString(), LogType.Warning);
-        public static void LogWarning(object message, Object context) => LogWarning(message);
         public static void LogError(object message) => EngineLoop.WriteLog(message?.ToString(), LogType.Error);
         public static void LogError(object message, Object context) => LogError(message);
-        public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(format, args));
         public static void LogException(Exception exception) => EngineLoop.WriteLog(exception.ToString(), LogType.Exception);
-        public static void Assert(bool condition) { if (!condition) EngineLoop.WriteLog("Assertion failed", LogType.Assert); }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration = 0) { }
     }
 
     public static class PlayerPrefs
@@ -73,7 +63,6 @@ namespace UnityEngine
         }
 
         public static void Save() => File.WriteAllText(FilePath, JsonSerializer.Serialize(values));
-        public static bool HasKey(string key) => values.ContainsKey(key);
         public static void DeleteKey(string key) { if (values.Remove(key)) Save(); }
         public static void DeleteAll() { values.Clear(); Save(); }
 
@@ -114,20 +103,13 @@ namespace UnityEngine
 
     public enum NetworkReachability { NotReachable, ReachableViaCarrierDataNetwork, ReachableViaLocalAreaNetwork }
 
-    public enum SystemLanguage { English = 10, French = 14, German = 15, Italian = 21, Spanish = 34 }
-
     public static class Application
     {
         // The game runs as the mobile build it is made for.
         public static RuntimePlatform platform => RuntimePlatform.Android;
-        public static bool isEditor => false;
-        public static bool isMobilePlatform => true;
         public static NetworkReachability internetReachability =>
             EngineLoop.NetworkReachable ? NetworkReachability.ReachableViaLocalAreaNetwork : NetworkReachability.NotReachable;
-        public static string persistentDataPath => EngineLoop.ProfileFolder;
         public static string version => "1.0";
-        public static SystemLanguage systemLanguage => SystemLanguage.English;
-        public static int targetFrameRate { get; set; } = 30;
         public static void Quit() => EngineLoop.QuitRequested = true;
         public static void OpenURL(string url) => Debug.Log("OpenURL " + url);
     }
@@ -135,8 +117,6 @@ namespace UnityEngine
     public static class SystemInfo
     {
         public static string deviceUniqueIdentifier => Path.GetFileName(EngineLoop.ProfileFolder.TrimEnd('/', '\\'));
-        public static string deviceModel => "stand-in device";
-        public static string operatingSystem => Environment.OSVersion.ToString();
     }
 
     public struct Resolution
@@ -148,14 +128,7 @@ namespace UnityEngine
     {
         public static int width => 1920;
         public static int height => 1080;
-        public static float dpi => 320;
         public static Resolution currentResolution => new Resolution { width = width, height = height, refreshRate = 60 };
-        public static int sleepTimeout { get; set; }
-    }
-
-    public static class SleepTimeout
-    {
-        public const int NeverSleep = -1;
     }
 
     public static class Handheld
@@ -176,15 +149,8 @@ namespace UnityEngine.SceneManagement
 {
     public enum LoadSceneMode { Single, Additive }
 
-    public struct Scene
-    {
-        public string name { get; internal set; }
-    }
-
     public static class SceneManager
     {
-        public static Scene GetActiveScene() => new Scene { name = EngineLoop.ActiveScene };
-
         public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode)
         {

@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine's coroutine scheduler and yield instructions (Coroutine, WaitForSeconds,
-// WaitForSecondsRealtime, WaitForEndOfFrame, WaitUntil, WaitWhile, CustomYieldInstruction): a routine runs to its
-// first yield at once, then resumes on the frame loop; yielding a Coroutine or an IEnumerator nests.
+// WaitForSecondsRealtime, WaitForEndOfFrame, CustomYieldInstruction): a routine runs to its first yield at once,
+// then resumes on the frame loop; yielding a Coroutine or an IEnumerator nests.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -44,20 +44,6 @@ namespace UnityEngine
         private readonly float until;
         public WaitForSecondsRealtime(float time) { until = Time.unscaledTime + time; }
         public override bool keepWaiting => Time.unscaledTime < until;
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> predicate;
-        public WaitUntil(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => !predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> predicate;
-        public WaitWhile(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => predicate();
     }
 
     internal static class Coroutines

@@ -29,7 +29,6 @@ namespace UnityEngine.Host
         public static bool QuitRequested { get; internal set; }
         /// Whether the device has a network (Application.internetReachability); the device turns it off and on.
         public static bool NetworkReachable { get; set; } = true;
-        public static event Action<string, LogType> LogWritten;
         internal static object CurrentSceneKey = new object();
         internal static readonly object DontDestroyKey = new object();
         internal static bool CreatingPrefab;
@@ -46,7 +45,6 @@ namespace UnityEngine.Host
             sceneBuilders.Clear();
             Coroutines.Clear();
             Errors.Clear();
-            LogWritten = null;
             QuitRequested = false;
             NetworkReachable = true;
             ActiveScene = "";
@@ -256,7 +254,7 @@ namespace UnityEngine.Host
                 }
                 if (mb.awoken) Call(mb, "OnDestroy");
                 Coroutines.Stop(mb, r => true);
-                CancelInvoke(mb, null);
+                invokes.RemoveAll(i => i.target == (object)mb);
             }
             c.destroyed = true;
         }
@@ -293,22 +291,18 @@ namespace UnityEngine.Host
         {
             public MonoBehaviour target;
             public string method;
-            public float time, repeat;
+            public float time;
         }
 
-        internal static void AddInvoke(MonoBehaviour mb, string method, float delay, float repeat) =>
-            invokes.Add(new Invocation { target = mb, method = method, time = Time.time + delay, repeat = repeat });
-        internal static void CancelInvoke(MonoBehaviour mb, string method) =>
-            invokes.RemoveAll(i => i.target == (object)mb && (method == null || i.method == method));
-        internal static bool IsInvoking(MonoBehaviour mb, string method) =>
-            invokes.Any(i => i.target == (object)mb && i.method == method);
+        internal static void AddInvoke(MonoBehaviour mb, string method, float delay) =>
+            invokes.Add(new Invocation { target = mb, method = method, time = Time.time + delay });
 
         private static void RunInvokes()
         {
             foreach (Invocation i in invokes.ToArray())
             {
                 if (i.time > Time.time || !invokes.Contains(i)) continue;
-                if (i.repeat > 0) i.time += i.repeat; else invokes.Remove(i);
+                invokes.Remove(i);
                 if (i.target && !CallMessage(i.target, i.method, null))
                     Debug.LogError($"Trying to Invoke method: {i.target.GetType().Name}.{i.method} couldn't be called.");
             }
@@ -323,7 +317,6 @@ namespace UnityEngine.Host
             }
             try { File.AppendAllText(Path.Combine(ProfileFolder, "log.txt"), $"{Time.time:F2} {type}: {message}\n"); }
             catch (IOException) { }
-            LogWritten?.Invoke(message, type);
         }
     }
 }

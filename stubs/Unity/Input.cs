@@ -60,8 +60,6 @@ namespace UnityEngine
         public static int touchCount => current.Length;
         public static Touch[] touches => current.ToArray();
         public static Touch GetTouch(int index) => current[index];
-        public static bool touchSupported => true;
-        public static bool multiTouchEnabled { get; set; } = true;
         public static Vector3 mousePosition => lastMouse;
 
         public static bool GetMouseButtonDown(int button) => button == 0 && Primary?.phase == TouchPhase.Began;
@@ -69,9 +67,6 @@ namespace UnityEngine
         public static bool GetMouseButton(int button) => button == 0 && Primary.HasValue;
 
         public static bool GetKeyDown(KeyCode key) => keyDown == key;
-        public static bool GetKeyUp(KeyCode key) => false;
-        public static bool GetKey(KeyCode key) => keyDown == key;
-        public static float GetAxis(string axisName) => 0;
     }
 }
 

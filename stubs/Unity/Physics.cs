@@ -16,16 +16,11 @@ namespace UnityEngine
         [SerializeField] private float m_FarClip = 1000;
 
         public static Camera main => FindCached<Camera>(all => all.FirstOrDefault(c => c.CompareTag("MainCamera")));
-        public static Camera[] allCameras => Object.FindObjectsOfType<Camera>();
 
         public float fieldOfView { get => m_FieldOfView; set => m_FieldOfView = value; }
         public bool orthographic { get => m_Orthographic; set => m_Orthographic = value; }
         public float orthographicSize { get => m_OrthographicSize; set => m_OrthographicSize = value; }
-        public float nearClipPlane { get => m_NearClip; set => m_NearClip = value; }
-        public float farClipPlane { get => m_FarClip; set => m_FarClip = value; }
         public float aspect => (float)Screen.width / Screen.height;
-        public int pixelWidth => Screen.width;
-        public int pixelHeight => Screen.height;
 
         private float HalfHeightAt(float depth) =>
             m_Orthographic ? m_OrthographicSize : depth * (float)Math.Tan(m_FieldOfView * Mathf.Deg2Rad / 2);
@@ -43,12 +38,6 @@ namespace UnityEngine
             float h = HalfHeightAt(position.z);
             var local = new Vector3((position.x / Screen.width * 2 - 1) * h * aspect, (position.y / Screen.height * 2 - 1) * h, position.z);
             return transform.position + transform.rotation * local;
-        }
-
-        public Vector3 WorldToViewportPoint(Vector3 position)
-        {
-            Vector3 s = WorldToScreenPoint(position);
-            return new Vector3(s.x / Screen.width, s.y / Screen.height, s.z);
         }
 
         public Ray ScreenPointToRay(Vector3 position)

@@ -13,19 +13,7 @@ namespace UnityEngine
         void Tick(float deltaTime);
     }
 
-    public class Texture : Object { }
-
-    public class Texture2D : Texture
-    {
-        public Texture2D(int width, int height) { }
-    }
-
     public class Sprite : Object { }
-
-    public class Shader : Object
-    {
-        public static Shader Find(string name) => new Shader { name = name };
-    }
 
     public class Material : Object
     {
@@ -34,7 +22,6 @@ namespace UnityEngine
         public Material() { }
         public Material(Material source) { colors = new Dictionary<string, Color>(source.colors); }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get; set; }
         public void SetColor(string propertyName, Color value) => colors[propertyName] = value;
         public Color GetColor(string propertyName) => colors.TryGetValue(propertyName, out Color c) ? c : Color.white;
     }
@@ -51,8 +38,6 @@ namespace UnityEngine
     }
 
     public class MeshRenderer : Renderer { }
-
-    public class SkinnedMeshRenderer : Renderer { }
 
     public class Mesh : Object
     {
@@ -111,12 +96,6 @@ namespace UnityEngine
         }
     }
 
-    public class AudioListener : Behaviour
-    {
-        public static float volume { get; set; } = 1;
-        public static bool pause { get; set; }
-    }
-
     /// One animation state of a controller: entered by its trigger (or by Play with its name), lasting `length`
     /// seconds, firing its events (function name and argument) at their times, then going on to `next` if set.
     [Serializable]
@@ -158,7 +137,6 @@ namespace UnityEngine
         [NonSerialized] private AnimationStateData state;
         [NonSerialized] private float stateTime;
         [NonSerialized] private readonly HashSet<string> triggers = new HashSet<string>();
-        [NonSerialized] private readonly Dictionary<string, object> parameters = new Dictionary<string, object>();
 
         public RuntimeAnimatorController runtimeAnimatorController { get => m_Controller; set => m_Controller = value; }
         public float speed { get; set; } = 1;
@@ -170,10 +148,6 @@ namespace UnityEngine
             else triggers.Add(name);
         }
         public void ResetTrigger(string name) => triggers.Remove(name);
-        public void SetBool(string name, bool value) => parameters[name] = value;
-        public bool GetBool(string name) => parameters.TryGetValue(name, out object v) && (bool)v;
-        public void SetInteger(string name, int value) => parameters[name] = value;
-        public void SetFloat(string name, float value) => parameters[name] = value;
         public void Play(string stateName) => Play(stateName, -1, 0);
         public void Play(string stateName, int layer) => Play(stateName, layer, 0);
         public void Play(string stateName, int layer, float normalizedTime)

@@ -47,7 +47,6 @@ namespace UnityEngine
             return new Vector3(s.x != 0 ? l.x / s.x : 0, s.y != 0 ? l.y / s.y : 0, s.z != 0 ? l.z / s.z : 0);
         }
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
         public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
@@ -78,12 +77,6 @@ namespace UnityEngine
                 if (t == null) return null;
             }
             return t;
-        }
-        public bool IsChildOf(Transform p)
-        {
-            for (Transform t = this; t != null; t = t.parentValue)
-                if (t == p) return true;
-            return false;
         }
 
         public int GetSiblingIndex() => parentValue?.children.IndexOf(this) ?? 0;
@@ -125,26 +118,15 @@ namespace UnityEngine
             Vector3 d = worldPosition - position;
             if (d.sqrMagnitude > 1e-10f) rotation = Quaternion.LookRotation(d, worldUp);
         }
-
-        public void DetachChildren()
-        {
-            foreach (Transform c in children.ToArray()) c.SetParent(null, true);
-        }
     }
 
     public sealed class RectTransform : Transform
     {
         [SerializeField] private Vector2 m_AnchoredPosition;
         [SerializeField] private Vector2 m_SizeDelta;
-        [SerializeField] private Vector2 m_AnchorMin;
-        [SerializeField] private Vector2 m_AnchorMax;
         [SerializeField] private Vector2 m_Pivot = new Vector2(0.5f, 0.5f);
 
         public Vector2 anchoredPosition { get => m_AnchoredPosition; set => m_AnchoredPosition = value; }
-        public Vector2 sizeDelta { get => m_SizeDelta; set => m_SizeDelta = value; }
-        public Vector2 anchorMin { get => m_AnchorMin; set => m_AnchorMin = value; }
-        public Vector2 anchorMax { get => m_AnchorMax; set => m_AnchorMax = value; }
-        public Vector2 pivot { get => m_Pivot; set => m_Pivot = value; }
         public Rect rect => new Rect(-m_SizeDelta.x * m_Pivot.x, -m_SizeDelta.y * m_Pivot.y, m_SizeDelta.x, m_SizeDelta.y);
 
         // Where this widget lies on the screen: its position (screen space, as UI objects are laid out)

@@ -94,8 +94,6 @@ namespace UnityEngine.EventSystems
     {
         public static EventSystem current => FindCached<EventSystem>(all => all.FirstOrDefault());
 
-        public GameObject currentSelectedGameObject { get; private set; }
-        public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
         public bool IsPointerOverGameObject() => IsPointerOverGameObject(0);
         public bool IsPointerOverGameObject(int pointerId)
         {
@@ -132,7 +130,6 @@ namespace UnityEngine.UI
         public virtual Color color { get => m_Color; set => m_Color = value; }
         public bool raycastTarget { get => m_RaycastTarget; set => m_RaycastTarget = value; }
         public RectTransform rectTransform => transform as RectTransform;
-        public void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) => m_Color.a = alpha;
     }
 
     public class MaskableGraphic : Graphic { }
@@ -156,11 +153,6 @@ namespace UnityEngine.UI
         public Sprite sprite { get => m_Sprite; set => m_Sprite = value; }
         public Sprite overrideSprite { get => m_Sprite; set => m_Sprite = value; }
         public float fillAmount { get => m_FillAmount; set => m_FillAmount = Mathf.Clamp01(value); }
-    }
-
-    public class RawImage : MaskableGraphic
-    {
-        public Texture texture { get; set; }
     }
 
     public class Selectable : UIBehaviour
@@ -230,12 +222,6 @@ namespace UnityEngine.UI
             foreach (Toggle t in toggles.ToArray())
                 if (t != toggle) t.isOn = false;
         }
-        public bool AnyTogglesOn() => toggles.Any(t => t.isOn);
-        public IEnumerable<Toggle> ActiveToggles() => toggles.Where(t => t.isOn);
-        public void SetAllTogglesOff()
-        {
-            foreach (Toggle t in toggles.ToArray()) t.isOn = false;
-        }
     }
 
     public class Scrollbar : Selectable
@@ -258,28 +244,6 @@ namespace UnityEngine.UI
             }
         }
         public float size { get; set; } = 0.2f;
-    }
-
-    public class Slider : Selectable
-    {
-        [Serializable] public class SliderEvent : UnityEvent<float> { }
-
-        public SliderEvent onValueChanged = new SliderEvent();
-        [SerializeField] private float m_Value;
-
-        public float minValue { get; set; }
-        public float maxValue { get; set; } = 1;
-        public float value
-        {
-            get => m_Value;
-            set
-            {
-                float v = Mathf.Clamp(value, minValue, maxValue);
-                if (v == m_Value) return;
-                m_Value = v;
-                onValueChanged.Invoke(v);
-            }
-        }
     }
 
     public class InputField : Selectable
@@ -305,13 +269,6 @@ namespace UnityEngine.UI
         }
     }
 
-    public class ScrollRect : UIBehaviour
-    {
-        public RectTransform content { get; set; }
-        public float verticalNormalizedPosition { get; set; }
-        public float horizontalNormalizedPosition { get; set; }
-    }
-
     public abstract class LayoutGroup : UIBehaviour { }
 
     public class HorizontalOrVerticalLayoutGroup : LayoutGroup
@@ -321,31 +278,11 @@ namespace UnityEngine.UI
 
     public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
 
-    public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
-
-    public class GridLayoutGroup : LayoutGroup { }
-
-    public class LayoutElement : UIBehaviour { }
-
-    public class ContentSizeFitter : UIBehaviour { }
-
     public static class LayoutRebuilder
     {
         public static void MarkLayoutForRebuild(RectTransform rect) { }
         public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) { }
     }
-
-    public class BaseMeshEffect : UIBehaviour { }
-
-    public class Shadow : BaseMeshEffect
-    {
-        [SerializeField] private Color m_EffectColor = new Color(0, 0, 0, 0.5f);
-        public Color effectColor { get => m_EffectColor; set => m_EffectColor = value; }
-    }
-
-    public class Outline : Shadow { }
-
-    public class Mask : UIBehaviour { }
 }
 
 namespace TMPro
