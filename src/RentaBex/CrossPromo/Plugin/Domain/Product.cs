@@ -1,19 +1,15 @@
-using System.Collections.Generic;
-
 namespace RentaBex.CrossPromo.Plugin.Domain
 {
     /// <summary>
-    /// A game of the cross-promo catalogue: its name and blurb, its shop links (physical and digital editions),
-    /// the size of its tile in the more-games grid and the awards it has won.
+    /// A game of the cross-promo catalogue: its name, its shop links (physical and digital editions) and the
+    /// size of its tile in the more-games grid.
     /// </summary>
     public class Product
     {
         public string name;
-        public string description;
         public string shop_physical_url;
         public string shop_digital_url;
         public Tile tile = new Tile();
-        public List<Award> awards = new List<Award>();
     }
 
     /// <summary>Size of a product's tile in grid cells.</summary>
