@@ -2410,8 +2410,8 @@ public class BoardController : MonoBehaviour
 
     /// <summary>
     /// Packs the board into one int per tile. 0 means empty. The low 4 bits hold CharacterType, and
-    /// for citizens CitizenId is shifted into the bits above. Example: type 3 with citizen id 5
-    /// gives (5 &lt;&lt; 4) + 3 = 83.
+    /// for citizens and revealed assassins CitizenId is shifted into the bits above. Example: type 3
+    /// with citizen id 5 gives (5 &lt;&lt; 4) + 3 = 83.
     /// </summary>
     public int[] GetState()
     {
