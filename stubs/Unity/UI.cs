@@ -10,16 +10,32 @@ namespace UnityEngine.Events
     public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
 
+    /// A call a scene or prefab file holds on an event: a method of one of its objects, which Instantiate points at
+    /// the copy's object.
+    [Serializable]
+    public class PersistentCall
+    {
+        public Object target;
+        public string methodName;
+    }
+
     [Serializable]
     public class UnityEvent
     {
         [NonSerialized] private List<UnityAction> listeners = new List<UnityAction>();
+        [SerializeField] private List<PersistentCall> m_PersistentCalls = new List<PersistentCall>();
 
         public void AddListener(UnityAction call) => (listeners ??= new List<UnityAction>()).Add(call);
         public void RemoveListener(UnityAction call) => listeners?.Remove(call);
         public void RemoveAllListeners() => listeners?.Clear();
+        /// What the editor's UnityEventTools.AddPersistentListener writes into the file: a call on an object's method.
+        public void AddPersistentListener(UnityAction call) =>
+            m_PersistentCalls.Add(new PersistentCall { target = (Object)call.Target, methodName = call.Method.Name });
+        public int GetPersistentEventCount() => m_PersistentCalls.Count;
         public void Invoke()
         {
+            foreach (PersistentCall c in m_PersistentCalls.ToArray())
+                if (c.target) c.target.GetType().GetMethod(c.methodName, Type.EmptyTypes).Invoke(c.target, null);
             foreach (UnityAction a in listeners?.ToArray() ?? new UnityAction[0]) a();
         }
     }
