@@ -1,12 +1,14 @@
 using System.Collections.Generic;
 using com.zenmerix.async;
 using UnityEngine;
+using UnityEngine.Events;
 using UnityEngine.UI;
 
 /// <summary>
 /// The friends lobby of the friendly-match setup: the friends with who is online, the friend to invite picked
 /// by a tap on its row, and the invitations received (at login, or live while the menu is open), each accepted
-/// or declined. Rows are counted from 1, friends and invitations each on their own.
+/// by a tap on its row or declined with its row's decline button. Rows are counted from 1, friends and invitations
+/// each on their own.
 /// </summary>
 public class FriendsListPanel : MonoBehaviour
 {
@@ -14,6 +16,7 @@ public class FriendsListPanel : MonoBehaviour
     [SerializeField] private MainMenu mainMenu;
     [SerializeField] private MapSelectPopup mapSelectPopup;
     [SerializeField] private Text rowTemplate;
+    [SerializeField] private Button declineButtonTemplate;
     [SerializeField] private VerticalLayoutGroup rowsScroll;
 
     private readonly List<Text> rows = new List<Text>();
@@ -84,22 +87,32 @@ public class FriendsListPanel : MonoBehaviour
         for (int i = 0; i < friends.Count; i++)
         {
             NetworkManager.OnlineFriendData friend = friends[i];
-            AddRow(string.Format("{0}. {1}★{2} ({3})", i + 1, friend.Id == selectedFriendId ? "> " : string.Empty, friend.Name,
-                LocalizationManager.Localize(friend.IsActive ? "FRIENDS_ONLINE" : "FRIENDS_OFFLINE")));
+            int number = i + 1;
+            AddRow(string.Format("{0}. {1}★{2} ({3})", number, friend.Id == selectedFriendId ? "> " : string.Empty, friend.Name,
+                LocalizationManager.Localize(friend.IsActive ? "FRIENDS_ONLINE" : "FRIENDS_OFFLINE")), () => OnFriendClick(number));
         }
         for (int i = 0; i < invitations.Count; i++)
         {
             NetworkManager.OnlineGameData game = PlayRealGameController.GetGameData(invitations[i].configuration.data);
-            AddRow((i + 1) + ". " + string.Format(LocalizationManager.Localize("INVITATION_FROM"), game.Name, game.MapId + 1,
-                LocalizationManager.Localize(game.IsKing ? "MAP_SCREEN_ROLE_ASSASSINS" : "MAP_SCREEN_ROLE_KING")));
+            int number = i + 1;
+            Text row = AddRow(number + ". " + string.Format(LocalizationManager.Localize("INVITATION_FROM"), game.Name, game.MapId + 1,
+                LocalizationManager.Localize(game.IsKing ? "MAP_SCREEN_ROLE_ASSASSINS" : "MAP_SCREEN_ROLE_KING")), () => OnAcceptClick(number));
+            Button decline = Instantiate(declineButtonTemplate, row.transform);
+            decline.gameObject.SetActive(true);
+            decline.onClick.AddListener(() => OnDeclineClick(number));
         }
     }
 
-    private void AddRow(string text)
+    /// <summary>
+    /// A row is a button the panel wires to its handler, as rows are made at run time.
+    /// </summary>
+    private Text AddRow(string text, UnityAction onTap)
     {
         Text row = Instantiate(rowTemplate, rowsScroll.transform);
         row.gameObject.SetActive(true);
         row.text = text;
+        row.GetComponent<Button>().onClick.AddListener(onTap);
         rows.Add(row);
+        return row;
     }
 }

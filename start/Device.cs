@@ -135,9 +135,11 @@ public class Device
         if (control != null && !control.IsInteractable()) throw new DeviceError($"'{objectName}' is not interactable");
         if (method == null)
         {
+            if (control == null) throw new DeviceError($"'{objectName}' is neither a button nor a toggle: name a method");
+            if (button != null ? !Wired(button.onClick) : !Wired(toggle.onValueChanged) && toggle.group == null)
+                throw new DeviceError($"nothing wired to '{objectName}'");
             if (button != null) button.onClick.Invoke();
-            else if (toggle != null) toggle.isOn = !toggle.isOn;
-            else throw new DeviceError($"'{objectName}' is neither a button nor a toggle: name a method");
+            else toggle.isOn = !toggle.isOn;
             DeviceInput.Tap(Center, go);
             return "ok";
         }
@@ -164,6 +166,18 @@ public class Device
             .SelectMany(mb => mb.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly))
             .Where(m => m.ReturnType == typeof(void) && m.GetParameters().Length <= 1 && !m.IsSpecialName).Select(m => m.Name).Distinct());
         throw new DeviceError($"'{objectName}' has no method '{method}'" + (handlers.Length > 0 ? $" (its handlers: {handlers})" : ""));
+    }
+
+    /// Whether a control's event calls anything: a call the scene wired (kept with the object, as a scene file keeps
+    /// it) or a listener a script added.
+    static bool Wired(object unityEvent)
+    {
+        for (Type t = unityEvent.GetType(); t != null; t = t.BaseType)
+        {
+            var listeners = (System.Collections.ICollection)t.GetField("listeners", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(unityEvent);
+            if (listeners != null && listeners.Count > 0) return true;
+        }
+        return unityEvent is UnityEngine.Events.UnityEvent e && e.GetPersistentEventCount() > 0;
     }
 
     static MethodInfo Handler(Type type, string method)
@@ -279,10 +293,11 @@ public class Device
             if (l.Length > 0) sb.AppendLine(l.StartsWith("  ") ? l.Substring(2) : l);
     }
 
+    /// A script of the game or its plug-ins, not of the engine nor of the scene's own wiring.
     static bool IsGameScript(MonoBehaviour m)
     {
         string ns = m.GetType().Namespace ?? "";
-        return !ns.StartsWith("UnityEngine") && ns != "TMPro";
+        return !ns.StartsWith("UnityEngine") && ns != "TMPro" && m.GetType().Assembly != typeof(Device).Assembly;
     }
 
     static string TextOf(GameObject go)

@@ -7,7 +7,8 @@ using UnityEngine.UI;
 /// <summary>
 /// The main menu's screens in the "Gameplay" scene, on top of what <see cref="UiScene"/> made: the labels, panels,
 /// fields and values of the map select, quick play, lobby, profile, credits, rankings and connection screens, the
-/// cross-promo popups, the SDK's core object and the network client. Popups the scene keeps hidden start inactive.
+/// cross-promo popups, the SDK's core object and the network client, with their controls wired to their handlers.
+/// Popups the scene keeps hidden start inactive.
 /// </summary>
 public static class MenuScene
 {
@@ -30,8 +31,16 @@ public static class MenuScene
         Toggle map1 = UiScene.Part(b, mapSelect, "map1Toggle").GetComponent<Toggle>();
         map1.group = maps;
         map1.isOn = true;
-        // Friendly setup: the friends list among the online controls.
-        UiScene.Part(b, UiScene.Part(b, mapSelect, "onlineButtons").transform, mapSelect, "friendsList", false);
+        // Friendly setup: the friends list among the online controls. A tap on a row picks the friend or accepts the
+        // invitation, which also has its decline button; the list's close button closes the setup for the main menu.
+        var friends = UiScene.Part(b, UiScene.Part(b, mapSelect, "onlineButtons").transform, mapSelect, "friendsList", false).GetComponent<FriendsListPanel>();
+        SceneBuilder.Set(friends, "rowTemplate", b.Prefab("FriendsRow", typeof(Text), typeof(Button)).GetComponent<Text>());
+        GameObject decline = b.Prefab("DeclineButton", typeof(Button));
+        UiScene.Caption(b, decline, "Label", "INVITATION_DECLINE");
+        SceneBuilder.Set(friends, "declineButtonTemplate", decline.GetComponent<Button>());
+        Button friendsClose = b.Widget(friends.gameObject, "FriendsCloseButton", typeof(Button)).GetComponent<Button>();
+        friendsClose.onClick.AddListener(menu.OnCloseMapPopup);
+        friendsClose.onClick.AddListener(menu.OnBackToMainMenu);
 
         var quickPlay = SceneBuilder.Get<QuickPlayPopup>(menu, "quickPlayPopup");
         UiScene.Label(b, quickPlay, "selectedMapNr");
@@ -39,10 +48,17 @@ public static class MenuScene
         UiScene.Part(b, quickPlay, "cancelButton").GetComponent<Button>().onClick.AddListener(quickPlay.Cancel);
         var lobby = SceneBuilder.Get<LobbyScreen>(menu, "lobbyScreen");
         UiScene.Part(b, lobby, "ResumeGamePopup", false);
-        // The lobby's close button, which the lobby also presses itself when the connection is lost.
-        Button lobbyClose = UiScene.Part(b, lobby, "closeButton").GetComponent<Button>();
-        lobbyClose.onClick.AddListener(lobby.OnClose);
-        lobbyClose.onClick.AddListener(menu.OnBackToMainMenu);
+        // The lobby's close button, which the lobby also presses itself when the connection is lost; closing while
+        // hosting asks first. The menu comes back when the lobby closes.
+        UiScene.Part(b, lobby, "closeButton").GetComponent<Button>().onClick.AddListener(lobby.OnClose);
+        lobby.gameObject.AddComponent<HiddenEvent>().onHidden.AddListener(menu.OnBackToMainMenu);
+        GameObject createGame = UiScene.Part(b, lobby, "createGameButton");
+        createGame.GetComponent<Button>().onClick.AddListener(lobby.OnCreateGameClick);
+        UiScene.Caption(b, createGame, "Label", "LOBBY_CREATE_GAME");
+        // A player's row opens the player's profile.
+        var playerRow = b.Prefab("lobbyPlayerTemplate", typeof(LobbyPlayerView), typeof(Button)).GetComponent<LobbyPlayerView>();
+        playerRow.GetComponent<Button>().onClick.AddPersistentListener(playerRow.OnInfoClick);
+        SceneBuilder.Set(lobby, "lobbyPlayerTemplate", playerRow);
         var profile = canvas.transform.Find("OpponentsDataPanel").GetComponent<OpponentsDataPanel>();
         var karmaDots = new GameObject[5];
         for (int i = 0; i < karmaDots.Length; i++)
@@ -55,10 +71,11 @@ public static class MenuScene
         Button logout = b.Widget(own, "LogoutButton", typeof(Button)).GetComponent<Button>();
         logout.onClick.AddListener(profile.OnDisconnect);
         logout.onClick.AddListener(menu.OnBackToMainMenu);
-        Text(b, logout.gameObject, "Label", "PROFILE_LOGOUT");
+        UiScene.Caption(b, logout.gameObject, "Label", "PROFILE_LOGOUT");
         GameObject resetPassword = b.Widget(own, "ResetPasswordButton", typeof(Button));
         resetPassword.GetComponent<Button>().onClick.AddListener(profile.ResetPassword);
-        Text(b, resetPassword, "Label", "SETTINGS_RESET_PASSWORD");
+        UiScene.Caption(b, resetPassword, "Label", "SETTINGS_RESET_PASSWORD");
+        b.Widget(own, "EditProfileButton", typeof(Button)).GetComponent<Button>().onClick.AddListener(profile.OnEditProfile);
         Transform friend = UiScene.Part(b, profile, "friendElement").transform;
         UiScene.Part(b, friend, profile, "addFriendBtn").GetComponent<Button>().onClick.AddListener(profile.AddFriend);
         UiScene.Part(b, friend, profile, "removeFriendBtn").GetComponent<Button>().onClick.AddListener(profile.RemoveFriend);
@@ -67,12 +84,16 @@ public static class MenuScene
         GameObject credits = b.Widget(menu.gameObject, "CreditsPopup", typeof(CreditsPopup));
         credits.SetActive(false);
         SceneBuilder.Set(SceneBuilder.Get<SettingsMainMenuPopup>(menu, "settingsPopup"), "creditsPopup", credits.GetComponent<CreditsPopup>());
-        Text(b, credits, "CreditsHeader", "CREDITS_HEADER");
+        UiScene.Caption(b, credits, "CreditsHeader", "CREDITS_HEADER");
+        b.Widget(credits, "CreditsCloseButton", typeof(Button)).GetComponent<Button>().onClick.AddListener(credits.GetComponent<CreditsPopup>().OnClose);
 
         var rankings = SceneBuilder.Get<LbScrollerController>(menu, "leaderboardController");
         UiScene.Part(b, rankings, "header");
         SceneBuilder.Set(rankings, "leaderboardName", PlayRealNetworkHandler.WINS_LEADERBOARD);
         SceneBuilder.Set(rankings, "leaderboardPeriod", "ever");
+        UiScene.MenuButton(b, rankings.gameObject, "RankingButton", "LEADERBOARD_RANKING", rankings.ShowRanking);
+        UiScene.MenuButton(b, rankings.gameObject, "LeaderboardButton", "LEADERBOARD_SCORES", rankings.ShowLeaderboard);
+        b.Widget(rankings.gameObject, "RankingsCloseButton", typeof(Button)).GetComponent<Button>().onClick.AddListener(rankings.OnCloseButtonClick);
 
         // Connection screen: a panel a step, each with its fields.
         var connection = SceneBuilder.Get<ConnectionScreen>(Object.FindObjectOfType<ScreensManager>(), "connectionScreen");
@@ -80,14 +101,19 @@ public static class MenuScene
         Transform login = UiScene.Part(b, connection, "loginPanel").transform;
         Transform password = UiScene.Part(b, connection, "passwordPanel", false).transform;
         Transform create = UiScene.Part(b, connection, "createAccountPanel", false).transform;
-        Text(b, login.gameObject, "LoginOrEmailLabel", "CONNECTION_LOGIN_OR_EMAIL");
+        UiScene.Caption(b, login.gameObject, "LoginOrEmailLabel", "CONNECTION_LOGIN_OR_EMAIL");
         UiScene.Part(b, login, connection, "loginOrEmailInput");
-        Text(b, password.gameObject, "PasswordLabel", "CONNECTION_PASSWORD");
+        UiScene.Caption(b, password.gameObject, "PasswordLabel", "CONNECTION_PASSWORD");
         UiScene.Part(b, password, connection, "passwordInput").GetComponent<InputField>().contentType = InputField.ContentType.Password;
         UiScene.Part(b, create, connection, "newEmailInput").GetComponent<InputField>().contentType = InputField.ContentType.EmailAddress;
         UiScene.Part(b, create, connection, "newLoginInput");
         UiScene.Part(b, create, connection, "newPasswordInput").GetComponent<InputField>().contentType = InputField.ContentType.Password;
         UiScene.Part(b, create, connection, "newsletterToggle");
+        UiScene.MenuButton(b, login.gameObject, "NextButton", "CONNECTION_NEXT", connection.OnNextClick);
+        UiScene.MenuButton(b, password.gameObject, "LoginButton", "CONNECTION_LOG_IN", connection.OnLoginClick);
+        UiScene.MenuButton(b, password.gameObject, "ResetPasswordButton", "SETTINGS_RESET_PASSWORD", connection.OnResetPasswordClick);
+        UiScene.MenuButton(b, create.gameObject, "CreateAccountButton", "CONNECTION_CREATE_ACCOUNT", connection.OnCreateAccountClick);
+        b.Widget(connection.gameObject, "ConnectionBackButton", typeof(Button)).GetComponent<Button>().onClick.AddListener(connection.OnBack);
 
         // Cross-promo: the menu's more-games button opens its popup; the menu is told when it opens and closes.
         GameObject crossPromo = b.Widget(canvas, "CrossPromo", typeof(CrossPromoController));
@@ -99,12 +125,8 @@ public static class MenuScene
         moreGames.onClosed.AddListener(menu.OnCrossPromoClose);
         GameObject moreGamesButton = b.Widget(content, "MoreGamesButton", typeof(Button));
         moreGamesButton.GetComponent<Button>().onClick.AddListener(moreGames.Show);
-        Text(b, moreGamesButton, "Label", "MAIN_MENU_MORE_GAMES");
-    }
-
-    /// A label showing a localisation key.
-    static void Text(SceneBuilder b, GameObject parent, string name, string key)
-    {
-        b.Widget(parent, name, typeof(Localize)).GetComponent<Localize>().key = key;
+        UiScene.Caption(b, moreGamesButton, "Label", "MAIN_MENU_MORE_GAMES");
+        UiScene.Caption(b, moreGames.gameObject, "MoreGamesHeader", "MAIN_MENU_MORE_GAMES");
+        b.Widget(moreGames.gameObject, "MoreGamesCloseButton", typeof(Button)).GetComponent<Button>().onClick.AddListener(moreGames.OnCloseButtonClicked);
     }
 }

@@ -48,8 +48,8 @@ public class AccountTests : IDisposable
     public void ANewAccountIsLoggedInAndLogsInByItselfAtTheNextStart()
     {
         Start();
-        Run("press MainMenu OnProfileClick", "type LoginOrEmailInput carol", "press ConnectionScreen OnNextClick");
-        Run("type NewEmailInput carol@example.org", "type NewPasswordInput secret123", "press ConnectionScreen OnCreateAccountClick");
+        Run("press ProfileButton", "type LoginOrEmailInput carol", "press NextButton");
+        Run("type NewEmailInput carol@example.org", "type NewPasswordInput secret123", "press CreateAccountButton");
         Assert.True(GameHost.RunUntil(() => Screens.IsLogged, 5));
         Assert.Null(GameObject.Find("ConnectionScreen"));
 
@@ -62,18 +62,18 @@ public class AccountTests : IDisposable
     public void AfterLogoutAWrongPasswordIsRefusedAResetIsSentAndTheRightOneLogsInByEmail()
     {
         Start();
-        Run("press MainMenu OnProfileClick", "type LoginOrEmailInput dave", "press ConnectionScreen OnNextClick");
-        Run("type NewEmailInput dave@example.org", "type NewPasswordInput secret123", "press ConnectionScreen OnCreateAccountClick");
+        Run("press ProfileButton", "type LoginOrEmailInput dave", "press NextButton");
+        Run("type NewEmailInput dave@example.org", "type NewPasswordInput secret123", "press CreateAccountButton");
         Assert.True(GameHost.RunUntil(() => Screens.IsLogged, 5));
         Screens.ConnectionLogout();
         Assert.True(GameHost.RunUntil(() => !Screens.IsLogged && Screens.GetConnectionState() >= NetworkManager.ConnectionState.Connected, 10));
 
-        Run("press MainMenu OnProfileClick", "type LoginOrEmailInput dave@example.org", "press ConnectionScreen OnNextClick");
-        Run("type PasswordInput wrong", "press ConnectionScreen OnLoginClick");
+        Run("press ProfileButton", "type LoginOrEmailInput dave@example.org", "press NextButton");
+        Run("type PasswordInput wrong", "press LoginButton");
         Assert.Equal("CONNECTION_LOGIN_FAILED", Message);
-        Run("press ConnectionScreen OnResetPasswordClick");
+        Run("press ResetPasswordButton");
         Assert.Equal("CONNECTION_RESET_PASSWORD_EMAIL", Message);
-        Run("type PasswordInput secret123", "press ConnectionScreen OnLoginClick");
+        Run("type PasswordInput secret123", "press LoginButton");
         Assert.True(GameHost.RunUntil(() => Screens.IsLogged, 5));
     }
 }

@@ -35,7 +35,7 @@ public class MenuTests
     public void ProfileWithoutAccountOpensTheConnectionScreenAndBackReturnsToTheMenu()
     {
         Device device = StartMenu();
-        device.Execute("press MainMenu OnProfileClick");
+        device.Execute("press ProfileButton");
         Assert.NotNull(GameObject.Find("LoginOrEmailInput"));
         Assert.Null(GameObject.Find("MainMenuContent"));
 

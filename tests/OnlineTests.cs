@@ -31,9 +31,9 @@ public abstract class OnlineScene : IDisposable
         PlayerPrefs.SetInt("is_first_launch", 0);
         device = new Device();
         Until(() => Screens != null && Screens.GetConnectionState() >= NetworkManager.ConnectionState.Connected);
-        Press("press ProfileButton", "type LoginOrEmailInput alice", "press ConnectionScreen OnNextClick");
+        Press("press ProfileButton", "type LoginOrEmailInput alice", "press NextButton");
         Until(() => GameObject.Find("NewEmailInput") != null);
-        Press("type NewEmailInput alice@example.org", "type NewPasswordInput secret123", "press ConnectionScreen OnCreateAccountClick");
+        Press("type NewEmailInput alice@example.org", "type NewPasswordInput secret123", "press CreateAccountButton");
         Until(() => Screens.IsLogged);
         rest.ConnectionSuccessEvent += tokens => anonymousToken = tokens.access_token;
         rest.AuthenticationSuccessEvent += tokens => accessToken = tokens.access_token;
@@ -116,7 +116,7 @@ public class OnlineTests : OnlineScene
         List<NetworkManager.OnlineGameData> lobby = null;
         bob.onGameListReceived += list => lobby = list;
         bob.EnterLobby();
-        Press("press OnlineButton", "press LobbyScreen OnCreateGameClick", "press RankedGameToggle", "press MapSelectPopup OnStartGame");
+        Press("press OnlineButton", "press CreateGameButton", "press RankedGameToggle", "press StartButton");
         Until(() => lobby != null && lobby.Count == 1);
         bob.JoinGame(lobby[0].GameID, new byte[6]);
         Until(() => Texts("WaitingPopup").Contains("Waiting for the assassins"));
@@ -130,7 +130,7 @@ public class OnlineTests : OnlineScene
     void EndTurn()
     {
         Until(() => CanEndTurn);
-        Press("press EndTurnButtonOrange OnClick", "press EndTurnButtonOrange OnClick");
+        Press("press EndTurnButtonOrange", "press EndTurnButtonOrange");
     }
 
     [Fact]
@@ -142,7 +142,7 @@ public class OnlineTests : OnlineScene
         bob.onGameListReceived += list => lobby = list;
         bob.onGameStarted += ranked => started = true;
         bob.EnterLobby();
-        Press("press OnlineButton", "press LobbyScreen OnCreateGameClick", "press MapSelectPopup OnStartGame");
+        Press("press OnlineButton", "press CreateGameButton", "press StartButton");
         Until(() => lobby != null && lobby.Count == 1);
         Assert.Equal(("alice", false, 0), (lobby[0].kingPlayerName, lobby[0].RankedGame, lobby[0].MapId));
         Press("press gameDetailsTemplate(Clone)/CloseButton");
@@ -171,7 +171,7 @@ public class OnlineTests : OnlineScene
         List<NetworkManager.OnlineGameData> lobby = null;
         bob.onGameListReceived += list => lobby = list;
         bob.EnterLobby();
-        Press("press QuickPlayButton", "press Map2Toggle", "press MapSelectPopup OnStartGame");
+        Press("press QuickPlayButton", "press Map2Toggle", "press StartButton");
         Until(() => lobby != null && lobby.Count == 1);
         Assert.Equal(("alice", 1), (lobby[0].kingPlayerName, lobby[0].MapId));
         bob.JoinGame(lobby[0].GameID, new byte[6]);
@@ -192,7 +192,7 @@ public class OnlineTests : OnlineScene
         bob.onGameFinished += reason => finished = reason;
         Assert.StartsWith("00:2", Texts("KingPanel").Single(t => t.StartsWith("00:")));
 
-        Press("tap 4 6", "tap 3 5", "press MoveButton OnClick", "press MoveButton OnActionConfirmed");
+        Press("tap 4 6", "tap 3 5", "press MoveButton", "press MoveButton/ConfirmButton");
         Until(() => moves.Count == 1);
         Assert.Equal((new Vector2(4, 6), new Vector2(3, 5)), moves[0]);
         EndTurn();
@@ -219,7 +219,7 @@ public class OnlineTests : OnlineScene
         // The game, lost, is on alice's leaderboard score.
         Press("press ProceedButton");
         Until(() => GameObject.Find("RankingsButton") != null);
-        Press("press RankingsButton", "press LeaderboardController ShowLeaderboard");
+        Press("press RankingsButton", "press LeaderboardButton");
         Until(() => Texts("LeaderboardController").Contains("1. alice me  0"));
     }
 
@@ -238,7 +238,7 @@ public class OnlineTests : OnlineScene
         PlayRealGameController bob = Match();
         string received = null;
         bob.onChatMessageReceived += text => received = text;
-        Press("press ChatController ShowPresetMesseges true", "press PresetMessagesKing/CHAT_MSG_HELLO OnClick");
+        Press("press ChatButton", "press PresetMessagesKing/CHAT_MSG_HELLO");
         Until(() => received != null);
         Assert.Contains("CHAT_MSG_HELLO", received);
         bob.SendChatMessage(received.Replace("HELLO", "GG"));
@@ -251,7 +251,7 @@ public class OnlineTests : OnlineScene
         PlayRealGameController bob = Match();
         bob.LeaveGame();
         Until(() => Texts("GenericPopup").Any(t => t.Contains("Continue against the computer")));
-        Press("press GenericPopup OnButtonOKClick");
+        Press("press ButtonOK");
         EndTurn();
         Until(() => !CanEndTurn);
         Until(() => CanEndTurn);
@@ -262,13 +262,13 @@ public class OnlineTests : OnlineScene
     public void AMatchLeftByQuittingIsFoundAtTheNextStartAndReplayedToTheSameBoard()
     {
         Match();
-        Press("tap 4 6", "tap 3 5", "press MoveButton OnClick", "press MoveButton OnActionConfirmed");
+        Press("tap 4 6", "tap 3 5", "press MoveButton", "press MoveButton/ConfirmButton");
         Until(() => Piece(3, 5) != null);
         List<string> before = Device.BoardView().Skip(1).Select(row => row.Replace('>', ' ')).ToList();
         GameHost.Boot(profile);
         device = new Device();
         Until(() => Texts("GenericPopup").Contains("You have an unfinished online game. Resume it?"));
-        Press("press GenericPopup OnButtonOKClick");
+        Press("press ButtonOK");
         Until(() => Piece(3, 5) != null);
         Assert.Equal(before, Device.BoardView().Skip(1).ToList());
     }

@@ -22,7 +22,7 @@ public class PlayTests
         {
             if (Game.IsUserTurn && GameObject.Find("EndTurnButtonOrange")?.GetComponent<UnityEngine.UI.Button>().interactable == true)
             {
-                Do("press EndTurnButtonOrange OnClick", "press EndTurnButtonOrange OnClick");
+                Do("press EndTurnButtonOrange", "press EndTurnButtonOrange");
             }
             return Shown("GameFinishedPopup");
         }, maxSeconds));
@@ -34,8 +34,8 @@ public class PlayTests
     public void ComputerAgainstComputerPlaysATestGameToItsEnd()
     {
         Boot();
-        Do("press GenericPopup OnButtonCancelClick", "press TestModesToggle", "press TestGameButton",
-            "press AISelectToggle OnSelectAIOnly true", "press MapSelectPopup OnStartGame", "wait 2");
+        Do("press ButtonCancel", "press TestModesToggle", "press TestGameButton",
+            "press AISelectToggle", "press StartButton", "wait 2");
         Assert.Equal(2f, Time.timeScale);
         Assert.False(Game.IsUserKing || Game.IsUserAssassins);
         PlayUntilTheEnd(900);
@@ -49,9 +49,9 @@ public class PlayTests
     {
         string profile = Path.Combine(Path.GetTempPath(), "play-tests-" + System.Guid.NewGuid().ToString("N"));
         Boot(profile);
-        Do("press GenericPopup OnButtonCancelClick", "press PracticeButton", "press Map2Toggle", "press MapSelectPopup OnStartGame", "wait 8");
+        Do("press ButtonCancel", "press PracticeButton", "press Map2Toggle", "press StartButton", "wait 8");
         // The king's start: the marker tapped places him there.
-        Do("tap 1 8", "press ConfirmButton OnConfirmStartPosition", "wait 2");
+        Do("tap 1 8", "press SelectKingStartPosPopup/ConfirmButton", "wait 2");
         Assert.Equal(new Vector2(1, 8), Game.Board.GetKing().tile.GetCoord());
         // A king that never moves loses (killed, or the deck ends): the computer's assassins get easier.
         PlayUntilTheEnd(900);
@@ -59,7 +59,7 @@ public class PlayTests
         Assert.Equal(0.65f, PlayerPrefs.GetFloat("aiHitKingProb", 0), 3);
 
         Boot(profile);
-        Do("press PracticeButton", "press MapSelectPopup OnStartGame", "wait 8");
+        Do("press PracticeButton", "press StartButton", "wait 8");
         var assassins = Object.FindObjectOfType<AssassinsTeamAI>();
         Assert.Equal(0.65f, (float)typeof(AssassinsTeamAI).GetField("hitKingProbability", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(assassins), 3);
         Assert.Empty(EngineLoop.Errors);
@@ -69,20 +69,20 @@ public class PlayTests
     public void PassAndPlayHandsTheDeviceOverAndHidesTheChosenAssassins()
     {
         Boot();
-        Do("press GenericPopup OnButtonCancelClick", "press PassAndPlayButton", "press MapSelectPopup OnStartGame", "wait 8",
+        Do("press ButtonCancel", "press PassAndPlayButton", "press StartButton", "wait 8",
             "tap 3 2", "tap 4 4", "tap 2 6", "press OKButton", "wait 8");
         Assert.False(Shown("SelectAssassinsPopup"));
         Assert.Equal(GameManager.EPlayerRole.King, Game.ActivePlayerRole);
         Assert.Equal(0, MarkedAssassins());
-        Do("press EndTurnButtonOrange OnClick", "press EndTurnButtonOrange OnClick", "wait 8");
+        Do("press EndTurnButtonOrange", "press EndTurnButtonOrange", "wait 8");
         Assert.Equal("Pass and play", Text("TopTextLocalization"));
-        Do("press TutorialPopup OnConfirmButtonClick", "wait 1", "press DoNotShowAgainToggle OnDoNotShowAgain true",
-            "press TutorialPopup OnConfirmButtonClick", "wait 1");
+        Do("press TutorialPopup/ConfirmButton", "wait 1", "press DoNotShowAgainToggle",
+            "press TutorialPopup/ConfirmButton", "wait 1");
         Assert.Equal(0, PlayerPrefs.GetInt("ShowPassPlayTutorial", 1));
         Do("press ShowAssassinMarkersToggle", "press ShowMarkersButton");
         Assert.Equal(3, MarkedAssassins());
         Assert.False(Shown("MarkersConfirmationPopup"));
-        Do("press EndTurnButtonOrange OnClick", "press EndTurnButtonOrange OnClick", "wait 8");
+        Do("press EndTurnButtonOrange", "press EndTurnButtonOrange", "wait 8");
         Assert.Equal(GameManager.EPlayerRole.King, Game.ActivePlayerRole);
         Assert.Equal(0, MarkedAssassins());
         Assert.Empty(EngineLoop.Errors);
@@ -92,7 +92,7 @@ public class PlayTests
     public void CheatStartPlaysBothSidesThroughTapsToTheKingsDeath()
     {
         Boot();
-        Do("press GenericPopup OnButtonCancelClick", "press TestModesToggle", "press CheatGameButton", "press MapSelectPopup OnStartGame", "wait 8",
+        Do("press ButtonCancel", "press TestModesToggle", "press CheatGameButton", "press StartButton", "wait 8",
             "tap 3 2", "tap 4 4", "tap 2 6", "press OKButton", "wait 8");
         ActionCard card = Game.CurrentActionCard;
         Assert.Equal(99, card.KnightsAP);
@@ -111,9 +111,9 @@ public class PlayTests
         Assert.Equal(94, card.KnightsAP);
         Assert.True(Game.Board.Grid.GetTile(1, 7).Character.IsKnight);
 
-        Do("press EndTurnButtonOrange OnClick");
+        Do("press EndTurnButtonOrange");
         Assert.True(GameObject.Find("EndTurnButtonOrange").transform.Find("Confirmation").gameObject.activeSelf);
-        Do("press EndTurnButtonOrange OnClick", "wait 8", "tap 2 6", "tap 5 9");
+        Do("press EndTurnButtonOrange", "wait 8", "tap 2 6", "tap 5 9");
         Act("MoveButton", 8);
         int points = card.AssassinsAP;
         Act("HitKingButton", 5);
@@ -128,16 +128,16 @@ public class PlayTests
     public void CameraGesturesSettingsAndCapitulationBackToTheMenu()
     {
         Boot();
-        Do("press GenericPopup OnButtonCancelClick", "press PracticeButton", "press MapSelectPopup OnStartGame", "wait 8");
+        Do("press ButtonCancel", "press PracticeButton", "press StartButton", "wait 8");
         Transform camera = Camera.main.transform;
-        foreach (string gesture in new[] { "pan 200 100", "pinch 1.5", "rotate 40", "press CameraSetupButton OnButtonClick" })
+        foreach (string gesture in new[] { "pan 200 100", "pinch 1.5", "rotate 40", "press CameraSetupButton" })
         {
             Vector3 position = camera.position;
             Do(gesture, "wait 2");
             Assert.NotEqual(position, camera.position);
         }
-        Do("press SettingsButton OpenSettings", "press SfxToggle OnSoundToggle false", "press CapitulateButton OnCapitulationButtonClick",
-            "press ConfirmationPopup ConfirmCapitulation", "wait 3");
+        Do("press SettingsButton", "press SfxToggle", "press CapitulateButton",
+            "press CapitulateYesButton", "wait 3");
         Assert.True(Shown("MainMenu"));
         Assert.Equal(0, PlayerPrefs.GetInt("SfxEnable", 1));
         Assert.Empty(EngineLoop.Errors);

@@ -15,11 +15,13 @@ public class SocialTests : OnlineScene
         Player("bob").EnterLobby();
         Press("press OnlineButton");
         Until(() => Texts("LobbyScreen").Contains("bob"));
-        UnityEngine.Object.FindObjectsOfType<LobbyPlayerView>().First(row => row.GetComponentInChildren<Text>().text == "bob").OnInfoClick();
-        Press("press OpponentsDataPanel AddFriend");
+        int row = UnityEngine.Host.EngineLoop.LiveObjects().Where(go => go.name == "lobbyPlayerTemplate(Clone)" && go.activeInHierarchy)
+            .ToList().FindIndex(go => go.GetComponentInChildren<Text>().text == "bob") + 1;
+        Press($"press lobbyPlayerTemplate(Clone)#{row}");
+        Press("press AddFriendBtn");
         Until(() => Screens.GetFriends().Count == 1 && GameObject.Find("RemoveFriendBtn") != null);
         Assert.Equal("bob", Screens.GetFriends()[0].Name);
-        Press("press OpponentsDataPanel RemoveFriend");
+        Press("press RemoveFriendBtn");
         Until(() => Screens.GetFriends().Count == 0 && GameObject.Find("AddFriendBtn") != null);
     }
 
@@ -47,17 +49,17 @@ public class SocialTests : OnlineScene
         Screens.AddFriend(2, null);
         Press("press FriendsButton");
         Until(() => Texts("FriendsList").Contains("1. ★bob (online)"));
-        Press("press FriendsList OnFriendClick 1", "press Map2Toggle", "press MapSelectPopup OnStartGame");
+        Press("press FriendsRow(Clone)", "press Map2Toggle", "press StartButton");
         Until(() => invitation != 0);
         bob.DeclineInvitation(invitation);
         Until(() => Texts("GenericPopup").Contains("Your friend declined the invitation."));
-        Press("press GenericPopup OnButtonOKClick", "press MainMenu OnCloseMapPopup");
+        Press("press ButtonOK", "press FriendsCloseButton");
 
         bob.CreateInvitationGame(0, true, new byte[6], 1);
         Until(() => Texts("GenericPopup").Contains("Invitations"));
-        Press("press GenericPopup OnButtonOKClick");
+        Press("press ButtonOK");
         Until(() => Texts("FriendsList").Contains("1. bob invites you to map 1, you play: Assassins"));
-        Press("press FriendsList OnAcceptClick 1");
+        Press("press FriendsRow(Clone)#2");
         Until(() => accepted == true && GameObject.Find("SelectAssassinsPopup") != null);
     }
 

@@ -58,10 +58,10 @@ public class StartTests
     {
         string profile = NewProfile();
         Device device = BootToMenu(profile);
-        Do(device, "press GenericPopup OnButtonCancelClick", "press MenuSettingsButton", "press MusicToggle OnMusicToggle false",
-            "press SettingsPopup OnCreditsClick");
+        Do(device, "press ButtonCancel", "press MenuSettingsButton", "press MusicToggle",
+            "press CreditsButton");
         Assert.True(Shown("CreditsHeader"));
-        Do(device, "press CreditsPopup OnClose", "press MenuSettingsButton", "back");
+        Do(device, "press CreditsCloseButton", "press MenuSettingsButton", "back");
         Assert.False(Shown("SettingsPopup"));
         Assert.False(Shown("QuitMessage"));
         Do(device, "back");
@@ -78,8 +78,8 @@ public class StartTests
     public void ScreensAndAMatchFromStartToCapitulationAreRecorded()
     {
         Device device = BootToMenu(NewProfile());
-        Do(device, "press GenericPopup OnButtonCancelClick", "press PracticeButton", "press MapSelectPopup OnStartGame", "wait 6",
-            "press SettingsButton OpenSettings", "press SettingsPanel OnCapitulationButtonClick", "press SettingsPanel ConfirmCapitulation");
+        Do(device, "press ButtonCancel", "press PracticeButton", "press StartButton", "wait 6",
+            "press SettingsButton", "press CapitulateButton", "press CapitulateYesButton");
         Assert.True(Shown("PracticeButton"));
         string log = File.ReadAllText(Amplitude.LogPath);
         foreach (string expected in new[] { "\"screen_current\":\"game_setup\"", "\"screen_current\":\"hud\"",

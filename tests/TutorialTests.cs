@@ -26,7 +26,7 @@ public class TutorialTests
         }
     }
 
-    internal static void Act(string button, float seconds) => Do($"press {button} OnClick", $"press {button} OnActionConfirmed", $"wait {seconds}");
+    internal static void Act(string button, float seconds) => Do($"press {button}", $"press {button}/ConfirmButton", $"wait {seconds}");
 
     internal static string Text(string name) => GameObject.Find(name)?.GetComponent<Text>()?.text;
 
@@ -38,8 +38,8 @@ public class TutorialTests
     public void PartOneLeadsTheKingIntoTheCastleThenOffersPartTwo()
     {
         Boot();
-        Do("press GenericPopup OnButtonOKClick", "wait 1", "press TutorialPopup OnConfirmButtonClick", "wait 1",
-            "press TutorialPopup OnConfirmButtonClick", "wait 4");
+        Do("press ButtonOK", "wait 1", "press TutorialPopup/ConfirmButton", "wait 1",
+            "press TutorialPopup/ConfirmButton", "wait 4");
         Assert.Equal("Tap the king, then the marked tile.", Text("MessageText"));
         // Only the step's piece may be selected, and it may only go to the step's tile.
         Do("tap 5 3", "tap 7 4");
@@ -55,25 +55,25 @@ public class TutorialTests
         Assert.True(Asking());
         Do("back");
         Assert.False(Asking());
-        Do("press EndTurnButtonGreen OnClick");
+        Do("press EndTurnButtonGreen");
         Assert.True(Asking());
-        Do("press EndTurnButtonGreen OnClick", "wait 10");
+        Do("press EndTurnButtonGreen", "wait 10");
         Assert.Equal("The assassins strike", Text("TopTextLocalization"));
 
-        Do("press TutorialPopup OnConfirmButtonClick", "wait 2", "press CameraSetupButton OnButtonClick", "wait 2",
-            "press CameraSetupButton OnButtonClick", "wait 2", "press CameraSetupButton OnButtonClick", "wait 2");
+        Do("press TutorialPopup/ConfirmButton", "wait 2", "press CameraSetupButton", "wait 2",
+            "press CameraSetupButton", "wait 2", "press CameraSetupButton", "wait 2");
         Assert.Equal("Lead the king towards the castle gate.", Text("MessageText"));
         Do("tap 7 2", "tap 6 0");
         Act("MoveButton", 6);
         Do("tap 9 3", "tap 9 2");
         Act("MoveButton", 4);
         Act("AttackButton1", 5);
-        Do("press EndTurnButtonGreen OnClick", "wait 10", "press TutorialPopup OnConfirmButtonClick", "wait 2", "tap 6 0", "tap 5 0");
+        Do("press EndTurnButtonGreen", "wait 10", "press TutorialPopup/ConfirmButton", "wait 2", "tap 6 0", "tap 5 0");
         Act("MoveButton", 4);
         Act("EnterCastleButton", 6);
         Assert.Equal("Well done!", Text("TopTextLocalization"));
 
-        Do("press TutorialPopup OnConfirmButtonClick", "wait 4");
+        Do("press TutorialPopup/ConfirmButton", "wait 4");
         Assert.Equal("You win!", Text("GameResultText"));
         Assert.Equal("The king reached the castle", Text("KingResultDetailText"));
         Assert.Equal("King\nWounded", Text("KingCondition"));
@@ -88,9 +88,9 @@ public class TutorialTests
     public void PartTwoKillsTheKingWithTwoStrikesThenGoesBackToTheMenu()
     {
         Boot();
-        Do("press GenericPopup OnButtonCancelClick");
+        Do("press ButtonCancel");
         Object.FindObjectOfType<ScreensManager>().StartSecondTutorial();
-        Do("wait 1", "press TutorialPopup OnConfirmButtonClick", "wait 10");
+        Do("wait 1", "press TutorialPopup/ConfirmButton", "wait 10");
         Do("tap 7 4");
         Assert.False(Shown("MoveButton") || Shown("RevealButton"));
         Do("tap 2 5", "tap 3 5");
@@ -100,14 +100,14 @@ public class TutorialTests
         Act("AttackButton1", 5);
         Do("tap 3 5");
         Act("HitKingButton", 5);
-        Do("press EndTurnButtonGreen OnClick", "wait 10");
+        Do("press EndTurnButtonGreen", "wait 10");
         Assert.Equal("The king is wounded", Text("TopTextLocalization"));
 
-        Do("press TutorialPopup OnConfirmButtonClick", "wait 2", "tap 3 5", "tap 3 6");
+        Do("press TutorialPopup/ConfirmButton", "wait 2", "tap 3 5", "tap 3 6");
         Act("MoveButton", 4);
         Act("KillKingButton", 6);
         Assert.Equal("Victory!", Text("TopTextLocalization"));
-        Do("press TutorialPopup OnConfirmButtonClick", "wait 4");
+        Do("press TutorialPopup/ConfirmButton", "wait 4");
         Assert.Equal("The king is dead", Text("AssassinResultDetailText"));
         Assert.Equal("Knights lost\n1/7", Text("KnightsLost"));
         Do("press ProceedButton", "wait 2");
