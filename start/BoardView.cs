@@ -5,7 +5,8 @@ using UnityEngine;
 
 /// <summary>
 /// The device's view of the board: where a tile lies for `tap`, and the board as drawn for `show`, each tile with
-/// the piece a player sees on it (a hidden assassin looks like a citizen unless its markers show).
+/// the piece a player sees on it (a hidden assassin looks like a citizen unless its markers show) and the arrow or
+/// the tutorial's mark drawn on it.
 /// </summary>
 public static class BoardView
 {
@@ -26,8 +27,9 @@ public static class BoardView
         GridScript grid = ShownGrid();
         if (grid == null) yield break;
         int w = (int)grid.GridSize.x, h = (int)grid.GridSize.y;
+        var arrows = new HashSet<BaseTileScript>(Object.FindObjectsOfType<TutorialArrowScript>().Where(a => a.gameObject.activeInHierarchy).Select(a => a.Tile));
         yield return "board (K king, k wounded king, N knight, C citizen, A assassin, a hidden assassin with its marker;"
-            + " ^ roof, # castle entrance; * reachable, + path, > selected):";
+            + " ^ roof, # castle entrance; * reachable, + path, > selected; v arrow, o tutorial's marked tile, @ both):";
         yield return ("    " + string.Concat(Enumerable.Range(0, w).Select(x => x.ToString().PadRight(4)))).TrimEnd();
         for (int y = 0; y < h; y++)
         {
@@ -38,11 +40,17 @@ public static class BoardView
                 row.Append(Piece(tile?.Character))
                     .Append(tile == null ? ' ' : tile.IsCastleGate ? '#' : tile.IsRoof ? '^' : ' ')
                     .Append(tile == null ? ' ' : tile.IsSelected ? '>' : tile.IsOnPath ? '+' : tile.IsAvailable ? '*' : ' ')
-                    .Append(' ');
+                    .Append(Mark(tile != null && arrows.Contains(tile), tile != null && Marked(tile)));
             }
             yield return row.ToString().TrimEnd();
         }
     }
+
+    /// An arrow points at the tile (the tutorial's piece to play, the king's start positions); the tutorial marks
+    /// the tile to go to or act on.
+    static char Mark(bool arrow, bool marked) => arrow ? (marked ? '@' : 'v') : marked ? 'o' : ' ';
+
+    static bool Marked(BaseTileScript tile) => SceneBuilder.Get<GameObject>(tile, "tutorialMarker") is GameObject m && m != null && m.activeInHierarchy;
 
     static char Piece(BaseCharacterScript c)
     {

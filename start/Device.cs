@@ -269,11 +269,22 @@ public class Device
         if (go.GetComponent<Button>() is Button b) controls.Add(b.interactable ? "button" : "button, disabled");
         if (go.GetComponent<Toggle>() is Toggle t) controls.Add(t.isOn ? "toggle on" : "toggle off");
         if (go.GetComponent<InputField>() is InputField f) controls.Add($"input \"{f.text}\"");
+        if (go.GetComponent<Image>() is Image image && image.sprite != null && !string.IsNullOrEmpty(image.sprite.name))
+            controls.Add($"image \"{image.sprite.name}\"");
+        if (go.GetComponent<ActionButtonScript>() is ActionButtonScript action) controls.Add(Target(action));
         bool own = text != null || controls.Count > 0;
         var inner = new StringBuilder();
+        var pips = new List<MovementPoint>();
         if (go.GetComponent<BoardController>() == null)
             foreach (Transform child in go.transform)
-                if (child.gameObject.activeSelf) Describe(child.gameObject, depth + 1, inner);
+                if (child.gameObject.activeSelf)
+                {
+                    if (child.GetComponent<MovementPoint>() is MovementPoint pip) pips.Add(pip);
+                    else Describe(child.gameObject, depth + 1, inner);
+                }
+        // A row of pips reads as how many of them are full.
+        foreach (var row in pips.GroupBy(p => p.name.TrimEnd("0123456789".ToCharArray())))
+            inner.Append(indent).Append("  ").AppendLine($"{row.Key} (pips: {row.Count(p => p.IsFull)} of {row.Count()} full)");
         if (!own && (scripts.Length == 0 || inner.Length == 0))
         {
             Unindent(inner, sb);
@@ -285,6 +296,13 @@ public class Device
         if (text != null) sb.Append(": \"").Append(text.Replace("\n", " / ")).Append('"');
         sb.AppendLine();
         sb.Append(inner);
+    }
+
+    /// The tile an action button floats over (the piece it acts on, or the tile to go to), and a push's way.
+    static string Target(ActionButtonScript button)
+    {
+        Vector2 tile = SceneBuilder.Get<BaseTileScript>(button, "targetTile").GetCoord();
+        return $"target ({tile.x}, {tile.y})" + (button.Direction != ActionsRules.EPushDirection.None ? ", push " + button.Direction : "");
     }
 
     static void Unindent(StringBuilder inner, StringBuilder sb)

@@ -55,7 +55,11 @@ public static class MenuScene
         GameObject createGame = UiScene.Part(b, lobby, "createGameButton");
         createGame.GetComponent<Button>().onClick.AddListener(lobby.OnCreateGameClick);
         UiScene.Caption(b, createGame, "Label", "LOBBY_CREATE_GAME");
-        // A player's row opens the player's profile.
+        // A game's row shows its map and whether it is ranked; a player's row opens the player's profile.
+        var gameRow = b.Prefab("gameDetailsTemplate", typeof(LobbyGameDetails)).GetComponent<LobbyGameDetails>();
+        SceneBuilder.Set(lobby, "gameDetailsTemplate", gameRow);
+        foreach (var (field, image) in new[] { ("map1", "map 1"), ("map2", "map 2"), ("rankedGameMarker", "ranked") })
+            UiScene.Part(b, gameRow, field).AddComponent<Image>().sprite = new Sprite { name = image };
         var playerRow = b.Prefab("lobbyPlayerTemplate", typeof(LobbyPlayerView), typeof(Button)).GetComponent<LobbyPlayerView>();
         playerRow.GetComponent<Button>().onClick.AddPersistentListener(playerRow.OnInfoClick);
         SceneBuilder.Set(lobby, "lobbyPlayerTemplate", playerRow);
