@@ -135,9 +135,11 @@ public class Device
         if (control != null && !control.IsInteractable()) throw new DeviceError($"'{objectName}' is not interactable");
         if (method == null)
         {
+            if (control == null) throw new DeviceError($"'{objectName}' is neither a button nor a toggle: name a method");
+            if (button != null ? !Wired(button.onClick) : !Wired(toggle.onValueChanged) && toggle.group == null)
+                throw new DeviceError($"nothing wired to '{objectName}'");
             if (button != null) button.onClick.Invoke();
-            else if (toggle != null) toggle.isOn = !toggle.isOn;
-            else throw new DeviceError($"'{objectName}' is neither a button nor a toggle: name a method");
+            else toggle.isOn = !toggle.isOn;
             DeviceInput.Tap(Center, go);
             return "ok";
         }
@@ -164,6 +166,18 @@ public class Device
             .SelectMany(mb => mb.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly))
             .Where(m => m.ReturnType == typeof(void) && m.GetParameters().Length <= 1 && !m.IsSpecialName).Select(m => m.Name).Distinct());
         throw new DeviceError($"'{objectName}' has no method '{method}'" + (handlers.Length > 0 ? $" (its handlers: {handlers})" : ""));
+    }
+
+    /// Whether a control's event calls anything: a call the scene wired (kept with the object, as a scene file keeps
+    /// it) or a listener a script added.
+    static bool Wired(object unityEvent)
+    {
+        for (Type t = unityEvent.GetType(); t != null; t = t.BaseType)
+        {
+            var listeners = (System.Collections.ICollection)t.GetField("listeners", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(unityEvent);
+            if (listeners != null && listeners.Count > 0) return true;
+        }
+        return unityEvent is UnityEngine.Events.UnityEvent e && e.GetPersistentEventCount() > 0;
     }
 
     static MethodInfo Handler(Type type, string method)
@@ -255,11 +269,22 @@ public class Device
         if (go.GetComponent<Button>() is Button b) controls.Add(b.interactable ? "button" : "button, disabled");
         if (go.GetComponent<Toggle>() is Toggle t) controls.Add(t.isOn ? "toggle on" : "toggle off");
         if (go.GetComponent<InputField>() is InputField f) controls.Add($"input \"{f.text}\"");
+        if (go.GetComponent<Image>() is Image image && image.sprite != null && !string.IsNullOrEmpty(image.sprite.name))
+            controls.Add($"image \"{image.sprite.name}\"");
+        if (go.GetComponent<ActionButtonScript>() is ActionButtonScript action) controls.Add(Target(action));
         bool own = text != null || controls.Count > 0;
         var inner = new StringBuilder();
+        var pips = new List<MovementPoint>();
         if (go.GetComponent<BoardController>() == null)
             foreach (Transform child in go.transform)
-                if (child.gameObject.activeSelf) Describe(child.gameObject, depth + 1, inner);
+                if (child.gameObject.activeSelf)
+                {
+                    if (child.GetComponent<MovementPoint>() is MovementPoint pip) pips.Add(pip);
+                    else Describe(child.gameObject, depth + 1, inner);
+                }
+        // A row of pips reads as how many of them are full.
+        foreach (var row in pips.GroupBy(p => p.name.TrimEnd("0123456789".ToCharArray())))
+            inner.Append(indent).Append("  ").AppendLine($"{row.Key} (pips: {row.Count(p => p.IsFull)} of {row.Count()} full)");
         if (!own && (scripts.Length == 0 || inner.Length == 0))
         {
             Unindent(inner, sb);
@@ -273,16 +298,24 @@ public class Device
         sb.Append(inner);
     }
 
+    /// The tile an action button floats over (the piece it acts on, or the tile to go to), and a push's way.
+    static string Target(ActionButtonScript button)
+    {
+        Vector2 tile = SceneBuilder.Get<BaseTileScript>(button, "targetTile").GetCoord();
+        return $"target ({tile.x}, {tile.y})" + (button.Direction != ActionsRules.EPushDirection.None ? ", push " + button.Direction : "");
+    }
+
     static void Unindent(StringBuilder inner, StringBuilder sb)
     {
         foreach (string l in inner.ToString().Split('\n'))
             if (l.Length > 0) sb.AppendLine(l.StartsWith("  ") ? l.Substring(2) : l);
     }
 
+    /// A script of the game or its plug-ins, not of the engine nor of the scene's own wiring.
     static bool IsGameScript(MonoBehaviour m)
     {
         string ns = m.GetType().Namespace ?? "";
-        return !ns.StartsWith("UnityEngine") && ns != "TMPro";
+        return !ns.StartsWith("UnityEngine") && ns != "TMPro" && m.GetType().Assembly != typeof(Device).Assembly;
     }
 
     static string TextOf(GameObject go)
