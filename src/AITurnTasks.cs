@@ -174,6 +174,11 @@ public class KingTurnTask : AITurnTask
 
     private void KnightsAct()
     {
+        if (gameManager.AssassinsRemaining == 0)
+        {
+            Finish(false);
+            return;
+        }
         if (knightActions++ >= MAX_KNIGHT_ACTIONS || Card.KnightsAP <= 0 || !ai.IsAnyKnightOnBoard())
         {
             KnightsDone();

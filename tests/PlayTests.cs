@@ -11,6 +11,10 @@ public class PlayTests
 {
     static GameManager Game => Object.FindObjectOfType<GameManager>();
 
+    static BaseTileScript Tile(int x, int y) => Game.Board.Grid.GetTile(x, y);
+
+    static void Put(BaseCharacterScript piece, int x, int y) => Game.Board.TeleportCharacter(piece, Tile(x, y));
+
     static int MarkedAssassins() => Device.BoardView().Skip(2).Sum(line => line.Count(c => c == 'a'));
 
     /// Ends the user's turns (the end-turn button asked, then confirmed) until the end-of-game popup shows; the
@@ -63,6 +67,41 @@ public class PlayTests
         var assassins = Object.FindObjectOfType<AssassinsTeamAI>();
         Assert.Equal(0.65f, (float)typeof(AssassinsTeamAI).GetField("hitKingProbability", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(assassins), 3);
         Assert.Empty(EngineLoop.Errors);
+    }
+
+    [Fact]
+    public void PracticeAsAssassinsTheComputersArrestOfTheLastAssassinFinishesTheMatchOnce()
+    {
+        Boot();
+        // The computer's highest difficulty: a hidden assassin next to a knight is arrested nine times in ten.
+        PlayerPrefs.SetFloat("aiKingCaptureAssassinProb", 0.9f);
+        Do("press GenericPopup OnButtonCancelClick", "press PracticeButton", "press AssassinToggle", "press MapSelectPopup OnStartGame", "wait 8",
+            "tap 3 2", "tap 4 4", "tap 2 6", "press OKButton", "wait 8");
+        // Two of the three already arrested.
+        while (Game.AssassinsRemaining > 1)
+        {
+            Game.Board.DoArrestAI(Game.Board.GetKnights()[1], Game.Board.GetHiddenAssassins()[0]);
+            Do("wait 3");
+        }
+        // The last one next to a knight far from the king, which still has to close in on him after the arrest.
+        BaseCharacterScript knight = Game.Board.GetKnights()[0];
+        Put(Game.Board.GetHiddenAssassins()[0], 0, 1);
+        Assert.True(GameHost.RunUntil(() =>
+        {
+            if (Game.IsUserTurn && GameObject.Find("EndTurnButtonOrange")?.GetComponent<UnityEngine.UI.Button>().interactable == true)
+            {
+                if (knight.tile != Tile(0, 0))
+                {
+                    Put(knight, 0, 0);
+                }
+                Do("press EndTurnButtonOrange OnClick", "press EndTurnButtonOrange OnClick");
+            }
+            return Shown("GameFinishedPopup");
+        }, 900));
+        Do("wait 10");
+        Assert.Equal("Assassins arrested\n3/3", Text("AssassinsArrested"));
+        Assert.Single(File.ReadAllLines(Amplitude.LogPath), line => line.Contains("MATCH_STOP"));
+        Assert.Equal(0.85f, PlayerPrefs.GetFloat("aiKingCaptureAssassinProb"), 3);
     }
 
     [Fact]
