@@ -71,17 +71,20 @@ public class AssassinsTurnTask : AITurnTask
 /// <summary>
 /// The king's turn: the king walks its route towards a castle entrance and enters the castle from
 /// it; then each knight action is the cheapest affordable kill of a revealed assassin or arrest of a
-/// suspect (while the card has shackles); with none, a knight far from the king closes in on it. A
-/// king that could not walk first tries again after the knights.
+/// suspect (while the card has shackles); with none, a knight pushes a citizen out of the way of a
+/// king that could not walk; with none, a knight far from the king closes in on it. A king that
+/// could not walk first tries again after the knights, and steps to a free neighbouring tile if he
+/// still cannot.
 /// </summary>
 [System.Serializable]
 public class KingTurnTask : AITurnTask
 {
     private const int MAX_KNIGHT_ACTIONS = 6;
     private const int GUARD_DISTANCE = 2;
+    private static readonly ActionsRules.EPushDirection[] Directions = { ActionsRules.EPushDirection.Down,
+        ActionsRules.EPushDirection.Left, ActionsRules.EPushDirection.Right, ActionsRules.EPushDirection.Up };
 
     private KingTeamAI ai;
-    private int knightActions;
 
     private GameRules Rules => gameManager.GameRules;
     private GridScript Grid => gameManager.Board.Grid;
@@ -90,7 +93,6 @@ public class KingTurnTask : AITurnTask
     protected override void PlayTurn()
     {
         ai = GetComponent<KingTeamAI>();
-        knightActions = 0;
         ai.CheckInfKinghReachedCurrentTarget();
         if (!TryEnterCastle())
         {
@@ -99,15 +101,21 @@ public class KingTurnTask : AITurnTask
     }
 
     /// <summary>
-    /// Walks the king as far as the card pays towards its current target (straight towards its final
-    /// target when the way to the current one is blocked), then enters the castle if it stands at an
+    /// Walks the king as far as the card pays towards its current target (on board 1's left route,
+    /// through the alternate waypoint when the way to a waypoint is blocked; straight towards its
+    /// final target when the way is still blocked), then enters the castle if it stands at an
     /// entrance; otherwise goes on with next.
     /// </summary>
     private void MoveKing(System.Action next)
     {
         var king = gameManager.Board.GetKing();
-        var dest = FarthestAffordableTile(king, ai.KingsCurrentTarget, Card.KingAP, false)
-            ?? FarthestAffordableTile(king, ai.KingsFinalTarget, Card.KingAP, false);
+        var dest = FarthestAffordableTile(king, ai.KingsCurrentTarget, Card.KingAP, false);
+        if (dest == null && ai.KingRoute == KingTeamAI.KingsRoute.map1Left && ai.KingsCurrentTarget != ai.KingsFinalTarget)
+        {
+            ai.AlternateKingsRouteOnFirstMap(false);
+            dest = FarthestAffordableTile(king, ai.KingsCurrentTarget, Card.KingAP, false);
+        }
+        dest = dest ?? FarthestAffordableTile(king, ai.KingsFinalTarget, Card.KingAP, false);
         if (dest == null)
         {
             next();
@@ -136,19 +144,22 @@ public class KingTurnTask : AITurnTask
     }
 
     /// <summary>
+    /// The walk towards target: around the pieces, or through them when there is no way around.
+    /// </summary>
+    private System.Collections.Generic.List<BaseTileScript> WayTo(BaseCharacterScript character, BaseTileScript target)
+    {
+        var path = Rules.CreatePath(character.tile, target, Grid, character.CharacterType, true, false).pathTiles;
+        return path.Count > 0 ? path : Rules.CreatePath(character.tile, target, Grid, character.CharacterType, true, true).pathTiles;
+    }
+
+    /// <summary>
     /// The last free tile of the walk towards target that the points pay for (characters standing on
     /// the way end the walk before them); the king does not stop next to a citizen or an assassin.
     /// </summary>
     private BaseTileScript FarthestAffordableTile(BaseCharacterScript character, BaseTileScript target, int points,
         bool stopNextToTarget)
     {
-        var directions = new[] { ActionsRules.EPushDirection.Down, ActionsRules.EPushDirection.Left,
-            ActionsRules.EPushDirection.Right, ActionsRules.EPushDirection.Up };
-        var path = Rules.CreatePath(character.tile, target, Grid, character.CharacterType, true, false).pathTiles;
-        if (path.Count == 0)
-        {
-            path = Rules.CreatePath(character.tile, target, Grid, character.CharacterType, true, true).pathTiles;
-        }
+        var path = WayTo(character, target);
         if (stopNextToTarget && path.Count > 0)
         {
             path.RemoveAt(path.Count - 1);
@@ -163,7 +174,7 @@ public class KingTurnTask : AITurnTask
                 break;
             }
             tile = next;
-            if (!character.IsKing || !System.Linq.Enumerable.Any(directions, d =>
+            if (!character.IsKing || !System.Linq.Enumerable.Any(Directions, d =>
                 Grid.GetNextTileByDirection(next, d)?.Character is CitizenScript suspect && suspect != null))
             {
                 dest = next;
@@ -179,7 +190,8 @@ public class KingTurnTask : AITurnTask
             Finish(false);
             return;
         }
-        if (knightActions++ >= MAX_KNIGHT_ACTIONS || Card.KnightsAP <= 0 || !ai.IsAnyKnightOnBoard())
+        ai.AddValueToIterationCounter();
+        if (ai.IterationCounter > MAX_KNIGHT_ACTIONS || Card.KnightsAP <= 0 || !ai.IsAnyKnightOnBoard())
         {
             KnightsDone();
             return;
@@ -206,6 +218,19 @@ public class KingTurnTask : AITurnTask
                 }
             });
         }
+        else if (PlanPush())
+        {
+            var knight = ai.KnightThatWillDoAction;
+            System.Action push = () => ai.PushCitizen(knight, ai.KnightsTarget.tile, KnightsAct);
+            if (knight.tile == ai.KnightsTileToGo)
+            {
+                push();
+            }
+            else
+            {
+                ai.MoveKnightToTile(knight, ai.KnightsTileToGo, push);
+            }
+        }
         else if (!GuardKing())
         {
             KnightsDone();
@@ -219,12 +244,24 @@ public class KingTurnTask : AITurnTask
     {
         if (!ai.KingHasMovedThisTurn && Card.KingAP > 0)
         {
-            MoveKing(EndKingTurn);
+            MoveKing(() => ai.StartCoroutine(StepKing()));
         }
         else
         {
             EndKingTurn();
         }
+    }
+
+    /// <summary>
+    /// A king that could not walk towards his targets steps to a free neighbouring tile, if he has one.
+    /// </summary>
+    private System.Collections.IEnumerator StepKing()
+    {
+        if (!ai.KingHasMovedThisTurn && ai.CanMoveKing())
+        {
+            yield return ai.StartCoroutine(ai.MoveKingRandom());
+        }
+        EndKingTurn();
     }
 
     /// <summary>
@@ -262,6 +299,53 @@ public class KingTurnTask : AITurnTask
         }
         ai.SetKnightTargetActionCombination(bestKnight, bestTarget, bestPath, bestAction);
         return bestKnight != null;
+    }
+
+    /// <summary>
+    /// With the king kept from his first step (by a knight standing on it, or by the citizens beside
+    /// it), the first knight that can walk next to a citizen beside that step and push it away from the
+    /// king's way, ending off the way itself (the knight standing on the step pushes from there), into
+    /// the AI's plan.
+    /// </summary>
+    private bool PlanPush()
+    {
+        var way = WayTo(gameManager.Board.GetKing(), ai.KingsCurrentTarget);
+        if (ai.KingHasMovedThisTurn || way.Count == 0 || !way[0].IsEmpty && !way[0].Character.IsKnight)
+        {
+            return false;
+        }
+        foreach (var side in Directions)
+        {
+            var citizen = Grid.GetNextTileByDirection(way[0], side)?.Character as CitizenScript;
+            if (citizen == null || way.Contains(citizen.tile))
+            {
+                continue;
+            }
+            foreach (var from in Directions)
+            {
+                var tile = Grid.GetNextTileByDirection(citizen.tile, from);
+                var push = tile == null ? ActionsRules.EPushDirection.None : Rules.GetDirectionToTile(tile, citizen.tile);
+                if (tile == null || way.Contains(Grid.GetNextTileByDirection(citizen.tile, push)) || !way[0].IsEmpty && tile != way[0])
+                {
+                    continue;
+                }
+                foreach (var knight in OnBoard(gameManager.Board.GetKnights()))
+                {
+                    var path = Rules.CreatePath(knight.tile, tile, Grid, BaseCharacterScript.ECharacterType.Knight, false, false);
+                    ai.SetKnightsNextPath(path);
+                    ai.SetKnightsNextActionToDo(ActionsRules.GetPushActionFromDirection(push));
+                    if ((tile == knight.tile || path.pathTiles.Count > 0) && ai.GetCostOfKnightsNextAction() <= Card.KnightsAP
+                        && (gameManager.GetAvailableActions(knight, push, tile) & ActionsRules.GetPushActionFromDirection(push)) != 0)
+                    {
+                        ai.SetKnightThatWillDoAction(knight);
+                        ai.AimCitizen(citizen);
+                        ai.SetKnightsTileToGo(tile);
+                        return true;
+                    }
+                }
+            }
+        }
+        return false;
     }
 
     /// <summary>

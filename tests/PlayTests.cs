@@ -70,6 +70,26 @@ public class PlayTests
     }
 
     [Fact]
+    public void PracticeAsAssassinsAKnightPushesACitizenOffTheBlockedKingsWayOrTheKingTakesTheAlternateRoute()
+    {
+        Boot();
+        // At this difficulty a hidden assassin next to a knight is always the one arrested.
+        PlayerPrefs.SetFloat("aiKingCaptureAssassinProb", 1);
+        Do("press GenericPopup OnButtonCancelClick", "press PracticeButton", "press AssassinToggle", "press MapSelectPopup OnStartGame", "wait 8",
+            "tap 3 2", "tap 4 4", "tap 2 6");
+        // The king at (5,8) boxed in by his knights. On the right route his way starts through the knight at (6,8),
+        // next to a citizen at (6,7) with room behind it; on the left route a citizen at (4,9) blocks it. The
+        // assassin chosen at (2,6) stands next to the knight at (3,7), so an arrest this turn takes it.
+        Put(Tile(2, 6).Character, 2, 7);
+        Put(Tile(6, 6).Character, 9, 0);
+        Put(Tile(6, 2).Character, 6, 7);
+        Put(Tile(9, 2).Character, 4, 9);
+        Do("press OKButton", "wait 8");
+        Assert.True(Tile(6, 6).Character is CitizenScript || Object.FindObjectOfType<KingTeamAI>().KingsCurrentTarget == Tile(3, 8));
+        Assert.Empty(EngineLoop.Errors);
+    }
+
+    [Fact]
     public void PracticeAsAssassinsTheComputersArrestOfTheLastAssassinFinishesTheMatchOnce()
     {
         Boot();
