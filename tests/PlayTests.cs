@@ -75,7 +75,7 @@ public class PlayTests
         Boot();
         // At this difficulty a hidden assassin next to a knight is always the one arrested.
         PlayerPrefs.SetFloat("aiKingCaptureAssassinProb", 1);
-        Do("press GenericPopup OnButtonCancelClick", "press PracticeButton", "press AssassinToggle", "press MapSelectPopup OnStartGame", "wait 8",
+        Do("press ButtonCancel", "press PracticeButton", "press AssassinToggle", "press StartButton", "wait 8",
             "tap 3 2", "tap 4 4", "tap 2 6");
         // The king at (5,8) boxed in by his knights. On the right route his way starts through the knight at (6,8),
         // next to a citizen at (6,7) with room behind it; on the left route a citizen at (4,9) blocks it. The
@@ -95,7 +95,7 @@ public class PlayTests
         Boot();
         // The computer's highest difficulty: a hidden assassin next to a knight is arrested nine times in ten.
         PlayerPrefs.SetFloat("aiKingCaptureAssassinProb", 0.9f);
-        Do("press GenericPopup OnButtonCancelClick", "press PracticeButton", "press AssassinToggle", "press MapSelectPopup OnStartGame", "wait 8",
+        Do("press ButtonCancel", "press PracticeButton", "press AssassinToggle", "press StartButton", "wait 8",
             "tap 3 2", "tap 4 4", "tap 2 6", "press OKButton", "wait 8");
         // Two of the three already arrested.
         while (Game.AssassinsRemaining > 1)
@@ -114,7 +114,7 @@ public class PlayTests
                 {
                     Put(knight, 0, 0);
                 }
-                Do("press EndTurnButtonOrange OnClick", "press EndTurnButtonOrange OnClick");
+                Do("press EndTurnButtonOrange", "press EndTurnButtonOrange");
             }
             return Shown("GameFinishedPopup");
         }, 900));
