@@ -785,6 +785,11 @@ public class BoardController : MonoBehaviour
     
     private void ShowTileAction(BaseTileScript tile, ActionsRules.EActionType action, BaseCharacterScript character)
     {
+        if (gameManager.IsTutorialMode && !gameManager.CanActInTutorialStep(tile))
+        {
+            return;
+        }
+
         ActionButtonScript actionButtonScript = null;
 
         bool isSecondAction = false;
@@ -1556,13 +1561,14 @@ public class BoardController : MonoBehaviour
     private void HandleCharacterSelected(BaseCharacterScript selectedCharacter, bool afterMarkerRefresh = false)
     {
         // Treats a second tap as a reveal when all of these hold: same hidden assassin, within
-        // REVEAL_DOUBLETAP_DELAY (0.3 s) of the previous tap, in a later frame, and not coming
-        // from a marker refresh. The Time.time inequality stops a single frame from counting
-        // twice.
+        // REVEAL_DOUBLETAP_DELAY (0.3 s) of the previous tap, in a later frame, not coming
+        // from a marker refresh, and in a tutorial only where the step asks for it. The Time.time
+        // inequality stops a single frame from counting twice.
         if(prevTappedCharacter != null && prevTappedCharacter == selectedCharacter && 
            selectedCharacter.IsHiddenAssassin &&
            characterSelectionTime != Time.time &&
-           (characterSelectionTime + REVEAL_DOUBLETAP_DELAY) >= Time.time && !afterMarkerRefresh)
+           (characterSelectionTime + REVEAL_DOUBLETAP_DELAY) >= Time.time && !afterMarkerRefresh &&
+           (!gameManager.IsTutorialMode || gameManager.CanActInTutorialStep(selectedCharacter.tile)))
         {
             currentCharacter = selectedCharacter;
             DoRevealAssassin(selectedCharacter);

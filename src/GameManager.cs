@@ -2136,6 +2136,11 @@ public class GameManager : MonoBehaviour
         return tutorialManager.CanSelectCharacter(character);
     }
 
+    public bool CanActInTutorialStep(BaseTileScript tile)
+    {
+        return tutorialManager.IsActionTarget(tile) && IsUserTurn;
+    }
+
     public bool CanMoveInTutorialStep()
     {
         return tutorialManager.CanMoveInCurrentStep() && IsUserTurn;

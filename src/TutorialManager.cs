@@ -220,6 +220,15 @@ public class TutorialManager : MonoBehaviour
         return step != null && !step.isCameraStep && gameManager.IsUserTurn && character.tile.GetCoord() == step.characterPosition;
     }
 
+    /// <summary>
+    /// Whether the current step acts on the piece on this tile: the only action a step offers.
+    /// </summary>
+    public bool IsActionTarget(BaseTileScript tile)
+    {
+        Step step = CurrentStep;
+        return step != null && !step.isMove && !step.isCameraStep && tile.GetCoord() == step.targetPosition;
+    }
+
     public bool CanMoveInCurrentStep()
     {
         Step step = CurrentStep;

@@ -114,4 +114,15 @@ public class TutorialTests
         Assert.True(Shown("MainMenu"));
         Assert.Empty(EngineLoop.Errors);
     }
+
+    [Fact]
+    public void PartTwoMoveStepOffersNoRevealOfTheAssassin()
+    {
+        Boot();
+        Do("press GenericPopup OnButtonCancelClick");
+        Object.FindObjectOfType<ScreensManager>().StartSecondTutorial();
+        Do("wait 1", "press TutorialPopup OnConfirmButtonClick", "wait 10", "tap 2 5");
+        Assert.False(Shown("RevealButton"));
+        Assert.Equal("Your assassins move like citizens, unseen. Tap the marked assassin, then the marked tile.", Text("MessageText"));
+    }
 }
