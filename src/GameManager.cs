@@ -2753,8 +2753,8 @@ public class GameManager : MonoBehaviour
 
     /// <summary>
     /// Picks the finish reason in order of precedence. Losing all assassins overrides a king death.
-    /// An empty deck overrides both, except when the king escaped. For example, if the king escapes
-    /// just as the last card runs out, the reason stays KingEscape.
+    /// A finish with the deck empty and none of these (the king alive, assassins left: the next
+    /// round has no card) is the deck's end; one in the last round keeps its own reason.
     /// </summary>
     public void OnGameFinished(bool kingWon)
     {
@@ -2774,7 +2774,7 @@ public class GameManager : MonoBehaviour
             reason = EGameFinishedReason.AssassinsDead;
         }
 
-        if (!activeDeck.IsCardAvailable() && reason != EGameFinishedReason.KingEscape)
+        if (!activeDeck.IsCardAvailable() && reason == EGameFinishedReason.KingDead && Board.GetKing().IsAlive)
         {
             reason = EGameFinishedReason.DeckEnds;
         }

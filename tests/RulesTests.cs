@@ -172,6 +172,24 @@ public class RulesTests
     }
 
     [Fact]
+    public void TheLastAssassinsArrestedOnTheLastCardAreTheKingsWinNotTheDecksEnd()
+    {
+        GameManager gm = NewMatch();
+        while (gm.TurnsRemaining > 0 || gm.ActivePlayerRole != GameManager.EPlayerRole.King)
+        {
+            gm.EndTurn();
+            EngineLoop.RunFor(0.2f);
+        }
+        foreach (CitizenScript hidden in gm.Board.GetHiddenAssassins())
+        {
+            gm.Board.DoArrestAI(gm.Board.GetKnights()[0], hidden);
+            EngineLoop.RunFor(3);
+        }
+        EngineLoop.RunFor(3);
+        Assert.Contains("\"game_finish_reason\":\"AssassinsDead\"", File.ReadAllText(Amplitude.LogPath));
+    }
+
+    [Fact]
     public void RevealingAnAlreadyRevealedAssassinStillCompletesTheAction()
     {
         GameManager gm = NewMatch();
