@@ -40,6 +40,9 @@ public class MainMenu : MonoBehaviour
 	[SerializeField]
     SettingsMainMenuPopup settingsPopup;
 
+    [SerializeField]
+    CreditsPopup creditsPopup;
+
 	[SerializeField]
     MapSelectPopup mapSelectPopup;
 
@@ -719,6 +722,12 @@ public class MainMenu : MonoBehaviour
         {
             blockingLayer.SetActive(false);
             settingsPopup.Hide();
+            return;
+        }
+
+        if (creditsPopup.isActiveAndEnabled)
+        {
+            creditsPopup.OnClose();
             return;
         }
 

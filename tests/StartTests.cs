@@ -61,7 +61,7 @@ public class StartTests
         Do(device, "press GenericPopup OnButtonCancelClick", "press MenuSettingsButton", "press MusicToggle OnMusicToggle false",
             "press SettingsPopup OnCreditsClick");
         Assert.True(Shown("CreditsHeader"));
-        Do(device, "press CreditsPopup OnClose", "press MenuSettingsButton", "back");
+        Do(device, "back", "press MenuSettingsButton", "back");
         Assert.False(Shown("SettingsPopup"));
         Assert.False(Shown("QuitMessage"));
         Do(device, "back");
