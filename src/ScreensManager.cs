@@ -514,6 +514,7 @@ public class ScreensManager : MonoBehaviour
         MainMenu.Hide();
         Hud.Hide();
         HudTutorial.Hide();
+        genericPopup.Hide();
     }
 
     public void DisconnectScalable()
