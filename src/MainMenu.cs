@@ -617,6 +617,7 @@ public class MainMenu : MonoBehaviour
             case GameManager.EGameMode.MultiplayerFriendly:
                 CoreApplication.Instance.AnalyticsManager.SetCurrentScreen("lobby", "click_play_with_friends_button");                
                 mapSelectPopup.SetupPanelForOnlinePlay(true, null);
+                mapSelectPopup.onCancel = OnCloseMapPopup;
                 break;
             case GameManager.EGameMode.PassPlay:
                 CoreApplication.Instance.AnalyticsManager.SetCurrentScreen("game_setup", "click_passandplay_button");

@@ -161,8 +161,8 @@ public class MapSelectPopup : MonoBehaviour
         mainCharacterController.ShowKingLight(true);
 
         // Refresh the label from the toggle's current state, which keeps its last value between
-        // openings.
-        SetRankedText(rankedGameToggle.isOn);
+        // openings; a friendly game is never ranked.
+        SetRankedText(rankedGameToggle.isOn && !againstFriend);
 
         // Friendly games are never ranked, so the ranked toggle is hidden for them; the friend to invite
         // is picked in the friends list.

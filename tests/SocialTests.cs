@@ -51,7 +51,7 @@ public class SocialTests : OnlineScene
         Until(() => invitation != 0);
         bob.DeclineInvitation(invitation);
         Until(() => Texts("GenericPopup").Contains("Your friend declined the invitation."));
-        Press("press GenericPopup OnButtonOKClick", "press MainMenu OnCloseMapPopup");
+        Press("press GenericPopup OnButtonOKClick", "back");
 
         bob.CreateInvitationGame(0, true, new byte[6], 1);
         Until(() => Texts("GenericPopup").Contains("Invitations"));
