@@ -989,6 +989,8 @@ public class ScreensManager : MonoBehaviour
     /// </summary>
     public void ResumeOnlineGame(long gameID, int mapId, bool isRanked)
     {
+        loadingIndicator.IsIngame = true;
+
         ExitLobby();
         HideAllScreens();
         Hud.OnNewGame(GameManager.EGameMode.Multiplayer);
@@ -997,6 +999,7 @@ public class ScreensManager : MonoBehaviour
 
     public void StartResumeOnlineGame(int mapId)
     {
+        loadingIndicator.IsIngame = true;
         HideAllScreens();
         Hud.OnNewGame(GameManager.EGameMode.Multiplayer);
         core.StartResumeGameMultiplayer(mapId);

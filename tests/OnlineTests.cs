@@ -271,5 +271,8 @@ public class OnlineTests : OnlineScene
         Press("press GenericPopup OnButtonOKClick");
         Until(() => Piece(3, 5) != null);
         Assert.Equal(before, Device.BoardView().Skip(1).ToList());
+        // The resumed match is in game as a started one: a lost connection raises the reconnecting overlay.
+        Press("network off");
+        Until(() => GameObject.Find("LoadingIndicator") != null);
     }
 }
