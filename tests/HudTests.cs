@@ -16,7 +16,8 @@ public class HudTests
         Text label = GameObject.Find("PlayerName").GetComponent<Text>();
         Assert.Equal("Not logged in", label.text);
 
-        LocalizationManager.Instance.CurrentLanguage = "Italian";
+        // A language without a table of its own shows the English texts.
+        LocalizationManager.Instance.CurrentLanguage = "Portuguese";
         label.text = "";
         EngineLoop.RunFor(0.1f);
         Assert.Equal("Not logged in", label.text);

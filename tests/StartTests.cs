@@ -59,7 +59,7 @@ public class StartTests
         string profile = NewProfile();
         Device device = BootToMenu(profile);
         Do(device, "press GenericPopup OnButtonCancelClick", "press MenuSettingsButton", "press MusicToggle OnMusicToggle false",
-            "press SettingsPopup OnCreditsClick");
+            "press FrLangToggle OnFr true", "press SettingsPopup OnCreditsClick");
         Assert.True(Shown("CreditsHeader"));
         Do(device, "back", "press MenuSettingsButton", "back");
         Assert.False(Shown("SettingsPopup"));
@@ -69,9 +69,12 @@ public class StartTests
         Do(device, "press QuitYesButton");
         Assert.True(EngineLoop.QuitRequested);
 
-        BootToMenu(profile);
+        device = BootToMenu(profile);
         Assert.False(AudioManager.instance.MusicEnable);
         Assert.True(AudioManager.instance.SfxEnable);
+        Assert.Equal("French", PlayerPrefs.GetString("language", ""));
+        Assert.Equal("Entraînement", GameObject.Find("PracticeButton").GetComponentInChildren<Text>().text);
+        Do(device, "press MenuSettingsButton", "press EnLangToggle OnEn true", "press SettingsOkButton");
     }
 
     [Fact]
