@@ -40,6 +40,9 @@ public class MainMenu : MonoBehaviour
 	[SerializeField]
     SettingsMainMenuPopup settingsPopup;
 
+    [SerializeField]
+    CreditsPopup creditsPopup;
+
 	[SerializeField]
     MapSelectPopup mapSelectPopup;
 
@@ -614,6 +617,7 @@ public class MainMenu : MonoBehaviour
             case GameManager.EGameMode.MultiplayerFriendly:
                 CoreApplication.Instance.AnalyticsManager.SetCurrentScreen("lobby", "click_play_with_friends_button");                
                 mapSelectPopup.SetupPanelForOnlinePlay(true, null);
+                mapSelectPopup.onCancel = OnCloseMapPopup;
                 break;
             case GameManager.EGameMode.PassPlay:
                 CoreApplication.Instance.AnalyticsManager.SetCurrentScreen("game_setup", "click_passandplay_button");
@@ -719,6 +723,12 @@ public class MainMenu : MonoBehaviour
         {
             blockingLayer.SetActive(false);
             settingsPopup.Hide();
+            return;
+        }
+
+        if (creditsPopup.isActiveAndEnabled)
+        {
+            creditsPopup.OnClose();
             return;
         }
 

@@ -514,6 +514,7 @@ public class ScreensManager : MonoBehaviour
         MainMenu.Hide();
         Hud.Hide();
         HudTutorial.Hide();
+        genericPopup.Hide();
     }
 
     public void DisconnectScalable()
@@ -988,6 +989,8 @@ public class ScreensManager : MonoBehaviour
     /// </summary>
     public void ResumeOnlineGame(long gameID, int mapId, bool isRanked)
     {
+        loadingIndicator.IsIngame = true;
+
         ExitLobby();
         HideAllScreens();
         Hud.OnNewGame(GameManager.EGameMode.Multiplayer);
@@ -996,6 +999,7 @@ public class ScreensManager : MonoBehaviour
 
     public void StartResumeOnlineGame(int mapId)
     {
+        loadingIndicator.IsIngame = true;
         HideAllScreens();
         Hud.OnNewGame(GameManager.EGameMode.Multiplayer);
         core.StartResumeGameMultiplayer(mapId);

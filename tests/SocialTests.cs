@@ -53,7 +53,7 @@ public class SocialTests : OnlineScene
         Until(() => invitation != 0);
         bob.DeclineInvitation(invitation);
         Until(() => Texts("GenericPopup").Contains("Your friend declined the invitation."));
-        Press("press ButtonOK", "press FriendsCloseButton");
+        Press("press ButtonOK", "back");
 
         bob.CreateInvitationGame(0, true, new byte[6], 1);
         Until(() => Texts("GenericPopup").Contains("Invitations"));

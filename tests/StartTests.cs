@@ -61,10 +61,9 @@ public class StartTests
     {
         string profile = NewProfile();
         Device device = BootToMenu(profile);
-        Do(device, "press ButtonCancel", "press MenuSettingsButton", "press MusicToggle",
-            "press CreditsButton");
+        Do(device, "press ButtonCancel", "press MenuSettingsButton", "press MusicToggle", "press FrLangToggle", "press CreditsButton");
         Assert.True(Shown("CreditsHeader"));
-        Do(device, "press CreditsCloseButton", "press MenuSettingsButton", "back");
+        Do(device, "back", "press MenuSettingsButton", "back");
         Assert.False(Shown("SettingsPopup"));
         Assert.False(Shown("QuitMessage"));
         Do(device, "back");
@@ -72,9 +71,12 @@ public class StartTests
         Do(device, "press QuitYesButton");
         Assert.True(EngineLoop.QuitRequested);
 
-        BootToMenu(profile);
+        device = BootToMenu(profile);
         Assert.False(AudioManager.instance.MusicEnable);
         Assert.True(AudioManager.instance.SfxEnable);
+        Assert.Equal("French", PlayerPrefs.GetString("language", ""));
+        Assert.Equal("Entraînement", GameObject.Find("PracticeButton").GetComponentInChildren<Text>().text);
+        Do(device, "press MenuSettingsButton", "press EnLangToggle", "press SettingsOkButton");
     }
 
     [Fact]
