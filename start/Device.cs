@@ -136,7 +136,7 @@ public class Device
         if (method == null)
         {
             if (control == null) throw new DeviceError($"'{objectName}' is neither a button nor a toggle: name a method");
-            if (button != null ? !Wired(button.onClick) : !Wired(toggle.onValueChanged) && toggle.group == null)
+            if (button != null ? !Wired(button.onClick) : !Wired(toggle.onValueChanged) && toggle.group == null && !HeldByScreen(toggle))
                 throw new DeviceError($"nothing wired to '{objectName}'");
             if (button != null) button.onClick.Invoke();
             else toggle.isOn = !toggle.isOn;
@@ -179,6 +179,12 @@ public class Device
         }
         return unityEvent is UnityEngine.Events.UnityEvent e && e.GetPersistentEventCount() > 0;
     }
+
+    /// Whether a game script of the toggle's screen keeps it in a field to read its state: such a toggle flips with
+    /// nothing wired to it.
+    static bool HeldByScreen(Toggle toggle) =>
+        toggle.GetComponentsInParent<MonoBehaviour>().Where(IsGameScript).Any(mb =>
+            mb.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Any(f => f.GetValue(mb) == (object)toggle));
 
     static MethodInfo Handler(Type type, string method)
     {

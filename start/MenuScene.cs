@@ -60,6 +60,9 @@ public static class MenuScene
         SceneBuilder.Set(lobby, "gameDetailsTemplate", gameRow);
         foreach (var (field, image) in new[] { ("map1", "map 1"), ("map2", "map 2"), ("rankedGameMarker", "ranked") })
             UiScene.Part(b, gameRow, field).AddComponent<Image>().sprite = new Sprite { name = image };
+        // The sides' checkmarks only show which side is taken.
+        foreach (string checkmark in new[] { "kingCheckmark", "assassinsCheckmark" })
+            UiScene.Part(b, gameRow, checkmark).GetComponent<Toggle>().interactable = false;
         var playerRow = b.Prefab("lobbyPlayerTemplate", typeof(LobbyPlayerView), typeof(Button)).GetComponent<LobbyPlayerView>();
         playerRow.GetComponent<Button>().onClick.AddPersistentListener(playerRow.OnInfoClick);
         SceneBuilder.Set(lobby, "lobbyPlayerTemplate", playerRow);
@@ -112,7 +115,7 @@ public static class MenuScene
         UiScene.Part(b, create, connection, "newEmailInput").GetComponent<InputField>().contentType = InputField.ContentType.EmailAddress;
         UiScene.Part(b, create, connection, "newLoginInput");
         UiScene.Part(b, create, connection, "newPasswordInput").GetComponent<InputField>().contentType = InputField.ContentType.Password;
-        UiScene.Part(b, create, connection, "newsletterToggle");
+        UiScene.Caption(b, UiScene.Part(b, create, connection, "newsletterToggle"), "Label", "CONNECTION_NEWSLETTER");
         UiScene.MenuButton(b, login.gameObject, "NextButton", "CONNECTION_NEXT", connection.OnNextClick);
         UiScene.MenuButton(b, password.gameObject, "LoginButton", "CONNECTION_LOG_IN", connection.OnLoginClick);
         UiScene.MenuButton(b, password.gameObject, "ResetPasswordButton", "SETTINGS_RESET_PASSWORD", connection.OnResetPasswordClick);
