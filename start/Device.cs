@@ -138,8 +138,16 @@ public class Device
             if (control == null) throw new DeviceError($"'{objectName}' is neither a button nor a toggle: name a method");
             if (button != null ? !Wired(button.onClick) : !Wired(toggle.onValueChanged) && toggle.group == null && !HeldByScreen(toggle))
                 throw new DeviceError($"nothing wired to '{objectName}'");
-            if (button != null) button.onClick.Invoke();
-            else toggle.isOn = !toggle.isOn;
+            try
+            {
+                if (button != null) button.onClick.Invoke();
+                else toggle.isOn = !toggle.isOn;
+            }
+            catch (Exception e)
+            {
+                // As in the engine, a handler that throws is logged and the game goes on.
+                Debug.LogException(e is TargetInvocationException call ? call.InnerException : e);
+            }
             DeviceInput.Tap(Center, go);
             return "ok";
         }
