@@ -31,6 +31,8 @@ public static class MenuScene
         Toggle map1 = UiScene.Part(b, mapSelect, "map1Toggle").GetComponent<Toggle>();
         map1.group = maps;
         map1.isOn = true;
+        // The practice setup also offers the tutorial.
+        UiScene.MenuButton(b, UiScene.Part(b, mapSelect, "soloButtons"), "PlayTutorialButton", "MAP_SCREEN_PLAY_TUTORIAL", mapSelect.OnSelectTutorial);
         // Friendly setup: the friends list among the online controls. A tap on a row picks the friend or accepts the
         // invitation, which also has its decline button; the list's close button closes the setup for the main menu.
         var friends = UiScene.Part(b, UiScene.Part(b, mapSelect, "onlineButtons").transform, mapSelect, "friendsList", false).GetComponent<FriendsListPanel>();
@@ -47,7 +49,8 @@ public static class MenuScene
         UiScene.Part(b, quickPlay, "didntFindGamePopup", false);
         UiScene.Part(b, quickPlay, "cancelButton").GetComponent<Button>().onClick.AddListener(quickPlay.Cancel);
         var lobby = SceneBuilder.Get<LobbyScreen>(menu, "lobbyScreen");
-        UiScene.Part(b, lobby, "ResumeGamePopup", false);
+        GameObject resume = UiScene.Part(b, lobby, "ResumeGamePopup", false);
+        b.Widget(resume, "ResumeCloseButton", typeof(Button)).GetComponent<Button>().onClick.AddListener(lobby.HideResumePopup);
         // The lobby's close button, which the lobby also presses itself when the connection is lost; closing while
         // hosting asks first. The menu comes back when the lobby closes.
         UiScene.Part(b, lobby, "closeButton").GetComponent<Button>().onClick.AddListener(lobby.OnClose);
@@ -73,6 +76,12 @@ public static class MenuScene
             karmaDots[i] = b.Widget(profile.gameObject, "KarmaDot" + (i + 1), typeof(Image));
         }
         SceneBuilder.Set(profile, "karmaDots", karmaDots);
+        // One panel serves the match and the menu: in a match the HUD closes its popup (the end of a match opens the
+        // panel as the menu does); elsewhere the panel closes itself, and the menu comes back unless the lobby is under it.
+        var hud = Object.FindObjectOfType<HUD>();
+        Button closeProfile = b.Widget(profile.gameObject, "ProfileCloseButton", typeof(Button)).GetComponent<Button>();
+        closeProfile.onClick.AddListener(() => profile.OnCloseButtonClick(hud.isActiveAndEnabled && hud.State != HUD.EHudState.GameFinished));
+        closeProfile.onClick.AddListener(() => { if (menu.isActiveAndEnabled && !lobby.isActiveAndEnabled) menu.OnBackToMainMenu(); });
         // The user's own controls, and the friend buttons for another player; logging out goes back to the menu.
         GameObject own = UiScene.Part(b, profile, "playerElement");
         Button logout = b.Widget(own, "LogoutButton", typeof(Button)).GetComponent<Button>();
