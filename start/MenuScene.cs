@@ -52,9 +52,14 @@ public static class MenuScene
         GameObject resume = UiScene.Part(b, lobby, "ResumeGamePopup", false);
         b.Widget(resume, "ResumeCloseButton", typeof(Button)).GetComponent<Button>().onClick.AddListener(lobby.HideResumePopup);
         // The lobby's close button, which the lobby also presses itself when the connection is lost; closing while
-        // hosting asks first. The menu comes back when the lobby closes.
+        // hosting asks first. When the lobby has closed and the menu stays, the menu comes back as its own close
+        // brings it back; the lobby drops the menu's blocking layer as it hides.
         UiScene.Part(b, lobby, "closeButton").GetComponent<Button>().onClick.AddListener(lobby.OnClose);
-        lobby.gameObject.AddComponent<HiddenEvent>().onHidden.AddListener(menu.OnBackToMainMenu);
+        var lobbyClosed = menu.gameObject.AddComponent<HiddenEvent>();
+        lobbyClosed.screen = lobby.gameObject;
+        lobbyClosed.onHidden.AddListener(menu.OnCloseMapPopup);
+        lobbyClosed.onHidden.AddListener(menu.OnBackToMainMenu);
+        SceneBuilder.Set(lobby, "blockingLayer", SceneBuilder.Get<GameObject>(menu, "blockingLayer"));
         GameObject createGame = UiScene.Part(b, lobby, "createGameButton");
         createGame.GetComponent<Button>().onClick.AddListener(lobby.OnCreateGameClick);
         UiScene.Caption(b, createGame, "Label", "LOBBY_CREATE_GAME");
