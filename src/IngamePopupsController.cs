@@ -89,7 +89,8 @@ public class IngamePopupsController : MonoBehaviour
 
     public void OpenOpponentsPanel(NetworkManager.OnlineFriendData opponent, Action onClose)
     {
-        opponentsPanel.onHide = onClose;
+        // The panel serves the menu too, so its closing calls back for this opening only.
+        opponentsPanel.onHide = () => { opponentsPanel.onHide = () => { }; onClose(); };
         opponentsPanel.Show();
         opponentsPanel.SetupFromPlayerData(opponent);
     }

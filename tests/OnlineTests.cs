@@ -258,6 +258,24 @@ public class OnlineTests : OnlineScene
         Assert.Equal(2, UnityEngine.Object.FindObjectOfType<GameManager>().TurnNum);
     }
 
+    /// The one profile panel closes for the match it was opened in, not again for the menu after the match.
+    [Fact]
+    public void TheOpponentsProfileClosedInAMatchClosesLaterInTheMenuWithoutTheMatch()
+    {
+        PlayRealGameController bob = Match();
+        Press("press ShowOpponentsDataButton");
+        Until(() => Texts("OpponentsDataPanel").Contains("bob"));
+        Press("press ProfileCloseButton");
+        bob.LeaveGame();
+        Until(() => Texts("GenericPopup").Any(t => t.Contains("Continue against the computer")));
+        Press("press ButtonCancel", "back");
+        Until(() => GameObject.Find("ProfileButton") != null);
+        Press("press ProfileButton");
+        Until(() => Texts("OpponentsDataPanel").Contains("alice"));
+        Press("press ProfileCloseButton");
+        Assert.Empty(UnityEngine.Host.EngineLoop.Errors);
+    }
+
     [Fact]
     public void AMatchLeftByQuittingIsFoundAtTheNextStartAndReplayedToTheSameBoard()
     {
