@@ -31,6 +31,8 @@ public static class MenuScene
         Toggle map1 = UiScene.Part(b, mapSelect, "map1Toggle").GetComponent<Toggle>();
         map1.group = maps;
         map1.isOn = true;
+        // The practice setup also offers the tutorial.
+        UiScene.MenuButton(b, UiScene.Part(b, mapSelect, "soloButtons"), "PlayTutorialButton", "MAP_SCREEN_PLAY_TUTORIAL", mapSelect.OnSelectTutorial);
         // Friendly setup: the friends list among the online controls. A tap on a row picks the friend or accepts the
         // invitation, which also has its decline button; the list's close button closes the setup for the main menu.
         var friends = UiScene.Part(b, UiScene.Part(b, mapSelect, "onlineButtons").transform, mapSelect, "friendsList", false).GetComponent<FriendsListPanel>();
@@ -47,11 +49,17 @@ public static class MenuScene
         UiScene.Part(b, quickPlay, "didntFindGamePopup", false);
         UiScene.Part(b, quickPlay, "cancelButton").GetComponent<Button>().onClick.AddListener(quickPlay.Cancel);
         var lobby = SceneBuilder.Get<LobbyScreen>(menu, "lobbyScreen");
-        UiScene.Part(b, lobby, "ResumeGamePopup", false);
+        GameObject resume = UiScene.Part(b, lobby, "ResumeGamePopup", false);
+        b.Widget(resume, "ResumeCloseButton", typeof(Button)).GetComponent<Button>().onClick.AddListener(lobby.HideResumePopup);
         // The lobby's close button, which the lobby also presses itself when the connection is lost; closing while
-        // hosting asks first. The menu comes back when the lobby closes.
+        // hosting asks first. When the lobby has closed and the menu stays, the menu comes back as its own close
+        // brings it back; the lobby drops the menu's blocking layer as it hides.
         UiScene.Part(b, lobby, "closeButton").GetComponent<Button>().onClick.AddListener(lobby.OnClose);
-        lobby.gameObject.AddComponent<HiddenEvent>().onHidden.AddListener(menu.OnBackToMainMenu);
+        var lobbyClosed = menu.gameObject.AddComponent<HiddenEvent>();
+        lobbyClosed.screen = lobby.gameObject;
+        lobbyClosed.onHidden.AddListener(menu.OnCloseMapPopup);
+        lobbyClosed.onHidden.AddListener(menu.OnBackToMainMenu);
+        SceneBuilder.Set(lobby, "blockingLayer", SceneBuilder.Get<GameObject>(menu, "blockingLayer"));
         GameObject createGame = UiScene.Part(b, lobby, "createGameButton");
         createGame.GetComponent<Button>().onClick.AddListener(lobby.OnCreateGameClick);
         UiScene.Caption(b, createGame, "Label", "LOBBY_CREATE_GAME");
@@ -60,6 +68,9 @@ public static class MenuScene
         SceneBuilder.Set(lobby, "gameDetailsTemplate", gameRow);
         foreach (var (field, image) in new[] { ("map1", "map 1"), ("map2", "map 2"), ("rankedGameMarker", "ranked") })
             UiScene.Part(b, gameRow, field).AddComponent<Image>().sprite = new Sprite { name = image };
+        // The sides' checkmarks only show which side is taken.
+        foreach (string checkmark in new[] { "kingCheckmark", "assassinsCheckmark" })
+            UiScene.Part(b, gameRow, checkmark).GetComponent<Toggle>().interactable = false;
         var playerRow = b.Prefab("lobbyPlayerTemplate", typeof(LobbyPlayerView), typeof(Button)).GetComponent<LobbyPlayerView>();
         playerRow.GetComponent<Button>().onClick.AddPersistentListener(playerRow.OnInfoClick);
         SceneBuilder.Set(lobby, "lobbyPlayerTemplate", playerRow);
@@ -70,6 +81,12 @@ public static class MenuScene
             karmaDots[i] = b.Widget(profile.gameObject, "KarmaDot" + (i + 1), typeof(Image));
         }
         SceneBuilder.Set(profile, "karmaDots", karmaDots);
+        // One panel serves the match and the menu: in a match the HUD closes its popup (the end of a match opens the
+        // panel as the menu does); elsewhere the panel closes itself, and the menu comes back unless the lobby is under it.
+        var hud = Object.FindObjectOfType<HUD>();
+        Button closeProfile = b.Widget(profile.gameObject, "ProfileCloseButton", typeof(Button)).GetComponent<Button>();
+        closeProfile.onClick.AddListener(() => profile.OnCloseButtonClick(hud.isActiveAndEnabled && hud.State != HUD.EHudState.GameFinished));
+        closeProfile.onClick.AddListener(() => { if (menu.isActiveAndEnabled && !lobby.isActiveAndEnabled) menu.OnBackToMainMenu(); });
         // The user's own controls, and the friend buttons for another player; logging out goes back to the menu.
         GameObject own = UiScene.Part(b, profile, "playerElement");
         Button logout = b.Widget(own, "LogoutButton", typeof(Button)).GetComponent<Button>();
@@ -112,7 +129,7 @@ public static class MenuScene
         UiScene.Part(b, create, connection, "newEmailInput").GetComponent<InputField>().contentType = InputField.ContentType.EmailAddress;
         UiScene.Part(b, create, connection, "newLoginInput");
         UiScene.Part(b, create, connection, "newPasswordInput").GetComponent<InputField>().contentType = InputField.ContentType.Password;
-        UiScene.Part(b, create, connection, "newsletterToggle");
+        UiScene.Caption(b, UiScene.Part(b, create, connection, "newsletterToggle"), "Label", "CONNECTION_NEWSLETTER");
         UiScene.MenuButton(b, login.gameObject, "NextButton", "CONNECTION_NEXT", connection.OnNextClick);
         UiScene.MenuButton(b, password.gameObject, "LoginButton", "CONNECTION_LOG_IN", connection.OnLoginClick);
         UiScene.MenuButton(b, password.gameObject, "ResetPasswordButton", "SETTINGS_RESET_PASSWORD", connection.OnResetPasswordClick);
