@@ -1,3 +1,4 @@
+using System.Linq;
 using BehaviorDesigner.Runtime.Tasks;
 using UnityEngine;
 
@@ -72,17 +73,21 @@ public class AssassinsTurnTask : AITurnTask
 /// The king's turn: the king walks its route towards a castle entrance and enters the castle from
 /// it; then each knight action is the cheapest affordable kill of a revealed assassin or arrest of a
 /// suspect (while the card has shackles); with none, a knight pushes a citizen out of the way of a
-/// king that could not walk; with none, a knight far from the king closes in on it. A king that
+/// king that could not walk; with none, a knight takes a guard post around the king. A king that
 /// could not walk first tries again after the knights, and steps to a free neighbouring tile if he
-/// still cannot.
+/// still cannot. The turn's guards are kept as the previous ones for the next turn.
 /// </summary>
 [System.Serializable]
 public class KingTurnTask : AITurnTask
 {
     private const int MAX_KNIGHT_ACTIONS = 6;
-    private const int GUARD_DISTANCE = 2;
     private static readonly ActionsRules.EPushDirection[] Directions = { ActionsRules.EPushDirection.Down,
         ActionsRules.EPushDirection.Left, ActionsRules.EPushDirection.Right, ActionsRules.EPushDirection.Up };
+    // The king's left and right hand as he moves None, Down, Left, Right or Up (y grows downward).
+    private static readonly ActionsRules.EPushDirection[] LeftHand = { ActionsRules.EPushDirection.None,
+        ActionsRules.EPushDirection.Right, ActionsRules.EPushDirection.Down, ActionsRules.EPushDirection.Up, ActionsRules.EPushDirection.Left };
+    private static readonly ActionsRules.EPushDirection[] RightHand = { ActionsRules.EPushDirection.None,
+        ActionsRules.EPushDirection.Left, ActionsRules.EPushDirection.Up, ActionsRules.EPushDirection.Down, ActionsRules.EPushDirection.Right };
 
     private KingTeamAI ai;
 
@@ -104,24 +109,25 @@ public class KingTurnTask : AITurnTask
     /// Walks the king as far as the card pays towards its current target (on board 1's left route,
     /// through the alternate waypoint when the way to a waypoint is blocked; straight towards its
     /// final target when the way is still blocked), then enters the castle if it stands at an
-    /// entrance; otherwise goes on with next.
+    /// entrance; otherwise goes on with next. The way of his last step is kept as the way he moves.
     /// </summary>
     private void MoveKing(System.Action next)
     {
         var king = gameManager.Board.GetKing();
-        var dest = FarthestAffordableTile(king, ai.KingsCurrentTarget, Card.KingAP, false);
+        var dest = FarthestAffordableTile(king, ai.KingsCurrentTarget, Card.KingAP);
         if (dest == null && ai.KingRoute == KingTeamAI.KingsRoute.map1Left && ai.KingsCurrentTarget != ai.KingsFinalTarget)
         {
             ai.AlternateKingsRouteOnFirstMap(false);
-            dest = FarthestAffordableTile(king, ai.KingsCurrentTarget, Card.KingAP, false);
+            dest = FarthestAffordableTile(king, ai.KingsCurrentTarget, Card.KingAP);
         }
-        dest = dest ?? FarthestAffordableTile(king, ai.KingsFinalTarget, Card.KingAP, false);
+        dest = dest ?? FarthestAffordableTile(king, ai.KingsFinalTarget, Card.KingAP);
         if (dest == null)
         {
             next();
             return;
         }
-        ai.SetKingsNextTile(dest, Rules.GetDirectionToTile(king.tile, dest));
+        var walk = WayTo(king, dest);
+        ai.SetKingsNextTile(dest, Rules.GetDirectionToTile(walk.Count > 1 ? walk[walk.Count - 2] : king.tile, dest));
         ai.MoveKingToTileStartCoroutine(dest, () =>
         {
             ai.CheckInfKinghReachedCurrentTarget();
@@ -156,14 +162,9 @@ public class KingTurnTask : AITurnTask
     /// The last free tile of the walk towards target that the points pay for (characters standing on
     /// the way end the walk before them); the king does not stop next to a citizen or an assassin.
     /// </summary>
-    private BaseTileScript FarthestAffordableTile(BaseCharacterScript character, BaseTileScript target, int points,
-        bool stopNextToTarget)
+    private BaseTileScript FarthestAffordableTile(BaseCharacterScript character, BaseTileScript target, int points)
     {
         var path = WayTo(character, target);
-        if (stopNextToTarget && path.Count > 0)
-        {
-            path.RemoveAt(path.Count - 1);
-        }
         BaseTileScript dest = null, tile = character.tile;
         var cost = 0;
         foreach (var next in path)
@@ -381,25 +382,41 @@ public class KingTurnTask : AITurnTask
     }
 
     /// <summary>
-    /// Moves the knight farthest from the king, if it is more than GUARD_DISTANCE steps away,
-    /// towards it; false when no knight needs to or can.
+    /// Sets the king's guard posts into the AI: ahead of him and at his left and right hand as he last
+    /// moved, each left free where his way to his target goes (around the pieces or through them), so no
+    /// guard stops him. A knight standing on a post guards it; the first free post gets a knight not
+    /// guarding yet (one the points take there first, of those a previous turn's guard, then the
+    /// nearest), walking as far as the points pay. A knight falling short of its post, or a post no
+    /// knight can walk towards, is a missed movement that ends the guard moves of the turn; false then,
+    /// or when every post is held.
     /// </summary>
     private bool GuardKing()
     {
         var king = gameManager.Board.GetKing();
-        BaseCharacterScript guard = null;
-        BaseTileScript dest = null;
-        var farthest = GUARD_DISTANCE;
-        foreach (var knight in OnBoard(gameManager.Board.GetKnights()))
+        var way = WayTo(king, ai.KingsCurrentTarget).Concat(Rules.CreatePath(king.tile, ai.KingsCurrentTarget, Grid,
+            king.CharacterType, true, true).pathTiles).ToList();
+        System.Func<ActionsRules.EPushDirection, BaseTileScript> post = side =>
+            way.Contains(Grid.GetNextTileByDirection(king.tile, side)) ? null : Grid.GetNextTileByDirection(king.tile, side);
+        ai.SetGuardHeadPos(post(ai.KingsMovementDir));
+        ai.SetGuardLeftPos(post(LeftHand[(int)ai.KingsMovementDir]));
+        ai.SetGuardRightPos(post(RightHand[(int)ai.KingsMovementDir]));
+        var posts = new[] { ai.GuardHeadPos, ai.GuardLeftPos, ai.GuardRightPos };
+        var knights = OnBoard(gameManager.Board.GetKnights()).ToList();
+        knights.Where(knight => posts.Contains(knight.tile)).ToList().ForEach(ai.AssignKnightToGuard);
+        var free = posts.FirstOrDefault(tile => tile != null && tile.IsEmpty);
+        if (ai.GuardMovementBreakingFlag || free == null)
         {
-            var distance = gameManager.GetPathToKing(knight).Count;
-            var tile = FarthestAffordableTile(knight, king.tile, Card.KnightsAP, true);
-            if (tile != null && distance > farthest)
-            {
-                farthest = distance;
-                guard = knight;
-                dest = tile;
-            }
+            return false;
+        }
+        System.Func<BaseCharacterScript, int> cost = knight => Rules.CreatePath(knight.tile, free, Grid, knight.CharacterType, false, false).cost;
+        var guard = knights.Where(knight => !ai.IsKnightGuardian(knight)).OrderBy(knight => cost(knight) > Card.KnightsAP)
+            .ThenBy(knight => !ai.IsKnightPrevGuardian(knight)).ThenBy(cost)
+            .FirstOrDefault(knight => FarthestAffordableTile(knight, free, Card.KnightsAP) != null);
+        var dest = guard == null ? null : FarthestAffordableTile(guard, free, Card.KnightsAP);
+        if (dest != free)
+        {
+            ai.AddMissedMovement();
+            ai.SetBreakMovementFlag(true);
         }
         if (guard == null)
         {
@@ -422,6 +439,7 @@ public class KingTurnTask : AITurnTask
 
     private void EndKingTurn()
     {
+        ai.ResetKingsGuard();
         if (ai.KingHasMovedThisTurn)
         {
             ai.SetKingMovedFlag();
