@@ -382,13 +382,14 @@ public class KingTurnTask : AITurnTask
     }
 
     /// <summary>
-    /// Sets the king's guard posts into the AI: ahead of him and at his left and right hand as he last
-    /// moved, each left free where his way to his target goes (around the pieces or through them), so no
-    /// guard stops him. A knight standing on a post guards it; the first free post gets a knight not
-    /// guarding yet (one the points take there first, of those a previous turn's guard, then the
-    /// nearest), walking as far as the points pay. A knight falling short of its post, or a post no
-    /// knight can walk towards, is a missed movement that ends the guard moves of the turn; false then,
-    /// or when every post is held.
+    /// Sets the king's guard posts into the AI: ahead of him and at his left and right hand as he
+    /// last moved, each left free where his way to his target goes (around the pieces or through
+    /// them), so no guard stops him. A knight standing on a post guards it; the first free post
+    /// gets a knight not guarding yet (one the points take there first; of those one standing on
+    /// the king's way, which it clears, then a previous turn's guard, then the nearest), walking as
+    /// far as the points pay. A knight falling short of its post, or a post no knight can walk
+    /// towards, is a missed movement that ends the guard moves of the turn; false then, or when
+    /// every post is held.
     /// </summary>
     private bool GuardKing()
     {
@@ -410,7 +411,7 @@ public class KingTurnTask : AITurnTask
         }
         System.Func<BaseCharacterScript, int> cost = knight => Rules.CreatePath(knight.tile, free, Grid, knight.CharacterType, false, false).cost;
         var guard = knights.Where(knight => !ai.IsKnightGuardian(knight)).OrderBy(knight => cost(knight) > Card.KnightsAP)
-            .ThenBy(knight => !ai.IsKnightPrevGuardian(knight)).ThenBy(cost)
+            .ThenBy(knight => !way.Contains(knight.tile)).ThenBy(knight => !ai.IsKnightPrevGuardian(knight)).ThenBy(cost)
             .FirstOrDefault(knight => FarthestAffordableTile(knight, free, Card.KnightsAP) != null);
         var dest = guard == null ? null : FarthestAffordableTile(guard, free, Card.KnightsAP);
         if (dest != free)
