@@ -93,6 +93,8 @@ public class SocialTests : OnlineScene
         carol.JoinGame(lobby[0].GameID, new byte[6]);
         Until(() => bob.PlayersSeats.Count == 2 && bobsGames.CurrentGameDetails?.configuration != null);
         bob.SendGameOver(true);
+        // The ranking is asked once the server has counted the game.
+        Until(() => bob.LoggedPlayer.nb_games == 1);
         Press("press RankingsButton");
         Until(() => Texts("LeaderboardController").Contains("1. bob  1516 (1)"));
         Assert.Equal("2. carol  1484 (1)", Texts("LeaderboardController").Last());
