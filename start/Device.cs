@@ -275,7 +275,6 @@ public class Device
     /// such objects; the board's tiles and pieces are drawn by the board view instead.
     static void Describe(GameObject go, int depth, StringBuilder sb)
     {
-        var lines = new StringBuilder();
         string indent = new string(' ', depth * 2);
         var scripts = go.GetComponents<MonoBehaviour>().Where(IsGameScript).Select(m => m.GetType().Name).ToArray();
         string text = TextOf(go);

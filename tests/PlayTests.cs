@@ -15,6 +15,16 @@ public class PlayTests
 
     static void Put(BaseCharacterScript piece, int x, int y) => Game.Board.TeleportCharacter(piece, Tile(x, y));
 
+    /// Practice as the assassins against the computer king at the given arrest chance, up to the choice of the three
+    /// assassins (at (3,2), (4,4) and (2,6)) before its OK.
+    static void ChooseAssassinsInPractice(float captureProbability)
+    {
+        Boot();
+        PlayerPrefs.SetFloat("aiKingCaptureAssassinProb", captureProbability);
+        Do("press ButtonCancel", "press PracticeButton", "press AssassinToggle", "press StartButton", "wait 8",
+            "tap 3 2", "tap 4 4", "tap 2 6");
+    }
+
     static int MarkedAssassins() => Device.BoardView().Skip(2).Sum(line => line.Count(c => c == 'a'));
 
     /// Ends the user's turns (the end-turn button asked, then confirmed) until the end-of-game popup shows; the
@@ -72,11 +82,8 @@ public class PlayTests
     [Fact]
     public void PracticeAsAssassinsAKnightPushesACitizenOffTheBlockedKingsWayOrTheKingTakesTheAlternateRoute()
     {
-        Boot();
         // At this difficulty a hidden assassin next to a knight is always the one arrested.
-        PlayerPrefs.SetFloat("aiKingCaptureAssassinProb", 1);
-        Do("press ButtonCancel", "press PracticeButton", "press AssassinToggle", "press StartButton", "wait 8",
-            "tap 3 2", "tap 4 4", "tap 2 6");
+        ChooseAssassinsInPractice(1);
         // The king at (5,8) boxed in by his knights. On the right route his way starts through the knight at (6,8),
         // next to a citizen at (6,7) with room behind it; on the left route a citizen at (4,9) blocks it. The
         // assassin chosen at (2,6) stands next to the knight at (3,7), so an arrest this turn takes it.
@@ -92,11 +99,9 @@ public class PlayTests
     [Fact]
     public void PracticeAsAssassinsTheComputersArrestOfTheLastAssassinFinishesTheMatchOnce()
     {
-        Boot();
         // The computer's highest difficulty: a hidden assassin next to a knight is arrested nine times in ten.
-        PlayerPrefs.SetFloat("aiKingCaptureAssassinProb", 0.9f);
-        Do("press ButtonCancel", "press PracticeButton", "press AssassinToggle", "press StartButton", "wait 8",
-            "tap 3 2", "tap 4 4", "tap 2 6", "press OKButton", "wait 8");
+        ChooseAssassinsInPractice(0.9f);
+        Do("press OKButton", "wait 8");
         // Two of the three already arrested.
         while (Game.AssassinsRemaining > 1)
         {
