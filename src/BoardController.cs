@@ -785,9 +785,9 @@ public class BoardController : MonoBehaviour
     
     private void ShowTileAction(BaseTileScript tile, ActionsRules.EActionType action, BaseCharacterScript character)
     {
-        if (gameManager.IsTutorialMode && !gameManager.CanActInTutorialStep(tile))
+        if (gameManager.IsTutorialMode)
         {
-            return;
+            action &= gameManager.GetTutorialStepAction(tile);
         }
 
         ActionButtonScript actionButtonScript = null;
@@ -1568,7 +1568,7 @@ public class BoardController : MonoBehaviour
            selectedCharacter.IsHiddenAssassin &&
            characterSelectionTime != Time.time &&
            (characterSelectionTime + REVEAL_DOUBLETAP_DELAY) >= Time.time && !afterMarkerRefresh &&
-           (!gameManager.IsTutorialMode || gameManager.CanActInTutorialStep(selectedCharacter.tile)))
+           (!gameManager.IsTutorialMode || gameManager.GetTutorialStepAction(selectedCharacter.tile) == ActionsRules.EActionType.RevealAssassin))
         {
             currentCharacter = selectedCharacter;
             DoRevealAssassin(selectedCharacter);

@@ -2136,9 +2136,9 @@ public class GameManager : MonoBehaviour
         return tutorialManager.CanSelectCharacter(character);
     }
 
-    public bool CanActInTutorialStep(BaseTileScript tile)
+    public ActionsRules.EActionType GetTutorialStepAction(BaseTileScript tile)
     {
-        return tutorialManager.IsActionTarget(tile) && IsUserTurn;
+        return IsUserTurn ? tutorialManager.GetStepAction(tile) : ActionsRules.EActionType.None;
     }
 
     public bool CanMoveInTutorialStep()

@@ -23,6 +23,9 @@ public class TutorialManager : MonoBehaviour
         /// <summary>The only tile the piece may move to, or the tile of the piece it acts on.</summary>
         public Vector2 targetPosition;
         public bool isMove;
+        /// <summary>The action a step that is no move asks for, the only one it offers (HitKing also
+        /// for the strike that kills the wounded king).</summary>
+        public ActionsRules.EActionType action;
         public string messageKey;
         /// <summary>Shown once the path to the target is drawn.</summary>
         public string secondMessageKey;
@@ -208,6 +211,7 @@ public class TutorialManager : MonoBehaviour
     private void NextStep()
     {
         RemoveArrows();
+        board.Grid.GetTile(CurrentStep.targetPosition).RemoveTutorialMarker();
         stepIndex++;
         stepsDone++;
         LogStepEvent("done");
@@ -221,12 +225,13 @@ public class TutorialManager : MonoBehaviour
     }
 
     /// <summary>
-    /// Whether the current step acts on the piece on this tile: the only action a step offers.
+    /// The action the current step asks for on the piece on this tile (None on any other tile): the
+    /// only action a step offers.
     /// </summary>
-    public bool IsActionTarget(BaseTileScript tile)
+    public ActionsRules.EActionType GetStepAction(BaseTileScript tile)
     {
         Step step = CurrentStep;
-        return step != null && !step.isMove && !step.isCameraStep && tile.GetCoord() == step.targetPosition;
+        return step != null && !step.isMove && !step.isCameraStep && tile.GetCoord() == step.targetPosition ? step.action : ActionsRules.EActionType.None;
     }
 
     public bool CanMoveInCurrentStep()

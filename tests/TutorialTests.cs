@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.Host;
 using UnityEngine.UI;
@@ -32,6 +33,9 @@ public class TutorialTests
 
     internal static bool Shown(string name) => GameObject.Find(name) != null;
 
+    /// Tiles with the tutorial's mark, as `show` draws the board.
+    static int Marked() => Device.BoardView().Skip(2).Sum(line => line.Count(c => c == 'o' || c == '@'));
+
     static bool Asking() => GameObject.Find("EndTurnButtonGreen").transform.Find("Confirmation").gameObject.activeSelf;
 
     [Fact]
@@ -49,7 +53,9 @@ public class TutorialTests
         Do("tap 7 2");
         Assert.Equal("Tap the move button to walk there.", Text("MessageText"));
         Act("MoveButton", 6);
+        // The arrest step offers the arrest only, not the push of the suspect.
         Do("tap 5 3");
+        Assert.False(Shown("PushButton1"));
         Act("ArrestButton1", 5);
         // No point left: the green button asks to end the turn; back closes the question, a press asks again.
         Assert.True(Asking());
@@ -93,7 +99,9 @@ public class TutorialTests
         Do("wait 1", "press TutorialPopup/ConfirmButton", "wait 10");
         Do("tap 7 4");
         Assert.False(Shown("MoveButton") || Shown("RevealButton"));
-        Do("tap 2 5", "tap 3 5");
+        Do("tap 2 5");
+        Assert.False(Shown("RevealButton"));
+        Do("tap 3 5");
         Act("MoveButton", 4);
         Do("tap 7 4");
         Act("RevealButton", 4);
@@ -103,7 +111,10 @@ public class TutorialTests
         Do("press EndTurnButtonGreen", "wait 10");
         Assert.Equal("The king is wounded", Text("TopTextLocalization"));
 
-        Do("press TutorialPopup/ConfirmButton", "wait 2", "tap 3 5", "tap 3 6");
+        // The finished steps' marks are gone: only this step's tile is marked.
+        Do("press TutorialPopup/ConfirmButton", "wait 2");
+        Assert.Equal(1, Marked());
+        Do("tap 3 5", "tap 3 6");
         Act("MoveButton", 4);
         Act("KillKingButton", 6);
         Assert.Equal("Victory!", Text("TopTextLocalization"));
@@ -113,16 +124,5 @@ public class TutorialTests
         Do("press ProceedButton", "wait 2");
         Assert.True(Shown("MainMenu"));
         Assert.Empty(EngineLoop.Errors);
-    }
-
-    [Fact]
-    public void PartTwoMoveStepOffersNoRevealOfTheAssassin()
-    {
-        Boot();
-        Do("press ButtonCancel");
-        Object.FindObjectOfType<ScreensManager>().StartSecondTutorial();
-        Do("wait 1", "press TutorialPopup/ConfirmButton", "wait 10", "tap 2 5");
-        Assert.False(Shown("RevealButton"));
-        Assert.Equal("Your assassins move like citizens, unseen. Tap the marked assassin, then the marked tile.", Text("MessageText"));
     }
 }
