@@ -12,11 +12,13 @@ public static class GameHost
     public const string SplashSceneName = "Splash";
     public const string GameplaySceneName = "Gameplay";
 
-    /// Starts the game on a profile folder (PlayerPrefs, logs, analytics), showing the splash scene.
+    /// Starts the game on a profile folder (PlayerPrefs, logs, analytics), showing the splash scene. As a new run of
+    /// the app, the texts take the language the profile keeps.
     public static void Boot(string profileFolder)
     {
         EngineLoop.Reset(Path.GetFullPath(profileFolder));
         Amplitude.Reset();
+        typeof(LocalizationManager).GetField("instance", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
         EngineLoop.RegisterScene(SplashSceneName, BuildSplash);
         EngineLoop.RegisterScene(GameplaySceneName, GameplayScene.Build);
         EngineLoop.LoadScene(SplashSceneName);

@@ -71,12 +71,11 @@ public class StartTests
         Do(device, "press QuitYesButton");
         Assert.True(EngineLoop.QuitRequested);
 
-        device = BootToMenu(profile);
+        BootToMenu(profile);
         Assert.False(AudioManager.instance.MusicEnable);
         Assert.True(AudioManager.instance.SfxEnable);
         Assert.Equal("French", PlayerPrefs.GetString("language", ""));
         Assert.Equal("Entraînement", GameObject.Find("PracticeButton").GetComponentInChildren<Text>().text);
-        Do(device, "press MenuSettingsButton", "press EnLangToggle", "press SettingsOkButton");
     }
 
     [Fact]
