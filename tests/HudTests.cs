@@ -23,6 +23,5 @@ public class HudTests
         Assert.Equal("Not logged in", label.text);
         // Player names are passed as keys.
         Assert.Equal("Player 7", LocalizationManager.Localize("Player 7"));
-        LocalizationManager.Instance.CurrentLanguage = "English";
     }
 }
