@@ -15,6 +15,8 @@ public class PlayTests
 
     static void Put(BaseCharacterScript piece, int x, int y) => Game.Board.TeleportCharacter(piece, Tile(x, y));
 
+    static UnityEngine.UI.Toggle Toggle(string name) => GameObject.Find(name).GetComponent<UnityEngine.UI.Toggle>();
+
     /// Practice as the assassins against the computer king at the given arrest chance, up to the choice of the three
     /// assassins (at (3,2), (4,4) and (2,6)) before its OK.
     static void ChooseAssassinsInPractice(float captureProbability)
@@ -63,7 +65,10 @@ public class PlayTests
     {
         string profile = Path.Combine(Path.GetTempPath(), "play-tests-" + System.Guid.NewGuid().ToString("N"));
         Boot(profile);
-        Do("press ButtonCancel", "press PracticeButton", "press Map2Toggle", "press StartButton", "wait 8");
+        // A press on the role or the map that is on changes nothing.
+        Do("press ButtonCancel", "press PracticeButton", "press KingToggle", "press Map2Toggle", "press Map2Toggle");
+        Assert.True(Toggle("KingToggle").isOn && Toggle("Map2Toggle").isOn);
+        Do("press StartButton", "wait 8");
         // The king's start: the marker tapped places him there.
         Do("tap 1 8", "press SelectKingStartPosPopup/ConfirmButton", "wait 2");
         Assert.Equal(new Vector2(1, 8), Game.Board.GetKing().tile.GetCoord());

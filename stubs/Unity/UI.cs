@@ -204,8 +204,13 @@ namespace UnityEngine.UI
             {
                 if (m_IsOn == value) return;
                 m_IsOn = value;
-                if (value && m_Group != null) m_Group.NotifyToggleOn(this);
-                onValueChanged.Invoke(value);
+                // A group that does not allow switching off keeps its one toggle on, as in the engine.
+                if (m_Group != null && (value || !m_Group.allowSwitchOff && !m_Group.AnyTogglesOn()))
+                {
+                    m_IsOn = true;
+                    m_Group.NotifyToggleOn(this);
+                }
+                onValueChanged.Invoke(m_IsOn);
             }
         }
         public void SetIsOnWithoutNotify(bool value) => m_IsOn = value;
@@ -233,6 +238,7 @@ namespace UnityEngine.UI
         public bool allowSwitchOff { get => m_AllowSwitchOff; set => m_AllowSwitchOff = value; }
         internal void RegisterToggle(Toggle t) { if (!toggles.Contains(t)) toggles.Add(t); }
         internal void UnregisterToggle(Toggle t) => toggles.Remove(t);
+        internal bool AnyTogglesOn() => toggles.Any(t => t.isOn);
         public void NotifyToggleOn(Toggle toggle)
         {
             foreach (Toggle t in toggles.ToArray())
