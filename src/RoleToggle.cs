@@ -42,12 +42,10 @@ public class RoleToggle : MonoBehaviour {
         }
     }
 
-    /// <summary>
-    /// interactable is not applied here.
-    /// </summary>
     public void SetupToggle(bool isOn, bool interactable, ToggleGroup toggleGroup) {
         toggle.group = toggleGroup;
         toggle.isOn = isOn;
+        toggle.interactable = interactable;
     }
 
 }

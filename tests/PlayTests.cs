@@ -138,7 +138,9 @@ public class PlayTests
     public void PassAndPlayHandsTheDeviceOverAndHidesTheChosenAssassins()
     {
         Boot();
-        Do("press ButtonCancel", "press PassAndPlayButton", "press StartButton", "wait 8",
+        Do("press ButtonCancel", "press PassAndPlayButton");
+        Assert.False(Toggle("KingToggle").IsInteractable());
+        Do("press StartButton", "wait 8",
             "tap 3 2", "tap 4 4", "tap 2 6", "press OKButton", "wait 8");
         Assert.False(Shown("SelectAssassinsPopup"));
         Assert.Equal(GameManager.EPlayerRole.King, Game.ActivePlayerRole);
