@@ -238,7 +238,9 @@ public class OnlineTests : OnlineScene
         PlayRealGameController bob = Match();
         string received = null;
         bob.onChatMessageReceived += text => received = text;
-        Press("press ChatButton", "press PresetMessagesKing/CHAT_MSG_HELLO");
+        Press("press ChatButton");
+        Assert.Equal(new List<string> { "Hello!", "Good move!", "Good game!" }, Texts("PresetMessagesKing"));
+        Press("press PresetMessagesKing/CHAT_MSG_HELLO");
         Until(() => received != null);
         Assert.Contains("CHAT_MSG_HELLO", received);
         bob.SendChatMessage(received.Replace("HELLO", "GG"));
