@@ -43,8 +43,9 @@ public class RoleToggle : MonoBehaviour {
     }
 
     public void SetupToggle(bool isOn, bool interactable, ToggleGroup toggleGroup) {
-        toggle.group = toggleGroup;
+        // Set before joining the group, so a toggle left on outside it (pass and play) does not switch the other off.
         toggle.isOn = isOn;
+        toggle.group = toggleGroup;
         toggle.interactable = interactable;
     }
 

@@ -65,8 +65,11 @@ public class PlayTests
     {
         string profile = Path.Combine(Path.GetTempPath(), "play-tests-" + System.Guid.NewGuid().ToString("N"));
         Boot(profile);
-        // A press on the role or the map that is on changes nothing.
-        Do("press ButtonCancel", "press PracticeButton", "press KingToggle", "press Map2Toggle", "press Map2Toggle");
+        // Pass and play's roles are both on and fixed; practice then offers the king, and a press on the map that is
+        // on changes nothing.
+        Do("press ButtonCancel", "press PassAndPlayButton");
+        Assert.False(Toggle("KingToggle").IsInteractable());
+        Do("back", "press PracticeButton", "press Map2Toggle", "press Map2Toggle");
         Assert.True(Toggle("KingToggle").isOn && Toggle("Map2Toggle").isOn);
         Do("press StartButton", "wait 8");
         // The king's start: the marker tapped places him there.
@@ -138,9 +141,7 @@ public class PlayTests
     public void PassAndPlayHandsTheDeviceOverAndHidesTheChosenAssassins()
     {
         Boot();
-        Do("press ButtonCancel", "press PassAndPlayButton");
-        Assert.False(Toggle("KingToggle").IsInteractable());
-        Do("press StartButton", "wait 8",
+        Do("press ButtonCancel", "press PassAndPlayButton", "press StartButton", "wait 8",
             "tap 3 2", "tap 4 4", "tap 2 6", "press OKButton", "wait 8");
         Assert.False(Shown("SelectAssassinsPopup"));
         Assert.Equal(GameManager.EPlayerRole.King, Game.ActivePlayerRole);
