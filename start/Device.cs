@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Text;
 using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.Host;
 using UnityEngine.UI;
 
@@ -140,6 +141,8 @@ public class Device
                 throw new DeviceError($"nothing wired to '{objectName}'");
             try
             {
+                // As the event system does, the finger going down reaches the control's pointer-down handlers first.
+                foreach (IPointerDownHandler h in go.GetComponents<IPointerDownHandler>()) h.OnPointerDown(new PointerEventData(EventSystem.current));
                 if (button != null) button.onClick.Invoke();
                 else toggle.isOn = !toggle.isOn;
             }
