@@ -9,7 +9,7 @@ namespace DG.Tweening
 {
     public delegate void TweenCallback();
 
-    public enum Ease { Unset, Linear, InSine, OutSine, InOutSine, InQuad, OutQuad, InOutQuad }
+    public enum Ease { Linear, InSine, OutSine, InOutSine, InQuad, OutQuad, InOutQuad }
 
     public abstract class Tween
     {
@@ -17,7 +17,6 @@ namespace DG.Tweening
         internal Ease ease = Ease.OutQuad;
         internal TweenCallback onComplete;
         internal TweenRunner runner;
-        public bool IsComplete() => completed;
         internal bool completed;
 
         internal abstract void Apply(float t);

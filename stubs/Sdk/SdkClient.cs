@@ -418,7 +418,7 @@ namespace com.zenmerix.game.push
 {
     public class Devices
     {
-        public enum Type { MOBILE_PHONE, TABLET }
+        public enum Type { MOBILE_PHONE }
     }
 }
 

@@ -31,7 +31,6 @@ namespace com.zenmerix
     public interface IGameDetails
     {
         long game_id { get; set; }
-        List<Player> players { get; set; }
         async.GameConfiguration configuration { get; set; }
     }
 }
@@ -105,7 +104,7 @@ namespace com.zenmerix.async
     public class GameCreatedRequest { public GameDetails details; public int invited_by; }
     public class InvitationAnsweredRequest { public bool accept; public long game_id; }
     public class PlayerPresenceUpdateRequest { public long game_id; public List<int> in_game = new List<int>(); }
-    public class GameAbortedRequest { public long game_id; }
+    public class GameAbortedRequest { }
     public class PlayerTimeoutRequest
     {
         public enum PlayerStatus { Present, Forfeiter, Timeout }
@@ -122,7 +121,7 @@ namespace com.zenmerix.async
     public class AsyncBuddyListContentRequest { public BuddyList buddies = new BuddyList(); }
     public class AsyncBuddyPresencePartialUpdateRequest { public List<int> present = new List<int>(); public List<int> absent = new List<int>(); }
     public class ClientChatRequest { public Player sender; public string text; }
-    public class PlayerInfoRequest { public Player player; }
+    public class PlayerInfoRequest { }
 }
 
 namespace RentaBex.PlayReal.Plugin.Domain

@@ -6,7 +6,7 @@ using System.Linq;
 using System.Collections.Generic;
 using UnityEngine;
 
-public enum TKGestureRecognizerState { Possible, Began, RecognizedAndStillRecognizing, Recognized, FailedOrEnded }
+public enum TKGestureRecognizerState { Possible, Began, RecognizedAndStillRecognizing, FailedOrEnded }
 
 public class TouchKit : MonoBehaviour
 {
@@ -29,7 +29,6 @@ public class TouchKit : MonoBehaviour
 
     public static void addGestureRecognizer(TKAbstractGestureRecognizer recognizer) => Instance.recognizers.Add(recognizer);
 
-    public static void removeGestureRecognizer(TKAbstractGestureRecognizer recognizer) => Instance.recognizers.Remove(recognizer);
 
     private void Update()
     {

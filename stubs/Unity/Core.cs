@@ -36,14 +36,12 @@ namespace UnityEngine
         }
     }
 
-    public enum LogType { Error, Assert, Warning, Log, Exception }
+    public enum LogType { Error, Log, Exception }
 
     public static class Debug
     {
         public static void Log(object message) => EngineLoop.WriteLog(message?.ToString(), LogType.Log);
-        public static void Log(object message, Object context) => Log(message);
         public static void LogError(object message) => EngineLoop.WriteLog(message?.ToString(), LogType.Error);
-        public static void LogError(object message, Object context) => LogError(message);
         public static void LogException(Exception exception) => EngineLoop.WriteLog(exception.ToString(), LogType.Exception);
     }
 
@@ -81,7 +79,6 @@ namespace UnityEngine
     {
         public TextAsset(string text) { this.text = text; }
         public string text { get; }
-        public byte[] bytes => System.Text.Encoding.UTF8.GetBytes(text);
     }
 
     public static class Resources
@@ -99,9 +96,9 @@ namespace UnityEngine
         }
     }
 
-    public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, IPhonePlayer = 8, Android = 11, LinuxPlayer = 13 }
+    public enum RuntimePlatform { OSXEditor = 0, WindowsEditor = 7, IPhonePlayer = 8, Android = 11 }
 
-    public enum NetworkReachability { NotReachable, ReachableViaCarrierDataNetwork, ReachableViaLocalAreaNetwork }
+    public enum NetworkReachability { NotReachable, ReachableViaLocalAreaNetwork }
 
     public static class Application
     {
@@ -147,12 +144,9 @@ namespace UnityEngine
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single, Additive }
-
     public static class SceneManager
     {
-        public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode)
+        public static AsyncOperation LoadSceneAsync(string sceneName)
         {
             if (!EngineLoop.HasScene(sceneName))
             {
@@ -163,8 +157,6 @@ namespace UnityEngine.SceneManagement
             EngineLoop.sceneLoads.Add(op);
             return op;
         }
-
-        public static void LoadScene(string sceneName) => LoadSceneAsync(sceneName);
     }
 }
 
@@ -175,7 +167,6 @@ namespace UnityEngine
         internal string sceneName;
         public bool allowSceneActivation { get; set; } = true;
         public bool isDone { get; internal set; }
-        public float progress => isDone ? 1 : 0.9f;
     }
 }
 

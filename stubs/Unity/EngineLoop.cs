@@ -12,7 +12,6 @@ namespace UnityEngine.Host
     public static class EngineLoop
     {
         public const float FrameDelta = 1f / 30f;
-        public static readonly string[] LayerNames = new string[32];
 
         private static List<GameObject> objects = new List<GameObject>();
         private static readonly Dictionary<string, Action> sceneBuilders = new Dictionary<string, Action>();

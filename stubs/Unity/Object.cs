@@ -18,8 +18,6 @@ namespace UnityEngine
         [NonSerialized] private string objectName = "";
 
         public virtual string name { get => objectName; set => objectName = value; }
-        public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => instanceId;
 
         public static implicit operator bool(Object o) => !IsNull(o);
         private static bool IsNull(Object o) => o is null || o.destroyed;
@@ -48,23 +46,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
         public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object =>
             (T)Cloner.Clone(original, parent, instantiateInWorldSpace);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-        {
-            T copy = Instantiate(original);
-            Transform t = (copy as GameObject)?.transform ?? (copy as Component).transform;
-            t.position = position;
-            t.rotation = rotation;
-            return copy;
-        }
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-        {
-            T copy = Instantiate(original, parent, true);
-            Transform t = (copy as GameObject)?.transform ?? (copy as Component).transform;
-            t.position = position;
-            t.rotation = rotation;
-            return copy;
-        }
-        public static Object Instantiate(Object original) => Cloner.Clone(original, null, true);
 
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
 
@@ -83,9 +64,6 @@ namespace UnityEngine
                 .Where(c => !(c is Behaviour b) || b.enabled).ToArray();
     }
 
-    [Flags]
-    public enum HideFlags { None = 0, HideInHierarchy = 1, DontSave = 52 }
-
     public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
 
     public enum Space { World, Self }
@@ -98,7 +76,6 @@ namespace UnityEngine
         internal object sceneValue;
         internal bool isPrefab;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, new Type[0]) { }
         public GameObject(string name, params Type[] components)
         {
@@ -127,8 +104,6 @@ namespace UnityEngine
         public bool activeInHierarchy =>
             activeSelfValue && (transform.parent == null ? !isPrefab : transform.parent.gameObject.activeInHierarchy);
 
-        public bool CompareTag(string t) => tag == t;
-
         public void SetActive(bool value)
         {
             if (activeSelfValue == value || destroyed) return;
@@ -141,9 +116,8 @@ namespace UnityEngine
         public Component AddComponent(Type type)
         {
             foreach (RequireComponent r in type.GetCustomAttributes<RequireComponent>(true))
-                foreach (Type req in new[] { r.m_Type0, r.m_Type1 })
-                    if (req != null && typeof(Component).IsAssignableFrom(req) && GetComponent(req) == null)
-                        AddComponent(req);
+                if (typeof(Component).IsAssignableFrom(r.m_Type0) && GetComponent(r.m_Type0) == null)
+                    AddComponent(r.m_Type0);
             var c = (Component)Activator.CreateInstance(type, true);
             c.gameObject = this;
             components.Add(c);
@@ -170,16 +144,6 @@ namespace UnityEngine
             foreach (Transform child in go.transform.children.ToArray())
                 Collect(child.gameObject, includeInactive, list);
         }
-        public T GetComponentInParent<T>()
-        {
-            for (Transform t = transform; t != null; t = t.parent)
-            {
-                T c = t.gameObject.GetComponent<T>();
-                if (c != null) return c;
-            }
-            return default;
-        }
-
         public T[] GetComponentsInParent<T>(bool includeInactive = false)
         {
             var list = new List<T>();
@@ -218,18 +182,12 @@ namespace UnityEngine
         public GameObject gameObject { get => owner; internal set => owner = value; }
         public Transform transform => gameObject.transform;
         public override string name { get => gameObject.name; set => gameObject.name = value; }
-        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
         public bool CompareTag(string t) => gameObject.tag == t;
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
-        public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
         public T[] GetComponentsInParent<T>(bool includeInactive = false) => gameObject.GetComponentsInParent<T>(includeInactive);
-        public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) =>
-            gameObject.SendMessage(methodName, value, options);
     }
 
     public class Behaviour : Component
@@ -290,8 +248,7 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class RequireComponent : Attribute
     {
-        public Type m_Type0, m_Type1;
+        public Type m_Type0;
         public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; }
     }
 }

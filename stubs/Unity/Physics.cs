@@ -62,17 +62,14 @@ namespace UnityEngine
         public Collider collider { get; internal set; }
         public Transform transform => collider != null ? collider.transform : null;
         public Vector3 point { get; internal set; }
-        public Vector3 normal { get; internal set; }
         public float distance { get; internal set; }
     }
 
     public class Collider : Component
     {
         [SerializeField] private bool m_Enabled = true;
-        [SerializeField] private bool m_IsTrigger;
 
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
-        public bool isTrigger { get => m_IsTrigger; set => m_IsTrigger = value; }
         internal virtual Vector3 Center => Vector3.zero;
         internal virtual Vector3 Size => Vector3.one;
 
@@ -116,7 +113,6 @@ namespace UnityEngine
     {
         public const int IgnoreRaycastLayer = 4;
         public const int DefaultRaycastLayers = ~IgnoreRaycastLayer;
-        public const int AllLayers = ~0;
 
         private static IEnumerable<RaycastHit> Hits(Ray ray, float maxDistance, int layerMask) =>
             Object.FindObjectsOfType<Collider>()
@@ -126,7 +122,6 @@ namespace UnityEngine
                 .OrderBy(h => h.d.Value)
                 .Select(h => new RaycastHit { collider = h.c, distance = h.d.Value, point = ray.GetPoint(h.d.Value) });
 
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo) => Raycast(ray, out hitInfo, Mathf.Infinity, DefaultRaycastLayers);
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) => Raycast(ray, out hitInfo, maxDistance, DefaultRaycastLayers);
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask)
         {
@@ -136,16 +131,11 @@ namespace UnityEngine
         }
         public static bool Raycast(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers) =>
             Hits(ray, maxDistance, layerMask).Any();
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers) =>
-            Raycast(new Ray(origin, direction), maxDistance, layerMask);
 
-        public static RaycastHit[] RaycastAll(Ray ray) => RaycastAll(ray, Mathf.Infinity, DefaultRaycastLayers);
         public static RaycastHit[] RaycastAll(Ray ray, float maxDistance) => RaycastAll(ray, maxDistance, DefaultRaycastLayers);
         public static RaycastHit[] RaycastAll(Ray ray, float maxDistance, int layerMask) => Hits(ray, maxDistance, layerMask).ToArray();
 
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers) =>
             Raycast(new Ray(start, end - start), (end - start).magnitude, layerMask);
-        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers) =>
-            Raycast(new Ray(start, end - start), out hitInfo, (end - start).magnitude, layerMask);
     }
 }

@@ -19,29 +19,20 @@ namespace UnityEngine
     {
         private readonly Dictionary<string, Color> colors = new Dictionary<string, Color>();
 
-        public Material() { }
-        public Material(Material source) { colors = new Dictionary<string, Color>(source.colors); }
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public void SetColor(string propertyName, Color value) => colors[propertyName] = value;
-        public Color GetColor(string propertyName) => colors.TryGetValue(propertyName, out Color c) ? c : Color.white;
     }
 
     public class Renderer : Component
     {
-        [SerializeField] private bool m_Enabled = true;
         [SerializeField] private Material m_Material;
 
-        public bool enabled { get => m_Enabled; set => m_Enabled = value; }
         public Material material { get => m_Material ??= new Material(); set => m_Material = value; }
-        public Material sharedMaterial { get => material; set => m_Material = value; }
-        public Material[] materials { get => new[] { material }; set => m_Material = value.FirstOrDefault(); }
     }
 
     public class MeshRenderer : Renderer { }
 
     public class Mesh : Object
     {
-        public Vector3[] vertices { get; set; } = new Vector3[4];
         public Vector2[] uv { get; set; } = new Vector2[4];
     }
 
@@ -49,16 +40,12 @@ namespace UnityEngine
     {
         [NonSerialized] private Mesh m_Mesh;
         public Mesh mesh { get => m_Mesh ??= new Mesh(); set => m_Mesh = value; }
-        public Mesh sharedMesh { get => mesh; set => mesh = value; }
     }
 
     public class ParticleSystem : Component
     {
         public bool isPlaying { get; private set; }
         public void Play() => isPlaying = true;
-        public void Play(bool withChildren) => Play();
-        public void Stop() => isPlaying = false;
-        public void Stop(bool withChildren) => Stop();
     }
 
     public class AudioClip : Object
@@ -76,16 +63,12 @@ namespace UnityEngine
         public float pitch { get; set; } = 1;
         public bool loop { get; set; }
         public bool mute { get; set; }
-        public bool playOnAwake { get; set; }
         public bool isPlaying { get; private set; }
-        public float time { get => playedFor; set => playedFor = value; }
 
         public void Play() { isPlaying = m_Clip != null; playedFor = 0; }
-        public void Play(ulong delay) => Play();
         public void Stop() => isPlaying = false;
         public void Pause() => isPlaying = false;
         public void UnPause() => isPlaying = m_Clip != null;
-        public void PlayOneShot(AudioClip oneShot) { }
         public void PlayOneShot(AudioClip oneShot, float volumeScale) { }
 
         void ITicked.Tick(float deltaTime)
@@ -114,7 +97,6 @@ namespace UnityEngine
         public float time;
         public string functionName;
         public string stringParameter;
-        public int intParameter;
         public object objectParameter;
     }
 
@@ -149,7 +131,6 @@ namespace UnityEngine
         }
         public void ResetTrigger(string name) => triggers.Remove(name);
         public void Play(string stateName) => Play(stateName, -1, 0);
-        public void Play(string stateName, int layer) => Play(stateName, layer, 0);
         public void Play(string stateName, int layer, float normalizedTime)
         {
             AnimationStateData s = m_Controller?.states.FirstOrDefault(x => x.name == stateName);
@@ -187,11 +168,8 @@ namespace UnityEngine
         [SerializeField] private float m_Length = 1;
         [NonSerialized] private float playedFor = -1;
 
-        public bool isPlaying => playedFor >= 0;
         public bool Play() { playedFor = 0; return true; }
-        public bool Play(string animation) => Play();
         public void Stop() => playedFor = -1;
-        public void Stop(string name) => Stop();
 
         void ITicked.Tick(float deltaTime)
         {

@@ -26,7 +26,6 @@ namespace UnityEngine.Events
         [SerializeField] private List<PersistentCall> m_PersistentCalls = new List<PersistentCall>();
 
         public void AddListener(UnityAction call) => (listeners ??= new List<UnityAction>()).Add(call);
-        public void RemoveListener(UnityAction call) => listeners?.Remove(call);
         public void RemoveAllListeners() => listeners?.Clear();
         /// What the editor's UnityEventTools.AddPersistentListener writes into the file: a call on an object's method.
         public void AddPersistentListener(UnityAction call) =>
@@ -46,8 +45,6 @@ namespace UnityEngine.Events
         [NonSerialized] private List<UnityAction<T0>> listeners = new List<UnityAction<T0>>();
 
         public void AddListener(UnityAction<T0> call) => (listeners ??= new List<UnityAction<T0>>()).Add(call);
-        public void RemoveListener(UnityAction<T0> call) => listeners?.Remove(call);
-        public void RemoveAllListeners() => listeners?.Clear();
         public void Invoke(T0 arg)
         {
             foreach (UnityAction<T0> a in listeners?.ToArray() ?? new UnityAction<T0>[0]) a(arg);
@@ -57,10 +54,7 @@ namespace UnityEngine.Events
 
 namespace UnityEngine
 {
-    public sealed class Canvas : Behaviour
-    {
-        public int sortingOrder { get; set; }
-    }
+    public sealed class Canvas : Behaviour { }
 
     public sealed class CanvasGroup : Behaviour
     {
@@ -102,21 +96,12 @@ namespace UnityEngine.EventSystems
     public struct RaycastResult
     {
         public GameObject gameObject { get; set; }
-        public float distance { get; set; }
         public Vector2 screenPosition { get; set; }
     }
 
     public class EventSystem : UIBehaviour
     {
         public static EventSystem current => FindCached<EventSystem>(all => all.FirstOrDefault());
-
-        public bool IsPointerOverGameObject() => IsPointerOverGameObject(0);
-        public bool IsPointerOverGameObject(int pointerId)
-        {
-            var results = new List<RaycastResult>();
-            RaycastAll(new PointerEventData(this) { position = Input.mousePosition }, results);
-            return results.Count > 0;
-        }
 
         /// The raycast-target widgets under the point, topmost (last drawn) first.
         public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults)
@@ -145,30 +130,22 @@ namespace UnityEngine.UI
 
         public virtual Color color { get => m_Color; set => m_Color = value; }
         public bool raycastTarget { get => m_RaycastTarget; set => m_RaycastTarget = value; }
-        public RectTransform rectTransform => transform as RectTransform;
     }
 
     public class MaskableGraphic : Graphic { }
-
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
 
     public class Text : MaskableGraphic
     {
         [SerializeField] private string m_Text = "";
 
         public virtual string text { get => m_Text; set => m_Text = value ?? ""; }
-        public int fontSize { get; set; } = 14;
-        public FontStyle fontStyle { get; set; }
     }
 
     public class Image : MaskableGraphic
     {
         [SerializeField] private Sprite m_Sprite;
-        [SerializeField] private float m_FillAmount = 1;
 
         public Sprite sprite { get => m_Sprite; set => m_Sprite = value; }
-        public Sprite overrideSprite { get => m_Sprite; set => m_Sprite = value; }
-        public float fillAmount { get => m_FillAmount; set => m_FillAmount = Mathf.Clamp01(value); }
     }
 
     public class Selectable : UIBehaviour
@@ -176,7 +153,6 @@ namespace UnityEngine.UI
         [SerializeField] private bool m_Interactable = true;
 
         public bool interactable { get => m_Interactable; set => m_Interactable = value; }
-        public Graphic targetGraphic { get; set; }
         public bool IsInteractable() => m_Interactable && GetComponentsInParent<CanvasGroup>().All(c => c.interactable);
     }
 
@@ -242,24 +218,8 @@ namespace UnityEngine.UI
 
     public class Scrollbar : Selectable
     {
-        [Serializable] public class ScrollEvent : UnityEvent<float> { }
-
         [SerializeField] private float m_Value;
-        [SerializeField] private ScrollEvent m_OnValueChanged = new ScrollEvent();
-
-        public ScrollEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
-        public float value
-        {
-            get => m_Value;
-            set
-            {
-                float v = Mathf.Clamp01(value);
-                if (v == m_Value) return;
-                m_Value = v;
-                m_OnValueChanged.Invoke(v);
-            }
-        }
-        public float size { get; set; } = 0.2f;
+        public float value { get => m_Value; set => m_Value = Mathf.Clamp01(value); }
     }
 
     public class InputField : Selectable
@@ -287,17 +247,13 @@ namespace UnityEngine.UI
 
     public abstract class LayoutGroup : UIBehaviour { }
 
-    public class HorizontalOrVerticalLayoutGroup : LayoutGroup
-    {
-        public float spacing { get; set; }
-    }
+    public class HorizontalOrVerticalLayoutGroup : LayoutGroup { }
 
     public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
 
     public static class LayoutRebuilder
     {
         public static void MarkLayoutForRebuild(RectTransform rect) { }
-        public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) { }
     }
 }
 
@@ -308,7 +264,6 @@ namespace TMPro
         [UnityEngine.SerializeField] private string m_text = "";
 
         public virtual string text { get => m_text; set => m_text = value ?? ""; }
-        public float fontSize { get; set; } = 36;
     }
 
     public class TextMeshProUGUI : TMP_Text { }
