@@ -70,10 +70,7 @@ namespace UnityEngine
 
 namespace UnityEngine.EventSystems
 {
-    public class UIBehaviour : MonoBehaviour
-    {
-        public bool IsActive() => isActiveAndEnabled;
-    }
+    public class UIBehaviour : MonoBehaviour { }
 
     public class BaseEventData
     {
@@ -189,7 +186,6 @@ namespace UnityEngine.UI
                 onValueChanged.Invoke(m_IsOn);
             }
         }
-        public void SetIsOnWithoutNotify(bool value) => m_IsOn = value;
 
         public ToggleGroup group
         {
@@ -211,7 +207,7 @@ namespace UnityEngine.UI
         [SerializeField] private bool m_AllowSwitchOff;
         [NonSerialized] private readonly List<Toggle> toggles = new List<Toggle>();
 
-        public bool allowSwitchOff { get => m_AllowSwitchOff; set => m_AllowSwitchOff = value; }
+        public bool allowSwitchOff => m_AllowSwitchOff;
         internal void RegisterToggle(Toggle t) { if (!toggles.Contains(t)) toggles.Add(t); }
         internal void UnregisterToggle(Toggle t) => toggles.Remove(t);
         internal bool AnyTogglesOn() => toggles.Any(t => t.isOn);
