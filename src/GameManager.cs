@@ -1055,12 +1055,7 @@ public class GameManager : MonoBehaviour
         turnsNum = activeDeck.DeckSize;
         currentTurnNum = 0;
         shouldTakeNewCard = false;
-        // The round-draw flag is cleared only on resume. On a new match it keeps its value from
-        // the previous match.
-        if (isResume)
-        {
-            newCardTaken = false;
-        }
+        newCardTaken = false;
 
         if (OnGameSetup != null)
         {

@@ -38,14 +38,20 @@ public class SocialTests : OnlineScene
         Until(() => Texts("FriendsList").Contains("1. ★bob (online)"));
     }
 
+    /// The friendly match comes after a practice match, whose last card must not stand in for its first.
     [Fact]
-    public void ADeclinedInvitationIsToldToTheInviterAndAnAcceptedOneStartsTheFriendlyMatch()
+    public void ADeclinedInvitationIsToldToTheInviterAndAnAcceptedOneStartsTheFriendlyMatchOnOneCard()
     {
         PlayRealGameController bob = Player("bob");
         long invitation = 0;
         bool? accepted = null;
+        int card = 0;
         bob.onRecievedGameInvitation += request => invitation = request.details.game_id;
         bob.onInvitationAnswered += request => accepted = request.accept;
+        bob.onNewActionCard += id => card = id;
+        Press("press PracticeButton", "press StartButton");
+        Until(() => GameObject.Find("EndTurnButtonOrange")?.GetComponent<Button>().interactable == true);
+        Press("press SettingsButton", "press CapitulateButton", "press CapitulateYesButton");
         Screens.AddFriend(2, null);
         Press("press FriendsButton");
         Until(() => Texts("FriendsList").Contains("1. ★bob (online)"));
@@ -55,12 +61,19 @@ public class SocialTests : OnlineScene
         Until(() => Texts("GenericPopup").Contains("Your friend declined the invitation."));
         Press("press ButtonOK", "back");
 
-        bob.CreateInvitationGame(0, true, new byte[6], 1);
+        bob.CreateInvitationGame(0, false, new byte[6], 1);
         Until(() => Texts("GenericPopup").Contains("Invitations"));
         Press("press ButtonOK");
-        Until(() => Texts("FriendsList").Contains("1. bob invites you to map 1, you play: Assassins"));
+        Until(() => Texts("FriendsList").Contains("1. bob invites you to map 1, you play: King"));
         Press("press FriendsRow(Clone)#2");
-        Until(() => accepted == true && GameObject.Find("SelectAssassinsPopup") != null);
+        Until(() => accepted == true && Texts("WaitingPopup").Contains("Waiting for the assassins"));
+        BoardController board = UnityEngine.Object.FindObjectOfType<BoardController>();
+        bob.SendCitizensIds(Enumerable.Range(1, 12).ToList());
+        Until(() => board.Grid.GetTile(3, 2).Character != null);
+        bob.SendAssassinsChosen(new[] { board.Grid.GetTile(3, 2), board.Grid.GetTile(6, 2), board.Grid.GetTile(9, 2) });
+        Until(() => card != 0);
+        ActionCard first = CardDeck.Load("Deck1").cards.Single(c => c.ID == card);
+        Assert.Equal(new[] { $"{first.KingAP}", $"{first.KnightsAP}" }, new[] { Texts("KingPointsText").Single(), Texts("KnightsPointsText").Single() });
     }
 
     [Fact]
