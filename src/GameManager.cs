@@ -618,6 +618,7 @@ public class GameManager : MonoBehaviour
         waitingForKingOnline = false;
         onlineActionsQueue.Clear();
         SetupGame(gameID, false);
+        shouldTakeNewCard = true;
     }
 
     /// <summary>
@@ -1055,7 +1056,12 @@ public class GameManager : MonoBehaviour
         turnsNum = activeDeck.DeckSize;
         currentTurnNum = 0;
         shouldTakeNewCard = false;
-        newCardTaken = false;
+        // The round-draw flag is cleared only on resume. On a new match it keeps its value from
+        // the previous match.
+        if (isResume)
+        {
+            newCardTaken = false;
+        }
 
         if (OnGameSetup != null)
         {
