@@ -618,6 +618,7 @@ public class GameManager : MonoBehaviour
         waitingForKingOnline = false;
         onlineActionsQueue.Clear();
         SetupGame(gameID, false);
+        shouldTakeNewCard = true;
     }
 
     /// <summary>
