@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using BehaviorDesigner.Runtime.Tasks;
 using UnityEngine;
@@ -152,7 +153,7 @@ public class KingTurnTask : AITurnTask
     /// <summary>
     /// The walk towards target: around the pieces, or through them when there is no way around.
     /// </summary>
-    private System.Collections.Generic.List<BaseTileScript> WayTo(BaseCharacterScript character, BaseTileScript target)
+    private List<BaseTileScript> WayTo(BaseCharacterScript character, BaseTileScript target)
     {
         var path = Rules.CreatePath(character.tile, target, Grid, character.CharacterType, true, false).pathTiles;
         return path.Count > 0 ? path : Rules.CreatePath(character.tile, target, Grid, character.CharacterType, true, true).pathTiles;
@@ -175,7 +176,7 @@ public class KingTurnTask : AITurnTask
                 break;
             }
             tile = next;
-            if (!character.IsKing || !System.Linq.Enumerable.Any(Directions, d =>
+            if (!character.IsKing || !Directions.Any(d =>
                 Grid.GetNextTileByDirection(next, d)?.Character is CitizenScript suspect && suspect != null))
             {
                 dest = next;
@@ -277,7 +278,7 @@ public class KingTurnTask : AITurnTask
         var suspect = Card.Shackles ? ChooseSuspect() : null;
         foreach (var knight in OnBoard(gameManager.Board.GetKnights()))
         {
-            var targets = new System.Collections.Generic.List<BaseCharacterScript>(OnBoard(gameManager.Board.GetAssassins()));
+            var targets = new List<BaseCharacterScript>(OnBoard(gameManager.Board.GetAssassins()));
             if (suspect != null)
             {
                 targets.Add(suspect);
@@ -432,10 +433,10 @@ public class KingTurnTask : AITurnTask
     /// The pieces still standing on a tile: one just killed or arrested stays among the board's pieces
     /// until the end of the frame.
     /// </summary>
-    private static System.Collections.Generic.IEnumerable<T> OnBoard<T>(System.Collections.Generic.IEnumerable<T> pieces)
+    private static IEnumerable<T> OnBoard<T>(IEnumerable<T> pieces)
         where T : BaseCharacterScript
     {
-        return System.Linq.Enumerable.Where(pieces, piece => piece.tile != null);
+        return pieces.Where(piece => piece.tile != null);
     }
 
     private void EndKingTurn()
