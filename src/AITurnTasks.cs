@@ -108,15 +108,17 @@ public class KingTurnTask : AITurnTask
 
     /// <summary>
     /// Walks the king as far as the card pays towards its current target (on board 1's left route,
-    /// through the alternate waypoint when the way to a waypoint is blocked; straight towards its
-    /// final target when the way is still blocked), then enters the castle if it stands at an
-    /// entrance; otherwise goes on with next. The way of his last step is kept as the way he moves.
+    /// through the alternate waypoint when no free walk leads to the first waypoint), or straight
+    /// towards its final target when he cannot walk towards the current one; then enters the castle
+    /// if it stands at an entrance; otherwise goes on with next. The way of his last step is kept as
+    /// the way he moves.
     /// </summary>
     private void MoveKing(System.Action next)
     {
         var king = gameManager.Board.GetKing();
         var dest = FarthestAffordableTile(king, ai.KingsCurrentTarget, Card.KingAP);
-        if (dest == null && ai.KingRoute == KingTeamAI.KingsRoute.map1Left && ai.KingsCurrentTarget != ai.KingsFinalTarget)
+        if (dest == null && ai.KingRoute == KingTeamAI.KingsRoute.map1Left && ai.KingsCurrentTarget != ai.KingsFinalTarget
+            && Rules.CreatePath(king.tile, ai.KingsCurrentTarget, Grid, king.CharacterType, false, false).pathTiles.Count == 0)
         {
             ai.AlternateKingsRouteOnFirstMap(false);
             dest = FarthestAffordableTile(king, ai.KingsCurrentTarget, Card.KingAP);

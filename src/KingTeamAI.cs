@@ -498,10 +498,14 @@ public class KingTeamAI : MonoBehaviour {
     public void ResetIterationCounter() {
         iterationCounter = 0;
     }
+    /// <summary>
+    /// The left route's alternate waypoint stands beside its first one and in for it alone: it is not
+    /// taken once the king heads for the second waypoint (none left on the list).
+    /// </summary>
     public void AlternateKingsRouteOnFirstMap(bool right) {
         if (right) {
             Debug.LogError("NOT IMPLEMENTED ALTERNATE ROUTE!");
-        } else {
+        } else if (map1leftPathMidpoints.Count > 0) {
             kingsCurrentTarget = gameManager.Board.Grid.GetTile((int)map1leftAlternatePathMidpoint.x, (int)map1leftAlternatePathMidpoint.y);
         }
     }

@@ -79,21 +79,70 @@ public class PlayTests
         Assert.Empty(EngineLoop.Errors);
     }
 
-    [Fact]
-    public void PracticeAsAssassinsAKnightPushesACitizenOffTheBlockedKingsWayOrTheKingTakesTheAlternateRoute()
+    static KingTeamAI KingAI => Object.FindObjectOfType<KingTeamAI>();
+
+    /// The king at (5,8) boxed in by his knights. On the right route his way starts through the knight at (6,8), next
+    /// to a citizen at (6,7) with room behind it; on the left route a citizen at (4,9) blocks it. The assassin chosen
+    /// at (2,6) stands next to the knight at (3,7), so an arrest this turn takes it.
+    static void BoxInTheKing()
     {
         // At this difficulty a hidden assassin next to a knight is always the one arrested.
         ChooseAssassinsInPractice(1);
-        // The king at (5,8) boxed in by his knights. On the right route his way starts through the knight at (6,8),
-        // next to a citizen at (6,7) with room behind it; on the left route a citizen at (4,9) blocks it. The
-        // assassin chosen at (2,6) stands next to the knight at (3,7), so an arrest this turn takes it.
         Put(Tile(2, 6).Character, 2, 7);
         Put(Tile(6, 6).Character, 9, 0);
         Put(Tile(6, 2).Character, 6, 7);
         Put(Tile(9, 2).Character, 4, 9);
+    }
+
+    /// The OK of the assassins' choice with the game's random numbers seeded: their first draw picks the king's route
+    /// (seed 0 the left one, 1 the right one); the king then plays his turn.
+    static void ConfirmOnRoute(int seed, KingTeamAI.KingsRoute route)
+    {
+        Random.InitState(seed);
         Do("press OKButton", "wait 8");
-        Assert.True(Tile(6, 6).Character is CitizenScript || Object.FindObjectOfType<KingTeamAI>().KingsCurrentTarget == Tile(3, 8));
+        Assert.Equal(route, KingAI.KingRoute);
         Assert.Empty(EngineLoop.Errors);
+    }
+
+    [Fact]
+    public void PracticeAsAssassinsAKnightPushesACitizenOffTheBlockedKingsWayOnTheRightRoute()
+    {
+        BoxInTheKing();
+        ConfirmOnRoute(1, KingTeamAI.KingsRoute.map1Right);
+        Assert.True(Tile(6, 6).Character is CitizenScript);
+    }
+
+    [Fact]
+    public void PracticeAsAssassinsTheKingBlockedOnTheWayToTheLeftRoutesFirstWaypointTakesTheAlternate()
+    {
+        BoxInTheKing();
+        ConfirmOnRoute(0, KingTeamAI.KingsRoute.map1Left);
+        Assert.Equal(Tile(3, 8), KingAI.KingsCurrentTarget);
+    }
+
+    [Fact]
+    public void PracticeAsAssassinsTheKingBlockedOnTheWayToTheLeftRoutesSecondWaypointKeepsIt()
+    {
+        BoxInTheKing();
+        // The king at the first waypoint (3,9), with citizens beside him at (4,9), (2,9) and (3,8).
+        Put(Game.Board.GetKing(), 3, 9);
+        Put(Tile(2, 4).Character, 2, 9);
+        Put(Tile(5, 5).Character, 3, 8);
+        ConfirmOnRoute(0, KingTeamAI.KingsRoute.map1Left);
+        Assert.Equal(Tile(1, 5), KingAI.KingsCurrentTarget);
+    }
+
+    [Fact]
+    public void PracticeAsAssassinsTheKingWithAFreeWayToTheLeftRoutesFirstWaypointOnlyBesideCitizensKeepsIt()
+    {
+        BoxInTheKing();
+        // His way (5,9), (4,9), (3,9) free but beside citizens at (6,9), (4,8) and (3,8); the knight at (4,8) sent away.
+        Put(Tile(4, 9).Character, 6, 9);
+        Put(Tile(4, 8).Character, 9, 1);
+        Put(Tile(2, 4).Character, 4, 8);
+        Put(Tile(5, 5).Character, 3, 8);
+        ConfirmOnRoute(0, KingTeamAI.KingsRoute.map1Left);
+        Assert.Equal(Tile(3, 9), KingAI.KingsCurrentTarget);
     }
 
     [Fact]
