@@ -390,9 +390,9 @@ public class KingTurnTask : AITurnTask
     /// them), so no guard stops him. A knight standing on a post guards it; the first free post
     /// gets a knight not guarding yet (one the points take there first; of those one standing on
     /// the king's way, which it clears, then a previous turn's guard, then the nearest), walking as
-    /// far as the points pay. A knight falling short of its post, or a post no knight can walk
-    /// towards, is a missed movement that ends the guard moves of the turn; false then, or when
-    /// every post is held.
+    /// far as the points pay but never stopping short on the king's way. A knight falling short of
+    /// its post, or a post no knight can walk towards, is a missed movement that ends the guard moves
+    /// of the turn; false then, or when every post is held.
     /// </summary>
     private bool GuardKing()
     {
@@ -415,7 +415,8 @@ public class KingTurnTask : AITurnTask
         System.Func<BaseCharacterScript, int> cost = knight => Rules.CreatePath(knight.tile, free, Grid, knight.CharacterType, false, false).cost;
         var guard = knights.Where(knight => !ai.IsKnightGuardian(knight)).OrderBy(knight => cost(knight) > Card.KnightsAP)
             .ThenBy(knight => !way.Contains(knight.tile)).ThenBy(knight => !ai.IsKnightPrevGuardian(knight)).ThenBy(cost)
-            .FirstOrDefault(knight => FarthestAffordableTile(knight, free, Card.KnightsAP) != null);
+            .FirstOrDefault(knight => FarthestAffordableTile(knight, free, Card.KnightsAP) is var stop && stop != null
+                && (stop == free || !way.Contains(stop)));
         var dest = guard == null ? null : FarthestAffordableTile(guard, free, Card.KnightsAP);
         if (dest != free)
         {
