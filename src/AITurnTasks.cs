@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using BehaviorDesigner.Runtime.Tasks;
 using UnityEngine;
@@ -107,15 +108,17 @@ public class KingTurnTask : AITurnTask
 
     /// <summary>
     /// Walks the king as far as the card pays towards its current target (on board 1's left route,
-    /// through the alternate waypoint when the way to a waypoint is blocked; straight towards its
-    /// final target when the way is still blocked), then enters the castle if it stands at an
-    /// entrance; otherwise goes on with next. The way of his last step is kept as the way he moves.
+    /// through the alternate waypoint when no free walk leads to the first waypoint), or straight
+    /// towards its final target when he cannot walk towards the current one; then enters the castle
+    /// if it stands at an entrance; otherwise goes on with next. The way of his last step is kept as
+    /// the way he moves.
     /// </summary>
     private void MoveKing(System.Action next)
     {
         var king = gameManager.Board.GetKing();
         var dest = FarthestAffordableTile(king, ai.KingsCurrentTarget, Card.KingAP);
-        if (dest == null && ai.KingRoute == KingTeamAI.KingsRoute.map1Left && ai.KingsCurrentTarget != ai.KingsFinalTarget)
+        if (dest == null && ai.KingRoute == KingTeamAI.KingsRoute.map1Left && ai.KingsCurrentTarget != ai.KingsFinalTarget
+            && Rules.CreatePath(king.tile, ai.KingsCurrentTarget, Grid, king.CharacterType, false, false).pathTiles.Count == 0)
         {
             ai.AlternateKingsRouteOnFirstMap(false);
             dest = FarthestAffordableTile(king, ai.KingsCurrentTarget, Card.KingAP);
@@ -152,7 +155,7 @@ public class KingTurnTask : AITurnTask
     /// <summary>
     /// The walk towards target: around the pieces, or through them when there is no way around.
     /// </summary>
-    private System.Collections.Generic.List<BaseTileScript> WayTo(BaseCharacterScript character, BaseTileScript target)
+    private List<BaseTileScript> WayTo(BaseCharacterScript character, BaseTileScript target)
     {
         var path = Rules.CreatePath(character.tile, target, Grid, character.CharacterType, true, false).pathTiles;
         return path.Count > 0 ? path : Rules.CreatePath(character.tile, target, Grid, character.CharacterType, true, true).pathTiles;
@@ -175,7 +178,7 @@ public class KingTurnTask : AITurnTask
                 break;
             }
             tile = next;
-            if (!character.IsKing || !System.Linq.Enumerable.Any(Directions, d =>
+            if (!character.IsKing || !Directions.Any(d =>
                 Grid.GetNextTileByDirection(next, d)?.Character is CitizenScript suspect && suspect != null))
             {
                 dest = next;
@@ -277,7 +280,7 @@ public class KingTurnTask : AITurnTask
         var suspect = Card.Shackles ? ChooseSuspect() : null;
         foreach (var knight in OnBoard(gameManager.Board.GetKnights()))
         {
-            var targets = new System.Collections.Generic.List<BaseCharacterScript>(OnBoard(gameManager.Board.GetAssassins()));
+            var targets = new List<BaseCharacterScript>(OnBoard(gameManager.Board.GetAssassins()));
             if (suspect != null)
             {
                 targets.Add(suspect);
@@ -387,9 +390,9 @@ public class KingTurnTask : AITurnTask
     /// them), so no guard stops him. A knight standing on a post guards it; the first free post
     /// gets a knight not guarding yet (one the points take there first; of those one standing on
     /// the king's way, which it clears, then a previous turn's guard, then the nearest), walking as
-    /// far as the points pay. A knight falling short of its post, or a post no knight can walk
-    /// towards, is a missed movement that ends the guard moves of the turn; false then, or when
-    /// every post is held.
+    /// far as the points pay but never stopping short on the king's way. A knight falling short of
+    /// its post, or a post no knight can walk towards, is a missed movement that ends the guard moves
+    /// of the turn; false then, or when every post is held.
     /// </summary>
     private bool GuardKing()
     {
@@ -412,7 +415,8 @@ public class KingTurnTask : AITurnTask
         System.Func<BaseCharacterScript, int> cost = knight => Rules.CreatePath(knight.tile, free, Grid, knight.CharacterType, false, false).cost;
         var guard = knights.Where(knight => !ai.IsKnightGuardian(knight)).OrderBy(knight => cost(knight) > Card.KnightsAP)
             .ThenBy(knight => !way.Contains(knight.tile)).ThenBy(knight => !ai.IsKnightPrevGuardian(knight)).ThenBy(cost)
-            .FirstOrDefault(knight => FarthestAffordableTile(knight, free, Card.KnightsAP) != null);
+            .FirstOrDefault(knight => FarthestAffordableTile(knight, free, Card.KnightsAP) is var stop && stop != null
+                && (stop == free || !way.Contains(stop)));
         var dest = guard == null ? null : FarthestAffordableTile(guard, free, Card.KnightsAP);
         if (dest != free)
         {
@@ -432,10 +436,10 @@ public class KingTurnTask : AITurnTask
     /// The pieces still standing on a tile: one just killed or arrested stays among the board's pieces
     /// until the end of the frame.
     /// </summary>
-    private static System.Collections.Generic.IEnumerable<T> OnBoard<T>(System.Collections.Generic.IEnumerable<T> pieces)
+    private static IEnumerable<T> OnBoard<T>(IEnumerable<T> pieces)
         where T : BaseCharacterScript
     {
-        return System.Linq.Enumerable.Where(pieces, piece => piece.tile != null);
+        return pieces.Where(piece => piece.tile != null);
     }
 
     private void EndKingTurn()
