@@ -62,6 +62,7 @@ public class GameManager : MonoBehaviour
     public Action<int, bool> OnSendActionCard;
     public Action<bool> OnWaitingForOnlinePlayer;
     private bool rankedGame;
+    private bool resumedGame;
     private bool shouldTakeNewCard;
 
     //Smart camera
@@ -278,6 +279,7 @@ public class GameManager : MonoBehaviour
             {
                 core.OnChooseKingStartPos(IsMultiplayerMode);
                 Board.ChooseKingStartPosition();
+                StartChoosingTimer(Board.ChooseKingStartPositionAI);
             }
             else if (IsUserKing)
             {
@@ -425,6 +427,10 @@ public class GameManager : MonoBehaviour
         {
             core.OnChooseAssassins(true, IsMultiplayerMode);
             Board.ChooseAssassins();
+            if (IsMultiplayerMode)
+            {
+                StartChoosingTimer(ChooseAssassinAuto);
+            }
         }
         else
         {
@@ -480,6 +486,30 @@ public class GameManager : MonoBehaviour
     private void EnableChoosingTimer(int startTime)
     {
         core.OnChoosingTimerEnable(startTime);
+    }
+
+    /// <summary>
+    /// The user's choice in a new online match is counted down each second; at 0 the computer
+    /// makes it. A resumed match gives no time limit.
+    /// </summary>
+    private void StartChoosingTimer(Action onTimeOut)
+    {
+        if (!resumedGame)
+        {
+            choosingTimerCoroutine = StartCoroutine(CountChoosingTime(onTimeOut));
+        }
+    }
+
+    private IEnumerator CountChoosingTime(Action onTimeOut)
+    {
+        EnableChoosingTimer(CHOOSING_TIME_LIMIT);
+        for (var time = CHOOSING_TIME_LIMIT - 1; time >= 0; time--)
+        {
+            yield return new WaitForSeconds(1);
+            core.UpdateChoosingTimer(time);
+        }
+
+        onTimeOut();
     }
 
     private void DisableChoosingTimer()
@@ -600,6 +630,7 @@ public class GameManager : MonoBehaviour
     public void StartGameMultiplayer(string gameID, bool isRanked)
     {
         rankedGame = isRanked;
+        resumedGame = false;
         gameMode = EGameMode.Multiplayer;
         GameStats.SetGameMode(EGameMode.Multiplayer);
         waitingForAssassinsOnline = false;
@@ -607,11 +638,17 @@ public class GameManager : MonoBehaviour
         onlineActionsQueue.Clear();
         SetupGame(gameID, false);
         shouldTakeNewCard = true;
+        if (joinedGameWithDifferentSetup)
+        {
+            joinedGameWithDifferentSetup = false;
+            core.ShowChangedRolePopup(IsUserAssassins, CurrentMap == EMap.Map1, CHOOSING_TIME_LIMIT);
+        }
     }
 
     public void StartFriendlyGame(string gameID)
     {
         rankedGame = false;
+        resumedGame = false;
         gameMode = EGameMode.MultiplayerFriendly;
         GameStats.SetGameMode(EGameMode.MultiplayerFriendly);
         waitingForAssassinsOnline = false;
@@ -633,6 +670,7 @@ public class GameManager : MonoBehaviour
 
         assassinsNumChosen = 0;
         currentTurnNum = 0;
+        resumedGame = true;
         // OnGameReady runs with resuming set, so it does not shuffle or send a new deck that would
         // break the recorded order.
         OnGameReady(true);
@@ -2578,6 +2616,7 @@ public class GameManager : MonoBehaviour
     /// </summary>
     public void OnStartPositionConfirmed(int positionID = -1)
     {
+        StopChoosingTimer();
         Board.StartPositionConfirmed((StartPosScript.EStartPosID)positionID);
         GameRules.ChooseStartPositionComplete(IsMultiplayerMode);
         OnGameReady(false);

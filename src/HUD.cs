@@ -913,7 +913,7 @@ public class HUD : MonoBehaviour
 
     public void OnAIChosenAssassinsPosInOnline()
     {
-        
+        SelectAssassinsPopup.Hide();
     }
 
     private void OnPlayerJoinedOnlineGame(GameDetails gameDetails)

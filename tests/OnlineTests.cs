@@ -180,6 +180,25 @@ public class OnlineTests : OnlineScene
         Assert.Null(GameObject.Find("MapSelectPopup"));
     }
 
+    /// Only bob's game, hosted by the king, is left to the search: alice is told she plays the assassins, and her
+    /// choice left alone is the computer's when its time runs out.
+    [Fact]
+    public void QuickPlayOnTheOtherSideIsShownAndTheComputerChoosesWhenTheTimeRunsOut()
+    {
+        PlayRealGameController bob = Player("bob");
+        List<Vector2> chosen = null;
+        bob.onAssassinsChosen += list => chosen = list;
+        bob.CreateGame(0, true, new byte[6], false);
+        Press("press QuickPlayButton", "press StartButton");
+        Until(() => Texts("ChangedRolePopup").Contains("Map 1"), 120);
+        Assert.Equal(new[] { "You play the assassins", "Map 1", "30" }, Texts("ChangedRolePopup"));
+        Assert.Contains("30", Texts("ChoosingTimer"));
+        Press("wait 30");
+        Until(() => chosen != null && Texts("WaitingPopup").Contains("Waiting for the king"));
+        Assert.Equal(3, chosen.Count);
+        Assert.Null(GameObject.Find("SelectAssassinsPopup") ?? GameObject.Find("ChoosingTimer"));
+    }
+
     [Fact]
     public void TheMatchIsMirroredTurnByTurnToItsEndWithTheRankingAndStatistics()
     {
