@@ -2209,6 +2209,10 @@ public class BoardController : MonoBehaviour
             {
                 nextPos = 0;
             }
+
+            // The computer's position is the one confirmed and sent, not the user's unconfirmed pick.
+            currentStartPos = null;
+            gameManager.OnStartPositionChanged(nextPos);
         }
 
         if (nextPos == 0)

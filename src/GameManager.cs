@@ -2599,11 +2599,6 @@ public class GameManager : MonoBehaviour
             {
                 if (CurrentMap == EMap.Map2)
                 {
-                    if (IsMultiplayerMode)
-                    {
-                        OnWaitingForOnlinePlayer(false);
-                    }
-
                     waitingForAssassinsOnline = true;
                 }
             }
