@@ -233,6 +233,7 @@ public class GameManager : MonoBehaviour
     /// </summary>
     public void ReplaceOpponentByAI()
     {
+        StopChoosingTimer();
         gameMode = EGameMode.Single;
         kingAI.Init(Board);
         assassinsAI.Init(CurrentMap);
@@ -1260,6 +1261,7 @@ public class GameManager : MonoBehaviour
     /// </summary>
     public void ForceGameFinish(bool forceVictory, EGameFinishedReason gameFinishedReason, bool shouldSend)
     {
+        StopChoosingTimer();
         CurrentActionCard.AssassinsAP = 0;
         CurrentActionCard.KnightsAP = 0;
         CurrentActionCard.KingAP = 0;
