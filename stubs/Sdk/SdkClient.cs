@@ -443,13 +443,9 @@ namespace RentaBex.PlayReal.Plugin.Network
     /// <summary>Same numbers as the game's NetworkManager.ConnectionState, into which it is cast.</summary>
     public enum ConnectionState
     {
-        NotInitialized = -2,
         CantConnect = -1,
         NotConnected = 0,
-        WaitingConnection = 1,
         Connected = 2,
-        RestartAuthentification = 2,
-        WaitingAuthentication = 3,
         Authenticated = 4,
     }
 
