@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace BehaviorDesigner.Runtime.Tasks
 {
-    public enum TaskStatus { Inactive, Failure, Success, Running }
+    public enum TaskStatus { Failure, Success, Running }
 
     [System.Serializable]
     public abstract class Task

@@ -107,7 +107,7 @@ namespace com.zenmerix.async
     public class GameAbortedRequest { }
     public class PlayerTimeoutRequest
     {
-        public enum PlayerStatus { Present, Forfeiter, Timeout }
+        public enum PlayerStatus { Forfeiter, Timeout }
         public long game_id;
         public byte[] state;
         public List<int> next_player_ids = new List<int>();

@@ -228,7 +228,7 @@ namespace UnityEngine.UI
     {
         [Serializable] public class SubmitEvent : UnityEvent<string> { }
         [Serializable] public class OnChangeEvent : UnityEvent<string> { }
-        public enum ContentType { Standard, Password = 7, EmailAddress = 6 }
+        public enum ContentType { Password = 7, EmailAddress = 6 }
 
         [SerializeField] private string m_Text = "";
         public SubmitEvent onEndEdit = new SubmitEvent();
