@@ -631,7 +631,6 @@ public class GameManager : MonoBehaviour
     public void StartGameMultiplayer(string gameID, bool isRanked)
     {
         rankedGame = isRanked;
-        resumedGame = false;
         gameMode = EGameMode.Multiplayer;
         GameStats.SetGameMode(EGameMode.Multiplayer);
         waitingForAssassinsOnline = false;
@@ -649,7 +648,6 @@ public class GameManager : MonoBehaviour
     public void StartFriendlyGame(string gameID)
     {
         rankedGame = false;
-        resumedGame = false;
         gameMode = EGameMode.MultiplayerFriendly;
         GameStats.SetGameMode(EGameMode.MultiplayerFriendly);
         waitingForAssassinsOnline = false;
@@ -1047,6 +1045,7 @@ public class GameManager : MonoBehaviour
     /// </summary>
     private void SetupGame(string gameID, bool isResume)
     {
+        resumedGame = isResume;
         CurrentActionCard = new ActionCard();
         Board.Show();
         GameStats.Reset();
