@@ -4,8 +4,8 @@ public class ActionButtonWithOffset : ActionButtonScript {
     float offset;
 
     protected override void Start() {
-        // This is half the base factor. Base Start is not called, so secondButtonOffset stays 0
-        // here.
+        base.Start();
+        // This is half the base factor.
         offset = Camera.main.aspect * Screen.height / 800f * 25;
     }
 

@@ -140,9 +140,9 @@ public class BaseCharacterScript : MonoBehaviour {
 		if (angle == 180) {
 			facingDirection = EFacingDirection.Up;
 		} else if (angle == 90) {
-			facingDirection = EFacingDirection.Left;
-		} else if (angle == 270) {
 			facingDirection = EFacingDirection.Right;
+		} else if (angle == 270) {
+			facingDirection = EFacingDirection.Left;
 		}
 	}
 
@@ -267,8 +267,8 @@ public class BaseCharacterScript : MonoBehaviour {
 	public void Attack(BaseTileScript victimTile, Action startDieAnim, Action callback) {
 		RotateByMoveTile(victimTile, true);
 
+		activeActionCallback = callback;
 		if (animator) {
-			activeActionCallback = callback;
 			animationController.onAnimationFinished = OnAttackAnimFinished;
 			animationController.onStartSecondAnim = startDieAnim;
 
@@ -319,9 +319,6 @@ public class BaseCharacterScript : MonoBehaviour {
 		}
 	}
 
-	/// <summary>
-	/// Without an animator, the callback never runs, because nothing invokes OnEscapeAnimFinished.
-	/// </summary>
 	public void EnterCastle(Action callback) {
 		RotateByDirection(tile.CastleEnterDirection);
 
@@ -330,7 +327,9 @@ public class BaseCharacterScript : MonoBehaviour {
 		if (animator) {
 			animator.SetTrigger("escape");
 			animationController.onAnimationFinished = OnEscapeAnimFinished;
-		}	
+		} else {
+			OnEscapeAnimFinished();
+		}
 	}
 
 	public void OnEscapeAnimFinished() {
@@ -364,8 +363,8 @@ public class BaseCharacterScript : MonoBehaviour {
 	public void Captured(BaseTileScript knightTile, Action midCallback, Action callback) {
 		RotateByMoveTile(knightTile, true);
 
+		activeActionCallback = callback;
 		if (animator) {
-			activeActionCallback = callback;
 			animator.SetTrigger("captured");
 			animationController.onStartSecondAnim = midCallback;
 			animationController.onAnimationFinished = OnCapturedAnimationFinished;
@@ -476,10 +475,12 @@ public class BaseCharacterScript : MonoBehaviour {
 		// OnComplete then claims nextTile.
 		transform.DOMove(targetPos, MOVE_DURATION).SetEase(Ease.Linear)
 		.OnComplete(() => {
-			animator.ResetTrigger("walk");
-			animator.ResetTrigger("climb");
-			animator.ResetTrigger("down");
-			animator.SetTrigger("stop");
+			if (animator) {
+				animator.ResetTrigger("walk");
+				animator.ResetTrigger("climb");
+				animator.ResetTrigger("down");
+				animator.SetTrigger("stop");
+			}
 
 			OnMoveCompleteInternal();
 			AudioManager.instance.StopPlaying();

@@ -33,6 +33,8 @@ public class CameraSetupButton : MonoBehaviour {
     }
 
     public void ResetState() {
+        icons[currentSetup].gameObject.SetActive(false);
+        currentSetup = 1;
         icons[0].gameObject.SetActive(false);
         icons[1].gameObject.SetActive(true);
     }

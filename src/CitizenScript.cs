@@ -204,9 +204,14 @@ public sealed class CitizenScript : BaseCharacterScript {
         ShowAssassin();
         HideAssassinMarker();
         animator = assassin.GetComponent<Animator>();
+		walkSpeed = assassinWalkSpeed;
 		animationController = assassin.GetComponent<BaseAnimationController>();
 		animationController.onLaunchSmoke = LaunchSmoke;
+		animationController.onPlaySound = PlaySfx;
 		characterType = ECharacterType.Assassin;
+		isRevealed = true;
+		jumpSfx = jumpAssassinSfx;
+		pushedSfx = pushedAssassinSfx;
     }
 
     //========================================================================

@@ -65,7 +65,7 @@ public class PushActionScript : MonoBehaviour
 			{
 				// Example: ground knight, roof citizen then ground citizen gives 0.4+0.35=0.75,
 				// then 0.75+0.4+1.2=2.35 seconds.
-				delay += citizen.tile.IsRoof ? BE_PUSHED_FROM_ROOF_EXTRA_DELAY : BE_PUSHED_ON_ROOF_EXTRA_DELAY;
+				delay += citizen.tile.IsRoof ? BE_PUSHED_ON_ROOF_EXTRA_DELAY : BE_PUSHED_FROM_ROOF_EXTRA_DELAY;
 			}
 			tileOfCurrentCitizenToPushIsOnTheRoof = citizen.tile.IsRoof;
 

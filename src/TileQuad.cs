@@ -1,5 +1,5 @@
 using UnityEngine;
-[RequireComponent(typeof(Mesh))]
+[RequireComponent(typeof(MeshFilter))]
 public class TileQuad : MonoBehaviour {
     private Mesh _quad;  // The quad this script belongs to
     private enum ETileType {
