@@ -1,9 +1,8 @@
-using System.Timers;
-using Timer = System.Timers.Timer;
+using System.Collections;
 using UnityEngine;
 
 /// <summary>
-/// Loading overlay for reconnection; while shown, a timer polls every CONNECTION_CHECK_INTERVAL_SEC
+/// Loading overlay for reconnection; while shown, a coroutine polls every CONNECTION_CHECK_INTERVAL_SEC
 /// seconds and hides it once internet is reachable and the user is logged in.
 /// </summary>
 public class LoadingIndicator : MonoBehaviour
@@ -14,7 +13,6 @@ public class LoadingIndicator : MonoBehaviour
     private bool canDisplay;
     
     public bool IsIngame;
-    private Timer connectionTimer;
 
     private EMode currentMode;
 
@@ -33,9 +31,6 @@ public class LoadingIndicator : MonoBehaviour
         screensManager.onOnlineResumeGameReady += OnResumeGameReady;
 
         canDisplay = true;
-        // System.Timers.Timer takes milliseconds, so 10 seconds becomes 10000.
-        connectionTimer = new Timer(CONNECTION_CHECK_INTERVAL_SEC * 1000);
-        connectionTimer.Elapsed += CheckConnection;
         currentMode = EMode.Menus;
     }
 
@@ -56,19 +51,20 @@ public class LoadingIndicator : MonoBehaviour
     public void Show(bool forceShow)
     {
         // Visible only when enabled and in game, unless forceShow overrides both conditions; the
-        // timer starts under the same condition.
+        // check starts under the same condition.
         gameObject.SetActive((canDisplay && IsIngame) || forceShow);
 
         if ((canDisplay && IsIngame) || forceShow)
         {
-            connectionTimer.Start();
+            StopCoroutine("CheckConnection");
+            StartCoroutine("CheckConnection");
         }
     }
 
     public void Hide()
     {
         gameObject.SetActive(false);
-        connectionTimer.Stop();
+        StopCoroutine("CheckConnection");
     }
 
     private void OnAuthenticated()
@@ -96,15 +92,20 @@ public class LoadingIndicator : MonoBehaviour
     }
 
     /// <summary>
-    /// Runs on a thread-pool thread from System.Timers, not on the Unity main thread.
+    /// Runs on the main thread, as SetActive and internetReachability must; realtime keeps it
+    /// running while timeScale is zero.
     /// </summary>
-    private void CheckConnection(object sender, ElapsedEventArgs e)
+    private IEnumerator CheckConnection()
     {
-        var isConnected = Application.internetReachability != NetworkReachability.NotReachable;
-
-        if (isConnected && screensManager.IsLogged)
+        while (true)
         {
-            Hide();
+            yield return new WaitForSecondsRealtime(CONNECTION_CHECK_INTERVAL_SEC);
+            var isConnected = Application.internetReachability != NetworkReachability.NotReachable;
+
+            if (isConnected && screensManager.IsLogged)
+            {
+                Hide();
+            }
         }
     }
 

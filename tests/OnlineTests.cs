@@ -164,6 +164,16 @@ public class OnlineTests : OnlineScene
         Until(() => GameObject.Find("LobbyScreen") == null && GameObject.Find("OnlineButton") != null);
     }
 
+    /// The loading overlay, up while the player is logged in, goes at its connection check ten seconds on.
+    [Fact]
+    public void TheLoadingOverlayGoesAtItsConnectionCheckWhileLoggedIn()
+    {
+        Screens.ShowLoadingIndicator(true);
+        Assert.NotNull(GameObject.Find("LoadingIndicator"));
+        Press("wait 11");
+        Assert.Null(GameObject.Find("LoadingIndicator"));
+    }
+
     [Fact]
     public void QuickPlayHostsAGameOnTheChosenMapThatAnotherPlayerJoins()
     {
