@@ -391,11 +391,12 @@ public class MainMenu : MonoBehaviour
     }
 
     /// <summary>
-    /// Removes the handlers added in Show; onConnected is not removed here.
+    /// Removes the handlers added in Show.
     /// </summary>
     public void Hide()
     {
         ScreensManager.OnConnectionStatusChanged -= OnConnectionStatusChanged;
+        ScreensManager.onConnected -= OnConnectedToServer;
         ScreensManager.onBuddiesUpdated -= OnBuddiesUpdated;
         ScreensManager.onRecievedGameInvitation -= OnRecievedGameInvitation;
         ScreensManager.onRecievedInvitationList -= OnRecievedInvitationList;
@@ -523,6 +524,8 @@ public class MainMenu : MonoBehaviour
         else
         {
             ScreensManager.ShowConnectionScreen();
+            // Subscribed after the connection screen, whose own login handler brings the menu back first.
+            ScreensManager.onLoginSuccess += ShowMapSelectionAfterLogin;
         }       
     }
 
@@ -589,6 +592,8 @@ public class MainMenu : MonoBehaviour
         
         CoreApplication.Instance.AnalyticsManager.SetCurrentScreen("game_setup", "click_pvp_button"); 
         
+        OnScreenOpen();
+        blockingLayer.SetActive(true);
         lobbyScreen.Show();
     }
 

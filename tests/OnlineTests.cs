@@ -164,6 +164,20 @@ public class OnlineTests : OnlineScene
         Until(() => GameObject.Find("LobbyScreen") == null && GameObject.Find("OnlineButton") != null);
     }
 
+    [Fact]
+    public void OnlinePressedBeforeLoggingInOpensTheLobbyOnceLoggedIn()
+    {
+        Screens.ConnectionLogout();
+        Until(() => !Screens.IsLogged && Screens.GetConnectionState() >= NetworkManager.ConnectionState.Connected);
+        Press("press OnlineButton", "type LoginOrEmailInput alice", "press NextButton");
+        Until(() => GameObject.Find("PasswordInput") != null);
+        Press("type PasswordInput secret123", "press LoginButton");
+        Until(() => GameObject.Find("LobbyScreen") != null);
+        Assert.Null(GameObject.Find("OnlineButton"));
+        Press("press LobbyScreen/CloseButton");
+        Until(() => GameObject.Find("OnlineButton") != null);
+    }
+
     /// The loading overlay, up while the player is logged in, goes at its connection check ten seconds on.
     [Fact]
     public void TheLoadingOverlayGoesAtItsConnectionCheckWhileLoggedIn()
