@@ -777,9 +777,12 @@ public class PlayRealGameController
 					// Forfeiter ids are 1-based seat ids, so id 2 maps to players[1].
 					if(game.players[playerWhoLeave_id - 1].w_w_w_id == LoggedPlayer.w_w_w_id)
 					{
-						return;
+						game = null;
 					}
 				}
+			}
+			if(game != null)
+			{
 				IGameDetails g = game as IGameDetails;
 				NetworkManager.OnlineGameData gameInfo = GetGameData(g.configuration.data);
 				gameInfo.GameID = g.game_id;
@@ -872,7 +875,7 @@ public class PlayRealGameController
 				g.assassinPlayerName = g.IsKing ? "assassins" : game.players[0].name;
 			}
 			g.playersNum = game.players.Count;
-			g.isMyGame = game.players[0].w_w_w_id == persistence.ConnectedPlayer.w_w_w_id;
+			g.isMyGame = game.players.Count > 0 && game.players[0].w_w_w_id == persistence.ConnectedPlayer.w_w_w_id;
 			gamesData.Add(g);
 		}
 		onGameListReceived(gamesData);

@@ -188,6 +188,29 @@ public class OnlineTests : OnlineScene
         Assert.Null(GameObject.Find("LoadingIndicator"));
     }
 
+    /// bob has left a match that carol plays on against the computer; dave's invitation still reaches him.
+    [Fact]
+    public void AnInvitationReachesAPlayerWhoLeftAMatchStillInProgress()
+    {
+        PlayRealGameController bob = Player("bob"), carol = Player("carol"), dave = Player("dave");
+        List<NetworkManager.OnlineGameData> lobby = null;
+        List<string> invitations = null;
+        bool clocked = false;
+        carol.onGameListReceived += list => lobby = list;
+        bob.onPlayerClockUpdate += (remaining, mine) => clocked = true;
+        bob.onRecievedInvitiationList += list => invitations = list.Select(r => r.players.Single(p => p.name != "bob").name).ToList();
+        carol.EnterLobby();
+        bob.CreateGame(0, true, new byte[6], false);
+        Until(() => lobby != null && lobby.Count == 1);
+        carol.JoinGame(lobby[0].GameID, new byte[6]);
+        Until(() => clocked);
+        bob.LeaveGame();
+        dave.CreateInvitationGame(0, true, new byte[6], bob.LoggedPlayer.w_w_w_id);
+        bob.AskForInvitations();
+        Until(() => invitations != null);
+        Assert.Equal(new[] { "dave" }, invitations);
+    }
+
     [Fact]
     public void QuickPlayHostsAGameOnTheChosenMapThatAnotherPlayerJoins()
     {
