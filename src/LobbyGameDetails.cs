@@ -109,6 +109,7 @@ public class LobbyGameDetails : MonoBehaviour
     {
         kingCheckmark.isOn = false;
         assassinsCheckmark.isOn = true;
+        joinButton.gameObject.SetActive(true);
         closeButton.gameObject.SetActive(false);
     }
 
@@ -116,6 +117,7 @@ public class LobbyGameDetails : MonoBehaviour
     {
         kingCheckmark.isOn = true;
         assassinsCheckmark.isOn = false;
+        joinButton.gameObject.SetActive(true);
         closeButton.gameObject.SetActive(false);
     }
 

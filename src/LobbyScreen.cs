@@ -147,7 +147,10 @@ public class LobbyScreen : MonoBehaviour
                 screensManager.ShowPopup("HEADER_WARNING", "LOBBY_JOIN_COULD_NOT_CONNECT", true);
             }
 
-            screensManager.HideLoadingIndicator();
+            if (!joinInProgress)
+            {
+                screensManager.HideLoadingIndicator();
+            }
 
             var allGames = new List<OnlineGameData>();
 
@@ -233,8 +236,8 @@ public class LobbyScreen : MonoBehaviour
         newSetup.OnCloseGame += CloseCreatedGame;
         newSetup.transform.SetParent(gamesScroll.transform, false);
         
-        // Ordering: own game first, full games last, and open games at index 1, just after the
-        // slot for an own game.
+        // Ordering: own game first, full games last, and open games just after an own game, or
+        // first without one.
         if (game.isMyGame)
         {
             newSetup.transform.SetAsFirstSibling();
@@ -245,7 +248,7 @@ public class LobbyScreen : MonoBehaviour
         }
         else
         {
-            newSetup.transform.SetSiblingIndex(1);
+            newSetup.transform.SetSiblingIndex(gamesOnList.Exists(elem => elem.isMyGame) ? 1 : 0);
         }
 
         scrollElements.Add(newSetup);
