@@ -165,6 +165,53 @@ public class OnlineTests : OnlineScene
     }
 
     [Fact]
+    public void OnlinePressedBeforeLoggingInOpensTheLobbyOnceLoggedIn()
+    {
+        Screens.ConnectionLogout();
+        Until(() => !Screens.IsLogged && Screens.GetConnectionState() >= NetworkManager.ConnectionState.Connected);
+        Press("press OnlineButton", "type LoginOrEmailInput alice", "press NextButton");
+        Until(() => GameObject.Find("PasswordInput") != null);
+        Press("type PasswordInput secret123", "press LoginButton");
+        Until(() => GameObject.Find("LobbyScreen") != null);
+        Assert.Null(GameObject.Find("OnlineButton"));
+        Press("press LobbyScreen/CloseButton");
+        Until(() => GameObject.Find("OnlineButton") != null);
+    }
+
+    /// The loading overlay, up while the player is logged in, goes at its connection check ten seconds on.
+    [Fact]
+    public void TheLoadingOverlayGoesAtItsConnectionCheckWhileLoggedIn()
+    {
+        Screens.ShowLoadingIndicator(true);
+        Assert.NotNull(GameObject.Find("LoadingIndicator"));
+        Press("wait 11");
+        Assert.Null(GameObject.Find("LoadingIndicator"));
+    }
+
+    /// bob has left a match that carol plays on against the computer; dave's invitation still reaches him.
+    [Fact]
+    public void AnInvitationReachesAPlayerWhoLeftAMatchStillInProgress()
+    {
+        PlayRealGameController bob = Player("bob"), carol = Player("carol"), dave = Player("dave");
+        List<NetworkManager.OnlineGameData> lobby = null;
+        List<string> invitations = null;
+        bool clocked = false;
+        carol.onGameListReceived += list => lobby = list;
+        bob.onPlayerClockUpdate += (remaining, mine) => clocked = true;
+        bob.onRecievedInvitiationList += list => invitations = list.Select(r => r.players.Single(p => p.name != "bob").name).ToList();
+        carol.EnterLobby();
+        bob.CreateGame(0, true, new byte[6], false);
+        Until(() => lobby != null && lobby.Count == 1);
+        carol.JoinGame(lobby[0].GameID, new byte[6]);
+        Until(() => clocked);
+        bob.LeaveGame();
+        dave.CreateInvitationGame(0, true, new byte[6], bob.LoggedPlayer.w_w_w_id);
+        bob.AskForInvitations();
+        Until(() => invitations != null);
+        Assert.Equal(new[] { "dave" }, invitations);
+    }
+
+    [Fact]
     public void QuickPlayHostsAGameOnTheChosenMapThatAnotherPlayerJoins()
     {
         PlayRealGameController bob = Player("bob");
