@@ -71,6 +71,7 @@ public class OpponentsDataPanel : MonoBehaviour
 
     public void SetupWithPlayerID(int id)
     {
+        opponentsID = id;
         this.hud.GetSpecifiedUserData(id, OnReceivedData);
     }
 
@@ -142,8 +143,8 @@ public class OpponentsDataPanel : MonoBehaviour
             currKarmaDot.SetActive(false);
 
         // The loop is inclusive, so level 0 still lights one dot; karma at or above 20 times the
-        // dot count runs past the array and throws.
-        for (int i = 0; i <= karmaLevel; i++)
+        // dot count lights them all.
+        for (int i = 0; i <= karmaLevel && i < this.karmaDots.Length; i++)
             this.karmaDots[i].SetActive(true);
 
         // Default avatar shows until a load replaces it.

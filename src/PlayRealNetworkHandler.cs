@@ -1024,8 +1024,8 @@ public sealed class PlayRealNetworkHandler : BaseNetworkHandler
 	Coroutine leaderboardUpdateCoroutine;
 
 	/// <summary>
-	/// The name and score are kept in fields because the score callback in UpdateLeaderboard reads
-	/// them instead of its argument.
+	/// The name and score are kept in fields; the score callback in UpdateLeaderboard reads its
+	/// argument, so an update started before the previous reply keeps its own.
 	/// </summary>
 	public void StartUpdatingLeaderboard(string lb, int _score)
 	{
@@ -1061,19 +1061,19 @@ public sealed class PlayRealNetworkHandler : BaseNetworkHandler
 	void UpdateLeaderboard(AsmodeeLeaderboardData data)
 	{
 		leaderbordUpdateInProgress = true;
-		// Adds the score to the player's all-time total and publishes it with sum set to false.
-		// That reply is what clears leaderbordUpdateInProgress.
+		// Adds the score to the player's all-time total (0 when none is stored) and publishes it
+		// with sum set to false. That reply is what clears leaderbordUpdateInProgress.
 		restAPI.GetUserScoreFromLeaderboard(this.authenticationTokens.access_token, this.user.user_id, data.name, "ever", user =>
 		{
-			long newScore = user.score + this.leaderboardScoreToAdd;
+			long newScore = (user != null ? user.score : 0) + data.scoreToUpdate;
 
-			this.PublishScore(latestLeaderboardName, newScore, false, "ever");
+			this.PublishScore(data.name, newScore, false, "ever");
 		});
 	}
 
 	public override void GetScoresFromLeaderboard(string lb, string period, int count, int first, Action<ApiResponseUser[]> callback = null)
 	{
-		restAPI.GetScoresFromLeaderboard(authenticationTokens.access_token, lb, "ever", first, count, callback);
+		restAPI.GetScoresFromLeaderboard(authenticationTokens.access_token, lb, period, first, count, callback);
 	}
 
 	public override void GetRanking()

@@ -76,6 +76,35 @@ public class SocialTests : OnlineScene
         Assert.Equal(new[] { $"{first.KingAP}", $"{first.KnightsAP}" }, new[] { Texts("KingPointsText").Single(), Texts("KnightsPointsText").Single() });
     }
 
+    /// The panel, shown for alice before, opened by bob's id alone acts on bob.
+    [Fact]
+    public void AProfileOpenedByAPlayersIdAddsThatPlayerAsFriend()
+    {
+        Player("bob");
+        Press("press ProfileButton");
+        Until(() => Texts("OpponentsDataPanel").Contains("alice"));
+        OpponentsDataPanel panel = GameObject.Find("OpponentsDataPanel").GetComponent<OpponentsDataPanel>();
+        Press("press ProfileCloseButton");
+        panel.SetupWithPlayerID(2);
+        Until(() => GameObject.Find("AddFriendBtn") != null);
+        Press("press AddFriendBtn");
+        Until(() => GameObject.Find("RemoveFriendBtn") != null);
+        Until(() => Screens.GetFriends().Count == 1);
+        Assert.Equal("bob", Screens.GetFriends()[0].Name);
+    }
+
+    /// Karma of twenty times the dots or more lights them all.
+    [Fact]
+    public void AProfileOfTheHighestKarmaLightsAllTheKarmaDots()
+    {
+        Player("bob");
+        Press("press ProfileButton");
+        Until(() => Texts("OpponentsDataPanel").Contains("alice"));
+        GameObject.Find("OpponentsDataPanel").GetComponent<OpponentsDataPanel>()
+            .SetupFromPlayerData(new NetworkManager.OnlineFriendData { Id = 2, Name = "bob", Karma = 100 });
+        Assert.All(Enumerable.Range(1, 5), i => Assert.NotNull(GameObject.Find("KarmaDot" + i)));
+    }
+
     [Fact]
     public void TheProfilePanelShowsTheStatisticsSavedAfterRankedGames()
     {
@@ -91,6 +120,27 @@ public class SocialTests : OnlineScene
             new[] { "Nick", "GamesPlayed", "GamesWon", "GamesLost", "BestRank", "Rank" }.Select(label => Texts(label).Single()));
         Assert.NotNull(GameObject.Find("AssassinIcon"));
         Assert.Null(GameObject.Find("KingIcon"));
+    }
+
+    /// The players and scores of a leaderboard's period, once the server has them.
+    string Leaderboard(string lb, string period)
+    {
+        string scores = null;
+        Screens.GetScoresFromLeaderboard(lb, period, 10, 0, list => scores = string.Join(", ", list.Select(s => s.login_name + " " + s.score)));
+        Until(() => scores != null);
+        return scores;
+    }
+
+    /// Two updates started before the first reply each add their own score to their own leaderboard, of all time.
+    [Fact]
+    public void LeaderboardUpdatesStartedTogetherEachPublishTheirOwnScore()
+    {
+        PlayRealNetworkHandler handler = UnityEngine.Object.FindObjectOfType<PlayRealNetworkHandler>();
+        handler.StartUpdatingLeaderboard("wins", 3);
+        handler.StartUpdatingLeaderboard("games", 5);
+        Until(() => Leaderboard("games", "ever") != "");
+        Assert.Equal(new[] { "alice 3", "alice 5", "" },
+            new[] { Leaderboard("wins", "ever"), Leaderboard("games", "ever"), Leaderboard("wins", "week") });
     }
 
     [Fact]
