@@ -308,15 +308,15 @@ public class CoreScript : MonoBehaviour
 	}
 
 	/// <summary>
-	/// The ID is the device id followed by the hour, minute and second, with no padding. For
-	/// example, 1:02:03 gives "123", and so does 12:03. The date is not included, so IDs from the
-	/// same device can repeat across days or collide within the same second.
+	/// The ID is the device id followed by the date and time to the second, each part padded. For
+	/// example, 1:02:03 on 5 March 2024 gives "20240305010203". IDs from the same device can still
+	/// collide within the same second.
 	/// </summary>
 	public static string CreateGameID()
 	{
 		string devID = AmplitudeManager.GetDeviceID();
 		DateTime currenTime = DateTime.Now;
-		string dateAsString = string.Format("{0}{1}{2}", currenTime.Hour, currenTime.Minute, currenTime.Second);
+		string dateAsString = currenTime.ToString("yyyyMMddHHmmss");
 		return devID + dateAsString;
 	}
 

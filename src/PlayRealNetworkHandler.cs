@@ -142,11 +142,13 @@ public sealed class PlayRealNetworkHandler : BaseNetworkHandler
 		restAPI.AccountCreatedEvent -= OnAccountCreated;
 		restAPI.AccountCreationErrorEvent -= OnAccountCreationError;
 		restAPI.AuthenticationErrorEvent -= OnAuthenticationError;
+		restAPI.AuthenticationSuccessEvent -= OnAuthenticationSuccess;
 		restAPI.ConnectionSuccessEvent -= OnConnectionSuccess;
 		restAPI.EmailFoundEvent -= OnEmailFound;
 		restAPI.EmailNotFoundEvent -= OnEmailNotFound;
 		restAPI.LoginFoundEvent -= OnLoginFound;
 		restAPI.LoginNotFoundEvent -= OnLoginNotFound;
+		restAPI.SteamUserFoundEvent -= OnSteamUserFound;
 		restAPI.LostPasswordEmailSentEvent -= OnLostPasswordEmailSent;
 		restAPI.LostPasswordErrorEvent -= OnLostPasswordError;
 		restAPI.ErrorEvent -= OnError;
@@ -343,15 +345,15 @@ public sealed class PlayRealNetworkHandler : BaseNetworkHandler
 
 	/// <summary>
 	/// Uses the same avatar priority as GetAvatarURL. AvatarURL is left unset when the avatar is
-	/// null.
+	/// null, and Id and Name too when the opponent's player data is null.
 	/// </summary>
 	public override NetworkManager.OnlineFriendData GetOpponent()
 	{
 		var playerInfo = playRealGameController.GetOpponentPlayer().DoWPlayer;
 		var userData = new NetworkManager.OnlineFriendData
 		{
-			Id = playerInfo.w_w_w_id,
-			Name = playerInfo.name,
+			Id = playerInfo != null ? playerInfo.w_w_w_id : 0,
+			Name = playerInfo != null ? playerInfo.name : null,
 			IsActive = true,
 		};
 

@@ -217,9 +217,9 @@ public class ScreensManager : MonoBehaviour
 
             if (sdi.Product != null)
             {
-                // This is true only when a physical shop URL exists and the digital one is empty.
-                // For example, physical "x" with digital "" gives TRUE, and both set gives FALSE.
-                bool isDigital = (false == string.IsNullOrEmpty(sdi.Product.shop_physical_url)) && string.IsNullOrEmpty(sdi.Product.shop_digital_url);
+                // This is true only when a digital shop URL exists and the physical one is empty.
+                // For example, digital "x" with physical "" gives TRUE, and both set gives FALSE.
+                bool isDigital = (false == string.IsNullOrEmpty(sdi.Product.shop_digital_url)) && string.IsNullOrEmpty(sdi.Product.shop_physical_url);
 
                 eventParams.Add("product_name", sdi.Product.name);
                 eventParams.Add("is_digital", isDigital ? "TRUE" : "FALSE");
