@@ -525,10 +525,8 @@ public class AssassinsTeamAI : MonoBehaviour
 	
 	public void CheckIfCanKillAnyKnight(CitizenScript assassin)
 	{
-		// Clears the shared list on each call, so in TryKillKnight only the last assassin's best
-		// kill survives the loop.
-		availableActions.Clear();
-		
+		// Adds to the shared list, which TryKillKnight clears before its loop, so every assassin's
+		// best kill is kept.
 		// One point is held back for the kill itself, so only tiles reachable with AP minus 1 are
 		// considered.
 		var points = gameManager.CurrentActionCard.AssassinsAP - 1;

@@ -190,6 +190,25 @@ public class RulesTests
     }
 
     [Fact]
+    public void TheComputersAssassinsKillAKnightOnlyTheFirstOfThemCanReach()
+    {
+        GameManager gm = NewMatch();
+        var assassins = gm.Board.GetHiddenAssassins();
+        // The first one a step from the knight at (4,6), the others far from every knight.
+        Put(gm, assassins[0], 3, 5);
+        Put(gm, assassins[1], 0, 0);
+        Put(gm, assassins[2], 9, 0);
+        assassins.ForEach(a => a.RevealAssassinInstant());
+        var ai = Object.FindObjectOfType<AssassinsTeamAI>();
+        typeof(AssassinsTeamAI).GetField("board", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(ai, gm.Board);
+        bool done = false;
+        ai.TryKillKnight(() => done = true);
+        EngineLoop.RunFor(5);
+        Assert.True(done);
+        Assert.Equal(6, gm.Board.GetKnights().Count);
+    }
+
+    [Fact]
     public void RevealingAnAlreadyRevealedAssassinStillCompletesTheAction()
     {
         GameManager gm = NewMatch();
