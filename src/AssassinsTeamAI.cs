@@ -765,8 +765,7 @@ public class AssassinsTeamAI : MonoBehaviour
 			}
 			else if (action.TargetTile != null)
 			{
-				// Logs the move from the target's tile, not the assassin's.
-				aiLogger.LogMovement(action.Assassin.CharacterType, action.TargetCharacter.tile.GetCoord(), action.TargetTile.GetCoord());
+				aiLogger.LogMovement(action.Assassin.CharacterType, action.Assassin.tile.GetCoord(), action.TargetTile.GetCoord());
 				
 				gameManager.MakeAIMove(action.Assassin, action.TargetTile,
 					() => 
@@ -806,7 +805,7 @@ public class AssassinsTeamAI : MonoBehaviour
 			}
 			else if (action.TargetTile != null)
 			{
-				aiLogger.LogMovement(action.Assassin.CharacterType, action.TargetCharacter.tile.GetCoord(), action.TargetTile.GetCoord());
+				aiLogger.LogMovement(action.Assassin.CharacterType, action.Assassin.tile.GetCoord(), action.TargetTile.GetCoord());
 				
 				gameManager.MakeAIMove(action.Assassin, action.TargetTile,
 					() => 
