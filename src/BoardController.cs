@@ -2432,9 +2432,9 @@ public class BoardController : MonoBehaviour
         {
             for (int j = 0; j < mapSize.x; j++)
             {
-                // The index is j + i * GridSize.y. SynchroState reads with the same formula, so
+                // The index is j + i * GridSize.x. SynchroState reads with the same formula, so
                 // both must change together.
-                map[j + i * (int)(mapSize.y)] = 0;
+                map[j + i * (int)(mapSize.x)] = 0;
 
                 BaseTileScript tile = Grid.GetTile(j, i);
                 if (tile.Character != null)
@@ -2451,7 +2451,7 @@ public class BoardController : MonoBehaviour
                         t += id;
                     }
 
-                    map[j + i * (int)(mapSize.y)] = t;
+                    map[j + i * (int)(mapSize.x)] = t;
                 }
             }
         }
@@ -2471,7 +2471,7 @@ public class BoardController : MonoBehaviour
         {
             for (int j = 0; j < mapSize.x; j++)
             {
-                int s = state[j + i * (int)(mapSize.y)];
+                int s = state[j + i * (int)(mapSize.x)];
 
                 BaseTileScript tile = Grid.GetTile(j, i);
                 if (s == 0 && tile.IsOccupied)

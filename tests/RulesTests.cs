@@ -172,6 +172,23 @@ public class RulesTests
     }
 
     [Fact]
+    public void TheBoardsStateKeepsEveryPieceOfABoardWiderThanHigh()
+    {
+        GameManager gm = NewGame();
+        // Calamity Market's first eight rows, ten tiles wide.
+        string resources = Path.Combine(System.AppContext.BaseDirectory, "Resources");
+        string[] map = File.ReadAllLines(Path.Combine(resources, "Map1.txt"));
+        File.WriteAllLines(Path.Combine(resources, "RulesTestsWideMap.txt"), new[] { map[0], "10", "8" }.Concat(map.Skip(3).Take(8)));
+        gm.Board.Grid.Init("RulesTestsWideMap");
+        BaseCharacterScript knight = Put(gm, gm.Board.GetKnights()[0], 8, 0);
+        Assert.True(T(gm, 0, 1).IsEmpty);
+
+        gm.Board.SynchroState(gm.Board.GetState());
+        EngineLoop.RunFor(0.5f);
+        Assert.Same(knight, T(gm, 8, 0).Character);
+    }
+
+    [Fact]
     public void TheLastAssassinsArrestedOnTheLastCardAreTheKingsWinNotTheDecksEnd()
     {
         GameManager gm = NewMatch();
