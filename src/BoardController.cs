@@ -1375,7 +1375,11 @@ public class BoardController : MonoBehaviour
         if (Physics.Raycast(ray, out hit,100f,StartPosLayer))
         {
             // The start-position script may sit on the hit object or on its parent.
-            startPos = hit.transform.GetComponent<StartPosScript>() ?? hit.transform.parent.GetComponent<StartPosScript>();
+            startPos = hit.transform.GetComponent<StartPosScript>();
+            if (startPos == null)
+            {
+                startPos = hit.transform.parent.GetComponent<StartPosScript>();
+            }
 
             return true;
         }else
