@@ -168,9 +168,9 @@ public class GridScript : MonoBehaviour {
 
     private void AddMoveCostTokenToButton(ActionButton button, int cost)
     {
-        // Cost is clamped to Length - 1 only when it exceeds Length, so cost equal to Length still
-        // selects the last prefab; zero or negative cost adds no token.
-        cost = cost > moveCostPrefabs.Length ? moveCostPrefabs.Length - 1 : cost;
+        // Cost is clamped to Length, so any cost from Length up selects the last prefab; zero or
+        // negative cost adds no token.
+        cost = cost > moveCostPrefabs.Length ? moveCostPrefabs.Length : cost;
         if (cost > 0)
         {
             var cost1 = Instantiate<GameObject>(moveCostPrefabs[cost - 1]);
