@@ -80,8 +80,9 @@ public class CharacterSpawner : MonoBehaviour
                 }
             }
         }
-        // citizensPrefabs is replaced by the spawned order, so later SpawnCharacter indices refer
-        // to this order.
+        // citizensPrefabs is replaced by the spawned order, so GetCitizensIds reports this order;
+        // the prefabs left unspawned follow it, so the array keeps every prefab.
+        citizensPrefabs.Except(tmpCitizensPrefabs).ToArray().CopyTo(tmpCitizensPrefabs, tmpCitizenId);
         citizensPrefabs = tmpCitizensPrefabs;
     }
 

@@ -180,12 +180,44 @@ public class RulesTests
         string[] map = File.ReadAllLines(Path.Combine(resources, "Map1.txt"));
         File.WriteAllLines(Path.Combine(resources, "RulesTestsWideMap.txt"), new[] { map[0], "10", "8" }.Concat(map.Skip(3).Take(8)));
         gm.Board.Grid.Init("RulesTestsWideMap");
+        Assert.Equal(new[] { T(gm, 8, 0), T(gm, 0, 2) }, gm.Board.Grid.CastleEntrances);
         BaseCharacterScript knight = Put(gm, gm.Board.GetKnights()[0], 8, 0);
         Assert.True(T(gm, 0, 1).IsEmpty);
 
         gm.Board.SynchroState(gm.Board.GetState());
         EngineLoop.RunFor(0.5f);
         Assert.Same(knight, T(gm, 8, 0).Character);
+    }
+
+    [Fact]
+    public void ABoardRebuiltFromItsStateHasTheSameCitizensAndItsKing()
+    {
+        GameManager gm = NewGame();
+        int[] state = gm.Board.GetState();
+        BaseTileScript citizenTile = gm.Board.GetAllCitizens().Single(c => c.CitizenId == 12).tile, kingTile = gm.Board.GetKing().tile;
+        foreach (BaseTileScript tile in new[] { citizenTile, kingTile })
+        {
+            Object.Destroy(tile.Character.gameObject);
+            tile.Character = null;
+        }
+        EngineLoop.RunFor(0.5f);
+
+        gm.Board.SynchroState(state);
+        EngineLoop.RunFor(0.5f);
+        Assert.Equal(12, ((CitizenScript)citizenTile.Character).CitizenId);
+        Assert.Same(kingTile.Character, gm.Board.GetKing());
+    }
+
+    [Fact]
+    public void CitizensPlacedInTheOtherSidesOrderOnFewerStartTilesKeepEveryCitizensId()
+    {
+        GameManager gm = NewGame();
+        var ids = Enumerable.Range(1, 12).Reverse().ToList();
+        // The first tutorial's layout has six citizen start tiles.
+        gm.Board.Grid.Init("TutorialMapFirst");
+        gm.Board.SpawnCitizens(ids);
+        Assert.Equal(ids.Take(6), gm.Board.GetCitizensIds().Take(6));
+        Assert.Equal(Enumerable.Range(1, 12), gm.Board.GetCitizensIds().OrderBy(id => id));
     }
 
     [Fact]
