@@ -525,10 +525,8 @@ public class AssassinsTeamAI : MonoBehaviour
 	
 	public void CheckIfCanKillAnyKnight(CitizenScript assassin)
 	{
-		// Clears the shared list on each call, so in TryKillKnight only the last assassin's best
-		// kill survives the loop.
-		availableActions.Clear();
-		
+		// Adds to the shared list, which TryKillKnight clears before its loop, so every assassin's
+		// best kill is kept.
 		// One point is held back for the kill itself, so only tiles reachable with AP minus 1 are
 		// considered.
 		var points = gameManager.CurrentActionCard.AssassinsAP - 1;
@@ -767,8 +765,7 @@ public class AssassinsTeamAI : MonoBehaviour
 			}
 			else if (action.TargetTile != null)
 			{
-				// Logs the move from the target's tile, not the assassin's.
-				aiLogger.LogMovement(action.Assassin.CharacterType, action.TargetCharacter.tile.GetCoord(), action.TargetTile.GetCoord());
+				aiLogger.LogMovement(action.Assassin.CharacterType, action.Assassin.tile.GetCoord(), action.TargetTile.GetCoord());
 				
 				gameManager.MakeAIMove(action.Assassin, action.TargetTile,
 					() => 
@@ -808,7 +805,7 @@ public class AssassinsTeamAI : MonoBehaviour
 			}
 			else if (action.TargetTile != null)
 			{
-				aiLogger.LogMovement(action.Assassin.CharacterType, action.TargetCharacter.tile.GetCoord(), action.TargetTile.GetCoord());
+				aiLogger.LogMovement(action.Assassin.CharacterType, action.Assassin.tile.GetCoord(), action.TargetTile.GetCoord());
 				
 				gameManager.MakeAIMove(action.Assassin, action.TargetTile,
 					() => 

@@ -1375,7 +1375,11 @@ public class BoardController : MonoBehaviour
         if (Physics.Raycast(ray, out hit,100f,StartPosLayer))
         {
             // The start-position script may sit on the hit object or on its parent.
-            startPos = hit.transform.GetComponent<StartPosScript>() ?? hit.transform.parent.GetComponent<StartPosScript>();
+            startPos = hit.transform.GetComponent<StartPosScript>();
+            if (startPos == null)
+            {
+                startPos = hit.transform.parent.GetComponent<StartPosScript>();
+            }
 
             return true;
         }else
@@ -2432,9 +2436,9 @@ public class BoardController : MonoBehaviour
         {
             for (int j = 0; j < mapSize.x; j++)
             {
-                // The index is j + i * GridSize.y. SynchroState reads with the same formula, so
+                // The index is j + i * GridSize.x. SynchroState reads with the same formula, so
                 // both must change together.
-                map[j + i * (int)(mapSize.y)] = 0;
+                map[j + i * (int)(mapSize.x)] = 0;
 
                 BaseTileScript tile = Grid.GetTile(j, i);
                 if (tile.Character != null)
@@ -2451,7 +2455,7 @@ public class BoardController : MonoBehaviour
                         t += id;
                     }
 
-                    map[j + i * (int)(mapSize.y)] = t;
+                    map[j + i * (int)(mapSize.x)] = t;
                 }
             }
         }
@@ -2471,7 +2475,7 @@ public class BoardController : MonoBehaviour
         {
             for (int j = 0; j < mapSize.x; j++)
             {
-                int s = state[j + i * (int)(mapSize.y)];
+                int s = state[j + i * (int)(mapSize.x)];
 
                 BaseTileScript tile = Grid.GetTile(j, i);
                 if (s == 0 && tile.IsOccupied)

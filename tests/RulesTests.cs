@@ -172,6 +172,55 @@ public class RulesTests
     }
 
     [Fact]
+    public void TheBoardsStateKeepsEveryPieceOfABoardWiderThanHigh()
+    {
+        GameManager gm = NewGame();
+        // Calamity Market's first eight rows, ten tiles wide.
+        string resources = Path.Combine(System.AppContext.BaseDirectory, "Resources");
+        string[] map = File.ReadAllLines(Path.Combine(resources, "Map1.txt"));
+        File.WriteAllLines(Path.Combine(resources, "RulesTestsWideMap.txt"), new[] { map[0], "10", "8" }.Concat(map.Skip(3).Take(8)));
+        gm.Board.Grid.Init("RulesTestsWideMap");
+        Assert.Equal(new[] { T(gm, 8, 0), T(gm, 0, 2) }, gm.Board.Grid.CastleEntrances);
+        BaseCharacterScript knight = Put(gm, gm.Board.GetKnights()[0], 8, 0);
+        Assert.True(T(gm, 0, 1).IsEmpty);
+
+        gm.Board.SynchroState(gm.Board.GetState());
+        EngineLoop.RunFor(0.5f);
+        Assert.Same(knight, T(gm, 8, 0).Character);
+    }
+
+    [Fact]
+    public void ABoardRebuiltFromItsStateHasTheSameCitizensAndItsKing()
+    {
+        GameManager gm = NewGame();
+        int[] state = gm.Board.GetState();
+        BaseTileScript citizenTile = gm.Board.GetAllCitizens().Single(c => c.CitizenId == 12).tile, kingTile = gm.Board.GetKing().tile;
+        foreach (BaseTileScript tile in new[] { citizenTile, kingTile })
+        {
+            Object.Destroy(tile.Character.gameObject);
+            tile.Character = null;
+        }
+        EngineLoop.RunFor(0.5f);
+
+        gm.Board.SynchroState(state);
+        EngineLoop.RunFor(0.5f);
+        Assert.Equal(12, ((CitizenScript)citizenTile.Character).CitizenId);
+        Assert.Same(kingTile.Character, gm.Board.GetKing());
+    }
+
+    [Fact]
+    public void CitizensPlacedInTheOtherSidesOrderOnFewerStartTilesKeepEveryCitizensId()
+    {
+        GameManager gm = NewGame();
+        var ids = Enumerable.Range(1, 12).Reverse().ToList();
+        // The first tutorial's layout has six citizen start tiles.
+        gm.Board.Grid.Init("TutorialMapFirst");
+        gm.Board.SpawnCitizens(ids);
+        Assert.Equal(ids.Take(6), gm.Board.GetCitizensIds().Take(6));
+        Assert.Equal(Enumerable.Range(1, 12), gm.Board.GetCitizensIds().OrderBy(id => id));
+    }
+
+    [Fact]
     public void TheLastAssassinsArrestedOnTheLastCardAreTheKingsWinNotTheDecksEnd()
     {
         GameManager gm = NewMatch();
@@ -187,6 +236,25 @@ public class RulesTests
         }
         EngineLoop.RunFor(3);
         Assert.Contains("\"game_finish_reason\":\"AssassinsDead\"", File.ReadAllText(Amplitude.LogPath));
+    }
+
+    [Fact]
+    public void TheComputersAssassinsKillAKnightOnlyTheFirstOfThemCanReach()
+    {
+        GameManager gm = NewMatch();
+        var assassins = gm.Board.GetHiddenAssassins();
+        // The first one a step from the knight at (4,6), the others far from every knight.
+        Put(gm, assassins[0], 3, 5);
+        Put(gm, assassins[1], 0, 0);
+        Put(gm, assassins[2], 9, 0);
+        assassins.ForEach(a => a.RevealAssassinInstant());
+        var ai = Object.FindObjectOfType<AssassinsTeamAI>();
+        typeof(AssassinsTeamAI).GetField("board", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(ai, gm.Board);
+        bool done = false;
+        ai.TryKillKnight(() => done = true);
+        EngineLoop.RunFor(5);
+        Assert.True(done);
+        Assert.Equal(6, gm.Board.GetKnights().Count);
     }
 
     [Fact]
