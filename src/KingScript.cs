@@ -166,8 +166,9 @@ public sealed class KingScript : BaseCharacterScript
 	{
 		if (this.wounded)
 		{
-			this.castleAndWoundedToken.SetActive(this.canEnterCastle);
-			this.woundedToken.SetActive(!this.canEnterCastle);
+			this.enterCastleToken.SetActive(false);
+			this.castleAndWoundedToken.SetActive(this.canEnterCastle && this.alive);
+			this.woundedToken.SetActive(!this.canEnterCastle && this.alive);
 		}
 		else
 		{

@@ -242,6 +242,31 @@ public class PlayTests
         Assert.True(Game.Board.GetKing().IsWounded);
         Act("KillKingButton", 8);
         Assert.Equal("The king is dead", Text("AssassinResultDetailText"));
+        // The dead king shows no wounded token.
+        Assert.False(Shown("woundedToken"));
+        Assert.Empty(EngineLoop.Errors);
+    }
+
+    /// Practice as the king: he walks onto a castle gate unwounded and ends his turn there beside an assassin, and the
+    /// computer, always striking at this difficulty, hits him: the plain gate token goes.
+    [Fact]
+    public void PracticeAsKingTheKingHitOnACastleGateShowsNoPlainGateToken()
+    {
+        Boot();
+        PlayerPrefs.SetFloat("aiHitKingProb", 1);
+        // The deck shuffled on these seeded random numbers gives the first card's assassins the points for a hit.
+        Random.InitState(1);
+        Do("press ButtonCancel", "press PracticeButton", "press StartButton", "wait 8");
+        Put(Game.Board.GetKing(), 8, 1);
+        Put(Game.Board.GetHiddenAssassins()[0], 9, 0);
+        Do("tap 8 1", "tap 8 0");
+        Act("MoveButton", 4);
+        Do("press EndTurnButtonOrange", "press EndTurnButtonOrange");
+        Assert.True(Shown("enterCastleToken"));
+        Do("wait 8");
+        Assert.True(GameHost.RunUntil(() => Game.IsUserTurn || Shown("GameFinishedPopup"), 120));
+        Assert.True(Game.Board.GetKing().IsWounded);
+        Assert.False(Shown("enterCastleToken"));
         Assert.Empty(EngineLoop.Errors);
     }
 
