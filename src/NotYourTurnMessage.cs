@@ -28,16 +28,15 @@ public class NotYourTurnMessage : MonoBehaviour
     // Update is called once per frame
     void Update()
     {
-        // Mouse button checks drive GetTouch(0), which assumes a touch is present; with mouse
-        // input and no touch this throws.
+        // The mouse position follows the first touch too, so mouse and touch input both work.
         if (Input.GetMouseButton(0))
         {
-            currentTouchPos = Input.GetTouch(0).position;
+            currentTouchPos = Input.mousePosition;
         }
 
         if (Input.GetMouseButtonDown(0))
         {
-            startInputPos = Input.GetTouch(0).position;
+            startInputPos = Input.mousePosition;
         }
 
         // The UI check uses the press position, so a tap that began on a UI element never shows
