@@ -707,9 +707,9 @@ public class GameManager : MonoBehaviour
         GameAction lastAction = null;
         // The final EndTurn in the list is marked so that its replay does not fire OnNewTurn. Only
         // turns already closed announce themselves; the turn in progress is announced by the
-        // normal round start. If there is no EndTurn at all, the first action stands in as "last"
-        // and that comparison never matches an EndTurn.
-        lastAction = actions[0];
+        // normal round start. If there is no EndTurn at all, the last action stands in as "last",
+        // so a citizen list counts as last only when nothing was recorded after it.
+        lastAction = actions[actions.Count - 1];
         foreach (var action in actions)
         {
             if (action.ActionType == ActionsRules.EActionType.EndTurn)
@@ -815,12 +815,12 @@ public class GameManager : MonoBehaviour
                 }
 
                 break;
-            // The cost is taken from a path that ignores characters, computed after the push has
-            // moved the knight.
+            // The cost is taken from a path that ignores characters, computed for the knight's step
+            // before the push moves him.
             case ActionsRules.EActionType.PushDown:
-                Board.DoInstantPush(actionChar, action.Direction);
                 var target2 = Board.Grid.GetNextTileByDirection(actionChar.tile, action.Direction);
                 var path2 = GetMovePath(actionChar.tile, target2, actionChar, true);
+                Board.DoInstantPush(actionChar, action.Direction);
                 cost = path2.cost;
                 break;
             case ActionsRules.EActionType.RevealAssassin:

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using UnityEngine;
@@ -285,5 +286,72 @@ public class PlayTests
         Do("press SettingsButton", "press SfxToggle");
         Assert.Equal(0, PlayerPrefs.GetInt("SfxEnable", 1));
         Assert.Empty(EngineLoop.Errors);
+    }
+}
+
+/// Online matches left by quitting and resumed at the next start, replayed from their recorded actions.
+public class ResumeTests : OnlineScene
+{
+    static BoardController Board => Object.FindObjectOfType<BoardController>();
+
+    static GameManager Game => Object.FindObjectOfType<GameManager>();
+
+    /// The next start, with the match resumed.
+    void Resume()
+    {
+        GameHost.Boot(profile);
+        device = new Device();
+        Until(() => Texts("GenericPopup").Contains("You have an unfinished online game. Resume it?"));
+        Press("press ButtonOK");
+    }
+
+    /// alice hosts a game as the king on the first map; bob joins it and sets up the assassins (citizens, then his
+    /// three assassins), then alice's knight at (3,7) walks to (3,6) and pushes the citizen at (2,6) onto the roof at
+    /// (1,6) (a plain step for him) before she quits.
+    [Fact]
+    public void APushInTheFirstTurnIsReplayedWithItsPoints()
+    {
+        PlayRealGameController bob = Player("bob");
+        List<NetworkManager.OnlineGameData> lobby = null;
+        bob.onGameListReceived += list => lobby = list;
+        bob.EnterLobby();
+        Press("press OnlineButton", "press CreateGameButton", "press StartButton");
+        Until(() => lobby != null && lobby.Count == 1);
+        bob.JoinGame(lobby[0].GameID, new byte[6]);
+        Until(() => Texts("WaitingPopup").Contains("Waiting for the assassins"));
+        bob.SendCitizensIds(Enumerable.Range(1, 12).ToList());
+        Until(() => Board.Grid.GetTile(3, 2).Character != null);
+        bob.SendAssassinsChosen(new[] { Board.Grid.GetTile(3, 2), Board.Grid.GetTile(6, 2), Board.Grid.GetTile(9, 2) });
+        Until(() => GameObject.Find("EndTurnButtonOrange")?.GetComponent<UnityEngine.UI.Button>().interactable == true);
+        Press("tap 3 7", "tap 3 6", "press MoveButton", "press MoveButton/ConfirmButton");
+        ActionButtonScript pushLeft = null;
+        Until(() => (pushLeft = Object.FindObjectsOfType<ActionButtonScript>().SingleOrDefault(b => b.name.StartsWith("Push") && b.Direction == ActionsRules.EPushDirection.Left)) != null);
+        Press($"press {pushLeft.name}", $"press {pushLeft.name}/ConfirmButton");
+        Until(() => Board.Grid.GetTile(1, 6).Character != null);
+        int knightsPoints = Game.CurrentActionCard.KnightsAP;
+        Resume();
+        Until(() => Board.Grid.GetTile(1, 6).Character != null);
+        Assert.Equal(knightsPoints, Game.CurrentActionCard.KnightsAP);
+    }
+
+    /// bob hosts a game as the king on the first map; alice joins it from the lobby, chooses her three assassins and
+    /// quits while bob has not placed his king yet. Resumed, her choice stands: a tap on a citizen adds none.
+    [Fact]
+    public void AssassinsChosenBeforeTheKingsStartAreNotChosenAgain()
+    {
+        PlayRealGameController bob = Player("bob");
+        List<Vector2> chosen = null;
+        bob.onAssassinsChosen += list => chosen = list;
+        bob.CreateGame(0, true, new byte[6], false);
+        Press("press OnlineButton");
+        Until(() => GameObject.Find("JoinButton") != null, 120);
+        Press("press JoinButton");
+        Until(() => GameObject.Find("SelectAssassinsPopup") != null, 120);
+        Press("tap 3 2", "tap 4 4", "tap 2 6", "press OKButton");
+        Until(() => chosen != null);
+        Resume();
+        Until(() => Texts("WaitingPopup").Contains("Waiting for the king"));
+        Press("tap 6 2");
+        Assert.Equal(3, Board.GetHiddenAssassins().Count);
     }
 }
