@@ -289,8 +289,9 @@ public class PlayTests
     }
 }
 
-/// Online matches left by quitting and resumed at the next start, replayed from their recorded actions.
-public class ResumeTests : OnlineScene
+/// Online matches against a game-server client: the settings opened in one, and matches left by quitting and resumed
+/// at the next start, replayed from their recorded actions.
+public class OnlineMatchTests : OnlineScene
 {
     static BoardController Board => Object.FindObjectOfType<BoardController>();
 
@@ -306,10 +307,8 @@ public class ResumeTests : OnlineScene
     }
 
     /// alice hosts a game as the king on the first map; bob joins it and sets up the assassins (citizens, then his
-    /// three assassins), then alice's knight at (3,7) walks to (3,6) and pushes the citizen at (2,6) onto the roof at
-    /// (1,6) (a plain step for him) before she quits.
-    [Fact]
-    public void APushInTheFirstTurnIsReplayedWithItsPoints()
+    /// three assassins) until alice's first turn.
+    void Match()
     {
         PlayRealGameController bob = Player("bob");
         List<NetworkManager.OnlineGameData> lobby = null;
@@ -323,6 +322,23 @@ public class ResumeTests : OnlineScene
         Until(() => Board.Grid.GetTile(3, 2).Character != null);
         bob.SendAssassinsChosen(new[] { Board.Grid.GetTile(3, 2), Board.Grid.GetTile(6, 2), Board.Grid.GetTile(9, 2) });
         Until(() => GameObject.Find("EndTurnButtonOrange")?.GetComponent<UnityEngine.UI.Button>().interactable == true);
+    }
+
+    /// An online match goes on while the settings are open: the game is not paused.
+    [Fact]
+    public void TheSettingsOpenedInAnOnlineMatchDoNotPauseIt()
+    {
+        Match();
+        Press("press SettingsButton");
+        Assert.Equal(1f, Time.timeScale);
+    }
+
+    /// alice's knight at (3,7) walks to (3,6) and pushes the citizen at (2,6) onto the roof at (1,6) (a plain step for
+    /// him) before she quits.
+    [Fact]
+    public void APushInTheFirstTurnIsReplayedWithItsPoints()
+    {
+        Match();
         Press("tap 3 7", "tap 3 6", "press MoveButton", "press MoveButton/ConfirmButton");
         ActionButtonScript pushLeft = null;
         Until(() => (pushLeft = Object.FindObjectsOfType<ActionButtonScript>().SingleOrDefault(b => b.name.StartsWith("Push") && b.Direction == ActionsRules.EPushDirection.Left)) != null);
