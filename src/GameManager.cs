@@ -2382,6 +2382,12 @@ public class GameManager : MonoBehaviour
         onlineActionInProgress = true;
         var killer = GetCharacterFromVector(killerPos);
         var victim = GetCharacterFromVector(victimPos);
+        // An empty tile has already requested the resync.
+        if (killer == null || victim == null)
+        {
+            return;
+        }
+
         if (CanUseCharacter(killer))
         {
             Board.DoAttackAI(killer, victim);
