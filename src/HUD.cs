@@ -443,14 +443,13 @@ public class HUD : MonoBehaviour
 
     public void Cleanup()
     {
-        // Removes only the handlers that OnNewGame adds in multiplayer modes. The
-        // onUpdatePlayerClock handler is left subscribed, so each further online game adds another
-        // one.
+        // Removes only the handlers that OnNewGame adds in multiplayer modes.
         ScreensManager.onDisconnectedFromServer -= OnDisconnected;
         ScreensManager.onConnected -= OnConnected;
 
         ScreensManager.onLoginSuccess -= OnAuthenticated;
         ScreensManager.onOnlineResumeGameReady -= OnResumeGameReady;
+        ScreensManager.onUpdatePlayerClock -= OnUpdatePlayerClock;
     }
 
     public void ShowSelectAssassinsPopup(bool isMultiplayer)
