@@ -304,8 +304,9 @@ public class HUD : MonoBehaviour
 
 	/// <summary>
 	/// Coroutine. It waits 0.5 s behind a blocker and then swaps the orange button for the green
-	/// confirmation button. If quit confirmation or settings is open, nothing happens, so a
-	/// confirmation never appears on top of those.
+	/// confirmation button. If quit confirmation or settings is open at the start, nothing happens,
+	/// so a confirmation never appears on top of those. One opened during the wait keeps its
+	/// state, so back still closes it first.
 	/// </summary>
 	public IEnumerator ShowEndTurnConfirmation(bool isTutorial, bool isTutorialVeryFirstStep)
     {
@@ -321,7 +322,10 @@ public class HUD : MonoBehaviour
             activeEndTurnBtn = endTurnButtonGreen;
             activeEndTurnBtn.Show();
             activeEndTurnBtn.ShowConfirmation(isTutorial, isTutorialVeryFirstStep);
-            state = EHudState.EndTurnConfirmation;
+            if (state != EHudState.QuitGameConfirmation && state != EHudState.SettingsOpen)
+            {
+                state = EHudState.EndTurnConfirmation;
+            }
         }
     }
 
