@@ -304,8 +304,9 @@ public class HUD : MonoBehaviour
 
 	/// <summary>
 	/// Coroutine. It waits 0.5 s behind a blocker and then swaps the orange button for the green
-	/// confirmation button. If quit confirmation or settings is open, nothing happens, so a
-	/// confirmation never appears on top of those.
+	/// confirmation button. If quit confirmation or settings is open at the start, nothing happens,
+	/// so a confirmation never appears on top of those. One opened during the wait keeps its
+	/// state, so back still closes it first.
 	/// </summary>
 	public IEnumerator ShowEndTurnConfirmation(bool isTutorial, bool isTutorialVeryFirstStep)
     {
@@ -321,7 +322,10 @@ public class HUD : MonoBehaviour
             activeEndTurnBtn = endTurnButtonGreen;
             activeEndTurnBtn.Show();
             activeEndTurnBtn.ShowConfirmation(isTutorial, isTutorialVeryFirstStep);
-            state = EHudState.EndTurnConfirmation;
+            if (state != EHudState.QuitGameConfirmation && state != EHudState.SettingsOpen)
+            {
+                state = EHudState.EndTurnConfirmation;
+            }
         }
     }
 
@@ -443,14 +447,13 @@ public class HUD : MonoBehaviour
 
     public void Cleanup()
     {
-        // Removes only the handlers that OnNewGame adds in multiplayer modes. The
-        // onUpdatePlayerClock handler is left subscribed, so each further online game adds another
-        // one.
+        // Removes only the handlers that OnNewGame adds in multiplayer modes.
         ScreensManager.onDisconnectedFromServer -= OnDisconnected;
         ScreensManager.onConnected -= OnConnected;
 
         ScreensManager.onLoginSuccess -= OnAuthenticated;
         ScreensManager.onOnlineResumeGameReady -= OnResumeGameReady;
+        ScreensManager.onUpdatePlayerClock -= OnUpdatePlayerClock;
     }
 
     public void ShowSelectAssassinsPopup(bool isMultiplayer)

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using UnityEngine;
@@ -242,6 +243,31 @@ public class PlayTests
         Assert.True(Game.Board.GetKing().IsWounded);
         Act("KillKingButton", 8);
         Assert.Equal("The king is dead", Text("AssassinResultDetailText"));
+        // The dead king shows no wounded token.
+        Assert.False(Shown("woundedToken"));
+        Assert.Empty(EngineLoop.Errors);
+    }
+
+    /// Practice as the king: he walks onto a castle gate unwounded and ends his turn there beside an assassin, and the
+    /// computer, always striking at this difficulty, hits him: the plain gate token goes.
+    [Fact]
+    public void PracticeAsKingTheKingHitOnACastleGateShowsNoPlainGateToken()
+    {
+        Boot();
+        PlayerPrefs.SetFloat("aiHitKingProb", 1);
+        // The deck shuffled on these seeded random numbers gives the first card's assassins the points for a hit.
+        Random.InitState(1);
+        Do("press ButtonCancel", "press PracticeButton", "press StartButton", "wait 8");
+        Put(Game.Board.GetKing(), 8, 1);
+        Put(Game.Board.GetHiddenAssassins()[0], 9, 0);
+        Do("tap 8 1", "tap 8 0");
+        Act("MoveButton", 4);
+        Do("press EndTurnButtonOrange", "press EndTurnButtonOrange");
+        Assert.True(Shown("enterCastleToken"));
+        Do("wait 8");
+        Assert.True(GameHost.RunUntil(() => Game.IsUserTurn || Shown("GameFinishedPopup"), 120));
+        Assert.True(Game.Board.GetKing().IsWounded);
+        Assert.False(Shown("enterCastleToken"));
         Assert.Empty(EngineLoop.Errors);
     }
 
@@ -260,5 +286,88 @@ public class PlayTests
         Do("press SettingsButton", "press SfxToggle");
         Assert.Equal(0, PlayerPrefs.GetInt("SfxEnable", 1));
         Assert.Empty(EngineLoop.Errors);
+    }
+}
+
+/// Online matches against a game-server client: the settings opened in one, and matches left by quitting and resumed
+/// at the next start, replayed from their recorded actions.
+public class OnlineMatchTests : OnlineScene
+{
+    static BoardController Board => Object.FindObjectOfType<BoardController>();
+
+    static GameManager Game => Object.FindObjectOfType<GameManager>();
+
+    /// The next start, with the match resumed.
+    void Resume()
+    {
+        GameHost.Boot(profile);
+        device = new Device();
+        Until(() => Texts("GenericPopup").Contains("You have an unfinished online game. Resume it?"));
+        Press("press ButtonOK");
+    }
+
+    /// alice hosts a game as the king on the first map; bob joins it and sets up the assassins (citizens, then his
+    /// three assassins) until alice's first turn.
+    void Match()
+    {
+        PlayRealGameController bob = Player("bob");
+        List<NetworkManager.OnlineGameData> lobby = null;
+        bob.onGameListReceived += list => lobby = list;
+        bob.EnterLobby();
+        Press("press OnlineButton", "press CreateGameButton", "press StartButton");
+        Until(() => lobby != null && lobby.Count == 1);
+        bob.JoinGame(lobby[0].GameID, new byte[6]);
+        Until(() => Texts("WaitingPopup").Contains("Waiting for the assassins"));
+        bob.SendCitizensIds(Enumerable.Range(1, 12).ToList());
+        Until(() => Board.Grid.GetTile(3, 2).Character != null);
+        bob.SendAssassinsChosen(new[] { Board.Grid.GetTile(3, 2), Board.Grid.GetTile(6, 2), Board.Grid.GetTile(9, 2) });
+        Until(() => GameObject.Find("EndTurnButtonOrange")?.GetComponent<UnityEngine.UI.Button>().interactable == true);
+    }
+
+    /// An online match goes on while the settings are open: the game is not paused.
+    [Fact]
+    public void TheSettingsOpenedInAnOnlineMatchDoNotPauseIt()
+    {
+        Match();
+        Press("press SettingsButton");
+        Assert.Equal(1f, Time.timeScale);
+    }
+
+    /// alice's knight at (3,7) walks to (3,6) and pushes the citizen at (2,6) onto the roof at (1,6) (a plain step for
+    /// him) before she quits.
+    [Fact]
+    public void APushInTheFirstTurnIsReplayedWithItsPoints()
+    {
+        Match();
+        Press("tap 3 7", "tap 3 6", "press MoveButton", "press MoveButton/ConfirmButton");
+        ActionButtonScript pushLeft = null;
+        Until(() => (pushLeft = Object.FindObjectsOfType<ActionButtonScript>().SingleOrDefault(b => b.name.StartsWith("Push") && b.Direction == ActionsRules.EPushDirection.Left)) != null);
+        Press($"press {pushLeft.name}", $"press {pushLeft.name}/ConfirmButton");
+        Until(() => Board.Grid.GetTile(1, 6).Character != null);
+        int knightsPoints = Game.CurrentActionCard.KnightsAP;
+        Resume();
+        Until(() => Board.Grid.GetTile(1, 6).Character != null);
+        Assert.Equal(knightsPoints, Game.CurrentActionCard.KnightsAP);
+    }
+
+    /// bob hosts a game as the king on the first map; alice joins it from the lobby, chooses her three assassins and
+    /// quits while bob has not placed his king yet. Resumed, her choice stands: a tap on a citizen adds none.
+    [Fact]
+    public void AssassinsChosenBeforeTheKingsStartAreNotChosenAgain()
+    {
+        PlayRealGameController bob = Player("bob");
+        List<Vector2> chosen = null;
+        bob.onAssassinsChosen += list => chosen = list;
+        bob.CreateGame(0, true, new byte[6], false);
+        Press("press OnlineButton");
+        Until(() => GameObject.Find("JoinButton") != null, 120);
+        Press("press JoinButton");
+        Until(() => GameObject.Find("SelectAssassinsPopup") != null, 120);
+        Press("tap 3 2", "tap 4 4", "tap 2 6", "press OKButton");
+        Until(() => chosen != null);
+        Resume();
+        Until(() => Texts("WaitingPopup").Contains("Waiting for the king"));
+        Press("tap 6 2");
+        Assert.Equal(3, Board.GetHiddenAssassins().Count);
     }
 }
