@@ -104,6 +104,8 @@ public class OnlineTests : OnlineScene
 {
     static BoardController Board => UnityEngine.Object.FindObjectOfType<BoardController>();
 
+    static GameManager Game => UnityEngine.Object.FindObjectOfType<GameManager>();
+
     static string Piece(int x, int y) => Board.Grid.GetTile(x, y).Character?.name;
 
     static bool CanEndTurn => GameObject.Find("EndTurnButtonOrange")?.GetComponent<Button>().interactable == true;
@@ -125,6 +127,15 @@ public class OnlineTests : OnlineScene
         bob.SendAssassinsChosen(new[] { Board.Grid.GetTile(3, 2), Board.Grid.GetTile(6, 2), Board.Grid.GetTile(9, 2) });
         Until(() => CanEndTurn);
         return bob;
+    }
+
+    /// The next start, with the match resumed.
+    void Resume()
+    {
+        GameHost.Boot(profile);
+        device = new Device();
+        Until(() => Texts("GenericPopup").Contains("You have an unfinished online game. Resume it?"));
+        Press("press ButtonOK");
     }
 
     void EndTurn()
@@ -351,14 +362,58 @@ public class OnlineTests : OnlineScene
         Press("tap 4 6", "tap 3 5", "press MoveButton", "press MoveButton/ConfirmButton");
         Until(() => Piece(3, 5) != null);
         List<string> before = Device.BoardView().Skip(1).Select(row => row.Replace('>', ' ')).ToList();
-        GameHost.Boot(profile);
-        device = new Device();
-        Until(() => Texts("GenericPopup").Contains("You have an unfinished online game. Resume it?"));
-        Press("press ButtonOK");
+        Resume();
         Until(() => Piece(3, 5) != null);
         Assert.Equal(before, Device.BoardView().Skip(1).ToList());
         // The resumed match is in game as a started one: a lost connection raises the reconnecting overlay.
         Press("network off");
         Until(() => GameObject.Find("LoadingIndicator") != null);
+    }
+
+    /// An online match goes on while the settings are open: the game is not paused.
+    [Fact]
+    public void TheSettingsOpenedInAnOnlineMatchDoNotPauseIt()
+    {
+        Match();
+        Press("press SettingsButton");
+        Assert.Equal(1f, Time.timeScale);
+    }
+
+    /// alice's knight at (3,7) walks to (3,6) and pushes the citizen at (2,6) onto the roof at (1,6) (a plain step for
+    /// him) before she quits.
+    [Fact]
+    public void APushInTheFirstTurnIsReplayedWithItsPoints()
+    {
+        Match();
+        Press("tap 3 7", "tap 3 6", "press MoveButton", "press MoveButton/ConfirmButton");
+        ActionButtonScript pushLeft = null;
+        Until(() => (pushLeft = UnityEngine.Object.FindObjectsOfType<ActionButtonScript>().SingleOrDefault(b => b.name.StartsWith("Push") && b.Direction == ActionsRules.EPushDirection.Left)) != null);
+        Press($"press {pushLeft.name}", $"press {pushLeft.name}/ConfirmButton");
+        Until(() => Piece(1, 6) != null);
+        int knightsPoints = Game.CurrentActionCard.KnightsAP;
+        Resume();
+        Until(() => Piece(1, 6) != null);
+        Assert.Equal(knightsPoints, Game.CurrentActionCard.KnightsAP);
+    }
+
+    /// bob hosts a game as the king on the first map; alice joins it from the lobby, chooses her three assassins and
+    /// quits while bob has not placed his king yet. Resumed, her choice stands: a tap on a citizen adds none.
+    [Fact]
+    public void AssassinsChosenBeforeTheKingsStartAreNotChosenAgain()
+    {
+        PlayRealGameController bob = Player("bob");
+        List<Vector2> chosen = null;
+        bob.onAssassinsChosen += list => chosen = list;
+        bob.CreateGame(0, true, new byte[6], false);
+        Press("press OnlineButton");
+        Until(() => GameObject.Find("JoinButton") != null, 120);
+        Press("press JoinButton");
+        Until(() => GameObject.Find("SelectAssassinsPopup") != null, 120);
+        Press("tap 3 2", "tap 4 4", "tap 2 6", "press OKButton");
+        Until(() => chosen != null);
+        Resume();
+        Until(() => Texts("WaitingPopup").Contains("Waiting for the king"));
+        Press("tap 6 2");
+        Assert.Equal(3, Board.GetHiddenAssassins().Count);
     }
 }
