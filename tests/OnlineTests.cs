@@ -206,7 +206,8 @@ public class OnlineTests : OnlineScene
         PlayRealGameController bob = Player("bob"), carol = Player("carol"), dave = Player("dave");
         List<NetworkManager.OnlineGameData> lobby = null;
         List<string> invitations = null;
-        bool clocked = false;
+        bool clocked = false, invited = false;
+        dave.onCreatedInvitationalGame += request => invited = true;
         carol.onGameListReceived += list => lobby = list;
         bob.onPlayerClockUpdate += (remaining, mine) => clocked = true;
         bob.onRecievedInvitiationList += list => invitations = list.Select(r => r.players.Single(p => p.name != "bob").name).ToList();
@@ -217,6 +218,7 @@ public class OnlineTests : OnlineScene
         Until(() => clocked);
         bob.LeaveGame();
         dave.CreateInvitationGame(0, true, new byte[6], bob.LoggedPlayer.w_w_w_id);
+        Until(() => invited);
         bob.AskForInvitations();
         Until(() => invitations != null);
         Assert.Equal(new[] { "dave" }, invitations);
