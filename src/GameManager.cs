@@ -1840,7 +1840,8 @@ public class GameManager : MonoBehaviour
         onlineActionInProgress = true;
         var knight = GetCharacterFromVector(knightPos);
         var citizen = GetCharacterFromVector(citizenPos);
-        if (IsUserKing == false)
+        // An empty tile has already requested the resync.
+        if (IsUserKing == false && knight != null && citizen != null)
         {
             Board.DoArrestAI(knight, citizen, null);
         }
@@ -1850,7 +1851,7 @@ public class GameManager : MonoBehaviour
     {
         onlineActionInProgress = true;
         var knight = GetCharacterFromVector(knightPos);
-        if (IsUserKing == false)
+        if (IsUserKing == false && knight != null)
         {
             Board.DoPushAI(knight, direction);
         }
@@ -2359,13 +2360,16 @@ public class GameManager : MonoBehaviour
     {
         onlineActionInProgress = true;
         var knight = GetCharacterFromVector(kingPos);
-        Board.DoEnterCastleAI(knight, null);
+        if (knight != null)
+        {
+            Board.DoEnterCastleAI(knight, null);
+        }
     }
 
     private void DoRevealAssassinOnline(Vector2 assassinPos)
     {
         var assassin = GetCharacterFromVector(assassinPos);
-        if (IsUserKing)
+        if (IsUserKing && assassin != null)
         {
             Board.DoRevealAssassinAI(assassin);
         }

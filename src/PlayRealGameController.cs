@@ -1149,6 +1149,11 @@ public class PlayRealGameController
 
 	void OnScalableServerClocksStatusEvent(ClocksStatusRequest clocksStatus)
 	{
+		// A reply that arrives after the player left the match has no seat to update.
+		if(GetLocalPlayer() == null)
+		{
+			return;
+		}
 		foreach(StatusReport.PlayerClock playerClock in clocksStatus.clock)
 		{
 			onPlayerClockUpdate(playerClock.clock.remaining, playerClock.player_id == GetLocalPlayer().LocalId);
