@@ -197,15 +197,14 @@ public class GameFinishedPopup : MonoBehaviour {
 	/// </summary>
 	void ShowProperGameFinishedText(GameManager.EGameFinishedReason reason, GameStats gameStats)
 	{
-		bool isKingWinner = false;
+		bool isLocalPlayerWinner = false;
 		string resultText = string.Empty;
 		Color bannerColor = Color.white;
 		switch (reason)
 		{
 			case GameManager.EGameFinishedReason.AssassinsDead:
-					// The king side wins here, so the flag means the local player won rather than
-					// that the player is the king.
-					isKingWinner = gameStats.PlayerRole == GameManager.EPlayerRole.King;
+					// The king side wins here.
+					isLocalPlayerWinner = gameStats.PlayerRole == GameManager.EPlayerRole.King;
 
 					// Pass-and-play shows the winning side instead of "you win/lose", and the
 					// banner colour stays white.
@@ -216,7 +215,7 @@ public class GameFinishedPopup : MonoBehaviour {
 					}
 					else
 					{
-						if (isKingWinner) 
+						if (isLocalPlayerWinner) 
 						{
 							resultText = "RESULT_YOU_WIN";
 							bannerColor = victoryBannerColor;
@@ -237,9 +236,8 @@ public class GameFinishedPopup : MonoBehaviour {
 				
 				break;
 			case GameManager.EGameFinishedReason.DeckEnds:
-					// Despite its name, this flag is true when the local player is on the
-					// assassins side, the winning side for this reason.
-					isKingWinner = gameStats.PlayerRole == GameManager.EPlayerRole.Assassins;
+					// The assassins side wins for this reason.
+					isLocalPlayerWinner = gameStats.PlayerRole == GameManager.EPlayerRole.Assassins;
 
 					if (gameStats.IsPassNPlay) 
 					{
@@ -248,7 +246,7 @@ public class GameFinishedPopup : MonoBehaviour {
 					}
 					else
 					{
-						if (isKingWinner) 
+						if (isLocalPlayerWinner) 
 						{
 							resultText = "RESULT_YOU_WIN";
 							bannerColor = victoryBannerColor;
@@ -271,7 +269,7 @@ public class GameFinishedPopup : MonoBehaviour {
 				
 				break;
 			case GameManager.EGameFinishedReason.KingDead:
-					isKingWinner = gameStats.PlayerRole == GameManager.EPlayerRole.Assassins;
+					isLocalPlayerWinner = gameStats.PlayerRole == GameManager.EPlayerRole.Assassins;
 
 					if (gameStats.IsPassNPlay) 
 					{
@@ -280,7 +278,7 @@ public class GameFinishedPopup : MonoBehaviour {
 					}
 					else
 					{
-						if (isKingWinner) 
+						if (isLocalPlayerWinner) 
 						{
 							resultText = "RESULT_YOU_WIN";
 							bannerColor = victoryBannerColor;
@@ -302,7 +300,7 @@ public class GameFinishedPopup : MonoBehaviour {
 				
 				break;
 			case GameManager.EGameFinishedReason.KingEscape:
-					isKingWinner = gameStats.PlayerRole == GameManager.EPlayerRole.King;
+					isLocalPlayerWinner = gameStats.PlayerRole == GameManager.EPlayerRole.King;
 
 					if (gameStats.IsPassNPlay) 
 					{
@@ -311,7 +309,7 @@ public class GameFinishedPopup : MonoBehaviour {
 					}
 					else
 					{
-						if (isKingWinner) 
+						if (isLocalPlayerWinner) 
 						{
 							resultText = "RESULT_YOU_WIN";
 							bannerColor = victoryBannerColor;
