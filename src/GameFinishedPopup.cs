@@ -106,7 +106,7 @@ public class GameFinishedPopup : MonoBehaviour {
 		// In-game music is stopped here; the fanfare is played later by PlayFanfare, not by Show.
 		AudioManager.instance.StopIngameMusic();
 
-		Animator animator = GetComponent<Animator>() as Animator;
+		Animator animator = GetComponent<Animator>();
 		animator.SetTrigger ("Start");
 
 		Debug.Log(reason);
@@ -186,7 +186,7 @@ public class GameFinishedPopup : MonoBehaviour {
 	/// </summary>
 	public void OnClose()
 	{
-		Animator animator = GetComponent<Animator>() as Animator;
+		Animator animator = GetComponent<Animator>();
 		animator.SetTrigger ("End");
 	}
 	
