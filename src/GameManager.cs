@@ -2359,10 +2359,10 @@ public class GameManager : MonoBehaviour
     private void DoEscapeKingOnline(Vector2 kingPos)
     {
         onlineActionInProgress = true;
-        var knight = GetCharacterFromVector(kingPos);
-        if (knight != null)
+        var king = GetCharacterFromVector(kingPos);
+        if (king != null)
         {
-            Board.DoEnterCastleAI(knight, null);
+            Board.DoEnterCastleAI(king, null);
         }
     }
 
