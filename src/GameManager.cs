@@ -818,10 +818,10 @@ public class GameManager : MonoBehaviour
             // The cost is taken from a path that ignores characters, computed for the knight's step
             // before the push moves him.
             case ActionsRules.EActionType.PushDown:
-                var target2 = Board.Grid.GetNextTileByDirection(actionChar.tile, action.Direction);
-                var path2 = GetMovePath(actionChar.tile, target2, actionChar, true);
+                var pushTarget = Board.Grid.GetNextTileByDirection(actionChar.tile, action.Direction);
+                var pushPath = GetMovePath(actionChar.tile, pushTarget, actionChar, true);
                 Board.DoInstantPush(actionChar, action.Direction);
-                cost = path2.cost;
+                cost = pushPath.cost;
                 break;
             case ActionsRules.EActionType.RevealAssassin:
                 var citizen = actionChar as CitizenScript;
