@@ -2052,8 +2052,7 @@ public class GameManager : MonoBehaviour
         }
 
         activeMovePath = GameRules.CreatePath(startTile, endTile, Board.Grid, character.CharacterType, false, false);
-        var canMove = CanMoveOnPath(character);
-        return canMove ? activeMovePath.pathTiles : path;
+        return CanMoveOnPath(character) ? activeMovePath.pathTiles : path;
     }
 
     public ActionButtonScript ShowActionButton(ActionsRules.EActionType action, BaseCharacterScript character,
@@ -2700,8 +2699,7 @@ public class GameManager : MonoBehaviour
 
     public List<BaseTileScript> GetAvailableTiles(BaseCharacterScript currentCharacter, BaseTileScript tile, int points)
     {
-        var availableTiles = GameRules.GetAllAvailableTiles(tile, currentCharacter, Board.Grid, points);
-        return availableTiles;
+        return GameRules.GetAllAvailableTiles(tile, currentCharacter, Board.Grid, points);
     }
 
     /// <summary>
@@ -3070,11 +3068,9 @@ public class GameManager : MonoBehaviour
     //Debug Helpers
     public string DebugGetCurrectCardString()
     {
-        var realString = string.Empty;
-        realString = string.Format("ID: {0} AP: {1} {2} {3} S:{4}\n", CurrentActionCard.ID,
+        return string.Format("ID: {0} AP: {1} {2} {3} S:{4}\n", CurrentActionCard.ID,
             CurrentActionCard.KingAP, CurrentActionCard.KnightsAP, CurrentActionCard.AssassinsAP,
             CurrentActionCard.Shackles);
-        return realString;
     }
 
     public string DebugGetDeck()
