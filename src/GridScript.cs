@@ -77,18 +77,18 @@ public class GridScript : MonoBehaviour {
     /// </summary>
     public void Init(string mapDiscriptionName = null)
     {
-        TextAsset b;
+        TextAsset mapDescription;
         if (mapDiscriptionName == null)
         {
-            b = Resources.Load<TextAsset>(MapDescriptionFile);
+            mapDescription = Resources.Load<TextAsset>(MapDescriptionFile);
         }
         else
         {
-            b = Resources.Load<TextAsset>(mapDiscriptionName);
+            mapDescription = Resources.Load<TextAsset>(mapDiscriptionName);
         }
         // Split on newline only, so a trailing carriage return stays on each line; int.Parse
         // tolerates it as trailing whitespace.
-        string[] lines = b.text.Split('\n');
+        string[] lines = mapDescription.text.Split('\n');
         int lineIndex = 0;
         int maxX = int.Parse(lines[++lineIndex]);
         int maxY = int.Parse(lines[++lineIndex]);
