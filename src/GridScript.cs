@@ -173,8 +173,8 @@ public class GridScript : MonoBehaviour {
         cost = cost > moveCostPrefabs.Length ? moveCostPrefabs.Length : cost;
         if (cost > 0)
         {
-            var cost1 = Instantiate<GameObject>(moveCostPrefabs[cost - 1]);
-            cost1.transform.SetParent(button.transform, false);
+            var moveCostToken = Instantiate<GameObject>(moveCostPrefabs[cost - 1]);
+            moveCostToken.transform.SetParent(button.transform, false);
         }
     }
 
@@ -246,13 +246,13 @@ public class GridScript : MonoBehaviour {
 
     public ActionButton ShowEnterCastleTokenOnTile(BaseTileScript tile)
     {
-        var attackButton = Instantiate<ActionButton>(enterCastleTokenPrefab);
-        attackButton.Character = tile.Character;
-        attackButton.ActionType = ActionsRules.EActionType.EnterCastle;
-        activeActionButtons.Add(attackButton);
-        attackButton.transform.SetParent(tile.transform, false);
-        AddCost1TokenToButton(attackButton);
-        return attackButton;
+        var enterCastleButton = Instantiate<ActionButton>(enterCastleTokenPrefab);
+        enterCastleButton.Character = tile.Character;
+        enterCastleButton.ActionType = ActionsRules.EActionType.EnterCastle;
+        activeActionButtons.Add(enterCastleButton);
+        enterCastleButton.transform.SetParent(tile.transform, false);
+        AddCost1TokenToButton(enterCastleButton);
+        return enterCastleButton;
     }
 
     public ActionButton ShowHitKingTokenOnTile(BaseTileScript tile)
