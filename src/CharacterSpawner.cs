@@ -56,7 +56,7 @@ public class CharacterSpawner : MonoBehaviour
     {
         grid = _grid;
         Vector2 GridSize = grid.GridSize;
-        var tmpCitizenId = 0;
+        var citizenIndex = 0;
         // Collects the prefabs in spawn order so that GetCitizensIds afterwards returns the same
         // order that was passed in.
         CitizenScript[] tmpCitizensPrefabs = new CitizenScript[citizensPrefabs.Length];
@@ -69,9 +69,9 @@ public class CharacterSpawner : MonoBehaviour
                 {
                     // An id with no matching prefab yields null, and Instantiate on a null
                     // original throws rather than returning null.
-                    var citizenToSpawn = GetCitizenById(citizensIds[tmpCitizenId]);
+                    var citizenToSpawn = GetCitizenById(citizensIds[citizenIndex]);
                     var citizen = Instantiate<CitizenScript>(citizenToSpawn);
-                    tmpCitizensPrefabs[tmpCitizenId++] = citizenToSpawn;
+                    tmpCitizensPrefabs[citizenIndex++] = citizenToSpawn;
                     if (citizen != null)
                     {
                         citizen.ActivateMarkers(false, false);
@@ -82,7 +82,7 @@ public class CharacterSpawner : MonoBehaviour
         }
         // citizensPrefabs is replaced by the spawned order, so GetCitizensIds reports this order;
         // the prefabs left unspawned follow it, so the array keeps every prefab.
-        citizensPrefabs.Except(tmpCitizensPrefabs).ToArray().CopyTo(tmpCitizensPrefabs, tmpCitizenId);
+        citizensPrefabs.Except(tmpCitizensPrefabs).ToArray().CopyTo(tmpCitizensPrefabs, citizenIndex);
         citizensPrefabs = tmpCitizensPrefabs;
     }
 
@@ -99,7 +99,7 @@ public class CharacterSpawner : MonoBehaviour
             citizensPrefabs = citizensPrefabs.OrderBy(x => random.Next()).ToArray();
         }
         Vector2 GridSize = grid.GridSize;
-        var tmpCitizenId = 0;
+        var citizenIndex = 0;
         for (int j = 0; j < GridSize.y; ++j)
         {
             for (int i = 0; i < GridSize.x; ++i)
@@ -109,7 +109,7 @@ public class CharacterSpawner : MonoBehaviour
                 {
                     // Needs at least as many prefabs as CitizenStart tiles, otherwise the index
                     // runs past the array.
-                    var citizen = Instantiate<CitizenScript>(citizensPrefabs[tmpCitizenId++]);
+                    var citizen = Instantiate<CitizenScript>(citizensPrefabs[citizenIndex++]);
                     if (citizen != null)
                     {
                         citizen.ActivateMarkers(userIsAssassin, false);
@@ -318,9 +318,9 @@ public class CharacterSpawner : MonoBehaviour
     }
     public List<CitizenScript> GetAllCitizens()
     {
-        List<CitizenScript> allConsepirators = new List<CitizenScript>();
-        allConsepirators.AddRange(CharactersNode.transform.GetComponentsInChildren<CitizenScript>());
-        return allConsepirators;
+        List<CitizenScript> allCitizens = new List<CitizenScript>();
+        allCitizens.AddRange(CharactersNode.transform.GetComponentsInChildren<CitizenScript>());
+        return allCitizens;
     }
 
     public List<CitizenScript> GetHiddenAssassins()
@@ -378,12 +378,12 @@ public class CharacterSpawner : MonoBehaviour
 
     public List<int> GetCitizensIds()
     {
-        var theList = new List<int>();
+        var citizensIds = new List<int>();
         foreach (var c in citizensPrefabs)
         {
-            theList.Add(c.CitizenId);
+            citizensIds.Add(c.CitizenId);
         }
-        return theList;
+        return citizensIds;
     }
 
     /// <summary>
