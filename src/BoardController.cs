@@ -1863,9 +1863,7 @@ public class BoardController : MonoBehaviour
     private int GetCostOfNextStep(BaseCharacterScript character, BaseTileScript nextTile)
     {
         ActionsRules.EPushDirection direction = gameManager.GameRules.GetDirectionToTile(character.tile, nextTile);
-        int cost = gameManager.GameRules.GetSimpleMoveCost(character.tile, character, direction, Grid);
-
-        return cost;
+        return gameManager.GameRules.GetSimpleMoveCost(character.tile, character, direction, Grid);
     }
 
     private void UseActionPoints(BaseCharacterScript character, BaseTileScript nextTile)

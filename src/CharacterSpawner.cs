@@ -122,8 +122,7 @@ public class CharacterSpawner : MonoBehaviour
 
     private CitizenScript GetCitizenById(int id)
     {
-        var citizen = System.Array.Find(citizensPrefabs, x => x.CitizenId == id);
-        return citizen;
+        return System.Array.Find(citizensPrefabs, x => x.CitizenId == id);
     }
 
     /// <summary>

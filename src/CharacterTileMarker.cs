@@ -59,8 +59,7 @@ public class CharacterTileMarker : MonoBehaviour
         {
             if (_material == null)
             {
-                var r = GetComponent<Renderer>();
-                _material = r.material;
+                _material = GetComponent<Renderer>().material;
             }
             return _material;
         }

@@ -227,8 +227,7 @@ public class SmartCameraScript : MonoBehaviour {
     }
     private float GetMaxCameraSize() {
         Camera cam = Camera.main;
-        float tempSize = GetProperCameraSize(cam.aspect);
-        return tempSize * 1.75f;
+        return GetProperCameraSize(cam.aspect) * 1.75f;
     }
     private void SetupCameraSize() {
         Camera cam = Camera.main;
@@ -272,8 +271,7 @@ public class SmartCameraScript : MonoBehaviour {
         minAngle = _minAngle;
         maxAngle = _maxAngle;
         tacticalViewAngle = _tacticalAngle;
-        Vector3 tempLookAtObjectPosition = new Vector3(0, lookAtObject.position.y, 0);
-        lookAtObject.position = tempLookAtObjectPosition;
+        lookAtObject.position = new Vector3(0, lookAtObject.position.y, 0);
         if (lookAtObjTactical != null) {
             Destroy(lookAtObjTactical.gameObject);
         }

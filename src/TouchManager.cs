@@ -58,9 +58,7 @@ public class TouchManager : MonoBehaviour, IEnumerable {
       enumerator.MoveNext();
     }
     
-    var customeTouch = enumerator.Current as CustomTouch;
-    
-    return customeTouch;
+    return enumerator.Current as CustomTouch;
   }
 
   /**
