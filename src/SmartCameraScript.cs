@@ -199,8 +199,8 @@ public class SmartCameraScript : MonoBehaviour {
         var tempEulerAngles = transform.eulerAngles;
         // Clamps the target yaw to the limits widened by the margin; the delta is then recomputed
         // so the camera stops at the edge rather than skipping the step.
-        float maxAngle = Mathf.Clamp(currentAngle + deltaAngle, minAngle - CAMERA_ROTATE_ALLOWED_MARGIN, this.maxAngle + CAMERA_ROTATE_ALLOWED_MARGIN);
-        deltaAngle = maxAngle - currentAngle;
+        float targetAngle = Mathf.Clamp(currentAngle + deltaAngle, minAngle - CAMERA_ROTATE_ALLOWED_MARGIN, this.maxAngle + CAMERA_ROTATE_ALLOWED_MARGIN);
+        deltaAngle = targetAngle - currentAngle;
         Camera.main.transform.RotateAround(lookAtObject.position, Vector3.up, deltaAngle);
         board.OnBoardRotate();
     }
