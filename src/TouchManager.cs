@@ -190,8 +190,8 @@ public class TouchManager : MonoBehaviour, IEnumerable {
     } else if (Input.GetMouseButtonDown(2) || Input.GetMouseButton(2) || Input.GetMouseButtonUp(2)) {
       // Middle button simulates a two-finger gesture: finger 1 is the cursor mirrored across the
       // screen width, which allows pinch testing with a mouse.
-      var middleButton = Input.mousePosition;
-      var rightButton = new Vector3(Screen.width - middleButton.x, middleButton.y, middleButton.z);
+      var mousePosition = Input.mousePosition;
+      var mirroredPosition = new Vector3(Screen.width - mousePosition.x, mousePosition.y, mousePosition.z);
       
       var touchPhase = TouchPhase.Began;
       if (Input.GetMouseButtonDown(2)) {
@@ -202,8 +202,8 @@ public class TouchManager : MonoBehaviour, IEnumerable {
         touchPhase = TouchPhase.Ended;
       }
       
-      HandleTouch(new TouchInfo {position = middleButton, phase = touchPhase, fingerId = 0 });
-      HandleTouch(new TouchInfo {position = rightButton, phase = touchPhase, fingerId = 1 });
+      HandleTouch(new TouchInfo {position = mousePosition, phase = touchPhase, fingerId = 0 });
+      HandleTouch(new TouchInfo {position = mirroredPosition, phase = touchPhase, fingerId = 1 });
     }
     
     // Schedule all touches without updates for removal
