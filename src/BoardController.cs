@@ -1743,7 +1743,7 @@ public class BoardController : MonoBehaviour
                     this.MoveCharacter();
                 };
 
-                actionButtonScript.onChooseAction = (ActionButtonScript) =>
+                actionButtonScript.onChooseAction = (chosenButton) =>
                 {
                     ClearAvailableTiles();
                 };
