@@ -2441,19 +2441,19 @@ public class BoardController : MonoBehaviour
                 BaseTileScript tile = Grid.GetTile(j, i);
                 if (tile.Character != null)
                 {
-                    int t = (int)tile.Character.CharacterType;
+                    int tileState = (int)tile.Character.CharacterType;
 
                     if (tile.Character.IsCitizen || tile.Character.IsAssassin)
                     {
-                        CitizenScript c = tile.Character as CitizenScript;
-                        int id = c.CitizenId;
+                        CitizenScript citizen = tile.Character as CitizenScript;
+                        int id = citizen.CitizenId;
                         // Shifting by 4 keeps the id clear of the type bits, so CharacterType
                         // values must fit in 0..15.
                         id <<= 4;
-                        t += id;
+                        tileState += id;
                     }
 
-                    map[j + i * (int)(mapSize.x)] = t;
+                    map[j + i * (int)(mapSize.x)] = tileState;
                 }
             }
         }
@@ -2473,23 +2473,23 @@ public class BoardController : MonoBehaviour
         {
             for (int j = 0; j < mapSize.x; j++)
             {
-                int s = state[j + i * (int)(mapSize.x)];
+                int tileState = state[j + i * (int)(mapSize.x)];
 
                 BaseTileScript tile = Grid.GetTile(j, i);
-                if (s == 0 && tile.IsOccupied)
+                if (tileState == 0 && tile.IsOccupied)
                 {
                     Destroy(tile.Character.gameObject);
                     tile.Character = null;
                 }
-                else if (s > 0 && tile.IsEmpty)
+                else if (tileState > 0 && tile.IsEmpty)
                 {
-                    characterSpawner.SpawnCharacter(s, tile);
+                    characterSpawner.SpawnCharacter(tileState, tile);
                 }
-                else if (tile.IsOccupied && ((int)tile.Character.CharacterType) != (s & 0xF))
+                else if (tile.IsOccupied && ((int)tile.Character.CharacterType) != (tileState & 0xF))
                 {
                     Destroy(tile.Character.gameObject);
 
-                    characterSpawner.SpawnCharacter(s, tile);
+                    characterSpawner.SpawnCharacter(tileState, tile);
                 }
             }
         }
