@@ -77,18 +77,18 @@ public class GridScript : MonoBehaviour {
     /// </summary>
     public void Init(string mapDiscriptionName = null)
     {
-        TextAsset b;
+        TextAsset mapDescription;
         if (mapDiscriptionName == null)
         {
-            b = Resources.Load<TextAsset>(MapDescriptionFile);
+            mapDescription = Resources.Load<TextAsset>(MapDescriptionFile);
         }
         else
         {
-            b = Resources.Load<TextAsset>(mapDiscriptionName);
+            mapDescription = Resources.Load<TextAsset>(mapDiscriptionName);
         }
         // Split on newline only, so a trailing carriage return stays on each line; int.Parse
         // tolerates it as trailing whitespace.
-        string[] lines = b.text.Split('\n');
+        string[] lines = mapDescription.text.Split('\n');
         int lineIndex = 0;
         int maxX = int.Parse(lines[++lineIndex]);
         int maxY = int.Parse(lines[++lineIndex]);
@@ -173,8 +173,8 @@ public class GridScript : MonoBehaviour {
         cost = cost > moveCostPrefabs.Length ? moveCostPrefabs.Length : cost;
         if (cost > 0)
         {
-            var cost1 = Instantiate<GameObject>(moveCostPrefabs[cost - 1]);
-            cost1.transform.SetParent(button.transform, false);
+            var moveCostToken = Instantiate<GameObject>(moveCostPrefabs[cost - 1]);
+            moveCostToken.transform.SetParent(button.transform, false);
         }
     }
 
@@ -246,13 +246,13 @@ public class GridScript : MonoBehaviour {
 
     public ActionButton ShowEnterCastleTokenOnTile(BaseTileScript tile)
     {
-        var attackButton = Instantiate<ActionButton>(enterCastleTokenPrefab);
-        attackButton.Character = tile.Character;
-        attackButton.ActionType = ActionsRules.EActionType.EnterCastle;
-        activeActionButtons.Add(attackButton);
-        attackButton.transform.SetParent(tile.transform, false);
-        AddCost1TokenToButton(attackButton);
-        return attackButton;
+        var enterCastleButton = Instantiate<ActionButton>(enterCastleTokenPrefab);
+        enterCastleButton.Character = tile.Character;
+        enterCastleButton.ActionType = ActionsRules.EActionType.EnterCastle;
+        activeActionButtons.Add(enterCastleButton);
+        enterCastleButton.transform.SetParent(tile.transform, false);
+        AddCost1TokenToButton(enterCastleButton);
+        return enterCastleButton;
     }
 
     public ActionButton ShowHitKingTokenOnTile(BaseTileScript tile)

@@ -199,8 +199,8 @@ public class SmartCameraScript : MonoBehaviour {
         var tempEulerAngles = transform.eulerAngles;
         // Clamps the target yaw to the limits widened by the margin; the delta is then recomputed
         // so the camera stops at the edge rather than skipping the step.
-        float maxAngle = Mathf.Clamp(currentAngle + deltaAngle, minAngle - CAMERA_ROTATE_ALLOWED_MARGIN, this.maxAngle + CAMERA_ROTATE_ALLOWED_MARGIN);
-        deltaAngle = maxAngle - currentAngle;
+        float targetAngle = Mathf.Clamp(currentAngle + deltaAngle, minAngle - CAMERA_ROTATE_ALLOWED_MARGIN, this.maxAngle + CAMERA_ROTATE_ALLOWED_MARGIN);
+        deltaAngle = targetAngle - currentAngle;
         Camera.main.transform.RotateAround(lookAtObject.position, Vector3.up, deltaAngle);
         board.OnBoardRotate();
     }
@@ -227,8 +227,7 @@ public class SmartCameraScript : MonoBehaviour {
     }
     private float GetMaxCameraSize() {
         Camera cam = Camera.main;
-        float tempSize = GetProperCameraSize(cam.aspect);
-        return tempSize * 1.75f;
+        return GetProperCameraSize(cam.aspect) * 1.75f;
     }
     private void SetupCameraSize() {
         Camera cam = Camera.main;
@@ -272,8 +271,7 @@ public class SmartCameraScript : MonoBehaviour {
         minAngle = _minAngle;
         maxAngle = _maxAngle;
         tacticalViewAngle = _tacticalAngle;
-        Vector3 tempLookAtObjectPosition = new Vector3(0, lookAtObject.position.y, 0);
-        lookAtObject.position = tempLookAtObjectPosition;
+        lookAtObject.position = new Vector3(0, lookAtObject.position.y, 0);
         if (lookAtObjTactical != null) {
             Destroy(lookAtObjTactical.gameObject);
         }
