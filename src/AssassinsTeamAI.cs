@@ -567,10 +567,10 @@ public class AssassinsTeamAI : MonoBehaviour
 	
 	public CitizenScript ChooseFakeAssassin()
 	{
-		List<CitizenScript> tiles = gameManager.Board.GetCitizens();
-		int index = UnityEngine.Random.Range(0, tiles.Count);
+		List<CitizenScript> citizens = gameManager.Board.GetCitizens();
+		int index = UnityEngine.Random.Range(0, citizens.Count);
 		
-		return tiles[index];
+		return citizens[index];
 	}
 
 	public void MoveFakeAssassin(System.Action callback)
