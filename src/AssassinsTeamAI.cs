@@ -652,14 +652,14 @@ public class AssassinsTeamAI : MonoBehaviour
 		{
 			// Picks path index 0 or 1, capped at the last index; path[0] may be the citizen's own
 			// tile, so some attempts use up a try without moving.
-			var random2 = UnityEngine.Random.Range(0, 2);
-			random2 = Math.Min(path.Count - 1, random2);
+			var pathIndex = UnityEngine.Random.Range(0, 2);
+			pathIndex = Math.Min(path.Count - 1, pathIndex);
 			
-			aiLogger.LogMovement(randomCitizen.CharacterType, randomCitizen.tile.GetCoord(), path[random2].GetCoord());
+			aiLogger.LogMovement(randomCitizen.CharacterType, randomCitizen.tile.GetCoord(), path[pathIndex].GetCoord());
 			
 			// Each finished move calls back into this method, so citizens keep moving until AP
 			// runs out or the attempt limit is hit, then activeCallback ends the chain.
-			gameManager.MakeAIMove(randomCitizen,  path[random2], MoveSingleCitizen);
+			gameManager.MakeAIMove(randomCitizen,  path[pathIndex], MoveSingleCitizen);
 		}
 		else
 		{
