@@ -531,7 +531,7 @@ public class KingTeamAI : MonoBehaviour {
         // 999 marks that nothing has been picked yet, so the first pair is always taken. With no
         // knights or no hidden assassins, both targets become null.
         var smallestCost = 999;
-        BaseCharacterScript newKnightsTarget = null;
+        BaseCharacterScript newKnight = null;
         CitizenScript newCitizenTarget = null;
         var knights = board.GetKnights();
         var hiddenAssassins = board.GetHiddenAssassins();
@@ -540,12 +540,12 @@ public class KingTeamAI : MonoBehaviour {
                 var path = gameManager.GameRules.CreatePath(knights[i].tile, hiddenAssassin.tile, gameManager.Board.Grid, BaseCharacterScript.ECharacterType.Knight, true, false);
                 if (path.cost < smallestCost || smallestCost == 999) {
                     smallestCost = path.cost;
-                    newKnightsTarget = knights[i];
+                    newKnight = knights[i];
                     newCitizenTarget = hiddenAssassin;
                 }
             }
         }
-        SetKnightThatWillDoAction(newKnightsTarget);
+        SetKnightThatWillDoAction(newKnight);
         AimCitizen(newCitizenTarget);
         callback.Invoke();
     }
