@@ -516,16 +516,16 @@ public class KingTeamAI : MonoBehaviour {
 
 
     public bool ShouldCheatArrest() {
-        var x = UnityEngine.Random.value;
-        return x <= captureAssassinProbability;
+        var randomValue = UnityEngine.Random.value;
+        return randomValue <= captureAssassinProbability;
     }
     public bool ShouldCheatArrest(int cost) {
-        var x = Random.value;
+        var randomValue = Random.value;
         // The chance scales linearly with cost: cost 1 keeps the full probability, each extra
         // point takes off a quarter, and cost 5 or more never succeeds. Example: 0.66 at cost 3
         // gives 0.33.
         double costBasedProb = (captureAssassinProbability) * (-0.25 * cost + 1.25f);
-        return x <= costBasedProb;
+        return randomValue <= costBasedProb;
     }
     public void SetupCheatArrest(System.Action callback) {
         // 999 marks that nothing has been picked yet, so the first pair is always taken. With no
