@@ -81,7 +81,7 @@ public sealed class KingScript : BaseCharacterScript
 	public void Hit(Action callback)
 	{
 		this.activeActionCallback = callback;
-		this.animationController.onAnimationFinished = new Action(this.OnHitAnimFinished);
+		this.animationController.onAnimationFinished = this.OnHitAnimFinished;
 		if (this.wounded)
 		{
 			this.animator.SetTrigger("die");
