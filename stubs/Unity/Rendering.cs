@@ -158,7 +158,7 @@ namespace UnityEngine
             stateTime += deltaTime * speed;
             foreach (AnimationEvent e in s.events.ToArray())
                 if ((e.time > before || before == 0) && e.time <= stateTime && state == s && before <= s.length)
-                    gameObject.SendMessage(e.functionName, (object)e.objectParameter ?? e.stringParameter, SendMessageOptions.DontRequireReceiver);
+                    gameObject.SendMessage(e.functionName, e.objectParameter ?? e.stringParameter, SendMessageOptions.DontRequireReceiver);
             if (state == s && stateTime >= s.length && s.next != null) Play(s.next);
         }
     }
