@@ -96,12 +96,12 @@ namespace UnityEngine
                 return dst;
             }
             object copy = type.IsValueType ? value : New(type);
-            if (type.IsValueType) copy = RuntimeHelpers_Box(value);
+            if (type.IsValueType) copy = CopyBoxedValue(value);
             CopyFields(value, copy, map, depth + 1);
             return copy;
         }
 
-        private static object RuntimeHelpers_Box(object value) =>
+        private static object CopyBoxedValue(object value) =>
             typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(value, null);
 
         internal static object New(Type type) => Activator.CreateInstance(type, true);
