@@ -216,8 +216,7 @@ public class HUD : MonoBehaviour
 
     public ActionButtonScript ShowActionButton(ActionsRules.EActionType action, BaseTileScript tile, bool onCharacter, bool isSecond, int cost)
 	{
-		var newButton = actionButtonsController.ShowButton(action, tile, cost, onCharacter, isSecond);
-		return newButton;
+		return actionButtonsController.ShowButton(action, tile, cost, onCharacter, isSecond);
 	}
 	
 	public void HideActionButtons()
