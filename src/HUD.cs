@@ -279,13 +279,13 @@ public class HUD : MonoBehaviour
 	{
 		// The highlight component must sit on the markers toggle itself. GetComponent returns null
 		// otherwise, and the Highlight call below would throw.
-		GameObject gameObject = assassinsPanel.ShowAssassinsMarkersToggle;
-		TutorialHighlight tutorialHighlight = gameObject.GetComponent<TutorialHighlight>();
-		GameObject hgo = popupController.OpenTutorialPopup(nextGameState, continueAfterClosePopup, _topTextKey, _middleTextKey, new List<TutorialHighlight>(){tutorialHighlight}, doNotShowAgain);
+		GameObject markersToggle = assassinsPanel.ShowAssassinsMarkersToggle;
+		TutorialHighlight tutorialHighlight = markersToggle.GetComponent<TutorialHighlight>();
+		GameObject popup = popupController.OpenTutorialPopup(nextGameState, continueAfterClosePopup, _topTextKey, _middleTextKey, new List<TutorialHighlight>(){tutorialHighlight}, doNotShowAgain);
 
 		// The highlight is anchored to the popup's transform, so it has to run after
 		// OpenTutorialPopup has returned the popup object.
-		tutorialHighlight.Highlight(hgo.transform);
+		tutorialHighlight.Highlight(popup.transform);
 	}
 
 	public void OnDisconnected(bool internetConnected, bool isLoggedIn)
