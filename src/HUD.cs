@@ -239,9 +239,9 @@ public class HUD : MonoBehaviour
 
 
 
-	public void UpdateAssassinsSelectionPopupTokens(int i, bool complete)
+	public void UpdateAssassinsSelectionPopupTokens(int selectedNum, bool complete)
 	{
-		SelectAssassinsPopup.UpdateTokens(i, complete);
+		SelectAssassinsPopup.UpdateTokens(selectedNum, complete);
 	}
 
 	public void Pause()
