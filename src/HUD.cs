@@ -216,8 +216,7 @@ public class HUD : MonoBehaviour
 
     public ActionButtonScript ShowActionButton(ActionsRules.EActionType action, BaseTileScript tile, bool onCharacter, bool isSecond, int cost)
 	{
-		var newButton = actionButtonsController.ShowButton(action, tile, cost, onCharacter, isSecond);
-		return newButton;
+		return actionButtonsController.ShowButton(action, tile, cost, onCharacter, isSecond);
 	}
 	
 	public void HideActionButtons()
@@ -240,9 +239,9 @@ public class HUD : MonoBehaviour
 
 
 
-	public void UpdateAssassinsSelectionPopupTokens(int i, bool complete)
+	public void UpdateAssassinsSelectionPopupTokens(int selectedNum, bool complete)
 	{
-		SelectAssassinsPopup.UpdateTokens(i, complete);
+		SelectAssassinsPopup.UpdateTokens(selectedNum, complete);
 	}
 
 	public void Pause()
@@ -280,13 +279,13 @@ public class HUD : MonoBehaviour
 	{
 		// The highlight component must sit on the markers toggle itself. GetComponent returns null
 		// otherwise, and the Highlight call below would throw.
-		GameObject gameObject = assassinsPanel.ShowAssassinsMarkersToggle;
-		TutorialHighlight tutorialHighlight = gameObject.GetComponent<TutorialHighlight>();
-		GameObject hgo = popupController.OpenTutorialPopup(nextGameState, continueAfterClosePopup, _topTextKey, _middleTextKey, new List<TutorialHighlight>(){tutorialHighlight}, doNotShowAgain);
+		GameObject markersToggle = assassinsPanel.ShowAssassinsMarkersToggle;
+		TutorialHighlight tutorialHighlight = markersToggle.GetComponent<TutorialHighlight>();
+		GameObject popup = popupController.OpenTutorialPopup(nextGameState, continueAfterClosePopup, _topTextKey, _middleTextKey, new List<TutorialHighlight>(){tutorialHighlight}, doNotShowAgain);
 
 		// The highlight is anchored to the popup's transform, so it has to run after
 		// OpenTutorialPopup has returned the popup object.
-		tutorialHighlight.Highlight(hgo.transform);
+		tutorialHighlight.Highlight(popup.transform);
 	}
 
 	public void OnDisconnected(bool internetConnected, bool isLoggedIn)
