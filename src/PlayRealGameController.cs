@@ -469,15 +469,15 @@ public class PlayRealGameController
         List<RentaBex.Common.Plugin.Utils.Tuple<int, int>> scoreboard_ = new List<RentaBex.Common.Plugin.Utils.Tuple<int, int>>();
         if (localPlayerWon)
 		{
-            RentaBex.Common.Plugin.Utils.Tuple<int, int> winner = new RentaBex.Common.Plugin.Utils.Tuple<int, int>(GetLocalPlayer().LocalId, 1);
-            RentaBex.Common.Plugin.Utils.Tuple<int, int> looser = new RentaBex.Common.Plugin.Utils.Tuple<int, int>(GetOpponentPlayer().LocalId, 0);
+            RentaBex.Common.Plugin.Utils.Tuple<int, int> winner = new RentaBex.Common.Plugin.Utils.Tuple<int, int>(GetLocalPlayer().LocalId, NetworkManager.SCORE_WIN);
+            RentaBex.Common.Plugin.Utils.Tuple<int, int> looser = new RentaBex.Common.Plugin.Utils.Tuple<int, int>(GetOpponentPlayer().LocalId, NetworkManager.SCORE_LOOSE);
             scoreboard_.Add(winner);
             scoreboard_.Add(looser);
         }
         else
 		{
-            RentaBex.Common.Plugin.Utils.Tuple<int, int> loser = new RentaBex.Common.Plugin.Utils.Tuple<int, int>(GetLocalPlayer().LocalId, 0);
-            RentaBex.Common.Plugin.Utils.Tuple<int, int> winner = new RentaBex.Common.Plugin.Utils.Tuple<int, int>(GetOpponentPlayer().LocalId, 1);
+            RentaBex.Common.Plugin.Utils.Tuple<int, int> loser = new RentaBex.Common.Plugin.Utils.Tuple<int, int>(GetLocalPlayer().LocalId, NetworkManager.SCORE_LOOSE);
+            RentaBex.Common.Plugin.Utils.Tuple<int, int> winner = new RentaBex.Common.Plugin.Utils.Tuple<int, int>(GetOpponentPlayer().LocalId, NetworkManager.SCORE_WIN);
             scoreboard_.Add(winner);
             scoreboard_.Add(loser);
         }

@@ -517,7 +517,7 @@ public sealed class PlayRealNetworkHandler : BaseNetworkHandler
             restAPI.SetGameData(authenticationTokens.access_token, customDataValues, OnGameDataSet);
         });
         // The game's victory, if any, is added to the player's score on the leaderboard.
-        PublishScore(WINS_LEADERBOARD, won ? 1 : 0);
+        PublishScore(WINS_LEADERBOARD, won ? NetworkManager.SCORE_WIN : NetworkManager.SCORE_LOOSE);
     }
 
     void OnGameDataSet()
