@@ -1192,9 +1192,8 @@ public class PlayRealGameController
                 matchEvent.EloScoreStart = (int)gameOutcomeRequest.ranking_update[1].old_rank_score;
                 matchEvent.EloScoreEnd = (int)gameOutcomeRequest.ranking_update[1].new_rank_score;
             }
-            // The milestone fires when the game count equals 20. It reuses SYNC_GAME_REPEAT_TIME
-            // as that number.
-            if (LoggedPlayer.nb_games == SYNC_GAME_REPEAT_TIME)
+            // The milestone fires when the game count equals 20.
+            if (LoggedPlayer.nb_games == 20)
             {
                 AmplitudeManager.LogEvent("MILESTONE", new Dictionary<string, object> { { "milestone_type", "ranking_reached" }, { "milestone_value", rankingReached.ToString() } }, false);
             }
@@ -1558,7 +1557,7 @@ public class PlayRealGameController
                 Karma = friend.karma,
                 IsFriend = true,
 				GamesPlayed = friend.nb_games,
-				Rank = friend.nb_games >= SYNC_GAME_REPEAT_TIME ? friend.rank : 0
+				Rank = friend.nb_games >= 20 ? friend.rank : 0
             };
 			
 			// Avatar source precedence: image name, then direct location, then uploaded id (> 0),
