@@ -218,9 +218,7 @@ public class PlayRealGameController
 
     public NetworkManager.ConnectionState GetConnectionState()
     {
-        NetworkManager.ConnectionState convertedState =
-            (NetworkManager.ConnectionState) serverConnection.ConnectionState;
-        return convertedState;
+        return (NetworkManager.ConnectionState) serverConnection.ConnectionState;
     }
 
     public void Authenticate(string login_name, string password, Session session, Devices.Type deviceType)
@@ -1231,8 +1229,7 @@ public class PlayRealGameController
 		{
 			return;
 		}
-        bool ResultOfUpdate = RetrieveGameState(playerTimeoutRequest.state);
-		if(ResultOfUpdate)
+		if(RetrieveGameState(playerTimeoutRequest.state))
         {
             UpdateNextPlayer(playerTimeoutRequest.next_player_ids, true);
         }
@@ -1427,8 +1424,7 @@ public class PlayRealGameController
 				if(kaEvent is KAEventGameFinished)
 				{
 					KAEventGameFinished action = kaEvent as KAEventGameFinished;
-					GameManager.EGameFinishedReason r = (GameManager.EGameFinishedReason)action.Reason;
-					onGameFinished(r);
+					onGameFinished((GameManager.EGameFinishedReason)action.Reason);
 				}
 				break;
 		}
@@ -1518,8 +1514,7 @@ public class PlayRealGameController
 	{
 		GameState.NextPlayers = nextPlayers;
 		int idNextPlayer = GameState.NextPlayers.First();
-		IPlayerSeat ns = PlayersSeats.Find(ps => ps.LocalId == idNextPlayer);
-		CurrentPlayer = ns;
+		CurrentPlayer = PlayersSeats.Find(ps => ps.LocalId == idNextPlayer);
     }
 
 	public void SetGameOutcome(bool saveGameLocally)

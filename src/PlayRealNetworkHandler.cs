@@ -412,8 +412,6 @@ public sealed class PlayRealNetworkHandler : BaseNetworkHandler
     /// </summary>
     public override void GetSpecifiedUserData(int usersID, Action<OnlineSaveData> onSuccess)
     {
-	    OnlineSaveData userspecificOnlineDataReceived = new OnlineSaveData();
-	    
 	    restAPI.GetSpecifiedUserData(authenticationTokens.access_token, usersID, data =>
         {
 	        if (data == null)
@@ -424,8 +422,6 @@ public sealed class PlayRealNetworkHandler : BaseNetworkHandler
 
     public override void GetUserCustomData(Action<OnlineSaveData> onSucces)
     {
-        OnlineSaveData userDataReceived = new OnlineSaveData();
-
         // A null reply is replaced by an empty OnlineSaveData before the callback runs.
         restAPI.GetGameData(authenticationTokens.access_token, data =>
         {
@@ -929,10 +925,7 @@ public sealed class PlayRealNetworkHandler : BaseNetworkHandler
 		{
 			OnConnectionStatusChanged(NetworkManager.ConnectionState.Connected);
 			Debug.Log("OnBothConnected");
-			bool isAuthentificating = false;
-			isAuthentificating = TryToAutologin();
-			
-			OnConnected(isAuthentificating);
+			OnConnected(TryToAutologin());
 		}
 
 		public override bool HaveAuthDataStored()
