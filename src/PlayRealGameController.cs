@@ -434,7 +434,7 @@ public class PlayRealGameController
 			else if(e is KAEventAssassinChoosen)
 			{
 				KAEventAssassinChoosen action = e as KAEventAssassinChoosen;
-				List<Vector2> l = new List<Vector2>();
+				List<Vector2> assassinsPos = new List<Vector2>();
 
 				for(int i = 0; i < action.AssassinsX.Count; i++)
 				{
@@ -442,10 +442,10 @@ public class PlayRealGameController
 					v.x = action.AssassinsX[i];
 					v.y = action.AssassinsY[i];
 					
-					l.Add(v);
+					assassinsPos.Add(v);
 				}
 
-				GameAction ga = GameAction.Create(EActionType.None, l);
+				GameAction ga = GameAction.Create(EActionType.None, assassinsPos);
 				gameActions.Add(ga);
 			}
 			else if(e is KAEventKingStartPositionChosen)
@@ -1312,16 +1312,16 @@ public class PlayRealGameController
 				if(kaEvent is KAEventAssassinChoosen)
 				{
 					KAEventAssassinChoosen action = kaEvent as KAEventAssassinChoosen;
-					List<Vector2> l = new List<Vector2>();
+					List<Vector2> assassinsPos = new List<Vector2>();
 					for(int i = 0; i < action.AssassinsX.Count; i++)
 					{
 						Vector2 v;
 						v.x = action.AssassinsX[i];
 						v.y = action.AssassinsY[i];
 
-						l.Add(v);
+						assassinsPos.Add(v);
 					}
-					onAssassinsChosen(l);
+					onAssassinsChosen(assassinsPos);
 				}
 				break;
 
@@ -1934,10 +1934,10 @@ public class PlayRealGameController
 
             configuration.data = SerializeGameData(gameData);
 
-            List<int> l = new List<int>();
-            l.Add(friendsID);
+            List<int> invitees = new List<int>();
+            invitees.Add(friendsID);
 
-            serverConnection.CreateInvitationGame(configuration, l);
+            serverConnection.CreateInvitationGame(configuration, invitees);
         }
     }
 
