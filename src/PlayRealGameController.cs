@@ -218,9 +218,7 @@ public class PlayRealGameController
 
     public NetworkManager.ConnectionState GetConnectionState()
     {
-        NetworkManager.ConnectionState convertedState =
-            (NetworkManager.ConnectionState) serverConnection.ConnectionState;
-        return convertedState;
+        return (NetworkManager.ConnectionState) serverConnection.ConnectionState;
     }
 
     public void Authenticate(string login_name, string password, Session session, Devices.Type deviceType)
@@ -436,7 +434,7 @@ public class PlayRealGameController
 			else if(e is KAEventAssassinChoosen)
 			{
 				KAEventAssassinChoosen action = e as KAEventAssassinChoosen;
-				List<Vector2> l = new List<Vector2>();
+				List<Vector2> assassinsPos = new List<Vector2>();
 
 				for(int i = 0; i < action.AssassinsX.Count; i++)
 				{
@@ -444,10 +442,10 @@ public class PlayRealGameController
 					v.x = action.AssassinsX[i];
 					v.y = action.AssassinsY[i];
 					
-					l.Add(v);
+					assassinsPos.Add(v);
 				}
 
-				GameAction ga = GameAction.Create(EActionType.None, l);
+				GameAction ga = GameAction.Create(EActionType.None, assassinsPos);
 				gameActions.Add(ga);
 			}
 			else if(e is KAEventKingStartPositionChosen)
@@ -469,15 +467,15 @@ public class PlayRealGameController
         List<RentaBex.Common.Plugin.Utils.Tuple<int, int>> scoreboard_ = new List<RentaBex.Common.Plugin.Utils.Tuple<int, int>>();
         if (localPlayerWon)
 		{
-            RentaBex.Common.Plugin.Utils.Tuple<int, int> winner = new RentaBex.Common.Plugin.Utils.Tuple<int, int>(GetLocalPlayer().LocalId, 1);
-            RentaBex.Common.Plugin.Utils.Tuple<int, int> looser = new RentaBex.Common.Plugin.Utils.Tuple<int, int>(GetOpponentPlayer().LocalId, 0);
+            RentaBex.Common.Plugin.Utils.Tuple<int, int> winner = new RentaBex.Common.Plugin.Utils.Tuple<int, int>(GetLocalPlayer().LocalId, NetworkManager.SCORE_WIN);
+            RentaBex.Common.Plugin.Utils.Tuple<int, int> looser = new RentaBex.Common.Plugin.Utils.Tuple<int, int>(GetOpponentPlayer().LocalId, NetworkManager.SCORE_LOOSE);
             scoreboard_.Add(winner);
             scoreboard_.Add(looser);
         }
         else
 		{
-            RentaBex.Common.Plugin.Utils.Tuple<int, int> loser = new RentaBex.Common.Plugin.Utils.Tuple<int, int>(GetLocalPlayer().LocalId, 0);
-            RentaBex.Common.Plugin.Utils.Tuple<int, int> winner = new RentaBex.Common.Plugin.Utils.Tuple<int, int>(GetOpponentPlayer().LocalId, 1);
+            RentaBex.Common.Plugin.Utils.Tuple<int, int> loser = new RentaBex.Common.Plugin.Utils.Tuple<int, int>(GetLocalPlayer().LocalId, NetworkManager.SCORE_LOOSE);
+            RentaBex.Common.Plugin.Utils.Tuple<int, int> winner = new RentaBex.Common.Plugin.Utils.Tuple<int, int>(GetOpponentPlayer().LocalId, NetworkManager.SCORE_WIN);
             scoreboard_.Add(winner);
             scoreboard_.Add(loser);
         }
@@ -1192,9 +1190,8 @@ public class PlayRealGameController
                 matchEvent.EloScoreStart = (int)gameOutcomeRequest.ranking_update[1].old_rank_score;
                 matchEvent.EloScoreEnd = (int)gameOutcomeRequest.ranking_update[1].new_rank_score;
             }
-            // The milestone fires when the game count equals 20. It reuses SYNC_GAME_REPEAT_TIME
-            // as that number.
-            if (LoggedPlayer.nb_games == SYNC_GAME_REPEAT_TIME)
+            // The milestone fires when the game count equals 20.
+            if (LoggedPlayer.nb_games == 20)
             {
                 AmplitudeManager.LogEvent("MILESTONE", new Dictionary<string, object> { { "milestone_type", "ranking_reached" }, { "milestone_value", rankingReached.ToString() } }, false);
             }
@@ -1232,8 +1229,7 @@ public class PlayRealGameController
 		{
 			return;
 		}
-        bool ResultOfUpdate = RetrieveGameState(playerTimeoutRequest.state);
-		if(ResultOfUpdate)
+		if(RetrieveGameState(playerTimeoutRequest.state))
         {
             UpdateNextPlayer(playerTimeoutRequest.next_player_ids, true);
         }
@@ -1316,16 +1312,16 @@ public class PlayRealGameController
 				if(kaEvent is KAEventAssassinChoosen)
 				{
 					KAEventAssassinChoosen action = kaEvent as KAEventAssassinChoosen;
-					List<Vector2> l = new List<Vector2>();
+					List<Vector2> assassinsPos = new List<Vector2>();
 					for(int i = 0; i < action.AssassinsX.Count; i++)
 					{
 						Vector2 v;
 						v.x = action.AssassinsX[i];
 						v.y = action.AssassinsY[i];
 
-						l.Add(v);
+						assassinsPos.Add(v);
 					}
-					onAssassinsChosen(l);
+					onAssassinsChosen(assassinsPos);
 				}
 				break;
 
@@ -1428,8 +1424,7 @@ public class PlayRealGameController
 				if(kaEvent is KAEventGameFinished)
 				{
 					KAEventGameFinished action = kaEvent as KAEventGameFinished;
-					GameManager.EGameFinishedReason r = (GameManager.EGameFinishedReason)action.Reason;
-					onGameFinished(r);
+					onGameFinished((GameManager.EGameFinishedReason)action.Reason);
 				}
 				break;
 		}
@@ -1519,8 +1514,7 @@ public class PlayRealGameController
 	{
 		GameState.NextPlayers = nextPlayers;
 		int idNextPlayer = GameState.NextPlayers.First();
-		IPlayerSeat ns = PlayersSeats.Find(ps => ps.LocalId == idNextPlayer);
-		CurrentPlayer = ns;
+		CurrentPlayer = PlayersSeats.Find(ps => ps.LocalId == idNextPlayer);
     }
 
 	public void SetGameOutcome(bool saveGameLocally)
@@ -1558,7 +1552,7 @@ public class PlayRealGameController
                 Karma = friend.karma,
                 IsFriend = true,
 				GamesPlayed = friend.nb_games,
-				Rank = friend.nb_games >= SYNC_GAME_REPEAT_TIME ? friend.rank : 0
+				Rank = friend.nb_games >= 20 ? friend.rank : 0
             };
 			
 			// Avatar source precedence: image name, then direct location, then uploaded id (> 0),
@@ -1940,10 +1934,10 @@ public class PlayRealGameController
 
             configuration.data = SerializeGameData(gameData);
 
-            List<int> l = new List<int>();
-            l.Add(friendsID);
+            List<int> invitees = new List<int>();
+            invitees.Add(friendsID);
 
-            serverConnection.CreateInvitationGame(configuration, l);
+            serverConnection.CreateInvitationGame(configuration, invitees);
         }
     }
 
