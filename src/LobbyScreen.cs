@@ -333,17 +333,17 @@ public class LobbyScreen : MonoBehaviour
         byte[] rawData = new byte[6];
 
         byte.TryParse(data.gamesPlayed, out byte result);
-        rawData[0] = result;
+        rawData[(int)SaveHighscoreStats.GamesPlayed] = result;
         byte.TryParse(data.gamesWon, out result);
-        rawData[1] = result;
+        rawData[(int)SaveHighscoreStats.GamesWon] = result;
         byte.TryParse(data.kingPlayed, out result);
-        rawData[2] = result;
+        rawData[(int)SaveHighscoreStats.KingsPlayed] = result;
         byte.TryParse(data.kingWon, out result);
-        rawData[3] = result;
+        rawData[(int)SaveHighscoreStats.KingsWon] = result;
         byte.TryParse(data.assassinsPlayed, out result);
-        rawData[4] = result;
+        rawData[(int)SaveHighscoreStats.AssassinsPlayed] = result;
         byte.TryParse(data.assassinsWon, out result);
-        rawData[5] = result;
+        rawData[(int)SaveHighscoreStats.AssassinsWon] = result;
 
         return rawData;
     }
