@@ -13,8 +13,8 @@ public class ChatMessage : MonoBehaviour
 	public System.Action<string> onClick = (a) => { };
 
     private void Start() {
-        Button b = GetComponent<Button>();
-        b.onClick.AddListener(OnClick);
+        Button button = GetComponent<Button>();
+        button.onClick.AddListener(OnClick);
     }
 
     public void OnClick() {
