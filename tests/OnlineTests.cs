@@ -98,7 +98,7 @@ public abstract class OnlineScene : IDisposable
     }
 }
 
-/// Jobs 9-11: the lobby, a match between alice's game and bob's client (setup, actions, turns, chat, clocks),
+/// The lobby, a match between alice's game and bob's client (setup, actions, turns, chat, clocks),
 /// its end with the ranking and statistics, an opponent's forfeit, and a resume at the next start.
 public class OnlineTests : OnlineScene
 {
