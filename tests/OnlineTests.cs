@@ -122,7 +122,7 @@ public class OnlineTests : OnlineScene
         Until(() => lobby != null && lobby.Count == 1);
         bob.JoinGame(lobby[0].GameID, new byte[6]);
         Until(() => Texts("WaitingPopup").Contains("Waiting for the assassins"));
-        bob.SendCitizensIds(Enumerable.Range(1, 12).ToList());
+        bob.SendCitizensIds(Enumerable.Range(1, BoardScene.CitizensCount).ToList());
         Until(() => Piece(3, 2) != null);
         bob.SendAssassinsChosen(new[] { Board.Grid.GetTile(3, 2), Board.Grid.GetTile(6, 2), Board.Grid.GetTile(9, 2) });
         Until(() => CanEndTurn);

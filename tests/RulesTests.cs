@@ -212,12 +212,12 @@ public class RulesTests
     public void CitizensPlacedInTheOtherSidesOrderOnFewerStartTilesKeepEveryCitizensId()
     {
         GameManager gm = NewGame();
-        var ids = Enumerable.Range(1, 12).Reverse().ToList();
+        var ids = Enumerable.Range(1, BoardScene.CitizensCount).Reverse().ToList();
         // The first tutorial's layout has six citizen start tiles.
         gm.Board.Grid.Init("TutorialMapFirst");
         gm.Board.SpawnCitizens(ids);
         Assert.Equal(ids.Take(6), gm.Board.GetCitizensIds().Take(6));
-        Assert.Equal(Enumerable.Range(1, 12), gm.Board.GetCitizensIds().OrderBy(id => id));
+        Assert.Equal(Enumerable.Range(1, BoardScene.CitizensCount), gm.Board.GetCitizensIds().OrderBy(id => id));
     }
 
     [Fact]

@@ -68,7 +68,7 @@ public class SocialTests : OnlineScene
         Press("press FriendsRow(Clone)#2");
         Until(() => accepted == true && Texts("WaitingPopup").Contains("Waiting for the assassins"));
         BoardController board = UnityEngine.Object.FindObjectOfType<BoardController>();
-        bob.SendCitizensIds(Enumerable.Range(1, 12).ToList());
+        bob.SendCitizensIds(Enumerable.Range(1, BoardScene.CitizensCount).ToList());
         Until(() => board.Grid.GetTile(3, 2).Character != null);
         bob.SendAssassinsChosen(new[] { board.Grid.GetTile(3, 2), board.Grid.GetTile(6, 2), board.Grid.GetTile(9, 2) });
         Until(() => card != 0);
