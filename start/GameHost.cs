@@ -26,7 +26,7 @@ public static class GameHost
 
     static void BuildSplash()
     {
-        var camera = new GameObject("Splash Camera", typeof(Camera)) { tag = "MainCamera" };
+        new GameObject("Splash Camera", typeof(Camera)) { tag = "MainCamera" };
         new GameObject("SplashScreen", typeof(SplashScreen));
     }
 
