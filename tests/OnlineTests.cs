@@ -98,7 +98,7 @@ public abstract class OnlineScene : IDisposable
     }
 }
 
-/// Jobs 9-11: the lobby, a match between alice's game and bob's client (setup, actions, turns, chat, clocks),
+/// The lobby, a match between alice's game and bob's client (setup, actions, turns, chat, clocks),
 /// its end with the ranking and statistics, an opponent's forfeit, and a resume at the next start.
 public class OnlineTests : OnlineScene
 {
@@ -122,7 +122,7 @@ public class OnlineTests : OnlineScene
         Until(() => lobby != null && lobby.Count == 1);
         bob.JoinGame(lobby[0].GameID, new byte[6]);
         Until(() => Texts("WaitingPopup").Contains("Waiting for the assassins"));
-        bob.SendCitizensIds(Enumerable.Range(1, 12).ToList());
+        bob.SendCitizensIds(Enumerable.Range(1, BoardScene.CitizensCount).ToList());
         Until(() => Piece(3, 2) != null);
         bob.SendAssassinsChosen(new[] { Board.Grid.GetTile(3, 2), Board.Grid.GetTile(6, 2), Board.Grid.GetTile(9, 2) });
         Until(() => CanEndTurn);
