@@ -99,7 +99,7 @@ public class KingTurnTask : AITurnTask
     protected override void PlayTurn()
     {
         ai = GetComponent<KingTeamAI>();
-        ai.CheckInfKinghReachedCurrentTarget();
+        ai.CheckIfKingReachedCurrentTarget();
         if (!TryEnterCastle())
         {
             MoveKing(KnightsAct);
@@ -133,7 +133,7 @@ public class KingTurnTask : AITurnTask
         ai.SetKingsNextTile(dest, Rules.GetDirectionToTile(walk.Count > 1 ? walk[walk.Count - 2] : king.tile, dest));
         ai.MoveKingToTileStartCoroutine(dest, () =>
         {
-            ai.CheckInfKinghReachedCurrentTarget();
+            ai.CheckIfKingReachedCurrentTarget();
             if (!TryEnterCastle())
             {
                 next();

@@ -37,7 +37,7 @@ public class KingTeamAI : MonoBehaviour {
     private BaseTileScript kingsFinalTarget;
     /// <summary>
     /// Waypoints for the left route on map 1, consumed front to back; OnGameStarted rebuilds this
-    /// list because SetKingsTarget and CheckInfKinghReachedCurrentTarget remove entries from it.
+    /// list because SetKingsTarget and CheckIfKingReachedCurrentTarget remove entries from it.
     /// </summary>
     private List<Vector2> map1leftPathMidpoints = new List<Vector2>() { new Vector2(3, 9), new Vector2(1, 5) };
     private Vector2 map1leftAlternatePathMidpoint = new Vector2(3,8);
@@ -374,7 +374,7 @@ public class KingTeamAI : MonoBehaviour {
     /// Once the monarch is within three tiles of the final target it aims straight for it.
     /// Otherwise a new target is chosen only when the current midpoint is reached.
     /// </summary>
-    public void CheckInfKinghReachedCurrentTarget() {
+    public void CheckIfKingReachedCurrentTarget() {
         MovePath movePath = gameManager.GameRules.CreatePath(gameManager.Board.GetKing().tile, KingsFinalTarget, gameManager.Board.Grid, BaseCharacterScript.ECharacterType.King, true, true);
         // A count of 0 means no path was found, so that case falls through to the waypoint logic.
         if(movePath.pathTiles.Count > 0 && movePath.pathTiles.Count < 4) {
