@@ -285,7 +285,7 @@ public class CoreScript : MonoBehaviour
 	public void StartGameSingle(int mapId)
 	{
 		var gameID = CreateGameID();
-		SendAmplitudeStarMatchEvent(GameManager.EGameMode.Single, mapId, false, gameID);
+		SendAmplitudeStartMatchEvent(GameManager.EGameMode.Single, mapId, false, gameID);
 		isOnlineGame = false;
 		gameManager.SetMap(mapId);
 		gameManager.StartGameSingle(gameID);
@@ -323,7 +323,7 @@ public class CoreScript : MonoBehaviour
 	public void StartNewGamePassAndPlay(int mapId)
 	{
 		var gameID = CreateGameID();
-		SendAmplitudeStarMatchEvent(GameManager.EGameMode.PassPlay, mapId, false, gameID);
+		SendAmplitudeStartMatchEvent(GameManager.EGameMode.PassPlay, mapId, false, gameID);
 		isOnlineGame = false;
 		gameManager.SetMap(mapId);
 		gameManager.StartGamePassAndPlay(gameID);
@@ -337,7 +337,7 @@ public class CoreScript : MonoBehaviour
 	{
 		// The analytics event is sent before SetMap and the role setup, so the faction is read
 		// from GameManager's state before this start.
-		SendAmplitudeStarMatchEvent(GameManager.EGameMode.Multiplayer, mapId, false, networkManager.GetCurrentGameID().ToString());
+		SendAmplitudeStartMatchEvent(GameManager.EGameMode.Multiplayer, mapId, false, networkManager.GetCurrentGameID().ToString());
 		isOnlineGame = true;
 		gameManager.SetMap(mapId);
 		gameManager.StartGameMultiplayer(networkManager.GetCurrentGameID().ToString(), isRanked);
@@ -345,7 +345,7 @@ public class CoreScript : MonoBehaviour
 
 	public void StartNewFriendlyGame(int mapID, bool isInviteSender)
 	{
-		SendAmplitudeStarMatchEvent(GameManager.EGameMode.MultiplayerFriendly, mapID, isInviteSender, networkManager.GetCurrentGameID().ToString());
+		SendAmplitudeStartMatchEvent(GameManager.EGameMode.MultiplayerFriendly, mapID, isInviteSender, networkManager.GetCurrentGameID().ToString());
 		isOnlineGame = true;
 		gameManager.SetMap(mapID);
 		gameManager.StartFriendlyGame(networkManager.GetCurrentGameID().ToString());
@@ -355,7 +355,7 @@ public class CoreScript : MonoBehaviour
 	/// Any map id other than 0 is reported as the second map name, including the tutorial map 2 and
 	/// map 1.
 	/// </summary>
-	void SendAmplitudeStarMatchEvent(GameManager.EGameMode mode, int mapID, bool isInviter, string gameID)
+	void SendAmplitudeStartMatchEvent(GameManager.EGameMode mode, int mapID, bool isInviter, string gameID)
 	{
 		GameManager.EPlayerRole role = gameManager.IsUserKing ? GameManager.EPlayerRole.King : GameManager.EPlayerRole.Assassins;
 
@@ -431,7 +431,7 @@ public class CoreScript : MonoBehaviour
 	public void StartNewGameTutorial()
 	{
 		var gameID = CreateGameID();
-		SendAmplitudeStarMatchEvent(GameManager.EGameMode.Tutorial1, 0, false, gameID);
+		SendAmplitudeStartMatchEvent(GameManager.EGameMode.Tutorial1, 0, false, gameID);
 		isOnlineGame = false;
 		gameManager.SetMap(2);
 		gameManager.StartGameTutorial(gameID);
