@@ -2086,14 +2086,11 @@ public class BoardController : MonoBehaviour
     {
 		List<CitizenScript> characters = characterSpawner.GetAllCitizens();
 
-		int assassinMarkerId = 0;
-
 		foreach (CitizenScript character in characters)
 		{
 				if (character.IsHiddenAssassin)
 				{
 					character.ActivateMarkers(true, true);
-					assassinMarkerId++;
 				}
 				else
 				{
@@ -2108,12 +2105,9 @@ public class BoardController : MonoBehaviour
     {
 		List<CitizenScript> characters = characterSpawner.GetAllCitizens();
 
-		int assassinMarkerId = 0;
-
 		foreach (CitizenScript character in characters)
 		{
 				character.ActivateMarkers(false, true);
-				assassinMarkerId++;
 		}
         
         AreAssassinsMarkersShown = false;

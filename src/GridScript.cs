@@ -118,11 +118,6 @@ public class GridScript : MonoBehaviour {
         DynamicArrow arrow = null;
         // tiles must hold at least one entry. A single-tile path makes no arrow and returns null.
         BaseTileScript firstTile = tiles[0], lastTile = tiles[tiles.Count - 1];
-        bool isRoof = false;
-        foreach (var t in tiles)
-        {
-            isRoof = isRoof ? isRoof : t.IsRoof;
-        }
         if (firstTile != lastTile)
         {
             arrow = Instantiate<DynamicArrow>(dynamicArrowBodyPrefab);

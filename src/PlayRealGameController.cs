@@ -1738,14 +1738,7 @@ public class PlayRealGameController
 	{
 		if(kaEvent is KAEventCharacterAction)
 		{
-			KAEventCharacterAction action = kaEvent as KAEventCharacterAction;
-			Vector2 v;
-			v.x = action.Pos1X;
-			v.y = action.Pos1Y;
-			Vector2 v2;
-			v2.x = action.Pos2X;
-			v2.y = action.Pos2Y;
-			return action;
+			return kaEvent as KAEventCharacterAction;
 		}
 		return new KAEventCharacterAction();
 	}

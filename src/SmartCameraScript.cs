@@ -196,7 +196,6 @@ public class SmartCameraScript : MonoBehaviour {
         }
         StopRotationCoroutine();
         float currentAngle = transform.eulerAngles.y;
-        var tempEulerAngles = transform.eulerAngles;
         // Clamps the target yaw to the limits widened by the margin; the delta is then recomputed
         // so the camera stops at the edge rather than skipping the step.
         float targetAngle = Mathf.Clamp(currentAngle + deltaAngle, minAngle - CAMERA_ROTATE_ALLOWED_MARGIN, this.maxAngle + CAMERA_ROTATE_ALLOWED_MARGIN);
@@ -285,8 +284,6 @@ public class SmartCameraScript : MonoBehaviour {
     /// times 0.87..1.75; v = 0.5 gives height 12.5 and factor 1.31.
     /// </summary>
     public void ZoomWithScrollbar(float v) {
-        float quadstep = v * v;
-        float v3 = Mathf.Sin(v * Mathf.PI * 0.5f);
         float angle = Mathf.Lerp(MIN_CAMERA_ANGLE, MAX_CAMERA_ANGLE, v);
         Vector3 tempPos = transform.position;
         tempPos.y = angle;
