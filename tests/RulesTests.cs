@@ -33,11 +33,11 @@ public class RulesTests
         return gm;
     }
 
-    static BaseTileScript T(GameManager gm, int x, int y) => gm.Board.Grid.GetTile(x, y);
+    static BaseTileScript Tile(GameManager gm, int x, int y) => gm.Board.Grid.GetTile(x, y);
 
     static P Put<P>(GameManager gm, P piece, int x, int y) where P : BaseCharacterScript
     {
-        gm.Board.TeleportCharacter(piece, T(gm, x, y));
+        gm.Board.TeleportCharacter(piece, Tile(gm, x, y));
         return piece;
     }
 
@@ -53,28 +53,28 @@ public class RulesTests
     {
         GameManager gm = NewGame();
         BaseCharacterScript knight = Put(gm, gm.Board.GetKnights()[0], 0, 1);
-        Assert.Equal(1, gm.GetSimpleMoveCost(T(gm, 0, 1), T(gm, 1, 1), knight));
-        Assert.Equal(2, gm.GetSimpleMoveCost(T(gm, 1, 1), T(gm, 2, 1), knight));
-        Assert.Equal(1, gm.GetSimpleMoveCost(T(gm, 2, 1), T(gm, 1, 1), knight));
+        Assert.Equal(1, gm.GetSimpleMoveCost(Tile(gm, 0, 1), Tile(gm, 1, 1), knight));
+        Assert.Equal(2, gm.GetSimpleMoveCost(Tile(gm, 1, 1), Tile(gm, 2, 1), knight));
+        Assert.Equal(1, gm.GetSimpleMoveCost(Tile(gm, 2, 1), Tile(gm, 1, 1), knight));
 
         // Over the roofs of row 1: 1 + 2 + 1 + 1 + 1.
-        MovePath path = gm.GetMovePath(T(gm, 0, 1), T(gm, 5, 1), knight, false);
+        MovePath path = gm.GetMovePath(Tile(gm, 0, 1), Tile(gm, 5, 1), knight, false);
         Assert.Equal(6, path.cost);
-        Assert.Equal(T(gm, 5, 1), path.pathTiles.Last());
+        Assert.Equal(Tile(gm, 5, 1), path.pathTiles.Last());
         // The king keeps to the streets.
-        MovePath kingPath = gm.GameRules.CreatePath(T(gm, 0, 1), T(gm, 5, 1), gm.Board.Grid, BaseCharacterScript.ECharacterType.King, false, false);
+        MovePath kingPath = gm.GameRules.CreatePath(Tile(gm, 0, 1), Tile(gm, 5, 1), gm.Board.Grid, BaseCharacterScript.ECharacterType.King, false, false);
         Assert.DoesNotContain(kingPath.pathTiles, t => t.IsRoof);
-        Assert.False(gm.GameRules.IsDestinationAvailable(T(gm, 2, 1), BaseCharacterScript.ECharacterType.King));
+        Assert.False(gm.GameRules.IsDestinationAvailable(Tile(gm, 2, 1), BaseCharacterScript.ECharacterType.King));
 
         Put(gm, gm.Board.GetCitizens()[0], 3, 1);
-        Assert.DoesNotContain(T(gm, 3, 1), gm.GetMovePath(T(gm, 0, 1), T(gm, 5, 1), knight, false).pathTiles);
-        Assert.Contains(T(gm, 3, 1), gm.GetMovePath(T(gm, 0, 1), T(gm, 5, 1), knight, true).pathTiles);
-        Assert.Empty(gm.GetMovePath(T(gm, 0, 1), T(gm, 3, 1), knight, false).pathTiles);
+        Assert.DoesNotContain(Tile(gm, 3, 1), gm.GetMovePath(Tile(gm, 0, 1), Tile(gm, 5, 1), knight, false).pathTiles);
+        Assert.Contains(Tile(gm, 3, 1), gm.GetMovePath(Tile(gm, 0, 1), Tile(gm, 5, 1), knight, true).pathTiles);
+        Assert.Empty(gm.GetMovePath(Tile(gm, 0, 1), Tile(gm, 3, 1), knight, false).pathTiles);
 
         var reachable = gm.GetAvailableTiles(knight, 2);
-        Assert.Contains(T(gm, 1, 2), reachable);
-        Assert.DoesNotContain(T(gm, 2, 1), reachable);
-        Assert.DoesNotContain(T(gm, 0, 1), reachable);
+        Assert.Contains(Tile(gm, 1, 2), reachable);
+        Assert.DoesNotContain(Tile(gm, 2, 1), reachable);
+        Assert.DoesNotContain(Tile(gm, 0, 1), reachable);
     }
 
     [Fact]
@@ -119,13 +119,13 @@ public class RulesTests
         GameManager gm = NewMatch();
         BaseCharacterScript knight = Put(gm, gm.Board.GetKnights()[0], 0, 1);
         CitizenScript first = Put(gm, gm.Board.GetCitizens()[0], 1, 1), second = Put(gm, gm.Board.GetCitizens()[1], 2, 1);
-        Assert.Equal(new BaseCharacterScript[] { first, second }, gm.GetPushingCitizens(T(gm, 1, 1), ActionsRules.EPushDirection.Right));
+        Assert.Equal(new BaseCharacterScript[] { first, second }, gm.GetPushingCitizens(Tile(gm, 1, 1), ActionsRules.EPushDirection.Right));
         int knightsAP = gm.CurrentActionCard.KnightsAP;
 
         gm.DoPushAI(knight, ActionsRules.EPushDirection.Right);
         EngineLoop.RunFor(6);
-        Assert.Equal(new[] { T(gm, 1, 1), T(gm, 2, 1), T(gm, 3, 1) }, new[] { knight.tile, first.tile, second.tile });
-        Assert.Same(second, T(gm, 3, 1).Character);
+        Assert.Equal(new[] { Tile(gm, 1, 1), Tile(gm, 2, 1), Tile(gm, 3, 1) }, new[] { knight.tile, first.tile, second.tile });
+        Assert.Same(second, Tile(gm, 3, 1).Character);
         Assert.Equal(knightsAP - 1, gm.CurrentActionCard.KnightsAP);
     }
 
@@ -180,13 +180,13 @@ public class RulesTests
         string[] map = File.ReadAllLines(Path.Combine(resources, "Map1.txt"));
         File.WriteAllLines(Path.Combine(resources, "RulesTestsWideMap.txt"), new[] { map[0], "10", "8" }.Concat(map.Skip(3).Take(8)));
         gm.Board.Grid.Init("RulesTestsWideMap");
-        Assert.Equal(new[] { T(gm, 8, 0), T(gm, 0, 2) }, gm.Board.Grid.CastleEntrances);
+        Assert.Equal(new[] { Tile(gm, 8, 0), Tile(gm, 0, 2) }, gm.Board.Grid.CastleEntrances);
         BaseCharacterScript knight = Put(gm, gm.Board.GetKnights()[0], 8, 0);
-        Assert.True(T(gm, 0, 1).IsEmpty);
+        Assert.True(Tile(gm, 0, 1).IsEmpty);
 
         gm.Board.SynchroState(gm.Board.GetState());
         EngineLoop.RunFor(0.5f);
-        Assert.Same(knight, T(gm, 8, 0).Character);
+        Assert.Same(knight, Tile(gm, 8, 0).Character);
     }
 
     [Fact]
